@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Net;
+using System.Net.Sockets;
+
+namespace MILAVIK
+{
+    public class NET
+    {
+        public enum HTTP_METHOD
+        {
+            POST,
+            GET,
+            PUT,
+            DELETE
+        }
+
+        public static string HttpPost(string url)
+        {
+            string postData = "";
+            string resText = "";
+
+            if (url.Length == 0)
+            {
+                return "";
+            }
+            else
+            {
+                if (url.IndexOf('?') >= 0)
+                {
+                    postData = url.Substring(url.IndexOf('?') + 1, url.Length - url.IndexOf('?') - 1).Replace("&", "\r\n");
+                    url = url.Substring(0, url.IndexOf('?'));
+                }
+
+                WebClient post = new WebClient();
+
+                Byte[] PostContent = System.Text.Encoding.GetEncoding("utf-8").GetBytes(postData.ToString());
+                Byte[] ResByte = post.UploadData(url, "POST", PostContent);
+                if (ResByte.Length == 0)
+                    ResByte = post.UploadData(url, "POST", PostContent);
+                resText = System.Text.Encoding.UTF8.GetString(ResByte);
+
+                return resText;
+            }
+        }
+
+        public static bool CheckPort(string Host, int Port, int Timeout)
+        {
+            return NET.CC.CheckPort(Host, Port, Timeout);
+        }
+
+        public static bool CheckPort(string Host, int Port)
+        {
+            return NET.CC.CheckPort(Host, Port, 500);
+        }
+
+        static class CC
+        {
+            private static string mHost;
+            private static int mPort;
+            private static bool bConnected = false;
+
+            public static bool CheckPort(string Host, int Port, int Timeout)
+            {
+                mHost = Host;
+                mPort = Port;
+                bConnected = false;
+
+                System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(KnockDoor));
+                t.Start();
+                t.IsBackground = true;
+                t.Join(Timeout);
+
+                if (bConnected)
+                {
+                    return true;
+                }
+                else
+                {
+                    t.Abort();
+                    return false;
+                }
+            }
+
+            private static void KnockDoor()
+            {
+                try
+                {
+                    System.Net.IPAddress[] ips = System.Net.Dns.GetHostAddresses(mHost);
+
+                    for (int i = 0; i < ips.Length; i++)
+                    {
+                        System.Net.IPAddress ip = ips[i];
+                        if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        {
+                            System.Net.Sockets.Socket s = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                            s.Connect(ip, mPort);
+                            bConnected = s.Connected;
+                            s.Close();
+                        }
+                    }
+                }
+                catch
+                {
+                    bConnected = false;
+                }
+
+            }
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using MRPlayerLib2.ShareMemoryManager;
+using VMGRBase.Common;
+
+namespace MRPlayer {
+  public class Global {
+    public static ShareMemoryManager smm = new ShareMemoryManager();
+    public static MRP2Configure mrp2cfg = new MRP2Configure();
+    public static MRP2Center center = new MRP2Center();
+
+    /// <summary>
+    /// Runs once, on first use of Global. Each area is opened with a byte size and a count; 12 in
+    /// the video areas matches the 12 default channels of AVISource.
+    /// </summary>
+    static Global() {
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VALUE, 1024 * 10, 1);
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_COLLECTOR_VIDEO, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VIDEO, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VIDEOBUF, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_SYNCINFO, 1024 * 1024 * 10, 12);
+      // This area is 100 MB against 10 MB for the other video areas.
+      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_COLLECTOR_RE, 1024 * 1024 * 100, 12);
+    }
+  }
+}
