@@ -80,7 +80,7 @@ namespace Aldevel.WebAPI.Cmd
 				sb.AppendFormat("{0}|{1}|{2}\r\n", item.AuthID, item.AuthType, item.Description);
 			}
 			
-			return CRYPTO.AES_EncryptBase64(sb.ToString(), AuthSalt);
+			return CRYPTO.AES_EncryptBase64(sb.ToString(), AuthSalt, System.Security.Cryptography.CipherMode.CBC);
 		}
 		
 		public List<AuthList> DeserializeAuthority(String authStr) {

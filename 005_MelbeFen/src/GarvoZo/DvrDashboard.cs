@@ -1,5 +1,4 @@
 using System;
-using MelbeFen.Util.Log;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Collections.Generic;
