@@ -6,7 +6,7 @@ using PluginBase;
 
 namespace Plugin.MRP2Maps
 {
-    public class PluginEntry : Plugin
+    public class PluginEntry : PluginBase.Plugin
     {
         private PluginForm mForm = null;
 

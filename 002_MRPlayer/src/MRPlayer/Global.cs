@@ -14,11 +14,11 @@ namespace MRPlayer
             // Runs once, before the first use of any field here, so every region is open before
             // lists or text are touched. The text region is ten times the size of each list
             // region.
-            smm.Open(ShareMemoryManager.ShareMemoryName.Control, 10240, 1);
+            smm.Open(ShareMemoryManager.ShareMemoryName.Config, 10240, 1);
             smm.Open(ShareMemoryManager.ShareMemoryName.PlayListAVI, 10485760, 8);
             smm.Open(ShareMemoryManager.ShareMemoryName.PlayListHDD, 10485760, 8);
-            smm.Open(ShareMemoryManager.ShareMemoryName.EventList, 10485760, 8);
-            smm.Open(ShareMemoryManager.ShareMemoryName.TimeList, 10485760, 8);
+            smm.Open(ShareMemoryManager.ShareMemoryName.RealTime, 10485760, 12);
+            smm.Open(ShareMemoryManager.ShareMemoryName.PlayListSD, 10485760, 8);
             smm.Open(ShareMemoryManager.ShareMemoryName.AllText, 104857600, 8);
         }
     }

@@ -81,7 +81,7 @@ namespace MRPlayer
                     long timestamp = (long)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
                     ListInfo info = new ListInfo();
                     info.dir = Path.GetDirectoryName(fi.FullName);
-                    info.file = fi.Name;
+                    info.file = fi.FullName;
                     info.events = events;
                     info.timestamp = timestamp;
                     SearchResult.Add(info);
@@ -147,7 +147,7 @@ namespace MRPlayer
         }
 
         /// <summary>
-        /// Only the search root, the file names and the events are written; nothing found yields an
+        /// Only the search root, the file paths and the events are written; nothing found yields an
         /// empty string.
         /// </summary>
         private string PlaylistToJson()
@@ -253,7 +253,7 @@ namespace MRPlayer
             keys.Add("GX", "g_sensor_x");
             keys.Add("GY", "g_sensor_y");
             keys.Add("GZ", "g_sensor_z");
-            keys.Add("GT", "g_sensor_z");
+            keys.Add("GT", "g_sensor_t");
             keys.Add("LON", "lon");
             keys.Add("LAT", "lat");
             string[] separators = new string[] { "\n", "\r\n" };

@@ -97,7 +97,7 @@ namespace MRPlayer
             keys.Add("GX", "g_sensor_x");
             keys.Add("GY", "g_sensor_y");
             keys.Add("GZ", "g_sensor_z");
-            keys.Add("GT", "g_sensor_z");
+            keys.Add("GT", "g_sensor_t");
             keys.Add("LON", "lon");
             keys.Add("LAT", "lat");
             string[] separators = new string[] { "\n", "\r\n" };

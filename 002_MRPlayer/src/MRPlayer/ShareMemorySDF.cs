@@ -289,7 +289,7 @@ namespace MRPlayer
         {
             sdfs.SDFS_Initial();
             sdfs.SDFS_OpenPlay(file);
-            sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.MODE_VGPS);
+            sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
 
             // tableData is taken from shared memory here, so WriteText fails unless BeginFileText
             // has run first.
@@ -320,9 +320,7 @@ namespace MRPlayer
             keys.Add("GX", "g_sensor_x");
             keys.Add("GY", "g_sensor_y");
             keys.Add("GZ", "g_sensor_z");
-            // GT maps to the same key as GZ; if a line carries both, the second Add throws because
-            // the key already exists.
-            keys.Add("GT", "g_sensor_z");
+            keys.Add("GT", "g_sensor_t");
             keys.Add("LON", "lon");
             keys.Add("LAT", "lat");
 

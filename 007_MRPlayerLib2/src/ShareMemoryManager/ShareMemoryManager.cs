@@ -33,6 +33,8 @@ namespace MRPlayerLib2.ShareMemoryManager
             public static string Config = "SM_Config";
         }
         private static Dictionary<string, MRShareMemory> shareMemDict = new Dictionary<string, MRShareMemory>();
+        // The player and every plugin run in one process and share these regions: a region ends when its last user closes it.
+        private static Dictionary<ShareMemoryName, int> openCount = new Dictionary<ShareMemoryName, int>();
 
         private class RealTimeHeaderField
         {
@@ -507,7 +509,8 @@ namespace MRPlayerLib2.ShareMemoryManager
             public void InitValue()
             {
                 allText = shareMemDict[ShareMemoryNameString.AllText];
-                tableData = new Dictionary<uint, Dictionary<int, int>>();
+                if (tableSize == 0) // a new region only: a reader's Open keeps the writer's table
+                    tableData = new Dictionary<uint, Dictionary<int, int>>();
             }
             public int orgTableSize
             {
@@ -1010,6 +1013,7 @@ namespace MRPlayerLib2.ShareMemoryManager
 
         public int Open(ShareMemoryName name, int capacity, int maxChannel)
         {
+            openCount[name] = (openCount.TryGetValue(name, out int users) ? users : 0) + 1;
             switch (name)
             {
                 case ShareMemoryName.RealTime:
@@ -1121,6 +1125,8 @@ namespace MRPlayerLib2.ShareMemoryManager
 
         public int Close(ShareMemoryName name)
         {
+            if (openCount.TryGetValue(name, out int users) && (openCount[name] = users - 1) > 0)
+                return 0;
             string target = "";
             switch (name)
             {

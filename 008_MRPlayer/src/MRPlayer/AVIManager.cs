@@ -283,7 +283,7 @@ namespace MRPlayer
             mrAudio1.MRAudio_Init(1, 1, 8000, 16);
 
             MRFFmpeg mrFFmpeg = new MRFFmpeg();
-            mrFFmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIX_FMT_BGR24);
+            mrFFmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_R8G8B8);
 
             while (!token.IsCancellationRequested)
             {
@@ -420,7 +420,7 @@ namespace MRPlayer
             // The replacement is opened before the old decoder is disposed. If any step fails, the
             // old decoder stays in place.
             var codec = MRFFmpeg.MRFFmpeg_GetVideoCodec(data.video);
-            if (codec != MRFFmpeg.AV_CODEC_FMT.AV_CODEC_UNKNOWN)
+            if (codec != MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
             {
                 int width = 0;
                 int height = 0;
@@ -456,7 +456,7 @@ namespace MRPlayer
                 return false;
 
             var codec = MRFFmpeg.MRFFmpeg_GetVideoCodec(data.video);
-            if (codec == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_UNKNOWN)
+            if (codec == MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
                 return false;
 
             if (HW[channel])
@@ -484,7 +484,7 @@ namespace MRPlayer
             else
             {
                 var tmpMRFFmpeg = new MRFFmpeg();
-                var tmpRtn = tmpMRFFmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIX_FMT_RGB24, codec);
+                var tmpRtn = tmpMRFFmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_RGB24, codec);
                 if (tmpRtn != 0)
                 {
                     tmpMRFFmpeg.Dispose();
@@ -785,7 +785,7 @@ namespace MRPlayer
 
                 IntPtr bufSDL = IntPtr.Zero;
                 dstSize = MRFFmpeg.MRFFmpeg_ColorConvertAndScaleSize(vmap.pointer, width, height, this.ffmpegs[channel].MRFFmpeg_GetOutputColor()
-                                      , ref bufSDL, width, height, MRFFmpeg.PIXEL_FMT_COLOR.PIX_FMT_BGR24);
+                                      , ref bufSDL, width, height, MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_R8G8B8);
                 if (dstSize > 0)
                 {
                     // The frame is converted to BGR24 into a new buffer and then swapped to RGB

@@ -169,7 +169,7 @@ namespace MRPlayer {
       data.fps = (uint)avis[channel].MRAVI_GetFPS();
       byte[] text = avis[channel].MRAVI_GetCurrTextBlock();
       if (text != null) {
-        data.text = Encoding.UTF8.GetString(text);
+        data.text = Encoding.UTF8.GetString(text, 0, avis[channel].MRAVI_GetCurrTextBlockSize());
         // "msUTC=" sets millisecond and "UTC=" sets timestamp; the prefix is told apart by the
         // key's length, 3 meaning "UTC". Example: "UTC=1700000000 msUTC=250" gives timestamp
         // 1700000000, millisecond 250.

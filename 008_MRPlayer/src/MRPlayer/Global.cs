@@ -9,16 +9,16 @@ namespace MRPlayer {
 
     /// <summary>
     /// Runs once, on first use of Global. Each area is opened with a byte size and a count; 12 in
-    /// the video areas matches the 12 default channels of AVISource.
+    /// RealTime matches the 12 default channels of AVISource.
     /// </summary>
     static Global() {
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VALUE, 1024 * 10, 1);
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_COLLECTOR_VIDEO, 1024 * 1024 * 10, 12);
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VIDEO, 1024 * 1024 * 10, 12);
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_VIDEOBUF, 1024 * 1024 * 10, 12);
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_SYNCINFO, 1024 * 1024 * 10, 12);
-      // This area is 100 MB against 10 MB for the other video areas.
-      smm.Open(ShareMemoryManager.ShareMemoryName.SHM_COLLECTOR_RE, 1024 * 1024 * 100, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.Config, 1024 * 10, 1);
+      smm.Open(ShareMemoryManager.ShareMemoryName.RealTime, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.PlayListAVI, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.PlayListHDD, 1024 * 1024 * 10, 12);
+      smm.Open(ShareMemoryManager.ShareMemoryName.PlayListSD, 1024 * 1024 * 10, 12);
+      // The text area is 100 MB against 10 MB for the other areas.
+      smm.Open(ShareMemoryManager.ShareMemoryName.AllText, 1024 * 1024 * 100, 12);
     }
   }
 }

@@ -6,7 +6,6 @@ using Plugin.SDK.HS_Queue;
 using Plugin.SDK.HS_Audio;
 using Plugin.SDK.HS_JSON;
 using Plugin.SDK.HS_IPC.ShareMemory;
-using Plugin.SDK.HS_Data.Track;
 using Plugin.SDK.HS_Utility;
 using Plugin.SDK.SDL2;
 using System.Linq;
@@ -275,7 +274,7 @@ namespace MRPlayer
             aout2.MRAudio_Init(1 /*SDL_AUDIO_FMT_CHS_MONO*/, 1 /*SDL_AUDIO_FMT_SIZE_16*/, 8000, 16);
 
             MRFFmpeg ffmpeg2 = new MRFFmpeg();
-            ffmpeg2.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_FMT_BGR);
+            ffmpeg2.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_R8G8B8);
 
             while (!token.IsCancellationRequested)
             {
@@ -473,7 +472,7 @@ namespace MRPlayer
         private void ReCreateHWDecoder(FrameData data, int channel)
         {
             MRFFmpeg.AV_CODEC_FMT input = MRFFmpeg.MRFFmpeg_GetVideoCodec(data.video);
-            if (input != MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_NONE)
+            if (input != MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
             {
                 int outW, outH;
                 outW = outH = 0;
@@ -504,7 +503,7 @@ namespace MRPlayer
             }
 
             MRFFmpeg.AV_CODEC_FMT input = MRFFmpeg.MRFFmpeg_GetVideoCodec(data.video);
-            if (input == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_NONE)
+            if (input == MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
             {
                 return false;
             }
@@ -530,7 +529,7 @@ namespace MRPlayer
             else
             {
                 MRFFmpeg ffmpeg = new MRFFmpeg();
-                if (ffmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_FMT_BGRA, input) != 0)
+                if (ffmpeg.MRFFmpeg_OpenDecoder(MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_ARGB888, input) != 0)
                 {
                     ffmpeg.Dispose();
                     return false;
@@ -798,7 +797,7 @@ namespace MRPlayer
             {
                 IntPtr pOutput = IntPtr.Zero;
                 ret = MRFFmpeg.MRFFmpeg_ColorConvertAndScaleSize(vIP.pointer, frameW, frameH, this.ffmpegs[channel].MRFFmpeg_GetOutputColor(),
-                                                                 ref pOutput, frameW, frameH, MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_FMT_BGR);
+                                                                 ref pOutput, frameW, frameH, MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_R8G8B8);
 
                 if (ret > 0)
                 {

@@ -185,7 +185,7 @@ namespace MRPlayer
 
                 // Entries with no CHnn in the name are skipped; the two digits after "CH" give the
                 // channel number.
-                var match = Regex.Match(file, @"CH[0-9]+", RegexOptions.IgnoreCase);
+                var match = Regex.Match(Path.GetFileName(file), @"CH[0-9]+", RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     var YMD = @"\d{4}.\d{2}.\d{2}";

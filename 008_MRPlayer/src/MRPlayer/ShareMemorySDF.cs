@@ -203,7 +203,7 @@ namespace MRPlayer
         {
             this.sdfs.SDFS_Initial();
             this.sdfs.SDFS_OpenPlay(file);
-            this.sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.PLAY_MODE_FORWARD); /* SDFS_GetTextData() only works in play mode */
+            this.sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1); /* SDFS_GetTextData() only works in play mode */
 
             Global.smm.AllText.count = 0;
 

@@ -143,7 +143,7 @@ namespace Plugin.MRP2FGSensor
 			this.Visible = true;
 			// Guards against a repeated shown message creating a second browser controller.
 			if (cef == null) {
-				cef = new CefController(this, VMGRType.VMGR_PLUGIN_GSENSOR_NAME);
+				cef = new CefController(this, VMGRType.GSensor);
 				cef.onCefSharpReady += GSensorStart;
 
 				if (cef.Browser != null) {

@@ -4,14 +4,14 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
 namespace Plugin.SDK.HS_JSON {
-    public class JSON {
+    public static class JSON {
 
         /// <summary>
         /// Check Json String Vaild Format
         /// </summary>
         /// <param name="json">The Json String.</param>
         /// <returns>Return boolean,if format is fromat return true,else return false</returns>
-        public static bool isValidJson(string json) {
+        public static bool isValidJson(this string json) {
             if (String.IsNullOrWhiteSpace(json)) {
                 return false;
             }
@@ -66,7 +66,7 @@ namespace Plugin.SDK.HS_JSON {
             return JsonConvert.SerializeObject(classData);
         }
 
-        public static dynamic JsonStringToDynamicObject(string json) {
+        public static dynamic JsonStringToDynamicObject(this string json) {
             // Invalid text throws JsonReaderException here rather than returning false. The result
             // is a JToken, so member access is resolved at run time.
             return JToken.Parse(json);

@@ -56,7 +56,7 @@ namespace VMGRBase.Controller
             {
                 this.smm = new ShareMemoryManager();
                 // 1024 * 10 gives a 10240-byte area.
-                this.smm.Open(ShareMemoryManager.ShareMemoryName.CONFIG_DATA, 1024 * 10, 1);
+                this.smm.Open(ShareMemoryManager.ShareMemoryName.Config, 1024 * 10, 1);
             }
         }
 
@@ -64,12 +64,12 @@ namespace VMGRBase.Controller
         {
             switch (status)
             {
-                case PipeClient.PIPE_STATUS.DISCONNECTED:
+                case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                     // After a disconnect, Dispose skips Stop, and SendCommandToCenter fails inside
                     // its try and drops the message.
                     this.pipeClient = null;
                     break;
-                case PipeClient.PIPE_STATUS.CONNECTED:
+                case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                     if (JSON.isValidJson(message))
                     {
                         dynamic obj = JSON.JsonStringToDynamicObject(message);
@@ -91,7 +91,7 @@ namespace VMGRBase.Controller
                         this.pipeClient.SendMessage(json);
                     }
                     break;
-                case PipeClient.PIPE_STATUS.RECVMESSAGE:
+                case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                     if (JSON.isValidJson(message))
                     {
                         dynamic recvJson = JSON.JsonStringToDynamicObject(message);

@@ -79,13 +79,13 @@ namespace VMGRBase.Dashboard
                 smmCF = new ShareMemoryManager();
                 // Only smmCF and smmRT are opened here; smmEVT is never opened in this class and
                 // Dispose does not close it.
-                smmCF.Open(ShareMemoryName.G_Sensor, 1024 * 10, 12);
+                smmCF.Open(ShareMemoryName.Config, 1024 * 10, 12);
             }
             if (smmRT == null)
             {
                 smmRT = new ShareMemoryManager();
                 // Size is 512 * 5 * 4096 + 1024 = 10,486,784 bytes.
-                smmRT.Open(ShareMemoryName.HI_5940_Decoder_RT, 512 * 5 * 4096 + 1024, 12);
+                smmRT.Open(ShareMemoryName.RealTime, 512 * 5 * 4096 + 1024, 12);
             }
         }
 
@@ -93,12 +93,12 @@ namespace VMGRBase.Dashboard
         {
             switch (status)
             {
-                case PipeClient.PIPE_STATUS.IDLE:
+                case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                     // After IDLE the client is dropped, so a later SendCommandToCenter would reach
                     // a null pipeClient until InitPipeClient runs again.
                     this.pipeClient = null;
                     break;
-                case PipeClient.PIPE_STATUS.CONECTTED:
+                case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                     if (message.isValidJson())
                     {
                         dynamic jj = message.JsonStringToDynamicObject();
@@ -117,7 +117,7 @@ namespace VMGRBase.Dashboard
                         this.pipeClient.SendMessage(jsonStr);
                     }
                     break;
-                case PipeClient.PIPE_STATUS.MESSAGE_RECV:
+                case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                     if (message.isValidJson())
                     {
                         dynamic jj = message.JsonStringToDynamicObject();
@@ -190,11 +190,11 @@ namespace VMGRBase.Dashboard
             }
             if (smmRT != null)
             {
-                smmRT.Close(ShareMemoryManager.ShareMemoryName.HI_5940_Decoder_RT);
+                smmRT.Close(ShareMemoryManager.ShareMemoryName.RealTime);
             }
             if (smmCF != null)
             {
-                smmCF.Close(ShareMemoryName.G_Sensor);
+                smmCF.Close(ShareMemoryName.Config);
             }
         }
         /// <summary>

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Plugin.SDK.HS_Classes;
 
 namespace VMGRBase.GSensor
 {
@@ -77,17 +76,17 @@ namespace VMGRBase.GSensor
                 smmAT = new ShareMemoryManager();
                 // The sizes are shifts: 100 << 20 is 100 MiB, (10 << 20) + 1024 is 10 MiB plus 1
                 // KiB, and 10 << 10 is 10 KiB.
-                smmAT.Open(ShareMemoryManager.ShareMemoryName.SMN_READTEXT, 100 << 20, 12);
+                smmAT.Open(ShareMemoryManager.ShareMemoryName.AllText, 100 << 20, 12);
             }
             if (smmRT == null)
             {
                 smmRT = new ShareMemoryManager();
-                smmRT.Open(ShareMemoryManager.ShareMemoryName.SMN_REALTIMEDATA, (10 << 20) + 1024, 12);
+                smmRT.Open(ShareMemoryManager.ShareMemoryName.RealTime, (10 << 20) + 1024, 12);
             }
             if (smmCF == null)
             {
                 smmCF = new ShareMemoryManager();
-                smmCF.Open(ShareMemoryManager.ShareMemoryName.SMN_CONFIGURATION, 10 << 10, 12);
+                smmCF.Open(ShareMemoryManager.ShareMemoryName.Config, 10 << 10, 12);
             }
         }
 
@@ -101,11 +100,11 @@ namespace VMGRBase.GSensor
         {
             switch (status)
             {
-                case PipeClient.PIPE_STATUS.PIPE_SHUTDOWN:
+                case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                     pipeClient = null;
                     break;
 
-                case PipeClient.PIPE_STATUS.PIPE_CONNECTED:
+                case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                     if (JSON.isValidJson(message))
                     {
                         dynamic djson = JSON.JsonStringToDynamicObject(message);
@@ -129,7 +128,7 @@ namespace VMGRBase.GSensor
                     }
                     break;
 
-                case PipeClient.PIPE_STATUS.PIPE_CLIENT_MESSAGE:
+                case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                     if (JSON.isValidJson(message))
                     {
                         dynamic djson = JSON.JsonStringToDynamicObject(message);
@@ -222,11 +221,11 @@ namespace VMGRBase.GSensor
                 pipeClient.Stop();
 
             if (smmAT != null)
-                smmAT.Close(ShareMemoryManager.ShareMemoryName.SMN_READTEXT);
+                smmAT.Close(ShareMemoryManager.ShareMemoryName.AllText);
             if (smmRT != null)
-                smmRT.Close(ShareMemoryManager.ShareMemoryName.SMN_REALTIMEDATA);
+                smmRT.Close(ShareMemoryManager.ShareMemoryName.RealTime);
             if (smmCF != null)
-                smmCF.Close(ShareMemoryManager.ShareMemoryName.SMN_CONFIGURATION);
+                smmCF.Close(ShareMemoryManager.ShareMemoryName.Config);
         }
 
         public void InitialGSensor(int totalSec)

@@ -78,19 +78,19 @@ namespace VMGRBase.Maps
                 // Sizes are in bytes: 100 * 1024 * 1024 is 100 MB for all text, 10 * 1024 * 1024 +
                 // 512 * 2 is 10 MB plus 1024 bytes for the real-time data, and 10 * 1024 is 10 KB
                 // for config.
-                smmAT.Open(ShareMemoryManager.ShareMemoryName.GPS_ALLTEXT, 100 * 1024 * 1024, 12);
+                smmAT.Open(ShareMemoryManager.ShareMemoryName.AllText, 100 * 1024 * 1024, 12);
             }
 
             if (smmRT == null)
             {
                 smmRT = new ShareMemoryManager();
-                smmRT.Open(ShareMemoryManager.ShareMemoryName.GPS_RT, 10 * 1024 * 1024 + 512 * 2, 12);
+                smmRT.Open(ShareMemoryManager.ShareMemoryName.RealTime, 10 * 1024 * 1024 + 512 * 2, 12);
             }
 
             if (smmCF == null)
             {
                 smmCF = new ShareMemoryManager();
-                smmCF.Open(ShareMemoryManager.ShareMemoryName.GPSCFG, 10 * 1024, 12);
+                smmCF.Open(ShareMemoryManager.ShareMemoryName.Config, 10 * 1024, 12);
             }
 
         }
@@ -99,14 +99,14 @@ namespace VMGRBase.Maps
         {
             switch (status)
             {
-                case PipeClient.PIPE_STATUS.PIPE_CLOSE:
+                case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                     {
                         // After the pipe closes the field stays null, so SendCommandToCenter
                         // throws until a new client is created; Dispose skips Stop in that case.
                         pipeClient = null;
                     }
                     break;
-                case PipeClient.PIPE_STATUS.PIPE_NEW_MESSAGE:
+                case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                     {
                         if (JSON.isValidJson(message))
                         {
@@ -133,7 +133,7 @@ namespace VMGRBase.Maps
                         }
                     }
                     break;
-                case PipeClient.PIPE_STATUS.PIPE_REIVE_DATA:
+                case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                     {
                         if (JSON.isValidJson(message))
                         {
@@ -215,17 +215,17 @@ namespace VMGRBase.Maps
             {
                 // Each region is closed by the same name it was opened with; the fields are not
                 // reset, so a second Dispose closes them again.
-                smmAT.Close(ShareMemoryManager.ShareMemoryName.GPS_ALLTEXT);
+                smmAT.Close(ShareMemoryManager.ShareMemoryName.AllText);
             }
 
             if (smmRT != null)
             {
-                smmRT.Close(ShareMemoryManager.ShareMemoryName.GPS_RT);
+                smmRT.Close(ShareMemoryManager.ShareMemoryName.RealTime);
             }
 
             if (smmCF != null)
             {
-                smmCF.Close(ShareMemoryManager.ShareMemoryName.GPSCFG);
+                smmCF.Close(ShareMemoryManager.ShareMemoryName.Config);
             }
         }
 

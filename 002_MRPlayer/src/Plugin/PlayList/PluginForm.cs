@@ -13,10 +13,11 @@ using Plugin.SDK.HS_JSON;
 using System.Drawing.Text;
 using System.Threading.Tasks;
 using MRP = MRPlayer.Global;
-using SDK = MelbeFen.TT;
 
 namespace Plugin.PlayList
 {
+using SDK = MelbeFen.TT;
+
 public class PluginForm : Form
 {
     object tempRoot = null;
@@ -752,7 +753,7 @@ public class PluginForm : Form
     {
         switch (status)
         {
-            case PipeClient.PIPE_STATUS.CONNECT:
+            case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                 if (JSON.isValidJson(message))
                 {
                     //register new client
@@ -777,7 +778,7 @@ public class PluginForm : Form
                 }
                 break;
 
-            case PipeClient.PIPE_STATUS.MESSAGE:
+            case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                 //in thread
                 if (JSON.isValidJson(message))
                 {
@@ -798,7 +799,7 @@ public class PluginForm : Form
                 }
                 break;
 
-            case PipeClient.PIPE_STATUS.DISCONNECT:
+            case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                 // Clearing the connection state lets the timer reconnect on its next tick.
                 this.pipeClient = null;
                 this.pipeConnected = false;
@@ -1001,7 +1002,8 @@ public class PluginForm : Form
 
     void PluginForm_FormClosed(object sender, FormClosedEventArgs e)
     {
-        // Stops the pipe so the connection does not outlive the form.
+        // Stops the reconnect timer and the pipe so the connection does not outlive the form.
+        this.pipeTimer.Stop();
         if (null != this.pipeClient)
         {
             this.pipeClient.Stop();

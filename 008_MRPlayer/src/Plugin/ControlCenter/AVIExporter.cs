@@ -19,7 +19,7 @@ namespace Plugin.ControlCenter
     /// </summary>
     public class AVIExporter
     {
-        private const int MAXCH = 8;
+        private const int MAXCH = 12;
         bool[] exportChannel = new bool[MAXCH];
         ExportInfo[] exportInfo = new ExportInfo[MAXCH];
         MRAVI[] fs = new MRAVI[MAXCH];
@@ -299,7 +299,7 @@ namespace Plugin.ControlCenter
                     fs.MRAVI_GotoTextBlockByVideo();
                     byte[] buffer = fs.MRAVI_GetCurrTextBlock();
                     int size = fs.MRAVI_GetCurrTextBlockSize();
-                    string text = Encoding.UTF8.GetString(buffer, 0, size);
+                    string text = buffer == null ? "" : Encoding.UTF8.GetString(buffer, 0, size);
 
                     // Takes the value between "CARID=" and the next "|"; the last channel read
                     // wins if several carry text.
@@ -432,7 +432,7 @@ namespace Plugin.ControlCenter
             if (!info.Ready)
             {
                 MRFFmpeg.AV_CODEC_FMT vfmt = MRFFmpeg.MRFFmpeg_GetVideoCodec(vbuf);
-                if (vfmt != MRFFmpeg.AV_CODEC_FMT.UNKNOWN)
+                if (vfmt != MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
                 {
                     int vw = 0;
                     int vh = 0;
@@ -443,9 +443,9 @@ namespace Plugin.ControlCenter
                         info.MRAvi = new MRAVI();
                         info.MRAvi.MRAVI_Init();
 
-                        if (vfmt == MRFFmpeg.AV_CODEC_FMT.H264) info.MRAvi.MRAVI_SetFourccWriter("H264");
-                        if (vfmt == MRFFmpeg.AV_CODEC_FMT.HEVC) info.MRAvi.MRAVI_SetFourccWriter("HEVC");
-                        info.MRAvi.MRAVI_SetAudioInfoWriter(1, (uint)8, 8000);
+                        if (vfmt == MRFFmpeg.AV_CODEC_FMT.CODEC_H264) info.MRAvi.MRAVI_SetFourccWriter("H264");
+                        if (vfmt == MRFFmpeg.AV_CODEC_FMT.CODEC_H265) info.MRAvi.MRAVI_SetFourccWriter("HEVC");
+                        info.MRAvi.MRAVI_SetAudioInfoWriter(1, 8, 8000);
                         info.MRAvi.MRAVI_OpenWriter(fullpath, vw, vh, (float)fps, true, true);
 
                         info.Ready = true;

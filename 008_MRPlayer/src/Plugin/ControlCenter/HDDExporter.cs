@@ -1,5 +1,4 @@
 using MRPlayer;
-using Plugin.SDK.Common;
 using Plugin.SDK.HS_FFmpeg;
 using Plugin.SDK.HS_FileSystem;
 using System;
@@ -368,7 +367,7 @@ namespace Plugin.ControlCenter
             {
                 // 從第一幀 I frame 影片判斷影片長寬
                 var codecId = MRFFmpeg.MRFFmpeg_GetVideoCodec(vbuf);
-                if (codecId != MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_UNK)
+                if (codecId != MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
                 {
                     // get video columns and rows
                     int sw = 0, sh = 0;
@@ -379,11 +378,11 @@ namespace Plugin.ControlCenter
                         info.MRAvi = new MRAVI();
                         info.MRAvi.MRAVI_Init();
                         // set video format: H264 or H265
-                        if (codecId == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_H264)
+                        if (codecId == MRFFmpeg.AV_CODEC_FMT.CODEC_H264)
                         {
                             info.MRAvi.MRAVI_SetFourccWriter("H264");
                         }
-                        if (codecId == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_H265)
+                        if (codecId == MRFFmpeg.AV_CODEC_FMT.CODEC_H265)
                         {
                             info.MRAvi.MRAVI_SetFourccWriter("HEVC");
                         }
@@ -487,7 +486,7 @@ namespace Plugin.ControlCenter
 
                 var vsize = mrfs.MRFS_GetVideoData(info.Channel, vbuf, vbuf.Length);
                 var asize = mrfs.MRFS_GetAudioData(info.Channel, abuf, abuf.Length);
-                var tmpstr = mrfs.MRFS_GetTextData2(utc, 0);
+                var tmpstr = mrfs.MRFS_GetTextData2(utc, 0) ?? "";
 
                 // The same size and time repeating means the reader is stuck on the last frame;
                 // more than 30 repeats ends the channel.

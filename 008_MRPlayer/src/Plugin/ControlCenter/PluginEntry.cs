@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Plugin.SDK.Adapters;
 using Plugin.SDK.HS_FileSystem;
 using System.Windows.Forms;
 
@@ -19,6 +18,7 @@ namespace Plugin.ControlCenter
             this.mForm.FormClosed += new FormClosedEventHandler(mForm_FormClosed);
             // The form keeps a reference back to this entry through Tag.
             this.mForm.Tag = this;
+            this.mForm.Show();
         }
 
         public void SetScreensHandle(List<IntPtr> screens)

@@ -1,5 +1,4 @@
 using MRPlayer;
-using Plugin.SDK.Common;
 using Plugin.SDK.HS_FFmpeg;
 using Plugin.SDK.HS_FileSystem;
 using System;
@@ -157,7 +156,7 @@ namespace Plugin.ControlCenter
                     // started and the length read again.
                     if (totalSec == 0)
                     {
-                        fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.PLAY_MODE_STREAM);
+                        fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
                         totalSec = fs.SDFS_GetTotalSec();
                     }
                     // The cast to long keeps timestamp + totalSec from wrapping in uint
@@ -212,7 +211,7 @@ namespace Plugin.ControlCenter
             fs.SDFS_Initial();
             if (fs.SDFS_OpenPlay(file) == 0)
             {
-                fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.PLAY_MODE_STREAM);
+                fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
                 Dictionary<int, uint> valid = new Dictionary<int, uint>(); // 當下有效的通道UTC
 
                 for (int ch = 0; ch < exportChannel.Length; ch++)
@@ -265,8 +264,8 @@ namespace Plugin.ControlCenter
             SDFS fs = new SDFS();
             fs.SDFS_Initial();
             fs.SDFS_OpenPlay(file);
-            fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.PLAY_MODE_STREAM);
-            string text = fs.SDFS_GetTextDataIncremental();
+            fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
+            string text = fs.SDFS_GetTextDataIncremental() ?? "";
             if (text.Any())
             {
                 // Takes the text between "CARID=" and the next '|'. With no match Value is empty
@@ -335,7 +334,7 @@ namespace Plugin.ControlCenter
             fs = new SDFS();
             fs.SDFS_Initial();
             fs.SDFS_OpenPlay(file);
-            fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.PLAY_MODE_STREAM);
+            fs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
         }
 
         private void CloseFS()
@@ -413,7 +412,7 @@ namespace Plugin.ControlCenter
             {
                 // 從第一幀 I frame 影片判斷影片長寬
                 var codecId = MRFFmpeg.MRFFmpeg_GetVideoCodec(vbuf);
-                if (codecId != MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_UNK)
+                if (codecId != MRFFmpeg.AV_CODEC_FMT.CODEC_NONE)
                 {
                     // get video columns and rows
                     int sw = 0, sh = 0;
@@ -426,11 +425,11 @@ namespace Plugin.ControlCenter
                         info.MRAvi = new MRAVI();
                         info.MRAvi.MRAVI_Init();
                         // set video format: H264 or H265
-                        if (codecId == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_H264)
+                        if (codecId == MRFFmpeg.AV_CODEC_FMT.CODEC_H264)
                         {
                             info.MRAvi.MRAVI_SetFourccWriter("H264");
                         }
-                        if (codecId == MRFFmpeg.AV_CODEC_FMT.AV_CODEC_FMT_H265)
+                        if (codecId == MRFFmpeg.AV_CODEC_FMT.CODEC_H265)
                         {
                             info.MRAvi.MRAVI_SetFourccWriter("HEVC");
                         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO.Pipes;
 
 namespace Plugin.SDK.HS_IPC.Pipe
@@ -33,7 +34,14 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			m_pipe.Connect(timeout);
 			// ReadMode can only be set once the pipe is connected, so Connect must run first; a
 			// server not in message mode makes this throw.
-			m_pipe.ReadMode = PipeTransmissionMode.Message;
+			try
+			{
+				m_pipe.ReadMode = PipeTransmissionMode.Message;
+			}
+			catch (PlatformNotSupportedException)
+			{
+				// Mono on Linux has no message mode; the pipe stays in byte mode, as the server's.
+			}
 			return m_pipe;
 		}
 	}

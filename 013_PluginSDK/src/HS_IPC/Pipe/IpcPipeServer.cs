@@ -36,9 +36,19 @@ namespace Plugin.SDK.HS_IPC.Pipe
 
 				// MaxAllowedServerInstances lets any number of instances share the name. The
 				// buffers are 5120 bytes each.
-				pipe = new NamedPipeServerStream(m_pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-						PipeTransmissionMode.Message, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
-						SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE, m_ps);
+				try
+				{
+					pipe = new NamedPipeServerStream(m_pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+							PipeTransmissionMode.Message, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
+							SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE, m_ps);
+				}
+				catch (PlatformNotSupportedException)
+				{
+					// Mono on Linux has neither message mode nor pipe ACLs: byte mode, no ACL.
+					pipe = new NamedPipeServerStream(m_pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+							PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
+							SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE);
+				}
 
 
 				//
@@ -121,8 +131,8 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			{
 				IpcPipeData ipd = (IpcPipeData)result.AsyncState;
 				Int32 bytes = ipd.pipe.EndRead(result);
-				// Zero bytes means the other end closed. No message is queued, and BeginRead
-				// queues the disconnect once the pipe stops reporting connected.
+				// Zero bytes means the other end closed. No message is queued, and the disconnect
+				// is queued below (Mono on Linux still reports such a pipe as connected).
 				if (bytes != 0)
 				{
 					lock (IpcPipeDataQueue)
@@ -138,8 +148,16 @@ namespace Plugin.SDK.HS_IPC.Pipe
 						r.type = PipeServerState.PIPE_MESSAGE;
 						IpcPipeDataQueue.Put(r);
 					}
+					BeginRead(ipd);
 				}
-				BeginRead(ipd);
+				else
+				{
+					lock (IpcPipeDataQueue)
+					{
+						ipd.type = PipeServerState.PIPE_DISCONNECT;
+						IpcPipeDataQueue.Put(ipd);
+					}
+				}
 			}
 		}
 
@@ -168,13 +186,20 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			// セキュリティ設定
 			m_ps = new PipeSecurity();
 			// The current user gets full control, and authenticated users get read/write.
-			m_ps.AddAccessRule(new PipeAccessRule(
-					WindowsIdentity.GetCurrent().User /* 自分自身 */,
-					PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-			m_ps.AddAccessRule(new PipeAccessRule(
-					new SecurityIdentifier(
-							WellKnownSidType.AuthenticatedUserSid, null) /* 認証済みユーザ */,
-					PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+			try
+			{
+				m_ps.AddAccessRule(new PipeAccessRule(
+						WindowsIdentity.GetCurrent().User /* 自分自身 */,
+						PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+				m_ps.AddAccessRule(new PipeAccessRule(
+						new SecurityIdentifier(
+								WellKnownSidType.AuthenticatedUserSid, null) /* 認証済みユーザ */,
+						PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+			}
+			catch (NotImplementedException)
+			{
+				// Mono on Linux has no pipe ACLs; PipeObject then creates the pipes without one.
+			}
 
 			IpcPipeData ipd = new IpcPipeData();
 			ipd.pipe = null;    // Stop Data is pipe = null

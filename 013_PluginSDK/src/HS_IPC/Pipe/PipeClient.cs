@@ -172,10 +172,17 @@ namespace Plugin.SDK.HS_IPC.Pipe
 						}
 						else
 						{
-							// Zero-byte reads are not reported.
+							// Zero bytes means the server closed; Mono on Linux still reports the
+							// pipe as connected, so the disconnect is taken from here.
+							if (bytesRead == 0)
+							{
+								Stop();
+								break;
+							}
 							if (pipeClientCallBack != null && bytesRead > 0)
 							{
-								pipeClientCallBack(PIPE_STATUS.PIPE_GET_MESSAGE, Encoding.Unicode.GetString(messageBuffer, 0, bytesRead));
+								foreach (string message in PipeMessage.Split(Encoding.Unicode.GetString(messageBuffer, 0, bytesRead)))
+									pipeClientCallBack(PIPE_STATUS.PIPE_GET_MESSAGE, message);
 							}
 						}
 					}

@@ -80,8 +80,9 @@ namespace Plugin.SDK.HS_IPC.Pipe
 		//======================================================//
 		public void Start(string pipename = "", int instances = 10, PipeServerCallBack callback = null)
 		{
-			m_srv = new IpcPipeServer(pipename, this, instances);
+			// The callback is set before the listeners start, since a client may connect at once.
 			pipeServerCallBack = callback;
+			m_srv = new IpcPipeServer(pipename, this, instances);
 		}
 
 		//
@@ -186,7 +187,8 @@ namespace Plugin.SDK.HS_IPC.Pipe
 				{
 					// `bytes` is the valid length of data. The data is decoded as UTF-16, as the
 					// client encodes it.
-					pipeServerCallBack(PIPE_STATUS.PIPE_GET_MESSAGE, Encoding.Unicode.GetString(data, 0, bytes));
+					foreach (string message in PipeMessage.Split(Encoding.Unicode.GetString(data, 0, bytes)))
+						pipeServerCallBack(PIPE_STATUS.PIPE_GET_MESSAGE, message);
 				}
 			}
 			catch (Exception e)
