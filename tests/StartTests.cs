@@ -26,17 +26,24 @@ namespace MRPlayer2.Tests
         public void StartsRegistersEveryClientAndUnloadsOnClose()
         {
             var main = new MRPlayerForm();
-            main.Show();
-            Pump(() => main.Plugins.ControlCenter != null && main.Plugins.Plugins.Count == 4, "plugins");
-            Form panel = Application.OpenForms.Cast<Form>().First(f => f.Tag == (object)main.Plugins.ControlCenter);
+            try
+            {
+                main.Show();
+                Pump(() => main.Plugins.ControlCenter != null && main.Plugins.Plugins.Count == 4, "plugins");
+                Form panel = Application.OpenForms.Cast<Form>().First(f => f.Tag == (object)main.Plugins.ControlCenter);
 
-            // the play list and the G-Sensor and map controllers register with the hub
-            Func<string[]> clients = () => (string[])panel.GetType().GetProperty("Clients").GetValue(panel);
-            Pump(() => clients().Length == 3, "registrations");
-            Assert.Contains("@PlayList", clients());
+                // the play list and the G-Sensor and map controllers register with the hub
+                Func<string[]> clients = () => (string[])panel.GetType().GetProperty("Clients").GetValue(panel);
+                Pump(() => clients().Length == 3, "registrations");
+                Assert.Contains("@PlayList", clients());
 
-            main.Close();
-            Pump(() => panel.IsDisposed && main.Plugins.Plugins.Count == 0, "unload");
+                main.Close();
+                Pump(() => panel.IsDisposed && main.Plugins.Plugins.Count == 0, "unload");
+            }
+            finally
+            {
+                main.Close();
+            }
         }
     }
 }
