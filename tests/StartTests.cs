@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using MRPlayerLib2.ShareMemoryManager;
+using MRPlayerLib2.VideoWall;
 using Xunit;
 
 namespace MRPlayer2.Tests
@@ -39,6 +42,42 @@ namespace MRPlayer2.Tests
 
                 main.Close();
                 Pump(() => panel.IsDisposed && main.Plugins.Plugins.Count == 0, "unload");
+            }
+            finally
+            {
+                main.Close();
+            }
+        }
+
+        // P9: a click selects the focus channel, a double-click zooms to one screen and back, the wheel pages
+        [Fact]
+        public void VideoWallSelectsZoomsAndPages()
+        {
+            var main = new MRPlayerForm();
+            try
+            {
+                var wall = main.Controls.OfType<VideoWall>().Single();
+                Action<Control, string, EventArgs> raise = (c, name, e) =>
+                    c.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null).Invoke(c, new object[] { e });
+                var header = new ShareMemoryManager();
+                header.Open(ShareMemoryManager.ShareMemoryName.RealTime, 0, MRPlayerForm.MaxChannel);
+
+                raise(wall.videoClientDict[5].videoPanel, "OnClick", EventArgs.Empty);
+                Assert.Equal(5, header.RealTimeHeader.focusChannel);
+
+                raise(wall.videoClientDict[5].videoPanel, "OnDoubleClick", EventArgs.Empty);
+                Assert.Equal(VideoWall.VideoWallStyle.Style_1_Screen, wall.getCurrectStyle());
+                Assert.Equal(5, wall.getCurrectPage());
+                raise(wall, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+                Assert.Equal(6, wall.getCurrectPage());
+                raise(wall.videoClientDict[6].videoPanel, "OnDoubleClick", EventArgs.Empty);
+                Assert.Equal(VideoWall.VideoWallStyle.Style_12_Screen, wall.getCurrectStyle());
+                Assert.Equal(6, header.RealTimeHeader.focusChannel);
+
+                wall.UpdateUI(VideoWall.VideoWallStyle.Style_4_Screen);
+                Assert.Equal(3, wall.getTotalPage());
+                Assert.Equal(1, wall.getCurrectPage());
+                header.Close(ShareMemoryManager.ShareMemoryName.RealTime);
             }
             finally
             {
