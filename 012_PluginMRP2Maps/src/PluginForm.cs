@@ -205,5 +205,13 @@ namespace Plugin.MRP2Maps
             }
             return true;
         }
+
+        /// <summary>
+        /// The page's cbcsharp.mediaSearch(utc_sec): a click on the path seeks to that second.
+        /// </summary>
+        public void MediaSearch(int sec)
+        {
+            this.mctrl.SendCommandSearch((uint)sec);
+        }
     }
 }

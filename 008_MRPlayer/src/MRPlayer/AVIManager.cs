@@ -788,10 +788,9 @@ namespace MRPlayer
                                       , ref bufSDL, width, height, MRFFmpeg.PIXEL_FMT_COLOR.PIXEL_R8G8B8);
                 if (dstSize > 0)
                 {
-                    // The frame is converted to BGR24 into a new buffer and then swapped to RGB
-                    // for SnapshotRGBToJPG. The buffer is only freed when the conversion produced
-                    // data.
-                    MRFFmpeg.MRFFmpeg_BGR2RGB(ref bufSDL, dstSize);
+                    // The frame is converted to BGR24 into a new buffer, the byte order of the
+                    // Format24bppRgb bitmap SnapshotRGBToJPG fills. The buffer is only freed when
+                    // the conversion produced data.
                     snapshotSDL.SnapshotRGBToJPG(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar, Path.GetFileName(path), bufSDL, width, height, dstSize);
                     MRFFmpeg.MRFFmpeg_FreeBuffer(ref bufSDL);
                 }

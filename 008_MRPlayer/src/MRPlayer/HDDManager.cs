@@ -801,8 +801,7 @@ namespace MRPlayer
 
                 if (ret > 0)
                 {
-                    MRFFmpeg.MRFFmpeg_BGR2RGB(ref pOutput, ret);
-
+                    // B,G,R bytes: the order of the Format24bppRgb bitmap SnapshotRGBToJPG fills.
                     string d = Path.GetDirectoryName(path);
                     string i = Path.DirectorySeparatorChar.ToString();
                     string directory = d + i;

@@ -193,8 +193,8 @@ namespace MRPlayer
 
                     var channel = int.Parse(match.Value.Substring(2));
 
-                    var dateString = Regex.Replace(Regex.Match(file, YMD).Value, @"[^-\d]", "-");
-                    var timeString = Regex.Replace(Regex.Match(file, HMS + @"(?=\)]|-\d{4})").Value, @"[^-\d]", "-");
+                    var dateString = Regex.Replace(Regex.Match(Path.GetFileName(file), YMD).Value, @"[^-\d]", "-");
+                    var timeString = Regex.Replace(Regex.Match(Path.GetFileName(file), HMS + @"(?=\)]|-\d{4})").Value, @"[^-\d]", "-");
                     var dateTime = DateTime.ParseExact(dateString + "@" + timeString, @"yyyy-MM-dd@HH-mm-ss", null);
 
                     var timestamp = (long)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;

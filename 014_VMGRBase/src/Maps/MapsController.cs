@@ -204,6 +204,17 @@ namespace VMGRBase.Maps
             pipeClient.SendMessage(jsonCMD);
         }
 
+        public void SendCommandSearch(uint timestamp)
+        {
+            var dicArgs = new Dictionary<string, dynamic>
+            {
+                {"cmd","CMD_SEARCH" },
+                {"timestamp", timestamp }
+            };
+            string cmdText = JSON.ObjectToJsonString(dicArgs);
+            pipeClient.SendMessage(cmdText);
+        }
+
         public void Dispose()
         {
             if (pipeClient != null)

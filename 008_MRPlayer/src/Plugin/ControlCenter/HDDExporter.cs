@@ -457,11 +457,20 @@ namespace Plugin.ControlCenter
                 }
 
                 // need.
-                mrfs.MRFS_GetNextFrame(info.Channel);
+                var ret = mrfs.MRFS_GetNextFrame(info.Channel);
                 var utc = mrfs.MRFS_GetFrameUTC(info.Channel);
                 bool iframe = mrfs.MRFS_IsIFrame(info.Channel);
                 uint fps = mrfs.MRFS_GetFPS(info.Channel);
 
+                // Checked before waiting for an I-frame, so a channel whose data ends first (e.g.
+                // after an hour split) still ends.
+                if (ret < 0 || utc > utcEnd)
+                {
+                    info.End = true;  // 結束標記
+                    exportCount--;
+                    MoveToNextChannel();
+                    continue;
+                }
                 if (!info.Begin)
                 {
                     if (!iframe || utc < utcStart)
@@ -472,13 +481,6 @@ namespace Plugin.ControlCenter
                     info.Begin = true;  // 起始標記
                     info.ExportBeginTime = utc;
                     info.LastTime = utc;
-                }
-                if (utc > utcEnd)
-                {
-                    info.End = true;  // 結束標記
-                    exportCount--;
-                    MoveToNextChannel();
-                    continue;
                 }
 
                 byte[] vbuf = new byte[1507328];

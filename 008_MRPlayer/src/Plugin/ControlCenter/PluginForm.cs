@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MRPlayer;
@@ -138,11 +137,7 @@ namespace Plugin.ControlCenter
             switch (status)
             {
                 case PipeServer.PIPE_STATUS.PIPE_GET_MESSAGE:
-                    // Byte-mode pipes may deliver two messages in one read: {...}{...}.
-                    foreach (var one in Regex.Split(message, @"(?<=\})(?=\{)"))
-                    {
-                        this.Dispatch(one);
-                    }
+                    this.Dispatch(message);
                     break;
 
                 case PipeServer.PIPE_STATUS.PIPE_DISCONNECT:
@@ -283,12 +278,6 @@ namespace Plugin.ControlCenter
 
             this.flyController.Close();
             this.flyController.Open(time.startTime, time.endTime);
-            this.flyController.Event_FlyControllerDown += (sec, timestamp, status) => this.dragging = true;
-            this.flyController.Event_FlyControllerUp += (sec, timestamp, status) =>
-            {
-                this.dragging = false;
-                this.Dispatch(Command("CMD_SEARCH", "timestamp", timestamp));
-            };
             this.timerTime.Start();
         }
 
@@ -465,6 +454,12 @@ namespace Plugin.ControlCenter
             this.flyController.Dock = DockStyle.Bottom;
             this.flyController.Height = 60;
             this.flyController.Name = "flyController";
+            this.flyController.Event_FlyControllerDown += (sec, timestamp, status) => this.dragging = true;
+            this.flyController.Event_FlyControllerUp += (sec, timestamp, status) =>
+            {
+                this.dragging = false;
+                this.Dispatch(Command("CMD_SEARCH", "timestamp", timestamp));
+            };
             // 
             // timerTime
             // 

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using MRPlayer;
+using Plugin.ControlCenter;
+using Xunit;
+
+namespace MRPlayer2.Tests
+{
+    // P12/P13: the export dialogs take the open recording from the player's shared state, run
+    // ControlCenter's exporters from their Export button, and write AVIs that open again as sources
+    public class ExportTests
+    {
+        const uint Start = 1704164500; // 2024-01-02 03:01:40 UTC: the 3 s recordings stay in one hour
+
+        static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "mrp2_export_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // what the player shares for an open recording: the settings and the RealTime header
+        static void Open(Media media, string exportPath, uint start = Start)
+        {
+            Global.smm.Config.json = "{\"System\":{\"ExportPath\":\"" + exportPath + "\",\"DaylightSaving\":false}}";
+            var header = Global.smm.RealTimeHeader;
+            header.openType = media.Ordinal;
+            header.startTime = start;
+            header.endTime = start + 3;
+        }
+
+        // shows the dialog, presses Export and waits for the bar to reach 100
+        static void ExportThroughDialog(Form form, string source = null)
+        {
+            form.Show();
+            if (source != null)
+                Assert.Equal(source, ((ComboBox)form.Controls["cbSource"]).SelectedItem);
+            ((Button)form.Controls["btnExport"]).PerformClick();
+            var bar = (ProgressBar)form.Controls["progressBar"];
+            Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return bar.Value == 100; }, 30000));
+            form.Close();
+        }
+
+        // each written channel file reopens as an AVI source with the recording's frames and text
+        static void AssertExported(string exportPath, params int[] channels)
+        {
+            var files = Directory.GetFiles(exportPath, "*.avi", SearchOption.AllDirectories).OrderBy(f => f).ToArray();
+            Assert.Equal(channels.Select(ch => Path.Combine(exportPath, "TEST_1", RecordingMaker.Name(Start, ch))), files);
+
+            var t = typeof(FrameData).Assembly.GetType("MRPlayer.AVISource");
+            object src = Activator.CreateInstance(t, true);
+            Func<string, object[], object> call = (m, a) => t.GetMethod(m).Invoke(src, a);
+            ((SourceInfo)t.GetField("SI").GetValue(src)).file = files.Last();
+            Assert.Equal(0, call("Init", null));
+            Assert.Equal(0, call("Open", null));
+            Assert.Equal(0, call("StartPlay", null));
+            var frames = new List<FrameData>();
+            var args = new object[] { channels.Last() - 1, null };
+            while ((int)call("GetNextFrame", args) >= 0)
+            {
+                frames.Add((FrameData)args[1]);
+                call("GotoNextBlock", new object[] { channels.Last() - 1 });
+            }
+            call("Close", null);
+            call("Destroy", null);
+
+            var clip = RecordingMaker.Frames();
+            Assert.Equal(clip.Count, frames.Count);
+            for (int k = 0; k < frames.Count; k++)
+            {
+                Assert.Equal(clip[k], frames[k].video.Take(frames[k].vsize).ToArray());
+                Assert.Equal(RecordingMaker.IsKey(clip[k]), frames[k].isKey);
+                Assert.Equal(Start + k / RecordingMaker.Fps, frames[k].timestamp);
+                if (frames[k].isKey)
+                    Assert.Equal(RecordingMaker.Text(Start, k), frames[k].text);
+            }
+        }
+
+        [Fact]
+        public void ExportFormExportsTheOpenDiskAndSdCard()
+        {
+            string disk = TempDir(), card = TempDir(), outHdd = TempDir(), outSdf = TempDir(), old = Environment.GetEnvironmentVariable("MRFS_DISK");
+            RecordingMaker.WriteAvi(Path.Combine(disk, RecordingMaker.Name(Start, 1)), Start);
+            RecordingMaker.WriteAvi(Path.Combine(disk, RecordingMaker.Name(Start, 2)), Start);
+            Environment.SetEnvironmentVariable("MRFS_DISK", disk);
+            try
+            {
+                Open(Media.HDD, outHdd);
+                ExportThroughDialog(new Plugin.ExportForm.PluginForm(), "HDD");
+                AssertExported(outHdd, 1, 2);
+
+                // a recording that runs 1 s into the next hour: the disk's data ends before that
+                // hour's first I-frame, so only the first hour's file is written, and the export ends
+                const uint late = 1704167998;
+                RecordingMaker.WriteAvi(Path.Combine(disk, RecordingMaker.Name(late, 3)), late);
+                Open(Media.HDD, outHdd, late);
+                ExportThroughDialog(new Plugin.ExportForm.PluginForm(), "HDD");
+                Assert.Equal(new[] { RecordingMaker.Name(late, 3) }, Directory.GetFiles(Path.Combine(outHdd, "TEST_1"), "*CH03.avi").Select(Path.GetFileName));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MRFS_DISK", old);
+            }
+
+            RecordingMaker.WriteSdf(Path.Combine(card, "[DATE(2024-01-02)TIME(03-01-40)].sdf"), Start, 3, 0);
+            var list = new ShareMemorySDF() { SearchPath = card };
+            list.SearchFiles();
+            list.WriteList();
+            Open(Media.SDF, outSdf);
+            ExportThroughDialog(new Plugin.ExportForm.PluginForm(), "SDF");
+            AssertExported(outSdf, 1, 2, 3);
+
+            foreach (var dir in new[] { disk, card, outHdd, outSdf })
+                Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ExportAviExportsTheOpenAviFolder()
+        {
+            string folder = TempDir(), output = TempDir();
+            RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(Start, 1)), Start);
+            RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(Start, 10)), Start);
+            var list = new ShareMemoryAVI() { SearchPath = folder };
+            list.SearchFiles();
+            list.WriteList();
+            Open(Media.AVI, output);
+            ExportThroughDialog(new Plugin.ExportAVI.PluginForm());
+            AssertExported(output, 1, 10);
+
+            Directory.Delete(folder, true);
+            Directory.Delete(output, true);
+        }
+    }
+}

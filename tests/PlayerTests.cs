@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using MRPlayer;
+using MRPlayerLib2.FlyController;
+using Plugin.ControlCenter;
+using Plugin.SDK.HS_IPC.Pipe;
+using Plugin.SDK.HS_JSON;
+using Xunit;
+
+namespace MRPlayer2.Tests
+{
+    // P5, P6, P8: the ControlCenter panel plays what a play list registered on its hub sends, as 002 sends it
+    [Collection("_PIPE_CMD_CENTER_")]
+    public class PlayerTests
+    {
+        const uint Start = 1704167998;
+        readonly BlockingCollection<string> toList = new BlockingCollection<string>();
+        PluginForm form;
+        PipeClient list;
+        string folder;
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buf, int size);
+
+        // the files of the folder that this process holds open
+        int OpenFiles()
+        {
+            var buf = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Count(fd => { int n = readlink(fd, buf, buf.Length); return n > 0 && Encoding.UTF8.GetString(buf, 0, n).StartsWith(folder); });
+        }
+
+        static void Pump(Func<bool> done, string what)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.ElapsedMilliseconds < 20000, "no " + what + " within 20 s");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        void Click(string button, string sent)
+        {
+            form.Controls.Find("pnlButtons", true).Single().Controls.Cast<Button>().Single(b => b.Text == button).PerformClick();
+            string got = null;
+            Assert.True(sent == null || toList.TryTake(out got, 5000) && got == sent, "the play list got " + got);
+        }
+
+        // the play list's message: cmd, then key/value pairs
+        void Send(string cmd, params object[] pairs)
+        {
+            var dic = new Dictionary<string, dynamic> { ["cmd"] = cmd };
+            for (int i = 0; i < pairs.Length; i += 2)
+                dic[(string)pairs[i]] = pairs[i + 1];
+            list.SendMessage(JSON.ObjectToJsonString(dic));
+        }
+
+        // the panel with a play list registered on its hub, the export path in SM_Config
+        void WithPlayer(Action test)
+        {
+            folder = Path.Combine(Path.GetTempPath(), "mrp2_player_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Global.smm.Config.json = "{\"System\":{\"ExportPath\":\"" + folder + "\",\"HW\":[" + string.Join(",", Enumerable.Repeat("false", 12)) + "]}}";
+            Global.smm.RealTimeHeader.focusChannel = 0;
+            string disk = Environment.GetEnvironmentVariable("MRFS_DISK");
+            Environment.SetEnvironmentVariable("MRFS_DISK", folder);
+            form = new PluginForm();
+            try
+            {
+                form.Show();
+                list = new PipeClient { PIPE_NAME = "@PlayList" };
+                list.Start(".", PluginForm.PIPE_NAME, 1000, (status, message) =>
+                {
+                    if (status == PipeClient.PIPE_STATUS.PIPE_CONNECT)
+                        Send("CMD_REGISTERED", "pipeID", JSON.JsonStringToDynamicObject(message).pipeID, "name", "@PlayList", "sendcmd", new[] { "CMD_START" },
+                            "recvcmd", new[] { "CMD_READ_TEXT", "CMD_PREV", "CMD_NEXT", "CMD_START_F1", "CMD_STOP" });
+                    if (status == PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE)
+                        foreach (var one in System.Text.RegularExpressions.Regex.Split(message, @"(?<=\})(?=\{)"))
+                            toList.Add((string)JSON.JsonStringToDynamicObject(one).cmd);
+                });
+                Pump(() => form.Clients.Length == 1, "registration");
+                test();
+            }
+            finally
+            {
+                if (list != null) list.Stop();
+                form.Dispose();
+                Environment.SetEnvironmentVariable("MRFS_DISK", disk);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // CMD_START {type, file, startTime, endTime}: the header, SM_AllText then CMD_READ_TEXT, frames,
+        // text and audio per channel, the timeline on the header's span
+        void Play(string type, string file, uint startTime, uint clipStart, uint headerEnd, params int[] channels)
+        {
+            string got;
+            while (toList.TryTake(out got)) { }
+            var header = Global.smm.RealTimeHeader;
+            header.startTime = 0;
+            Send("CMD_START", "type", type, "file", file, "startTime", startTime, "endTime", startTime == 0 ? 0 : headerEnd);
+            uint headerStart = startTime != 0 ? startTime : clipStart, timeline = 0;
+            Pump(() => header.startTime == headerStart && header.timestamp > clipStart, "play from " + clipStart);
+            Assert.Equal(Media.NameToOrdinal(type), header.openType);
+            Assert.Equal(headerEnd, header.endTime);
+            ((FlyController)form.Controls.Find("flyController", true).Single()).Event_CurrentSecond += (sec, timestamp, status) => timeline = timestamp - (uint)sec == headerStart ? timestamp : 0;
+            Assert.True(toList.TryTake(out got, 10000) && got == "CMD_READ_TEXT", "CMD_READ_TEXT");
+            Assert.InRange((uint)JSON.JsonStringToDynamicObject(Global.smm.AllText.text(0)).utc_sec, clipStart, clipStart + 1);
+            foreach (int ch in channels)
+            {
+                var data = Global.smm.RealTimeData[ch];
+                Pump(() => data.videoSize >= 320 * 240 * 3 && data.videoSize % (320 * 240) == 0 && data.audioSize > 0 && data.text.Contains("utc_sec"), "frames of channel " + ch);
+                string text = data.text;
+                Pump(() => data.text != text, "the next text of channel " + ch);
+            }
+            Pump(() => timeline > clipStart, "the timeline");
+            Assert.True(OpenFiles() > 0);
+        }
+
+        // Stop closes the recordings
+        void Stop()
+        {
+            Click("Stop", "CMD_STOP");
+            Pump(() => OpenFiles() == 0, "the stop");
+        }
+
+        string Avi(uint start, int channel)
+        {
+            string file = Path.Combine(folder, RecordingMaker.Name(start, channel));
+            RecordingMaker.WriteAvi(file, start);
+            return file;
+        }
+
+        // the folder is also the DVR disk; the play list sends a disk row's hour (03:00 UTC), one hour long
+        [Theory]
+        [InlineData("avi")]
+        [InlineData("hdd")]
+        [InlineData("sdf")]
+        public void PlaysAndStops(string type)
+        {
+            WithPlayer(() =>
+            {
+                string file = Avi(Start, 1) + "&&" + Avi(Start, 3), sdf = Path.Combine(folder, "[DATE(2024-01-02)TIME(03-59-58)].sdf");
+                RecordingMaker.WriteSdf(sdf, Start, 3, 0);
+                uint hour = type == "hdd" ? Start / 3600 * 3600 : 0;
+                Play(type, type == "avi" ? file : type == "sdf" ? sdf : "", hour, Start, hour != 0 ? hour + 3600 : Start + 3, 0, 2);
+                Stop();
+            });
+        }
+
+        // P6: Next and Play (F1) go to the play list; its CMD_START (+ CMD_START_F2) restarts the player there
+        [Fact]
+        public void NextAndPlayAgainRestartWhereThePlayListSays()
+        {
+            WithPlayer(() =>
+            {
+                string b = Avi(Start + 10, 1);
+                Play("avi", Avi(Start, 1), 0, Start, Start + 3, 0);
+                Click("Next", "CMD_NEXT");
+                Play("avi", b, 0, Start + 10, Start + 13, 0);
+                var header = Global.smm.RealTimeHeader;
+                Pump(() => header.timestamp == Start + 12, "the clip's last second");
+
+                // the same clip again at its second 2: second 1 is never shown
+                Click("Play", "CMD_START_F1");
+                Send("CMD_START", "type", "avi", "file", b, "startTime", 0, "endTime", 0);
+                Send("CMD_START_F2", "timestamp", Start + 12);
+                var seen = new List<uint>();
+                Pump(() => { seen.Add(header.timestamp); return seen.Any(t => t < Start + 12) && seen.Last() == Start + 12; }, "the restart");
+                Assert.DoesNotContain(Start + 11, seen);
+            });
+        }
+
+        // P8: the focus channel's frame as <ExportPath>\Snapshot\<CARID>\CH2_<local time>.jpg, in its colours
+        [Fact]
+        public void SnapshotWritesTheFocusChannelAsJpg()
+        {
+            WithPlayer(() =>
+            {
+                Global.smm.RealTimeHeader.focusChannel = 1;
+                Play("avi", Avi(Start, 1) + "&&" + Avi(Start, 2), 0, Start, Start + 3, 1);
+                Click("Snapshot", null);
+                string dir = Path.Combine(folder, "Snapshot", "TEST 1");
+                Pump(() => Directory.Exists(dir) && Directory.GetFiles(dir, "CH2_*.jpg").Length == 1, "the snapshot");
+                Thread.Sleep(500);
+                using (var jpg = new Bitmap(Directory.GetFiles(dir).Single()))
+                {
+                    Assert.Equal(new Size(320, 240), jpg.Size);
+                    // testsrc's bars: blue at x 140, red at x 250
+                    Color blue = jpg.GetPixel(140, 60), red = jpg.GetPixel(250, 40);
+                    Assert.True(blue.B > 200 && blue.R < 60 && red.R > 200 && red.B < 60, blue + " " + red);
+                }
+                Stop();
+            });
+        }
+    }
+}
