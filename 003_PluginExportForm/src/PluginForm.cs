@@ -19,7 +19,7 @@ namespace Plugin.ExportForm
         private const int MAXCH = 12;
         private static readonly DateTime origin = new DateTime(1970, 1, 1);
 
-        private ComboBox cbSource = new ComboBox() { Name = "cbSource", DropDownStyle = ComboBoxStyle.DropDownList };
+        protected ComboBox cbSource = new ComboBox() { Name = "cbSource", DropDownStyle = ComboBoxStyle.DropDownList };
         private CheckBox[] cbChannel = new CheckBox[MAXCH];
         private DateTimePicker dtpStart = new DateTimePicker() { Name = "dtpStart", Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm:ss" };
         private DateTimePicker dtpEnd = new DateTimePicker() { Name = "dtpEnd", Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm:ss" };
