@@ -18,9 +18,7 @@ namespace MRPlayer2.Tests
 
         static string TempDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "mrp2_export_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
+            return RecordingMaker.TempDir("mrp2_export_");
         }
 
         // what the player shares for an open recording: the settings and the RealTime header
@@ -51,30 +49,18 @@ namespace MRPlayer2.Tests
             var files = Directory.GetFiles(exportPath, "*.avi", SearchOption.AllDirectories).OrderBy(f => f).ToArray();
             Assert.Equal(channels.Select(ch => Path.Combine(exportPath, "TEST_1", RecordingMaker.Name(Start, ch))), files);
 
-            var t = typeof(FrameData).Assembly.GetType("MRPlayer.AVISource");
-            object src = Activator.CreateInstance(t, true);
-            Func<string, object[], object> call = (m, a) => t.GetMethod(m).Invoke(src, a);
-            ((SourceInfo)t.GetField("SI").GetValue(src)).file = files.Last();
-            Assert.Equal(0, call("Init", null));
-            Assert.Equal(0, call("Open", null));
-            Assert.Equal(0, call("StartPlay", null));
-            var frames = new List<FrameData>();
-            var args = new object[] { channels.Last() - 1, null };
-            while ((int)call("GetNextFrame", args) >= 0)
-            {
-                frames.Add((FrameData)args[1]);
-                call("GotoNextBlock", new object[] { channels.Last() - 1 });
-            }
-            call("Close", null);
-            call("Destroy", null);
+            var src = new MediaSourceTests.Source("AVISource");
+            src.SI.file = files.Last();
+            Assert.Equal(0, src.Call("Init"));
+            Assert.Equal(0, src.Call("Open"));
+            Assert.Equal(0, src.Call("StartPlay"));
+            var frames = src.ReadAll(channels.Last() - 1, "GotoNextBlock");
+            src.Call("Close");
+            src.Call("Destroy");
 
-            var clip = RecordingMaker.Frames();
-            Assert.Equal(clip.Count, frames.Count);
+            MediaSourceTests.AssertFrames(frames, Start);
             for (int k = 0; k < frames.Count; k++)
             {
-                Assert.Equal(clip[k], frames[k].video.Take(frames[k].vsize).ToArray());
-                Assert.Equal(RecordingMaker.IsKey(clip[k]), frames[k].isKey);
-                Assert.Equal(Start + k / RecordingMaker.Fps, frames[k].timestamp);
                 if (frames[k].isKey)
                     Assert.Equal(RecordingMaker.Text(Start, k), frames[k].text);
             }

@@ -68,8 +68,7 @@ namespace MRPlayer2.Tests
         // the panel with a play list registered on its hub, the export path in SM_Config
         void WithPlayer(Action test)
         {
-            folder = Path.Combine(Path.GetTempPath(), "mrp2_player_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            folder = RecordingMaker.TempDir("mrp2_player_");
             Global.smm.Config.json = "{\"System\":{\"ExportPath\":\"" + folder + "\",\"HW\":[" + string.Join(",", Enumerable.Repeat("false", 12)) + "]}}";
             Global.smm.RealTimeHeader.focusChannel = 0;
             string disk = Environment.GetEnvironmentVariable("MRFS_DISK");

@@ -16,6 +16,14 @@ namespace MRPlayer2.Tests
         public const int Fps = 10;
         static List<byte[]> clip;
 
+        // an empty folder of its own under the temp folder
+        public static string TempDir(string prefix)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         // 3 s of testsrc at 10 fps, a key frame each second, split into access units at the AUD NALs
         public static List<byte[]> Frames()
         {
