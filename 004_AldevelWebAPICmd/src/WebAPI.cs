@@ -271,7 +271,7 @@ namespace Aldevel.WebAPI.Cmd
 		{
 			foreach (var item in tree.userlist)
 			{
-				if (cp.ParentCompany == item.UserName)
+				if (cp.ParentCompany == item.ID)
 				{
 					UserTree cpchlid = new UserTree(cp,true);
 					item.userlist.Add(cpchlid);

@@ -120,7 +120,7 @@ namespace Aldevel.WebAPI.Cmd
 			Description = cp.Description;
 			UserPW = cp.PassWord;
 			Email = cp.Email;
-			ParentGroup = cp.GroupID;
+			ParentGroup = cp.Parent;
 			IsActive =   "true";
 		}
 
@@ -145,7 +145,7 @@ namespace Aldevel.WebAPI.Cmd
 		{
 			passcode = _passcode;
 			UserID = user.ID;
-			CompanyID = user.GroupID;
+			CompanyID = user.Parent;
 			UserPW = user.PassWord;
 			UserName = user.UserName;
 			Email = user.Email;
@@ -157,7 +157,7 @@ namespace Aldevel.WebAPI.Cmd
 		{
 			passcode = _passcode;
 			UserID = user.ID;
-			CompanyID = user.GroupID;
+			CompanyID = user.Parent;
 			UserPW = user.PassWord;
 			UserName = user.UserName;
 			Email = user.Email;

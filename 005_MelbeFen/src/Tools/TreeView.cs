@@ -257,7 +257,7 @@ namespace MelbeFen.Tools
         // 终端用户树相关操作 
         static public CarTree FindCarFromHostTreeByID(TreeNodeID selectnode, CarTree tree)
         {
-            // Only non-group items match on DeviceID. A nested match is kept only if its GroupName
+            // Only non-group items match on DeviceID. A nested match is kept only if its DeviceName
             // equals the node's Text.
             CarTree FindedTree = null;
             foreach (CarTree item in tree.carlist)
@@ -270,7 +270,7 @@ namespace MelbeFen.Tools
                 if (item.isGroup == true)
                 {
                     CarTree returnvalue = FindCarFromHostTreeByID(selectnode, item);
-                    if (returnvalue != null && returnvalue.GroupName == selectnode.Text)
+                    if (returnvalue != null && returnvalue.DeviceName == selectnode.Text)
                     {
                         FindedTree = returnvalue;
                         break;
