@@ -3,8 +3,8 @@
  * GetFontFilePath, query 4 = the font's file path). Mono maps gdi32 to libgdiplus, which has no such
  * entry, so Plugin.SDK.dll.config maps this one entry here. The font is looked up through fontconfig:
  * first by file name, then by family, where Calibri resolves to Carlito (fonts-crosextra-carlito).
- * The kernel32/user32 imports of 001 and 005 are reached by no caller, and kernel32 CopyMemory is
- * mapped by Mono itself, so nothing else is exported.
+ * The kernel32/user32 imports of 001 are reached by no caller, and kernel32 CopyMemory is mapped by
+ * Mono itself; the user32 calls of 005 PlayerManager are at the end.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -133,5 +133,47 @@ int GetFontResourceInfoW(const uint16_t *lpszFilename, uint32_t *cbBuffer, uint1
 	lpBuffer[n] = 0;
 	*cbBuffer = need;
 	free(path);
+	return 1;
+}
+
+/*
+ * user32 SetParent and SetWindowPos (005 PlayerManager places GridModule's grid window in its host),
+ * mapped by MelbeFen.dll.config. There are no native windows here: each window handle keeps its
+ * parent and its place (x, y, width, height), and SetParent answers the previous parent.
+ */
+#define WINDOWS 64
+
+static struct { intptr_t hwnd, parent; int x, y, cx, cy; } windows[WINDOWS];
+
+static int window_slot(intptr_t hwnd)
+{
+	int i;
+	for (i = 0; i < WINDOWS && windows[i].hwnd && windows[i].hwnd != hwnd; i++)
+		;
+	if (i == WINDOWS)
+		i = WINDOWS - 1;
+	windows[i].hwnd = hwnd;
+	return i;
+}
+
+int SetParent(intptr_t hWndChild, intptr_t hWndParent)
+{
+	int i = window_slot(hWndChild);
+	intptr_t old = windows[i].parent;
+	windows[i].parent = hWndParent;
+	return (int)old;
+}
+
+intptr_t SetWindowPos(intptr_t hWnd, intptr_t hWndInsertAfter, int X, int Y, int cx, int cy, int uFlags)
+{
+	int i = window_slot(hWnd);
+	if (!(uFlags & 0x0002)) {	/* SWP_NOMOVE */
+		windows[i].x = X;
+		windows[i].y = Y;
+	}
+	if (!(uFlags & 0x0001)) {	/* SWP_NOSIZE */
+		windows[i].cx = cx;
+		windows[i].cy = cy;
+	}
 	return 1;
 }

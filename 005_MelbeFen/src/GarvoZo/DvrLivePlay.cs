@@ -132,8 +132,6 @@ namespace MelbeFen.GarvoZo
         public void Dispose() {
             Dispose(true);
             GC.SuppressFinalize(this);
-            // Disposing also ends the message loop of the calling thread.
-            Application.ExitThread();
         }
 
         public void LiveCreateVideoWindow(IntPtr hform,string rsip,int rsport, IntPtr formHnd)

@@ -82,8 +82,6 @@ namespace MelbeFen.GarvoZo
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            // Disposing also ends the message loop of the calling thread.
-            Application.ExitThread();
         }
 
         public void DvrCreateVideoDownloadMgr(int matxThread)

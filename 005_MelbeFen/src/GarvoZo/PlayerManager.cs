@@ -227,6 +227,8 @@ namespace MelbeFen.GarvoZo
             {
                 // Exceptions from the native close are written to the console and not rethrown.
                 svLib_Close2(ref myobl);
+                // Closed here, so the finalizer does not close it again.
+                GC.SuppressFinalize(this);
             }
             catch (Exception e)
             {
