@@ -2,20 +2,25 @@
  * Stand-in for MRFFmpeg.dll, the maker's decoder and D3D renderer (wrapper: 013 HS_FFmpeg/MRFFmpeg.cs).
  * Decoding is handed to Debian's libavcodec (H.264, HEVC, G.711 A-law) and colour conversion to
  * libswscale. The "...ShowHW" renderer decodes and draws nothing (no D3D here); its snapshot writes
- * the last decoded picture as a JPEG. Only the entry points that some caller reaches are exported.
+ * the last decoded picture as a JPEG. The encoder hands pictures to libavcodec's H.264 encoder
+ * (libx264) and gives Annex B frames back. The RTSP client opens the URL it is given with
+ * libavformat (rtspsource.h) and decodes its video frames; SendRTSPCommand sends the command to the
+ * server as an RTSP SET_PARAMETER request ("command: <n>", "value: <n>"). Only the entry points
+ * that some caller or the SDK's example (013_PluginSDK/example) reaches are exported.
  */
 #include <stdlib.h>
 #include <string.h>
 #include <stdio.h>
 #include <stdint.h>
-#include <libavcodec/avcodec.h>
-#include <libswscale/swscale.h>
-#include <libavutil/imgutils.h>
+#include <libavutil/opt.h>
+#include "avdecode.h"
+#include "rtspsource.h"
 
 /* MRFFmpeg.PIXEL_FMT_COLOR */
 enum { PIXEL_ERROR = -1, PIXEL_RGB565LE, PIXEL_RGB24, PIXEL_YUV420P, PIXEL_R8G8B8, PIXEL_RGB888, PIXEL_ARGB888 };
-/* MRFFmpeg.AV_CODEC_FMT */
-enum { CODEC_NONE = -1, CODEC_H264, CODEC_H265 };
+/* MRFFmpeg.RTSP_STATUS */
+enum { ERR_OPEN_STREAM = -100, ERR_CODEC_NOT_FOUND, ERR_OPEN_CODEC, ERR_READ_FRAME, ERR_DECODE_FRAME, ERR_TIMEOUT,
+	ERR_CLOSE_RTSP, RTSP_PLAY = 0, RTSP_STOP };
 /* MRFFmpeg.FRAME_TYPE */
 enum { MR_FT_UNKNOWN = -1, MR_FT_FRAME_I, MR_FT_FRAME_P };
 
@@ -35,6 +40,13 @@ typedef struct {
 	AVFrame *last;		/* last decoded picture */
 	struct SwsContext *sws;
 	AVCodecContext *audio;
+	AVCodecContext *enc;	/* encoder */
+	int encColor;		/* the caller's pictures */
+	AVFrame *pic;
+	AVPacket *encoded;	/* the last encoded frame, the caller's until the next encoder call */
+	RtspSource rtsp;
+	AVPacket *raw;		/* the last RTSP frame, the caller's until the next read */
+	void (*status)(int);
 } MRFFmpeg;
 
 /* PIXEL_R8G8B8 gives B,G,R bytes and PIXEL_ARGB888 B,G,R,A bytes (the callers' BGR24/BGRA) */
@@ -49,73 +61,6 @@ static enum AVPixelFormat pix_fmt(int color)
 	case PIXEL_ARGB888: return AV_PIX_FMT_BGRA;
 	}
 	return AV_PIX_FMT_NONE;
-}
-
-/* the first NAL header after the Annex B start code tells H.264 from HEVC */
-static int probe_codec(const uint8_t *p)
-{
-	int zeros = 0;
-	while (*p == 0) {
-		zeros++;
-		p++;
-	}
-	if (zeros < 2 || *p != 1)
-		return CODEC_NONE;
-	p++;
-	if (p[1] == 0x01 && (p[0] & 0x81) == 0) {
-		switch (p[0] >> 1) {
-		case 19: case 20: case 21: case 32: case 33: case 34: case 35: case 39:
-			return CODEC_H265;
-		}
-	}
-	if ((p[0] & 0x80) == 0 && (p[0] & 0x1F) >= 1 && (p[0] & 0x1F) <= 12)
-		return CODEC_H264;
-	return CODEC_NONE;
-}
-
-static AVCodecContext *open_video(int codec)
-{
-	const AVCodec *c = avcodec_find_decoder(codec == CODEC_H265 ? AV_CODEC_ID_HEVC : AV_CODEC_ID_H264);
-	AVCodecContext *ctx = c ? avcodec_alloc_context3(c) : NULL;
-	if (!ctx)
-		return NULL;
-	/* one frame in, one picture out */
-	ctx->thread_count = 1;
-	ctx->flags |= AV_CODEC_FLAG_LOW_DELAY;
-	if (avcodec_open2(ctx, c, NULL) < 0)
-		avcodec_free_context(&ctx);
-	return ctx;
-}
-
-/* decodes one frame; the picture goes to *out (a new reference). A stream that reorders frames
- * holds its pictures back: drain ends the stream so a lone key frame comes out at once. */
-static int decode(AVCodecContext *ctx, const uint8_t *data, int size, AVFrame *out, int drain)
-{
-	AVPacket *pkt = av_packet_alloc();
-	int ret;
-	pkt->data = (uint8_t *)data;
-	pkt->size = size;
-	ret = avcodec_send_packet(ctx, pkt);
-	av_packet_free(&pkt);
-	if (ret < 0 && ret != AVERROR(EAGAIN))
-		return -1;
-	ret = avcodec_receive_frame(ctx, out);
-	if (ret == AVERROR(EAGAIN) && drain && avcodec_send_packet(ctx, NULL) == 0)
-		ret = avcodec_receive_frame(ctx, out);
-	return ret < 0 ? -1 : 0;
-}
-
-/* converts a picture into a packed buffer (align 1) of the given format and size */
-static int convert(struct SwsContext **sws, uint8_t *const src[], const int srcStride[], int sw, int sh, enum AVPixelFormat sf,
-		uint8_t *dst, int dw, int dh, enum AVPixelFormat df)
-{
-	uint8_t *d[4];
-	int ds[4];
-	*sws = sws_getCachedContext(*sws, sw, sh, sf, dw, dh, df, SWS_BILINEAR, NULL, NULL, NULL);
-	if (!*sws || av_image_fill_arrays(d, ds, dst, df, dw, dh, 1) < 0)
-		return -1;
-	sws_scale(*sws, (const uint8_t *const *)src, srcStride, 0, sh, d, ds);
-	return 0;
 }
 
 static int decode_video(MRFFmpeg *s, const uint8_t *data, int size)
@@ -153,6 +98,7 @@ static int open_decoder(MRFFmpeg *s, int color, int codec, int now)
 
 int MR_FFmpeg_Init(MRFFmpeg **h)
 {
+	av_log_set_level(AV_LOG_ERROR);	/* libav's errors, not its (libx264's) reports */
 	*h = calloc(1, sizeof(MRFFmpeg));
 	if (!*h)
 		return -1;
@@ -174,9 +120,17 @@ int MR_FFmpeg_CloseDecoder(MRFFmpeg **h)
 	return 0;
 }
 
+int MR_FFmpeg_CloseEncoder(MRFFmpeg **h);
+int MR_FFmpeg_CloseRTSP(MRFFmpeg **h);
+
 int MR_FFmpeg_Destroy(MRFFmpeg **h)
 {
+	if (!*h)
+		return -1;
 	MR_FFmpeg_CloseDecoder(h);
+	MR_FFmpeg_CloseEncoder(h);
+	MR_FFmpeg_CloseRTSP(h);
+	av_packet_free(&(*h)->raw);
 	free(*h);
 	*h = NULL;
 	return 0;
@@ -204,9 +158,8 @@ int MR_FFmpeg_OpenDecoderAndShowHW2(MRFFmpeg **h, int srcWidth, int srcHeigh, vo
 }
 
 /* decodes into output->data (the caller's buffer, or a new one freed by MR_FFmpeg_FreeBuffer) */
-int MR_FFmpeg_DecodeFrame2(MRFFmpeg **h, const uint8_t *data, int size, FrameStruct *output, int autoAllocMemory)
+static int decode_into(MRFFmpeg *s, const uint8_t *data, int size, FrameStruct *output, int autoAllocMemory)
 {
-	MRFFmpeg *s = *h;
 	AVFrame *f;
 	int len;
 	if (!s || s->color == PIXEL_ERROR || decode_video(s, data, size) < 0)
@@ -222,6 +175,32 @@ int MR_FFmpeg_DecodeFrame2(MRFFmpeg **h, const uint8_t *data, int size, FrameStr
 	output->width = f->width;
 	output->height = f->height;
 	output->type = f->key_frame ? MR_FT_FRAME_I : MR_FT_FRAME_P;
+	return 0;
+}
+
+int MR_FFmpeg_DecodeFrame2(MRFFmpeg **h, const uint8_t *data, int size, FrameStruct *output, int autoAllocMemory)
+{
+	return decode_into(*h, data, size, output, autoAllocMemory);
+}
+
+/* as DecodeFrame2, the picture's byte count returned */
+int MR_FFmpeg_DecodeFrame(MRFFmpeg **h, const uint8_t *data, int size, uint8_t **output, int *width, int *height,
+		int autoAllocMemory)
+{
+	FrameStruct f = { .data = *output };
+	if (decode_into(*h, data, size, &f, autoAllocMemory) < 0)
+		return -1;
+	*output = f.data;
+	*width = f.width;
+	*height = f.height;
+	return f.length;
+}
+
+int MR_FFmpeg_SetOutputColor(MRFFmpeg **h, int outputColor)
+{
+	if (!*h || pix_fmt(outputColor) == AV_PIX_FMT_NONE)
+		return -1;
+	(*h)->color = outputColor;
 	return 0;
 }
 
@@ -406,6 +385,12 @@ int MR_FFmpeg_GetVideoWidthHeight2(const uint8_t *data, int size, int *width, in
 	return ret;
 }
 
+/* the same, the codec taken from the frame */
+int MR_FFmpeg_GetVideoWidthHeight(const uint8_t *data, int size, int *width, int *height)
+{
+	return MR_FFmpeg_GetVideoWidthHeight2(data, size, width, height, probe_codec(data));
+}
+
 int MR_FFmpeg_GetVideoCodec(const uint8_t *IFrame)
 {
 	return IFrame ? probe_codec(IFrame) : CODEC_NONE;
@@ -415,4 +400,228 @@ void MR_FFmpeg_FlushBuffers(MRFFmpeg **h)
 {
 	if (*h && (*h)->video)
 		avcodec_flush_buffers((*h)->video);
+}
+
+/* H.264 through libx264: the caller's pictures in sourceColor, Annex B frames out (SPS/PPS before
+ * each key frame), a key frame every second, no B-frames */
+int MR_FFmpeg_OpenEncoder2(MRFFmpeg **h, int width, int height, int fps, int sourceColor)
+{
+	MRFFmpeg *s = *h;
+	const AVCodec *c = avcodec_find_encoder(AV_CODEC_ID_H264);
+	if (!s || !c || s->enc || pix_fmt(sourceColor) == AV_PIX_FMT_NONE || fps <= 0)
+		return -1;
+	s->enc = avcodec_alloc_context3(c);
+	s->enc->width = width;
+	s->enc->height = height;
+	s->enc->time_base = (AVRational){ 1, fps };
+	s->enc->framerate = (AVRational){ fps, 1 };
+	s->enc->gop_size = fps;
+	s->enc->max_b_frames = 0;
+	s->enc->pix_fmt = AV_PIX_FMT_YUV420P;
+	s->enc->thread_count = 1;
+	av_opt_set(s->enc->priv_data, "preset", "veryfast", 0);
+	s->encColor = sourceColor;
+	s->pic = av_frame_alloc();
+	s->pic->width = width;
+	s->pic->height = height;
+	s->pic->format = AV_PIX_FMT_YUV420P;
+	s->pic->pts = -1;	/* EncodeFrame counts from 0 */
+	s->encoded = av_packet_alloc();
+	if (avcodec_open2(s->enc, c, NULL) < 0 || av_frame_get_buffer(s->pic, 0) < 0) {
+		MR_FFmpeg_CloseEncoder(h);
+		return -1;
+	}
+	return 0;
+}
+
+int MR_FFmpeg_OpenEncoder(MRFFmpeg **h, int width, int height, int fps)
+{
+	return MR_FFmpeg_OpenEncoder2(h, width, height, fps, PIXEL_YUV420P);
+}
+
+/* gives the encoder a picture (NULL: the end) and takes its next frame; returns the frame's size,
+ * 0 while the encoder still holds its frames back */
+static int encode(MRFFmpeg *s, AVFrame *pic, uint8_t **encoded_frame)
+{
+	int ret = avcodec_send_frame(s->enc, pic);
+	if (ret < 0 && pic)
+		return -1;
+	av_packet_unref(s->encoded);
+	ret = avcodec_receive_packet(s->enc, s->encoded);
+	if (ret == AVERROR(EAGAIN) || ret == AVERROR_EOF)
+		return 0;
+	if (ret < 0)
+		return -1;
+	*encoded_frame = s->encoded->data;
+	return s->encoded->size;
+}
+
+int MR_FFmpeg_EncodeFrame(MRFFmpeg **h, uint8_t *inputdata, int inputsize, uint8_t **encoded_frame)
+{
+	MRFFmpeg *s = *h;
+	enum AVPixelFormat sf;
+	uint8_t *src[4];
+	int ss[4];
+	if (!s || !s->enc || !inputdata)
+		return -1;
+	sf = pix_fmt(s->encColor);
+	if (inputsize < av_image_get_buffer_size(sf, s->enc->width, s->enc->height, 1)
+			|| av_frame_make_writable(s->pic) < 0
+			|| av_image_fill_arrays(src, ss, inputdata, sf, s->enc->width, s->enc->height, 1) < 0)
+		return -1;
+	s->sws = sws_getCachedContext(s->sws, s->enc->width, s->enc->height, sf, s->enc->width, s->enc->height,
+			AV_PIX_FMT_YUV420P, SWS_BILINEAR, NULL, NULL, NULL);
+	sws_scale(s->sws, (const uint8_t *const *)src, ss, 0, s->enc->height, s->pic->data, s->pic->linesize);
+	s->pic->pts++;
+	return encode(s, s->pic, encoded_frame);
+}
+
+/* the frames the encoder held back, one a call; 0 when none is left */
+int MR_FFmpeg_EncodeDelayFrame(MRFFmpeg **h, uint8_t **encoded_frame)
+{
+	if (!*h || !(*h)->enc)
+		return -1;
+	return encode(*h, NULL, encoded_frame);
+}
+
+int MR_FFmpeg_CloseEncoder(MRFFmpeg **h)
+{
+	MRFFmpeg *s = *h;
+	if (!s || !s->enc)
+		return -1;
+	avcodec_free_context(&s->enc);
+	av_frame_free(&s->pic);
+	av_packet_free(&s->encoded);
+	return 0;
+}
+
+static void rtsp_status(MRFFmpeg *s, int status)
+{
+	if (s->status)
+		s->status(status);
+}
+
+/* opens the stream; its frames are decoded into outputColor */
+int MR_FFmpeg_OpenRTSP3(MRFFmpeg **h, const char *rtspURL, int timeout, int outputColor)
+{
+	MRFFmpeg *s = *h;
+	int ret;
+	enum AVCodecID id;
+	if (!s || !rtspURL || s->rtsp.ic || pix_fmt(outputColor) == AV_PIX_FMT_NONE)
+		return -1;
+	if ((ret = rtsp_open(&s->rtsp, rtspURL, timeout)) < 0) {
+		rtsp_status(s, ret == AVERROR_EXIT ? ERR_TIMEOUT : ERR_OPEN_STREAM);
+		return -1;
+	}
+	id = s->rtsp.ic->streams[s->rtsp.video]->codecpar->codec_id;
+	if (id != AV_CODEC_ID_H264 && id != AV_CODEC_ID_HEVC) {
+		avformat_close_input(&s->rtsp.ic);
+		rtsp_status(s, ERR_CODEC_NOT_FOUND);
+		return -1;
+	}
+	/* the decoder opens at the stream's first frame */
+	avcodec_free_context(&s->video);
+	s->codec = id == AV_CODEC_ID_HEVC ? CODEC_H265 : CODEC_H264;
+	s->color = outputColor;
+	if (!s->raw)
+		s->raw = av_packet_alloc();
+	rtsp_status(s, RTSP_PLAY);
+	return 0;
+}
+
+/* without a colour the stream keeps the one set before (SetOutputColor, OpenDecoder), else YUV420P */
+int MR_FFmpeg_OpenRTSP(MRFFmpeg **h, const char *rtspURL, int timeout)
+{
+	return MR_FFmpeg_OpenRTSP3(h, rtspURL, timeout, *h && (*h)->color != PIXEL_ERROR ? (*h)->color : PIXEL_YUV420P);
+}
+
+int MR_FFmpeg_OpenRTSP2(MRFFmpeg **h, const char *rtspURL, int outputColor)
+{
+	return MR_FFmpeg_OpenRTSP3(h, rtspURL, RTSP_TIMEOUT, outputColor);
+}
+
+/* the stream's next video frame, or -1 (an interrupted read reports no status) */
+static int read_rtsp(MRFFmpeg *s)
+{
+	int ret;
+	if (!s || !s->rtsp.ic)
+		return -1;
+	if ((ret = rtsp_read(&s->rtsp, s->raw)) < 0) {
+		if (!s->rtsp.interrupted)
+			rtsp_status(s, ret == AVERROR_EXIT ? ERR_TIMEOUT : ret == AVERROR_EOF ? RTSP_STOP : ERR_READ_FRAME);
+		return -1;
+	}
+	return 0;
+}
+
+/* the frame as it came (Annex B), valid until the next read; returns its size */
+int MR_FFmpeg_GetRawFrameRTSP(MRFFmpeg **h, uint8_t **output, int *type)
+{
+	MRFFmpeg *s = *h;
+	if (read_rtsp(s) < 0)
+		return -1;
+	*output = s->raw->data;
+	*type = s->raw->flags & AV_PKT_FLAG_KEY ? MR_FT_FRAME_I : MR_FT_FRAME_P;
+	return s->raw->size;
+}
+
+int MR_FFmpeg_GetDecodeFrameRTSP2(MRFFmpeg **h, FrameStruct *output, int autoAllocMemory)
+{
+	MRFFmpeg *s = *h;
+	if (read_rtsp(s) < 0)
+		return -1;
+	if (decode_into(s, s->raw->data, s->raw->size, output, autoAllocMemory) < 0) {
+		rtsp_status(s, ERR_DECODE_FRAME);
+		return -1;
+	}
+	return 0;
+}
+
+/* as GetDecodeFrameRTSP2, the picture's byte count returned */
+int MR_FFmpeg_GetDecodeFrameRTSP(MRFFmpeg **h, uint8_t **output, int *width, int *height, int *type, int autoAllocMemory)
+{
+	FrameStruct f = { .data = *output };
+	if (MR_FFmpeg_GetDecodeFrameRTSP2(h, &f, autoAllocMemory) < 0)
+		return -1;
+	*output = f.data;
+	*width = f.width;
+	*height = f.height;
+	*type = f.type;
+	return f.length;
+}
+
+int MR_FFmpeg_SendRTSPCommand(MRFFmpeg **h, int cmd, int value)
+{
+	char body[64];
+	if (!*h || !(*h)->rtsp.ic)
+		return -1;
+	snprintf(body, sizeof(body), "command: %d\r\nvalue: %d\r\n", cmd, value);
+	return rtsp_request((*h)->rtsp.url, "SET_PARAMETER", body) == 200 ? 0 : -1;
+}
+
+int MR_FFmpeg_SetCallbackRTSPStatus(MRFFmpeg **h, void (*fn)(int))
+{
+	if (!*h)
+		return -1;
+	(*h)->status = fn;
+	return 0;
+}
+
+/* ends a read that waits, and every read after it, until the stream is closed */
+int MR_FFmpeg_InterruptRTSP(MRFFmpeg **h)
+{
+	if (!*h || !(*h)->rtsp.ic)
+		return -1;
+	(*h)->rtsp.interrupted = 1;
+	return 0;
+}
+
+int MR_FFmpeg_CloseRTSP(MRFFmpeg **h)
+{
+	MRFFmpeg *s = *h;
+	if (!s || !s->rtsp.ic)
+		return -1;
+	avformat_close_input(&s->rtsp.ic);
+	rtsp_status(s, RTSP_STOP);
+	return 0;
 }

@@ -5,7 +5,7 @@ namespace Plugin.SDK.SDL2
 {
     /// <summary>
     /// Binding to the SDL2 library (Debian libsdl2-2.0-0), only the members DrawSDL and
-    /// FlyController use.
+    /// FlyController use (and SDL_Surface, read by the SDK's example).
     /// </summary>
     public static class SDL
     {
@@ -75,6 +75,20 @@ namespace Plugin.SDK.SDL2
         {
             public int x;
             public int y;
+        }
+
+        /// <summary>
+        /// The leading fields of SDL_Surface, read from a surface pointer (IMG_Load).
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct SDL_Surface
+        {
+            public uint flags;
+            public IntPtr format;
+            public int w;
+            public int h;
+            public int pitch;
+            public IntPtr pixels;
         }
 
         [StructLayout(LayoutKind.Sequential)]

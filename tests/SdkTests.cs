@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using Plugin.SDK.HS_FFmpeg;
+using Plugin.SDK.HS_Http.Http;
+using Plugin.SDK.HS_MediaSDK;
+using Xunit;
+
+namespace MRPlayer2.Tests
+{
+    // L5: 013's calls that MRPlayer2 does not make: the HTTP pool, the encoder and the media SDK
+    public class SdkTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        // the callbacks of one request, in order
+        static List<string> Request(MRHttp http, MRHttp.METHOD method, string url, Dictionary<string, string> param)
+        {
+            var calls = new List<string>();
+            var finished = new ManualResetEvent(false);
+            var setting = new MRHttp.HTTP_SETTING();
+            setting.InitValue();
+            setting.url = url;
+            setting.method = method;
+            setting.paramForDictionary = param;
+            setting.timeout = 3000;
+            setting.callbackStart = () => calls.Add("start");
+            setting.callbackSuccess = (code, result) => calls.Add(code + " " + result);
+            setting.callbackError = (code, result) => calls.Add("error " + code);
+            setting.callbackFinish = () => { calls.Add("finish"); finished.Set(); };
+            Assert.Equal(0, http.Connect(setting));
+            Assert.True(finished.WaitOne(10000));
+            return calls;
+        }
+
+        [Fact]
+        public void HttpPoolReachesListenerAndReportsClosedPort()
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var served = new Thread(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var c = listener.GetContext();
+                    byte[] reply = Encoding.UTF8.GetBytes(c.Request.HttpMethod + " " + c.Request.Url.PathAndQuery + " " + new StreamReader(c.Request.InputStream).ReadToEnd());
+                    c.Response.OutputStream.Write(reply, 0, reply.Length);
+                    c.Response.Close();
+                }
+            });
+            served.Start();
+            var http = new MRHttp();
+            http.Open(2);
+
+            Assert.Equal(new[] { "start", "200 GET /status?ch=1&utc=5 ", "finish" },
+                Request(http, MRHttp.METHOD.GET, url + "status", new Dictionary<string, string> { { "ch", "1" }, { "utc", "5" } }));
+            Assert.Equal(new[] { "start", "200 POST /event name=G&level=3", "finish" },
+                Request(http, MRHttp.METHOD.POST, url + "event", new Dictionary<string, string> { { "name", "G" }, { "level", "3" } }));
+            Assert.Equal(new[] { "start", "error -1", "finish" },
+                Request(http, MRHttp.METHOD.GET, "http://127.0.0.1:" + FreePort() + "/", null));
+
+            var closed = new ManualResetEvent(false);
+            http.Close(() => closed.Set());
+            Assert.True(closed.WaitOne(5000));
+            Assert.Equal(-1, http.Connect(new MRHttp.HTTP_SETTING()));
+            served.Join();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void EncodedFrameDecodesBackToItsSizeThroughMediaSdk()
+        {
+            const int w = 176, h = 144;
+            var ffmpeg = new MRFFmpeg();
+            Assert.Equal(0, ffmpeg.MRFFmpeg_OpenEncoder(w, h, 10));
+            IntPtr picture = Marshal.AllocHGlobal(w * h * 3 / 2), encoded = IntPtr.Zero;
+            Marshal.Copy(new byte[w * h * 3 / 2], 0, picture, w * h * 3 / 2);
+            int n = ffmpeg.MRFFmpeg_EncodeFrame(picture, w * h * 3 / 2, ref encoded);
+            if (n == 0)
+                n = ffmpeg.MRFFmpeg_EncodeDelayFrame(ref encoded);
+            Assert.True(n > 0);
+            var frame = new byte[n];
+            Marshal.Copy(encoded, frame, 0, n);
+            ffmpeg.MRFFmpeg_CloseEncoder();
+            ffmpeg.Dispose();
+            Marshal.FreeHGlobal(picture);
+
+            var sdk = new MRMediaSDK();
+            Assert.Equal(0, sdk.MRMediaSDK_Init(1 << 16));
+            Assert.Equal(0, sdk.MRMediaSDK_Open(false));
+            Assert.Equal(0, sdk.MRMediaSDK_FillBuffer(frame, frame.Length));
+            IntPtr output = IntPtr.Zero;
+            int width = 0, height = 0;
+            Assert.Equal(w * h * 3 / 2, sdk.MRMediaSDK_DecodeFrame(ref output, ref width, ref height, true));
+            Assert.Equal(w, width);
+            Assert.Equal(h, height);
+            Assert.Equal(0, sdk.MRMediaSDK_DecodeFrame(ref output, ref width, ref height, true));
+            sdk.Dispose();
+        }
+    }
+}
