@@ -65,7 +65,7 @@ namespace MILAVIK
                 if (lv.Columns.IndexOfKey(dt.Columns[col].ColumnName) == -1)
                 { lv.Columns.Add(dt.Columns[col].ColumnName, dt.Columns[col].ColumnName); }
                 else
-                { lv.Columns[col].Text = dt.Columns[col].ColumnName; }
+                { lv.Columns[dt.Columns[col].ColumnName].Text = dt.Columns[col].ColumnName; }
                 stringLength += dt.Columns[col].ColumnName.Length;
 
             }

@@ -22,7 +22,7 @@ namespace MILAVIK
 
         public static string __FILE__()
         {
-            return new StackTrace(true).GetFrame(2).GetFileName();
+            return new StackTrace(true).GetFrame(1).GetFileName();
         }
     }
 }

@@ -68,8 +68,8 @@ namespace MILAVIK
                 bConnected = false;
 
                 System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(KnockDoor));
-                t.Start();
                 t.IsBackground = true;
+                t.Start();
                 t.Join(Timeout);
 
                 if (bConnected)
@@ -89,7 +89,7 @@ namespace MILAVIK
                 {
                     System.Net.IPAddress[] ips = System.Net.Dns.GetHostAddresses(mHost);
 
-                    for (int i = 0; i < ips.Length; i++)
+                    for (int i = 0; i < ips.Length && !bConnected; i++)
                     {
                         System.Net.IPAddress ip = ips[i];
                         if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)

@@ -47,8 +47,7 @@ namespace MILAVIK
         public XmlElement CreateRoot(String root)
         {
             XmlDeclaration xdec = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
-            // The root is always named "Account", and the root argument is not used.
-            XmlElement root1 = xmlDoc.CreateElement("Account");
+            XmlElement root1 = xmlDoc.CreateElement(root);
             // The declaration goes before the current root element, so CreateRoot must run on an
             // empty document. A second root would make AppendChild throw.
             xmlDoc.InsertBefore(xdec, xmlDoc.DocumentElement);

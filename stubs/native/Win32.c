@@ -3,8 +3,8 @@
  * GetFontFilePath, query 4 = the font's file path). Mono maps gdi32 to libgdiplus, which has no such
  * entry, so Plugin.SDK.dll.config maps this one entry here. The font is looked up through fontconfig:
  * first by file name, then by family, where Calibri resolves to Carlito (fonts-crosextra-carlito).
- * The kernel32/user32 imports of 001 and 005 are reached by no caller, and kernel32 CopyMemory is
- * mapped by Mono itself, so nothing else is exported.
+ * The kernel32/user32 imports of 005 are reached by no caller, and kernel32 CopyMemory is mapped by
+ * Mono itself; the kernel32/user32 calls of 001 MILAVIK are at the end.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -135,3 +135,133 @@ int GetFontResourceInfoW(const uint16_t *lpszFilename, uint32_t *cbBuffer, uint1
 	free(path);
 	return 1;
 }
+
+/*
+ * kernel32/user32 for 001 MILAVIK (mapped by MILAVIK.dll.config). ConsoleManager's debug console is a
+ * window of Windows: here the process keeps its terminal, so the console calls are plain (no console
+ * window, hence no system menu; the standard handles are a table the calls read and write).
+ * UnmanagedResourceManager's resource calls work on a Windows module (PE file): LoadLibraryA maps its
+ * sections at their addresses, the module handle is the mapped image, and the resource calls walk its
+ * resource directory (type, name, first language) as Windows does.
+ */
+#include <stdio.h>
+
+static intptr_t std_handles[3] = { 0, 1, 2 };	/* STD_INPUT_HANDLE (-10), OUTPUT (-11), ERROR (-12) */
+
+void AllocConsole(void) {}
+void FreeConsole(void) {}
+void *GetConsoleWindow(void) { return NULL; }
+void *GetSystemMenu(void *hWnd, int bRevert) { return NULL; }
+int DeleteMenu(void *hMenu, int nPosition, int wFlags) { return hMenu != NULL; }
+intptr_t GetStdHandle(uint32_t n) { return n - 0xFFFFFFF4u < 3 ? std_handles[0xFFFFFFF6u - n] : -1; }
+void SetStdHandle(uint32_t n, intptr_t h) { if (n - 0xFFFFFFF4u < 3) std_handles[0xFFFFFFF6u - n] = h; }
+
+typedef struct { uint32_t Characteristics, TimeDateStamp; uint16_t MajorVersion, MinorVersion, NamedEntries, IdEntries; } ResDir;
+typedef struct { uint32_t Name, Offset; } ResEntry;	/* high bit: Name is a string's offset, Offset a sub-directory's */
+typedef struct { uint32_t OffsetToData, Size, CodePage, Reserved; } ResData;
+
+#define U16(p) (*(const uint16_t *)(p))
+#define U32(p) (*(const uint32_t *)(p))
+
+void *LoadLibraryA(const char *name)
+{
+	FILE *f = fopen(name, "rb");
+	uint8_t *file = NULL, *image = NULL, *opt, *sec;
+	long size;
+	int i;
+	if (!f)
+		return NULL;
+	fseek(f, 0, SEEK_END);
+	size = ftell(f);
+	rewind(f);
+	if (size > 0x40 && (file = malloc(size)) && fread(file, 1, size, f) == (size_t)size
+			&& U16(file) == 0x5A4D && U32(file + 0x3C) < size - 24 && U32(file + U32(file + 0x3C)) == 0x4550) {
+		opt = file + U32(file + 0x3C) + 24;
+		sec = opt + U16(opt - 4);
+		if ((image = calloc(1, U32(opt + 56))))	/* SizeOfImage */
+			memcpy(image, file, U32(opt + 60) < size ? U32(opt + 60) : size);	/* SizeOfHeaders */
+		for (i = 0; image && i < U16(opt - 18); i++, sec += 40)	/* NumberOfSections */
+			memcpy(image + U32(sec + 12), file + U32(sec + 20), U32(sec + 16) < U32(sec + 8) ? U32(sec + 16) : U32(sec + 8));
+	}
+	free(file);
+	fclose(f);
+	return image;
+}
+
+int FreeLibrary(void *hModule)
+{
+	free(hModule);
+	return 1;
+}
+
+/* the resource directory's root (data directory 2), or NULL */
+static uint8_t *res_root(uint8_t *base)
+{
+	uint8_t *opt = base + U32(base + 0x3C) + 24, *dir = opt + (U16(opt) == 0x20B ? 112 : 96) + 2 * 8;
+	return U32(dir) ? base + U32(dir) : NULL;
+}
+
+static int upper(int c) { return c >= 'a' && c <= 'z' ? c - 32 : c; }
+
+/* the entry of dir named key: an ID (<= 0xFFFF) or a UTF-16 name, compared without case */
+static ResEntry *res_find(uint8_t *root, ResDir *dir, const uint16_t *key)
+{
+	ResEntry *e = (ResEntry *)(dir + 1);
+	int i, j;
+	for (i = 0; i < dir->NamedEntries + dir->IdEntries; i++, e++) {
+		const uint16_t *s = (const uint16_t *)(root + (e->Name & 0x7FFFFFFF));
+		if ((uintptr_t)key <= 0xFFFF || !(e->Name & 0x80000000)) {
+			if ((uintptr_t)key == e->Name)
+				return e;
+			continue;
+		}
+		for (j = 0; j < s[0] && key[j] && upper(key[j]) == upper(s[1 + j]); j++)
+			;
+		if (j == s[0] && !key[j])
+			return e;
+	}
+	return NULL;
+}
+
+typedef int (*EnumResNameProc)(void *hModule, const uint16_t *type, const uint16_t *name, intptr_t lParam);
+
+int EnumResourceNamesW(void *hModule, uint32_t type, EnumResNameProc proc, intptr_t lParam)
+{
+	uint8_t *root = res_root(hModule);
+	ResEntry *t = root ? res_find(root, (ResDir *)root, (const uint16_t *)(uintptr_t)type) : NULL, *e;
+	ResDir *dir;
+	int i, go = 1;
+	if (!t)
+		return 0;
+	dir = (ResDir *)(root + (t->Offset & 0x7FFFFFFF));
+	e = (ResEntry *)(dir + 1);
+	for (i = 0; go && i < dir->NamedEntries + dir->IdEntries; i++, e++) {
+		const uint16_t *s = (const uint16_t *)(root + (e->Name & 0x7FFFFFFF));
+		uint16_t *name = NULL;
+		if (e->Name & 0x80000000) {	/* the name without its length, NUL-terminated */
+			name = calloc(s[0] + 1, 2);
+			memcpy(name, s + 1, s[0] * 2);
+		}
+		go = proc(hModule, (const uint16_t *)(uintptr_t)type, name ? name : (const uint16_t *)(uintptr_t)e->Name, lParam);
+		free(name);
+	}
+	return go;
+}
+
+/* the data entry of the resource's first language */
+void *FindResourceW(void *hModule, const uint16_t *name, const uint16_t *type)
+{
+	uint8_t *root = res_root(hModule);
+	ResEntry *e = root ? res_find(root, (ResDir *)root, type) : NULL;
+	if (e)
+		e = res_find(root, (ResDir *)(root + (e->Offset & 0x7FFFFFFF)), name);
+	if (!e)
+		return NULL;
+	e = (ResEntry *)((ResDir *)(root + (e->Offset & 0x7FFFFFFF)) + 1);
+	return root + e->Offset;
+}
+
+void *LoadResource(void *hModule, ResData *hResInfo) { return (uint8_t *)hModule + hResInfo->OffsetToData; }
+void *LockResource(void *hResData) { return hResData; }
+uint32_t SizeofResource(void *hModule, ResData *hResInfo) { return hResInfo->Size; }
+intptr_t FreeResource(void *hResData) { return 0; }	/* obsolete in Win32: does nothing */

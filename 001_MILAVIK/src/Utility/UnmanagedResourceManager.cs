@@ -142,7 +142,7 @@ namespace MILAVIK.Utility
 
                     byte[] dest = new byte[resSize];
                     // 拷貝(複製)記憶體資訊
-                    System.Runtime.InteropServices.Marshal.Copy(hMem, dest, 0, (int)resSize);
+                    System.Runtime.InteropServices.Marshal.Copy(pResource, dest, 0, (int)resSize);
 
                     using (MemoryStream ms = new MemoryStream(dest))
                     {
@@ -201,7 +201,6 @@ namespace MILAVIK.Utility
             foreach (var bmp in mImageList.Values)
                 bmp.Dispose();
             mImageList.Clear();
-            mImageList = null;
         }
     }
 }

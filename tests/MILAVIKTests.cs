@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using MILAVIK;
+using MILAVIK.Utility;
+using Xunit;
+
+namespace MRPlayer2.Tests
+{
+    // L1: MILAVIK's jobs as its example runs them
+    public class MILAVIKTests
+    {
+        [Fact]
+        public void AesBase64GivesTheTextBackPaddedWithZerosToWholeBlocks()
+        {
+            string text = "VMS_SETTING|1|settings" + Environment.NewLine;
+            string back = CRYPTO.AES_DecryptBase64(CRYPTO.AES_EncryptBase64(text, "salt", CipherMode.CBC), "salt");
+            Assert.Equal(text, back.TrimEnd('\0'));
+            Assert.Equal(0, back.Length * 2 % 16);
+            Assert.NotEqual(text, CRYPTO.AES_DecryptBase64(CRYPTO.AES_EncryptBase64(text, "salt", CipherMode.CBC), "other").TrimEnd('\0'));
+            Assert.Equal("", CRYPTO.AES_DecryptBase64("not base64!", "salt"));
+        }
+
+        [Fact]
+        public void AuthorityLinesSplitIntoTokens()
+        {
+            string nl = Environment.NewLine;
+            var lines = STRING.StringToStringList("A|1|a" + nl + "B||" + nl);
+            Assert.Equal(new[] { "A|1|a", "B||" }, lines);   // the last line's break gives no line
+            Assert.Equal("a", STRING.GetToken(lines[0], '|', 2));
+            Assert.Equal("", STRING.GetToken(lines[1], '|', 1));
+            Assert.Equal("", STRING.GetToken(null, '|', 0));
+        }
+
+        [Fact]
+        public void XmlDocumentKeepsItsRootNameThroughTheFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "milavik_test.xml");
+            var xml = new XML();
+            xml.OpenXMLFile(file);
+            var car = xml.CreateElement(xml.CreateRoot("Cars"), "Car", "plate=ABC-123");
+            xml.CreateSubElement(car, "Speed", "80");
+            xml.CloseXMLFile();
+
+            var back = new XML();
+            back.OpenXMLFile(file);
+            back.LoadXMLFile();
+            Assert.Equal("<Cars><Car plate=\"ABC-123\"><Speed>80</Speed></Car></Cars>", back.LoadXMLString(back.GetXMLAsString()).DocumentElement.OuterXml);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ListViewRowsUpdateByKeyAndColumnsKeepTheirNames()
+        {
+            var table = CSHARP.ConvertToDataTable(new List<Tuple<string, int>> { Tuple.Create("ABC", 80), Tuple.Create("XYZ", 60) });
+            var ds = new DataSet();
+            ds.Tables.Add(table);
+            var lv = new ListView { View = View.Details };
+            lv.Columns.Add("Item2", "km/h");   // a column of the table that the list already shows
+
+            CSHARP.FillListView(ds, lv, 0, false);
+            table.Rows[1]["Item2"] = 95;
+            CSHARP.FillListView(ds, lv, 0, true);
+            Assert.Equal(new[] { "Item2", "Item1" }, lv.Columns.Cast<ColumnHeader>().Select(c => c.Text));
+            Assert.Equal(new[] { "ABC 80", "XYZ 95" }, lv.Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[1].Text));
+        }
+
+        [Fact]
+        public void CheckPortTellsAListeningPortFromAClosedOne()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.True(NET.CheckPort("127.0.0.1", port));
+            listener.Stop();
+            Assert.False(NET.CheckPort("127.0.0.1", port, 500));
+        }
+
+        [Fact]
+        public void ImagesComeFromTheModulesResources()
+        {
+            UnmanagedResourceManager.LoadResource(Path.Combine(Path.GetDirectoryName(typeof(XML).Assembly.Location), "Skin.dll"));
+            using (var play = UnmanagedResourceManager.GetImage("play"))
+                Assert.Equal(new System.Drawing.Size(32, 8), play.Size);
+            Assert.Null(UnmanagedResourceManager.GetImage("NONE"));
+            UnmanagedResourceManager.FreeResource();
+            Assert.Null(UnmanagedResourceManager.GetImage("PLAY"));
+        }
+    }
+}
