@@ -18,6 +18,7 @@ namespace MRPlayer2.Tests
             Assert.DoesNotContain("VMS_SETTING", sealedText);
 
             var back = account.DeserializeAuthority(sealedText);
+            Assert.Equal(2, back.Count);
             Assert.Equal("VMS_SETTING", back[0].AuthID);
             Assert.Equal("2", back[1].AuthType);
             Assert.Equal("WEB_FUNC_REPORT", back[1].AuthID);

@@ -17,13 +17,12 @@ namespace MRPlayer2.Tests
     public class MILAVIKTests
     {
         [Fact]
-        public void AesBase64GivesTheTextBackPaddedWithZerosToWholeBlocks()
+        public void AesBase64GivesTheTextBackWithoutItsZeroPadding()
         {
             string text = "VMS_SETTING|1|settings" + Environment.NewLine;
             string back = CRYPTO.AES_DecryptBase64(CRYPTO.AES_EncryptBase64(text, "salt", CipherMode.CBC), "salt");
-            Assert.Equal(text, back.TrimEnd('\0'));
-            Assert.Equal(0, back.Length * 2 % 16);
-            Assert.NotEqual(text, CRYPTO.AES_DecryptBase64(CRYPTO.AES_EncryptBase64(text, "salt", CipherMode.CBC), "other").TrimEnd('\0'));
+            Assert.Equal(text, back);
+            Assert.NotEqual(text, CRYPTO.AES_DecryptBase64(CRYPTO.AES_EncryptBase64(text, "salt", CipherMode.CBC), "other"));
             Assert.Equal("", CRYPTO.AES_DecryptBase64("not base64!", "salt"));
         }
 

@@ -153,7 +153,8 @@ namespace MILAVIK
                 byte[] cipherTextByte = Convert.FromBase64String(cipherText);
                 byte[] plainTextByte = AES_Decrypt(cipherTextByte, key, AES_Mode);
 
-                return Encoding.Unicode.GetString(plainTextByte);
+                // The zero padding is not part of the text
+                return Encoding.Unicode.GetString(plainTextByte).TrimEnd('\0');
             }
             catch (Exception e)
             {

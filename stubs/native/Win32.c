@@ -178,6 +178,7 @@ intptr_t SetWindowPos(intptr_t hWnd, intptr_t hWndInsertAfter, int X, int Y, int
 	return 1;
 }
 
+/*
  * kernel32/user32 for 001 MILAVIK (mapped by MILAVIK.dll.config). ConsoleManager's debug console is a
  * window of Windows: here the process keeps its terminal, so the console calls are plain (no console
  * window, hence no system menu; the standard handles are a table the calls read and write).
