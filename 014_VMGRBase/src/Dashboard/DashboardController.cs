@@ -242,9 +242,7 @@ namespace VMGRBase.Dashboard
         {
             if (cefBrowser != null)
             {
-                // The three values are inserted without quotes, so the page receives them as
-                // JavaScript expressions, not strings.
-                cefBrowser.SendToJS($"SetCarData({modal},{utc},{timezone})");
+                cefBrowser.SendToJS($"SetCarData('{modal}',{utc},{timezone})");
             }
         }
         public void SetGPSData(double head, double lat, double lon, double alt, double speed)

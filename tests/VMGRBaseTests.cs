@@ -1,0 +1,86 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Plugin.ControlCenter;
+using Plugin.SDK.HS_Components.Browser;
+using VMGRBase.Controller;
+using VMGRBase.Dashboard;
+using Xunit;
+
+namespace MRPlayer2.Tests
+{
+    // L6: 014's dashboard and configuration controllers, as a dashboard window holds them, on the hub
+    [Collection("_PIPE_CMD_CENTER_")]
+    public class VMGRBaseTests
+    {
+        [Fact]
+        public void DashboardScriptsCarryTheValuesAndThePageDefinesThem()
+        {
+            var browser = new MRBrowser("");
+            var panel = new Panel();
+            browser.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library", "D_RCDATA", "index.html"), panel);
+            panel.CreateControl();
+            Application.DoEvents();
+            var dashboard = new DashboardController(browser);
+            var console = Console.Out;
+            var culture = Thread.CurrentThread.CurrentCulture;
+            var scripts = new StringWriter();
+            try
+            {
+                // a comma-decimal culture must not split the numbers
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Console.SetOut(scripts);
+                dashboard.InitialDashboard();
+                dashboard.SetUnitKPH();
+                dashboard.SetUnitMPH();
+                dashboard.SetLanguage("en");
+                dashboard.SetCarData("MR430", "1704168000", 8);
+                dashboard.SetGPSData(87.5, 25.033, 121.5654, 12, 48.3);
+                dashboard.SetTriggerData(0, true);
+                dashboard.DrawDashboard();
+                dashboard.DisposeDashboard();
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Thread.CurrentThread.CurrentCulture = culture;
+                dashboard.Dispose();
+            }
+            string[] calls = scripts.ToString().Split('\n').Where(l => l.StartsWith("[ChromiumWebBrowser] ")).Select(l => l.Substring(21).Trim()).ToArray();
+            Assert.Equal(9, calls.Length);
+            Assert.Contains("SetCarData('MR430',1704168000,8)", calls);
+            Assert.Contains("SetGPSData(87.5,25.033,121.5654,12,48.3)", calls);
+
+            // the page defines each function the controller calls
+            Assert.NotNull(browser.chromeBrowser.PageText);
+            foreach (string call in calls)
+                Assert.Contains("function " + call.Substring(0, call.IndexOf('(') + 1), browser.chromeBrowser.PageText);
+        }
+
+        [Fact]
+        public void ConfigReloadReachesTheDashboardThroughTheHub()
+        {
+            var hub = new PluginForm();
+            var reloaded = new ManualResetEventSlim();
+            var started = new ManualResetEventSlim();
+            var dashboard = new DashboardController(null) { onCfgRelaod = () => { reloaded.Set(); return null; } };
+            var config = new MRP2ConfigController(null) { onStart = () => { started.Set(); return null; } };
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => hub.Clients.OrderBy(c => c).SequenceEqual(new[] { "@Dashboard", "@MRP2Config" }), 5000));
+                config.SendCommandToCenter("CMD_CFGRELOAD");
+                Assert.True(reloaded.Wait(5000));
+                Assert.False(started.IsSet);
+            }
+            finally
+            {
+                dashboard.Dispose();
+                config.Dispose();
+                hub.Dispose();
+            }
+        }
+    }
+}
