@@ -1,11 +1,14 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using MRPlayerLib2.ShareMemoryManager;
 using MRPlayerLib2.VideoWall;
+using Plugin.SDK.HS_IPC.Pipe;
 using Xunit;
 
 namespace MRPlayer2.Tests
@@ -75,6 +78,7 @@ namespace MRPlayer2.Tests
                 Assert.Equal(6, header.RealTimeHeader.focusChannel);
 
                 wall.UpdateUI(VideoWall.VideoWallStyle.Style_4_Screen);
+                Assert.Equal("CH7", wall.videoClientDict[6].videoLabel.Text);
                 Assert.Equal(3, wall.getTotalPage());
                 Assert.Equal(1, wall.getCurrectPage());
                 header.Close(ShareMemoryManager.ShareMemoryName.RealTime);
@@ -82,6 +86,48 @@ namespace MRPlayer2.Tests
             finally
             {
                 main.Close();
+            }
+        }
+
+        // P5: a clip started through the hub from its start shows in its channel's tile, in the source's colours
+        [Fact]
+        public void WallDrawsThePlayingFrames()
+        {
+            string folder = RecordingMaker.TempDir("mrp2_wall_"), file = Path.Combine(folder, RecordingMaker.Name(1704167998, 2));
+            RecordingMaker.WriteAvi(file, 1704167998);
+            var main = new MRPlayerForm();
+            var player = new PipeClient { PIPE_NAME = "@Player" };
+            try
+            {
+                main.Show();
+                Pump(() => main.Plugins.ControlCenter != null, "the hub");
+                player.Start(".", "_PIPE_CMD_CENTER_", 1000, (status, message) =>
+                {
+                    if (status == PipeClient.PIPE_STATUS.PIPE_CONNECT)
+                        player.SendMessage("{\"cmd\":\"CMD_START\",\"type\":\"avi\",\"file\":\"" + file + "\",\"startTime\":0,\"endTime\":0}");
+                });
+                var wall = main.Controls.OfType<VideoWall>().Single();
+                Panel tile = wall.videoClientDict[1].videoPanel;
+                Pump(() => tile.BackgroundImage != null, "the picture");
+                using (var shown = new Bitmap(tile.Width, tile.Height))
+                {
+                    tile.DrawToBitmap(shown, tile.ClientRectangle);
+                    // testsrc's bars: blue at x 140, red at x 250 of 320 (as the snapshot test reads them)
+                    Color blue = shown.GetPixel(140 * tile.Width / 320, 60 * tile.Height / 240), red = shown.GetPixel(250 * tile.Width / 320, 40 * tile.Height / 240);
+                    Assert.True(blue.B > 200 && blue.R < 60 && red.R > 200 && red.B < 60, blue + " " + red);
+                }
+
+                // one screen, then the wheel turned down as the platform delivers it, to the tile: it passes up to the wall
+                wall.UpdateUI(VideoWall.VideoWallStyle.Style_1_Screen);
+                wall.SelectPage(1);
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { Message.Create(tile.Handle, 0x20A, (IntPtr)(-120 << 16), IntPtr.Zero) });
+                Assert.Equal(2, wall.getCurrectPage());
+            }
+            finally
+            {
+                player.Stop();
+                main.Close();
+                Directory.Delete(folder, true);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
 
@@ -39,6 +40,13 @@ namespace MRPlayerLib2.VideoWall
             this.SizeChanged += new EventHandler(VideoClient_SizeChanged);
             this.Controls.Add(videoPanel);
             this.Controls.Add(videoLabel);
+
+            // Mono's Label draws whole lines only (its StringFormat has LineLimit), and a 9 pt line
+            // is taller than the 14 px caption, which Windows draws clipped: unclipped here, the
+            // title shows as there (.NET's Label has no such field).
+            FieldInfo format = typeof(Label).GetField("string_format", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (format != null)
+                ((StringFormat)format.GetValue(videoLabel)).FormatFlags = StringFormatFlags.NoClip;
         }
 
         #region 視窗大小改變
