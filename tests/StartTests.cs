@@ -130,5 +130,46 @@ namespace MRPlayer2.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        // P15: the plugins start in the settings' LanguageCode, in English for a code without a language file
+        [Fact]
+        public void PluginsStartInTheSettingsLanguage()
+        {
+            string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MRPlayer2.json"), shipped = File.ReadAllText(settings);
+            try
+            {
+                Assert.Equal("播放清單|僅顯示保護檔案|重力感測器", StartAndReadTexts(settings, shipped.Replace("\"en\"", "\"zh-TW\"")));
+                Assert.Equal("Play list|Protected file only|G-Sensor", StartAndReadTexts(settings, shipped.Replace("\"en\"", "\"xx-XX\"")));
+            }
+            finally
+            {
+                File.WriteAllText(settings, shipped);
+            }
+        }
+
+        // a start with these settings (the plugins' static constructors, run at a process's first start, run
+        // again): the play list's title and "Protected file only" box, the G-Sensor window's title
+        static string StartAndReadTexts(string settings, string json)
+        {
+            File.WriteAllText(settings, json);
+            var main = new MRPlayerForm();
+            try
+            {
+                foreach (string name in new[] { "Plugin.PlayList", "Plugin.MRP2FGSensor" })
+                    Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(settings), "plugins", name, name + ".dll")).GetType(name + ".PluginForm").TypeInitializer.Invoke(null, null);
+                main.Show();
+                Pump(() => main.Plugins.Plugins.Count == 4, "plugins");
+                Func<string, Form> form = name => Application.OpenForms.Cast<Form>().Single(f => f.GetType().FullName == name);
+                Form list = form("Plugin.PlayList.PluginForm");
+                string texts = list.Text + "|" + list.Controls.Find("cbxProtectedOnly", true).Single().Text + "|" + form("Plugin.MRP2FGSensor.PluginForm").Text;
+                main.Close();
+                Pump(() => main.Plugins.Plugins.Count == 0, "unload");
+                return texts;
+            }
+            finally
+            {
+                main.Close();
+            }
+        }
     }
 }

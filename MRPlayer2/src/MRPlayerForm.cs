@@ -61,6 +61,7 @@ namespace MRPlayer2
             videoWall.Open(VideoWall.VideoNum.Video_12, VideoWall.VideoWallStyle.Style_12_Screen);
             videoWall.Event_SelectVideoClient += tag => smm.RealTimeHeader.focusChannel = (int)tag;
             MRP2Configure cfg = JSON.JsonStringToObject<MRP2Configure>(smm.Config.json);
+            MelbeFen.GlobalSetting.Language = cfg.LanguageCode;    // the plugins, loaded once shown, start in it
             for (int ch = 0; ch < MaxChannel; ch++)
             {
                 videoWall.videoClientDict[ch].setTitle(cfg.Channel.Name[ch]);
