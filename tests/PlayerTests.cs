@@ -180,6 +180,43 @@ namespace MRPlayer2.Tests
             });
         }
 
+        // P3, P7: the timeline of a disk hour marks video and the disk's events; after a second start a drag
+        // (the control's mouse events) seeks back to the second it is released at
+        [Fact]
+        public void TimelineMarksTheDisksEventsAndADragSeeks()
+        {
+            WithPlayer(() =>
+            {
+                var timeline = (FlyController)form.Controls.Find("flyController", true).Single();
+                uint hour = Start / 3600 * 3600;
+                // the second under x: the bar starts 5 px in and is Width - 10 px for the hour
+                Func<int, uint> second = x => hour + (uint)((x - 5) / ((timeline.Width - 10) / 3600.0));
+                uint early = second(100), late = second(300);
+                RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(early, 1)), early);
+                RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(late, 1)), late);
+                string db = RecordingMaker.WriteEventList(new object[] { 1, "PANIC", early, early + 1 });
+                try { Click("Open DVR disk", null); } finally { File.Delete(db); }
+
+                Play("hdd", "", hour, early, hour + 3600, 0);
+                Play("hdd", "", hour, early, hour + 3600, 0);
+                var header = Global.smm.RealTimeHeader;
+                Pump(() => header.timestamp >= late, "the later recording");
+
+                var status = new List<FlyController.VideoStatus>();
+                timeline.Event_FlyControllerDown += (sec, timestamp, s) => status.Add(s);
+                timeline.Event_FlyControllerMove += (sec, timestamp, s) => status.Add(s);
+                timeline.Event_FlyControllerUp += (sec, timestamp, s) => status.Add(s);
+                Action<string, int> raise = (name, x) => typeof(Control).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(timeline, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, 28, 0) });
+                raise("OnMouseDown", 300);
+                raise("OnMouseMove", 200);
+                raise("OnMouseMove", 100);
+                raise("OnMouseUp", 100);
+                Assert.Equal("Video None Event Event", string.Join(" ", status));
+                Pump(() => header.timestamp >= early && header.timestamp <= early + 2, "the seek to " + early);
+            });
+        }
+
         // P8: the focus channel's frame as <ExportPath>\Snapshot\<CARID>\CH2_<local time>.jpg, in its colours
         [Fact]
         public void SnapshotWritesTheFocusChannelAsJpg()

@@ -3,8 +3,8 @@
  * MRFS_DISK (searched with its sub-folders), holding per-channel recordings in MRAVI's format named
  * "[DATE(y-m-d)TIME(h-m-s)]CHnn.avi" (UTC, nn from 01). A recording starts at the UTC/msUTC of its
  * first text line (else at the time in its name) and its frames follow at its frame rate. The hour list,
- * the per-channel play (start at a UTC, next frame across the channel's files, I-frame flag, UTC and
- * ms, FPS) and the text by UTC come from those files. Initial fails when the folder is missing, as the
+ * the seconds of an hour that hold video, the per-channel play (start at a UTC, next frame across the
+ * channel's files, I-frame flag, UTC and ms, FPS) and the text by UTC come from those files. Initial fails when the folder is missing, as the
  * DLL does with no disk. Only the entry points the C# callers reach are exported. */
 #include "riffavi.h"
 #include <dirent.h>
@@ -33,7 +33,7 @@ typedef struct {
 	disk_file *f;
 	int nf, cap;
 	play_ch p[MAX_CH];
-	char *hours, *all;
+	char *hours, *all, *secs;
 } mrfs;
 
 static void add_file(mrfs *m, const char *path, const char *name)
@@ -148,6 +148,7 @@ int MR_FS_Destroy(mrfs **h)
 	free(m->f);
 	free(m->hours);
 	free(m->all);
+	free(m->secs);
 	free(m);
 	*h = NULL;
 	return 0;
@@ -322,6 +323,24 @@ char *MR_FS_GetHourList(mrfs **h)
 	}
 	free(hours);
 	return m->hours;
+}
+
+/* one character a second for the hour from utc: '1' where a recording of any channel has the
+ * second, else '0' */
+char *MR_FS_GetSecList(mrfs **h, uint32_t utc)
+{
+	mrfs *m = *h;
+	long long t = (long long)utc * 1000000;
+	int i, s;
+	free(m->secs);
+	m->secs = malloc(3601);
+	memset(m->secs, '0', 3600);
+	m->secs[3600] = 0;
+	for (i = 0; i < m->nf; i++)
+		for (s = 0; s < 3600; s++)
+			if (m->f[i].start < t + (s + 1) * 1000000LL && m->f[i].end > t + s * 1000000LL)
+				m->secs[s] = '1';
+	return m->secs;
 }
 
 static void load_text(disk_file *f)

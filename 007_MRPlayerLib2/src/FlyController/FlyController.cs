@@ -657,6 +657,11 @@ namespace MRPlayerLib2.FlyController
                     // otherwise.
                     Invoke(new Action(() =>
                     {
+                        // A redraw still queued when Close aborted the thread is dropped.
+                        if (drawThread == null)
+                        {
+                            return;
+                        }
                         drawSDL.DrawClear(backgroupColor.r, backgroupColor.g, backgroupColor.b, backgroupColor.a);
                         Draw();
                     }));

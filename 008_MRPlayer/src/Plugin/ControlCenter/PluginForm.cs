@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using MRPlayer;
 using MRPlayerLib2.FlyController;
+using Plugin.SDK.HS_FileSystem;
 using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
 using VMGRBase.Common;
@@ -276,9 +277,48 @@ namespace Plugin.ControlCenter
             int textMedia = this.media;
             Task.Run(() => this.LoadText(textMedia, time));
 
+            // Close drops the timeline's subscribers, so they are added after each Open: releasing
+            // the knob seeks like CMD_SEARCH; the time drawn follows setSec only while
+            // Event_CurrentSecond has a subscriber.
             this.flyController.Close();
             this.flyController.Open(time.startTime, time.endTime);
+            this.flyController.Event_FlyControllerDown += (sec, timestamp, status) => this.dragging = true;
+            this.flyController.Event_FlyControllerUp += (sec, timestamp, status) =>
+            {
+                this.dragging = false;
+                this.Dispatch(Command("CMD_SEARCH", "timestamp", timestamp));
+            };
+            this.flyController.Event_CurrentSecond += (sec, timestamp, status) => { };
+            this.flyController.setEventStatus(this.SecondStatus(time));
             this.timerTime.Start();
+        }
+
+        /// <summary>
+        /// The timeline's status of each second of the span: an AVI or SD recording has video in
+        /// all of it; the disk has video where its second list says so and an event where an event
+        /// of its list (eventlist.db3, shared by Open DVR disk) covers the second.
+        /// </summary>
+        byte[] SecondStatus(SourceInfo time)
+        {
+            var status = Enumerable.Repeat((byte)FlyController.VideoStatus.Video, (int)(time.endTime - time.startTime)).ToArray();
+            if (this.media != Media.HDD.Ordinal)
+                return status;
+
+            var mrfs = new MRFS();
+            mrfs.MRFS_Initial();
+            string secList = mrfs.MRFS_GetSecList(time.startTime) ?? "";
+            mrfs.MRFS_Destroy();
+            for (int i = 0; i < status.Length; i++)
+            {
+                if (i >= secList.Length || secList[i] == '0')
+                    status[i] = (byte)FlyController.VideoStatus.None;
+            }
+            foreach (var e in new ShareMemoryHDD().ReadList().eventList)
+            {
+                for (long t = Math.Max(Convert.ToInt64(e["start_utc"]), time.startTime); t <= Math.Min(Convert.ToInt64(e["end_utc"]), time.endTime - 1); t++)
+                    status[t - time.startTime] = (byte)FlyController.VideoStatus.Event;
+            }
+            return status;
         }
 
         /// <summary>
@@ -409,6 +449,15 @@ namespace Plugin.ControlCenter
             {
                 this.Stop();
                 this.pipeServer.Stop();
+                // What the panel opened goes before its windows: the timeline's drawing thread, then
+                // SDL (its threads must end before exit). A DrawSDL's Dispose quits SDL, which closes
+                // every SDL window: the timeline's and each snapshot's on its hidden panel.
+                this.flyController.Close();
+                var snapshotSDL = AVIManager.snapshotSDL ?? HDDManager.snapshotSDL;
+                if (snapshotSDL != null)
+                    snapshotSDL.Dispose();
+                AVIManager.snapshotSDL = null;
+                HDDManager.snapshotSDL = null;
             }
             base.Dispose(disposing);
         }
@@ -454,12 +503,6 @@ namespace Plugin.ControlCenter
             this.flyController.Dock = DockStyle.Bottom;
             this.flyController.Height = 60;
             this.flyController.Name = "flyController";
-            this.flyController.Event_FlyControllerDown += (sec, timestamp, status) => this.dragging = true;
-            this.flyController.Event_FlyControllerUp += (sec, timestamp, status) =>
-            {
-                this.dragging = false;
-                this.Dispatch(Command("CMD_SEARCH", "timestamp", timestamp));
-            };
             // 
             // timerTime
             // 
