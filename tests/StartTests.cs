@@ -89,7 +89,8 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P5: a clip started through the hub from its start shows in its channel's tile, in the source's colours
+        // P5: a clip started through the hub from its start shows in its channel's tile, in the source's colours; the next recording's
+        // channels replace it
         [Fact]
         public void WallDrawsThePlayingFrames()
         {
@@ -117,11 +118,24 @@ namespace MRPlayer2.Tests
                     Assert.True(blue.B > 200 && blue.R < 60 && red.R > 200 && red.B < 60, blue + " " + red);
                 }
 
-                // one screen, then the wheel turned down as the platform delivers it, to the tile: it passes up to the wall
+                // one screen, the focus left on the control panel (as its folder dialog leaves it), a click on the tile, then the
+                // wheel turned down where Mono's X11 driver delivers it: to the focused control
                 wall.UpdateUI(VideoWall.VideoWallStyle.Style_1_Screen);
-                wall.SelectPage(1);
-                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { Message.Create(tile.Handle, 0x20A, (IntPtr)(-120 << 16), IntPtr.Zero) });
+                Form panel = Application.OpenForms.Cast<Form>().First(f => f.Tag == (object)main.Plugins.ControlCenter);
+                panel.Controls.Find("pnlButtons", true)[0].Controls[0].Focus();
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { EventArgs.Empty });
+                Func<Control, Control> focused = null;
+                focused = c => c.Focused ? c : c.Controls.Cast<Control>().Select(focused).FirstOrDefault(f => f != null);
+                Control target = Application.OpenForms.Cast<Form>().Select(focused).First(f => f != null);
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { Message.Create(target.Handle, 0x20A, (IntPtr)(-120 << 16), IntPtr.Zero) });
                 Assert.Equal(2, wall.getCurrectPage());
+
+                // a recording without CH02: its tile goes back to the blank panel while CH03's shows the new picture
+                wall.UpdateUI(VideoWall.VideoWallStyle.Style_12_Screen);
+                string other = Path.Combine(folder, RecordingMaker.Name(1704171598, 3));
+                RecordingMaker.WriteAvi(other, 1704171598);
+                player.SendMessage("{\"cmd\":\"CMD_START\",\"type\":\"avi\",\"file\":\"" + other + "\",\"startTime\":0,\"endTime\":0}");
+                Pump(() => wall.videoClientDict[2].videoPanel.BackgroundImage != null && tile.BackgroundImage == null, "the other recording's picture alone");
             }
             finally
             {

@@ -81,7 +81,8 @@ namespace MRPlayer2
         /// SM_RealTime becomes its tile's picture: converted, as the snapshot does, to the B,G,R
         /// bytes of a 24-bit bitmap at the tile's size (a width of whole 4-byte rows; the stretch
         /// covers the rest). The decoders write RGB24 (AVI) or B,G,R,A (disk, SD card). A channel
-        /// the hardware path draws itself (decodeStatus ch + 100) leaves its videoSize 0.
+        /// the hardware path draws itself (decodeStatus ch + 100) leaves its videoSize 0. A shown
+        /// channel without a frame (absent from the playing recording) goes back to its blank panel.
         /// </summary>
         private void DrawFrames()
         {
@@ -101,6 +102,11 @@ namespace MRPlayer2
                 ShareMemoryManager.RealTimeDataStruct data = smm.RealTimeData[ch];
                 int w = panel.Width & ~3, h = panel.Height, width = data.width, height = data.height;
                 uint videoSize = data.videoSize;
+                if (show[ch] && videoSize == 0 && panel.BackgroundImage != null)
+                {
+                    panel.BackgroundImage.Dispose();
+                    panel.BackgroundImage = null;
+                }
                 if (!show[ch] || videoSize == 0 || w == 0 || h == 0)
                     continue;
 

@@ -122,6 +122,9 @@ namespace MRPlayerLib2.VideoWall
                 VideoClient videoClient = new VideoClient();
                 videoClient.Event_SelectVideoClient += new VideoClient.CallBack_SelectVideoClient(EventSelectVideoClient);
                 videoClient.Event_DoubleClick += new VideoClient.CallBack_DoubleClick(EventDoubleClick);
+                // Mono's X11 driver hands the wheel to the focused control, so a click on a tile gives the
+                // wall the focus and the wheel reaches VideoWall_MouseWheel.
+                videoClient.videoPanel.Click += (s, e) => this.Focus();
                 // Tags are 0..num-1 and serve as the dictionary key, so SelectChannel and the
                 // events use these same numbers.
                 videoClient.tag = i;
