@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -109,6 +111,36 @@ namespace PluginSDK.Example
                 + string.Join(", ", results.Distinct().Select(r => results.Count(x => x == r) + " x " + r)));
             ffmpeg.Dispose();
 
+            // the hardware decoder's calls (software-decoded by the stand-in)
+            ffmpeg = new MRFFmpeg();
+            var decoded = new MRFFmpeg.FrameStruct();
+            IntPtr raw = IntPtr.Zero;
+            Console.WriteLine("MRFFmpeg.OpenDecoderHW(320, 240, PIXEL_RGB24) = " + ffmpeg.MRFFmpeg_OpenDecoderHW(W, H, COLOR.PIXEL_RGB24));
+            n = ffmpeg.MRFFmpeg_DecodeFrameHW(frames[0], frames[0].Length, ref raw, ref w, ref h, true);
+            Console.WriteLine("MRFFmpeg.DecodeFrameHW(frame 0, raw out) = " + n + ", " + w + "x" + h);
+            MRFFmpeg.MRFFmpeg_FreeBuffer(ref raw);
+            decoded.Init();
+            n = ffmpeg.MRFFmpeg_DecodeFrameHW(frames[1], frames[1].Length, ref decoded, true);
+            Console.WriteLine("MRFFmpeg.DecodeFrameHW(frame 1, FrameStruct) = " + n + ", " + decoded.length + " bytes " + decoded.width + "x" + decoded.height + " " + decoded.type);
+            decoded.Release();
+            ffmpeg.Dispose();
+            ffmpeg = new MRFFmpeg();
+            string snapshot = Path.Combine(Path.GetTempPath(), "mrp2_snapshot.jpg");
+            var format = COLOR.PIXEL_ERROR;
+            bool saved = false;
+            Console.WriteLine("MRFFmpeg.OpenDecoderHW(320, 240, PIXEL_ARGB888, CODEC_H264) = " + ffmpeg.MRFFmpeg_OpenDecoderHW(W, H, COLOR.PIXEL_ARGB888, MRFFmpeg.AV_CODEC_FMT.CODEC_H264));
+            n = ffmpeg.MRFFmpeg_DecodeFrameAndShowHW(frames[0], frames[0].Length, ref raw, ref w, ref h, ref format, true);
+            Console.WriteLine("MRFFmpeg.DecodeFrameAndShowHW(frame 0, out) = " + n + ", " + w + "x" + h + " " + format);
+            MRFFmpeg.MRFFmpeg_FreeBuffer(ref raw);
+            File.Delete(snapshot);
+            n = ffmpeg.MRFFmpeg_DecodeFrameAndShowHW(frames[1], frames[1].Length, snapshot, ref saved);
+            Console.WriteLine("MRFFmpeg.DecodeFrameAndShowHW(frame 1, " + snapshot + ") = " + n + ", isSuccess " + saved + ", " + Jpeg(snapshot));
+            File.Delete(snapshot);
+            n = ffmpeg.MRFFmpeg_DecodeFrameAndShowHW(frames[2], frames[2].Length, ref raw, ref w, ref h, ref format, true, snapshot, ref saved);
+            Console.WriteLine("MRFFmpeg.DecodeFrameAndShowHW(frame 2, out, snapshot) = " + n + ", " + w + "x" + h + " " + format + ", isSuccess " + saved + ", " + Jpeg(snapshot));
+            MRFFmpeg.MRFFmpeg_FreeBuffer(ref raw);
+            ffmpeg.Dispose();
+
             var sdk = new MRMediaSDK();
             Console.WriteLine("MRMediaSDK.Init(1 MB) = " + sdk.MRMediaSDK_Init(1 << 20));
             Console.WriteLine("MRMediaSDK.Open(false) = " + sdk.MRMediaSDK_Open(false));
@@ -123,6 +155,14 @@ namespace PluginSDK.Example
             Console.WriteLine("MRMediaSDK.DecodeFrame() = " + sdk.MRMediaSDK_DecodeFrame(ref picture, ref w, ref h, true));
             Console.WriteLine("MRMediaSDK.Close() = " + sdk.MRMediaSDK_Close());
             sdk.Dispose();
+        }
+
+        static string Jpeg(string path)
+        {
+            if (!File.Exists(path))
+                return "no file";
+            using (var image = Image.FromFile(path))
+                return "file " + image.Width + "x" + image.Height;
         }
 
         static void FFmpegRtsp(string url)

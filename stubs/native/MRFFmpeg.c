@@ -1,8 +1,9 @@
 /*
  * Stand-in for MRFFmpeg.dll, the maker's decoder and D3D renderer (wrapper: 013 HS_FFmpeg/MRFFmpeg.cs).
  * Decoding is handed to Debian's libavcodec (H.264, HEVC, G.711 A-law) and colour conversion to
- * libswscale. The "...ShowHW" renderer decodes and draws nothing (no D3D here); its snapshot writes
- * the last decoded picture as a JPEG. The encoder hands pictures to libavcodec's H.264 encoder
+ * libswscale. The hardware decoder ("...HW") decodes in software as its twins do; the "...ShowHW"
+ * renderer decodes and draws nothing (no D3D here); its snapshot writes the last decoded picture as
+ * a JPEG. The encoder hands pictures to libavcodec's H.264 encoder
  * (libx264) and gives Annex B frames back. The RTSP client opens the URL it is given with
  * libavformat (rtspsource.h) and decodes its video frames; SendRTSPCommand sends the command to the
  * server as an RTSP SET_PARAMETER request ("command: <n>", "value: <n>"). Only the entry points
@@ -146,6 +147,17 @@ int MR_FFmpeg_OpenDecoder2(MRFFmpeg **h, int outputColor, int avCodecFormat)
 	return open_decoder(*h, outputColor, avCodecFormat, 1);
 }
 
+/* no GPU here: the size is the stream's, the decoding is libavcodec's */
+int MR_FFmpeg_OpenDecoderHW(MRFFmpeg **h, int srcWidth, int srcHeigh, int outputColor)
+{
+	return open_decoder(*h, outputColor, CODEC_NONE, 0);
+}
+
+int MR_FFmpeg_OpenDecoderHW2(MRFFmpeg **h, int srcWidth, int srcHeigh, int outputColor, int avCodecFormat)
+{
+	return open_decoder(*h, outputColor, avCodecFormat, 1);
+}
+
 /* the renderer decodes and draws nothing; its pictures stay YUV420P, the decoder's own format */
 int MR_FFmpeg_OpenDecoderAndShowHW(MRFFmpeg **h, int srcWidth, int srcHeigh, void *hwnd)
 {
@@ -194,6 +206,17 @@ int MR_FFmpeg_DecodeFrame(MRFFmpeg **h, const uint8_t *data, int size, uint8_t *
 	*width = f.width;
 	*height = f.height;
 	return f.length;
+}
+
+int MR_FFmpeg_DecodeFrameHW2(MRFFmpeg **h, const uint8_t *data, int size, FrameStruct *output, int autoAllocMemory)
+{
+	return decode_into(*h, data, size, output, autoAllocMemory);
+}
+
+int MR_FFmpeg_DecodeFrameHW(MRFFmpeg **h, const uint8_t *data, int size, uint8_t **output, int *width, int *height,
+		int autoAllocMemory)
+{
+	return MR_FFmpeg_DecodeFrame(h, data, size, output, width, height, autoAllocMemory);
 }
 
 int MR_FFmpeg_SetOutputColor(MRFFmpeg **h, int outputColor)
@@ -277,6 +300,32 @@ int MR_FFmpeg_DecodeFrameAndShowSnapshotHW(MRFFmpeg **h, const uint16_t *snapsho
 	av_packet_free(&pkt);
 	av_frame_free(&j);
 	avcodec_free_context(&enc);
+	return ret;
+}
+
+/* as DecodeFrame, the picture's colour given back too */
+int MR_FFmpeg_DecodeFrameAndShowHW4(MRFFmpeg **h, const uint8_t *data, int size, uint8_t **output, int *width,
+		int *height, int *format, int autoAllocMemory)
+{
+	int ret = MR_FFmpeg_DecodeFrame(h, data, size, output, width, height, autoAllocMemory);
+	*format = *h ? (*h)->color : PIXEL_ERROR;
+	return ret;
+}
+
+/* decodes, then writes the picture as DecodeFrameAndShowSnapshotHW does */
+int MR_FFmpeg_DecodeFrameAndShowHW3(MRFFmpeg **h, const uint8_t *data, int size, const uint16_t *snapshotPath,
+		int *isSuccess)
+{
+	int ret = MR_FFmpeg_DecodeFrameAndShowHW2(h, data, size);
+	*isSuccess = ret >= 0 && snapshotPath && MR_FFmpeg_DecodeFrameAndShowSnapshotHW(h, snapshotPath) == 0;
+	return ret;
+}
+
+int MR_FFmpeg_DecodeFrameAndShowHW(MRFFmpeg **h, const uint8_t *data, int size, uint8_t **output, int *width,
+		int *height, int *format, int autoAllocMemory, const uint16_t *snapshotPath, int *isSuccess)
+{
+	int ret = MR_FFmpeg_DecodeFrameAndShowHW4(h, data, size, output, width, height, format, autoAllocMemory);
+	*isSuccess = ret >= 0 && snapshotPath && MR_FFmpeg_DecodeFrameAndShowSnapshotHW(h, snapshotPath) == 0;
 	return ret;
 }
 
