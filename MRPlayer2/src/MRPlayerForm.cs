@@ -103,10 +103,7 @@ namespace MRPlayer2
                 int w = panel.Width & ~3, h = panel.Height, width = data.width, height = data.height;
                 uint videoSize = data.videoSize;
                 if (show[ch] && videoSize == 0 && panel.BackgroundImage != null)
-                {
-                    panel.BackgroundImage.Dispose();
-                    panel.BackgroundImage = null;
-                }
+                    ShowPicture(panel, null);
                 if (!show[ch] || videoSize == 0 || w == 0 || h == 0)
                     continue;
 
@@ -126,11 +123,17 @@ namespace MRPlayer2
                 frame.UnlockBits(bits);
                 MRFFmpeg.MRFFmpeg_FreeBuffer(ref bgr);
 
-                Image old = panel.BackgroundImage;
-                panel.BackgroundImage = frame;
-                if (old != null)
-                    old.Dispose();
+                ShowPicture(panel, frame);
             }
+        }
+
+        /// <summary>The tile shows the picture (none: its blank panel); the one it replaces is freed.</summary>
+        private static void ShowPicture(Panel panel, Image picture)
+        {
+            Image old = panel.BackgroundImage;
+            panel.BackgroundImage = picture;
+            if (old != null)
+                old.Dispose();
         }
 
         /// <summary>The tiles' video panels, in channel order, for the player to draw into.</summary>
