@@ -98,6 +98,7 @@ namespace MRPlayer2.Tests
             RecordingMaker.WriteAvi(file, 1704167998);
             var main = new MRPlayerForm();
             var player = new PipeClient { PIPE_NAME = "@Player" };
+            Func<string, string> start = avi => "{\"cmd\":\"CMD_START\",\"type\":\"avi\",\"file\":\"" + avi + "\",\"startTime\":0,\"endTime\":0}";
             try
             {
                 main.Show();
@@ -105,7 +106,7 @@ namespace MRPlayer2.Tests
                 player.Start(".", "_PIPE_CMD_CENTER_", 1000, (status, message) =>
                 {
                     if (status == PipeClient.PIPE_STATUS.PIPE_CONNECT)
-                        player.SendMessage("{\"cmd\":\"CMD_START\",\"type\":\"avi\",\"file\":\"" + file + "\",\"startTime\":0,\"endTime\":0}");
+                        player.SendMessage(start(file));
                 });
                 var wall = main.Controls.OfType<VideoWall>().Single();
                 Panel tile = wall.videoClientDict[1].videoPanel;
@@ -134,7 +135,7 @@ namespace MRPlayer2.Tests
                 wall.UpdateUI(VideoWall.VideoWallStyle.Style_12_Screen);
                 string other = Path.Combine(folder, RecordingMaker.Name(1704171598, 3));
                 RecordingMaker.WriteAvi(other, 1704171598);
-                player.SendMessage("{\"cmd\":\"CMD_START\",\"type\":\"avi\",\"file\":\"" + other + "\",\"startTime\":0,\"endTime\":0}");
+                player.SendMessage(start(other));
                 Pump(() => wall.videoClientDict[2].videoPanel.BackgroundImage != null && tile.BackgroundImage == null, "the other recording's picture alone");
             }
             finally
