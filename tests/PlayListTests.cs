@@ -4,16 +4,21 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using BrightIdeasSoftware;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Plugin.SDK.HS_FileSystem;
 using Plugin.SDK.HS_IPC.Pipe;
 using Xunit;
 using PlayListForm = PlayList::Plugin.PlayList.PluginForm;
 using PlayListGlobal = PlayList::MRPlayer.Global;
 using ShareMemoryAVI = PlayList::MRPlayer.ShareMemoryAVI;
+using ShareMemorySDF = PlayList::MRPlayer.ShareMemorySDF;
+using SourceInfo = PlayList::MRPlayer.SourceInfo;
 
 namespace MRPlayer2.Tests
 {
@@ -191,6 +196,85 @@ namespace MRPlayer2.Tests
             finally
             {
                 File.Delete(partial);
+            }
+        }
+
+        // n frames of the clip through MRAVI's writer, frame k followed by the text lines lines(k)
+        static void WriteClip(string path, int n, Func<int, IEnumerable<string>> lines)
+        {
+            var avi = new MRAVI();
+            avi.MRAVI_Init();
+            avi.MRAVI_SetFourccWriter("H264");
+            avi.MRAVI_OpenWriter(path, 320, 240, RecordingMaker.Fps, false, true);
+            for (int k = 0; k < n; k++)
+            {
+                byte[] frame = RecordingMaker.Frames()[k];
+                avi.MRAVI_AddFrameWriter(frame, frame.Length, RecordingMaker.IsKey(frame));
+                foreach (string line in lines(k))
+                    avi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(line));
+            }
+            avi.MRAVI_CloseWriter();
+            avi.MRAVI_Destroy();
+        }
+
+        [Fact]
+        public void AviTextAndPlayTimeReadTheChannelsTaggedInTheFileNames()
+        {
+            const uint start = 1704167998;
+            // "ch" in the folder's name; channel 9 is past the eight read; channel 2 is 1 s long, 1 s later
+            string dir = RecordingMaker.TempDir("archive_");
+            string ch1 = Path.Combine(dir, RecordingMaker.Name(start, 1)), ch2 = Path.Combine(dir, RecordingMaker.Name(start + 1, 2)), ch9 = Path.Combine(dir, RecordingMaker.Name(start, 9));
+            RecordingMaker.WriteAvi(ch1, start);
+            RecordingMaker.WriteAvi(ch9, start);
+            WriteClip(ch2, RecordingMaker.Fps, k => k == 0 ? new[] { RecordingMaker.Text(start + 1, 0) } : new string[0]);
+            try
+            {
+                var avi = new ShareMemoryAVI();
+                Assert.Equal(0, avi.BeginFileText(ch1 + "&&" + ch9));
+                while (avi.NextFileText())
+                    avi.WriteText();
+                avi.EndFileText();
+                Assert.Contains("\"utc_sec\":\"" + (start + 1) + "\"", avi.ReadText().First());
+
+                MethodInfo readPlayTime = typeof(ShareMemoryAVI).Assembly.GetType("MRPlayer.AVISource").GetMethod("ReadPlayTime");
+                var si = new SourceInfo { file = ch1 + "&&" + ch2 + "&&" + ch9 };
+                readPlayTime.Invoke(null, new object[] { si });
+                Assert.Equal(new[] { start, start + 3 }, new[] { si.startTime, si.endTime });
+                // no channel opens
+                si = new SourceInfo { file = Path.Combine(dir, "missing_CH01.avi") };
+                readPlayTime.Invoke(null, new object[] { si });
+                Assert.Equal(new[] { 0u, 0u }, new[] { si.startTime, si.endTime });
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void SdfTextOfSeveralChunksKeepsEveryLine()
+        {
+            const uint start = 1704260000;
+            // 70 lines: the reader hands them out 60 at a time; GZ comes twice in a line
+            string file = Path.Combine(RecordingMaker.TempDir("sdf_"), "[DATE(2024-01-03)TIME(05-33-20)].sdf");
+            WriteClip(file, 1, k => Enumerable.Range(0, 70).Select(i => "UTC=" + (start + i) + "|GX=1|GZ=2|GT=3|GZ=4"));
+            try
+            {
+                var sdf = new ShareMemorySDF();
+                sdf.BeginFileText(file);
+                while (sdf.NextFileText())
+                    sdf.WriteText();
+                sdf.WriteTextTable();
+                sdf.EndFileText();
+
+                List<string> text = sdf.ReadText();
+                Assert.Equal(70, text.Count);
+                Assert.Equal("{\"utc_sec\":\"" + (start + 65) + "\",\"g_sensor_x\":\"1\",\"g_sensor_z\":\"4\",\"g_sensor_t\":\"3\"}", text[65]);
+                Assert.Equal(65, PlayListGlobal.smm.AllText.tableData[start + 65][0]);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(file), true);
             }
         }
     }

@@ -93,13 +93,14 @@ namespace MRPlayer
             Array.Clear(channelState, 0, channelState.Length);
             foreach (string file in files)
             {
-                Match match = Regex.Match(file, @"CH[0-9]*", RegexOptions.IgnoreCase);
+                // The last "CH" with digits in the path is the channel tag, so a folder name with
+                // "ch" in it does not win.
+                Match match = Regex.Match(file, @"CH[0-9]+", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
                 if (match.Success)
                 {
-                    // "CH1" maps to index 0; a bare "CH" makes int.Parse throw, and an index at or
-                    // above MaxChannel throws IndexOutOfRange.
+                    // "CH1" maps to index 0; a number outside 1..MaxChannel is skipped.
                     int channel = int.Parse(match.Value.Substring(2)) - 1;
-                    if (channel >= 0)
+                    if (channel >= 0 && channel < avis.Length)
                     {
                         avis[channel].MRAVI_Close();
                         int ret = avis[channel].MRAVI_Read(file);
@@ -309,17 +310,15 @@ namespace MRPlayer
                 FrameData currFrame;
                 if (instance.GetNextFrame(i, out currFrame) >= 0)
                 {
-                    // Length is read from the first open channel, not channel i, so every
-                    // channel's end time is its start plus that one length.
-                    uint length = (uint)instance.avis[instance.FirstChannel].MRAVI_GetAviLengthTime();
+                    uint length = (uint)instance.avis[i].MRAVI_GetAviLengthTime();
                     start.Add( currFrame.timestamp );
                     end.Add( currFrame.timestamp + length );
                 }
             }
 
-            // Min and Max throw when no channel produced a frame.
-            si.startTime = start.Min();
-            si.endTime = end.Max();
+            // Both are 0 when no channel produced a frame.
+            si.startTime = start.Any() ? start.Min() : 0;
+            si.endTime = end.Any() ? end.Max() : 0;
 
             instance.Close();
             instance.Destroy();

@@ -292,7 +292,8 @@ namespace MRPlayer
             sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
 
             // tableData is taken from shared memory here, so WriteText fails unless BeginFileText
-            // has run first.
+            // has run first. Text is written from slot 0 on for each file.
+            Global.smm.AllText.count = 0;
             tableData = Global.smm.AllText.tableData;
 
             return 0;
@@ -337,7 +338,7 @@ namespace MRPlayer
                     {
                         if (keys.ContainsKey(split[0]))
                         {
-                            atom.Add(keys[split[0]], split[1]);
+                            atom[keys[split[0]]] = split[1];
                         }
                     }
                 }
@@ -377,9 +378,7 @@ namespace MRPlayer
                 return;
             }
 
-            // Writing restarts at slot 0, but the table is not cleared, so seconds left from an
-            // earlier call keep their old slot indexes unless overwritten.
-            Global.smm.AllText.count = 0;
+            // Each call appends after the slots of the earlier calls.
             foreach (var atom in jsonData)
             {
                 int last = Global.smm.AllText.count;
