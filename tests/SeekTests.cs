@@ -75,7 +75,7 @@ namespace MRPlayer2.Tests
         }
 
         [Fact]
-        public void GSensorWindowDrawsTheSamplesFollowsPlayAndSeeksOnAClick()
+        public void GSensorWindowDrawsTheSamplesFollowsPlaySeeksOnAClickAndStopsOnClose()
         {
             var player = new ShareMemoryManager();
             player.Open(ShareMemoryManager.ShareMemoryName.AllText, 100 << 20, 12);
@@ -115,6 +115,16 @@ namespace MRPlayer2.Tests
                 Assert.Contains("SetGValueData(2,'1700000002',1.2,0,0.5)", scripts);
                 Assert.Contains("SetDuation(2)", scripts);
                 Assert.Contains("UpdateText('12','-3','998')", scripts);
+
+                // closed while playing: the updates end with the window
+                Func<int> updates = () => System.Text.RegularExpressions.Regex.Matches(log.ToString(), "gsnsor update").Count;
+                int paused = updates();
+                hub.SendMessage(id, "{\"cmd\":\"CMD_START\"}");
+                Pump(() => updates() > paused + 1, "updates after the restart");
+                form.Close();
+                int closed = updates();
+                System.Threading.Thread.Sleep(1500);
+                Assert.Equal(closed, updates());
             });
         }
 

@@ -208,8 +208,9 @@ namespace Plugin.MRP2FGSensor
 		private void GSensorCef_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			// Swallows every exception, including when gctrl was never created, so closing is
-			// never blocked.
+			// never blocked. The worker is ended first, so it no longer reads the closed memory.
 			try {
+				MediaClose();
 				gctrl.Dispose();
 			} catch (Exception) {
 			}
