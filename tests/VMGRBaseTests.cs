@@ -6,13 +6,17 @@ using System.Threading;
 using System.Windows.Forms;
 using Plugin.ControlCenter;
 using Plugin.SDK.HS_Components.Browser;
+using Plugin.SDK.HS_IPC.Pipe;
 using VMGRBase.Controller;
 using VMGRBase.Dashboard;
+using VMGRBase.GSensor;
+using VMGRBase.Maps;
 using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L6: 014's dashboard and configuration controllers, as a dashboard window holds them, on the hub
+    // L6: 014's dashboard and configuration controllers, as a dashboard window holds them, on the hub;
+    // the map and G-Sensor controllers beside them
     [Collection("_PIPE_CMD_CENTER_")]
     public class VMGRBaseTests
     {
@@ -80,6 +84,45 @@ namespace MRPlayer2.Tests
                 dashboard.Dispose();
                 config.Dispose();
                 hub.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ControllersSendNothingOnceTheHubHasGone()
+        {
+            int registered = 0;
+            var hub = new PipeServer();
+            hub.Start("_PIPE_CMD_CENTER_", 3, (status, message) =>
+            {
+                if (status == PipeServer.PIPE_STATUS.PIPE_GET_MESSAGE && message.Contains("CMD_REGISTERED"))
+                    Interlocked.Increment(ref registered);
+            });
+            var console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            var maps = new MapsController(null);
+            var gsensor = new GSensorController(null);
+            var dashboard = new DashboardController(null);
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => registered == 3, 5000));
+                // each client reports the hub's end to its controller (PipeClient.Stop prints "Stop 3" after the callback)
+                hub.Stop();
+                Assert.True(SpinWait.SpinUntil(() => log.ToString().Split(new[] { "Stop 3" }, StringSplitOptions.None).Length == 4, 5000));
+                maps.SendCommandToCenter("CMD_SEARCH");
+                maps.SendCommandSearch(1700000001);
+                gsensor.SendCommandToCenter("CMD_SEARCH");
+                gsensor.SendCommandSearch(1700000001);
+                gsensor.SearchTime("1700000001");
+                dashboard.SendCommandToCenter("CMD_CFGRELOAD");
+            }
+            finally
+            {
+                Console.SetOut(console);
+                maps.Dispose();
+                gsensor.Dispose();
+                dashboard.Dispose();
+                hub.Stop();
             }
         }
     }

@@ -94,8 +94,8 @@ namespace VMGRBase.Dashboard
             switch (status)
             {
                 case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
-                    // After IDLE the client is dropped, so a later SendCommandToCenter would reach
-                    // a null pipeClient until InitPipeClient runs again.
+                    // After IDLE the client is dropped, so a later SendCommandToCenter sends nothing
+                    // until InitPipeClient runs again.
                     this.pipeClient = null;
                     break;
                 case PipeClient.PIPE_STATUS.PIPE_CONNECT:
@@ -174,7 +174,7 @@ namespace VMGRBase.Dashboard
             Dictionary<string, object> dict = new Dictionary<string, object>();
             dict.Add("cmd", COMMANDNAME);
             string jsonStr = JSON.ObjectToJsonString(dict);
-            this.pipeClient.SendMessage(jsonStr);
+            this.pipeClient?.SendMessage(jsonStr);
         }
         #endregion
 

@@ -94,7 +94,7 @@ namespace VMGRBase.GSensor
         /// Runs on the pipe client's callback. CONNECTED answers the hub with CMD_REGISTERED,
         /// listing the commands this plugin sends and the ones it accepts. CLIENT_MESSAGE
         /// dispatches a known "cmd" to its handler. SHUTDOWN drops the client, so any later send
-        /// through pipeClient fails until a new one is created.
+        /// through pipeClient sends nothing until a new one is created.
         /// </summary>
         void PipeClientCallBack(PipeClient.PIPE_STATUS status, string message)
         {
@@ -197,7 +197,7 @@ namespace VMGRBase.GSensor
             };
 
             string sendtext = JSON.ObjectToJsonString(objCmd);
-            pipeClient.SendMessage(sendtext);
+            pipeClient?.SendMessage(sendtext);
         }
 
         public void SendCommandSearch(uint timestamp)
@@ -208,7 +208,7 @@ namespace VMGRBase.GSensor
                 {"timestamp", timestamp }
             };
             string cmdText = JSON.ObjectToJsonString(dicArgs);
-            pipeClient.SendMessage(cmdText);
+            pipeClient?.SendMessage(cmdText);
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace VMGRBase.GSensor
                 {"timestamp", timestamp }
             };
             string cmdText = JSON.ObjectToJsonString(dicArgs);
-            pipeClient.SendMessage(cmdText);
+            pipeClient?.SendMessage(cmdText);
         }
     }
 }

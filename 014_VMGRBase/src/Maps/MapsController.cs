@@ -101,8 +101,8 @@ namespace VMGRBase.Maps
             {
                 case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
                     {
-                        // After the pipe closes the field stays null, so SendCommandToCenter
-                        // throws until a new client is created; Dispose skips Stop in that case.
+                        // After the pipe closes the field stays null, so the senders send
+                        // nothing until a new client is created; Dispose skips Stop in that case.
                         pipeClient = null;
                     }
                     break;
@@ -201,7 +201,7 @@ namespace VMGRBase.Maps
             Dictionary<string, object> cmd = new Dictionary<string, object>();
             cmd["cmd"] = COMMANDNAME;
             string jsonCMD = JSON.ObjectToJsonString(cmd);
-            pipeClient.SendMessage(jsonCMD);
+            pipeClient?.SendMessage(jsonCMD);
         }
 
         public void SendCommandSearch(uint timestamp)
@@ -212,7 +212,7 @@ namespace VMGRBase.Maps
                 {"timestamp", timestamp }
             };
             string cmdText = JSON.ObjectToJsonString(dicArgs);
-            pipeClient.SendMessage(cmdText);
+            pipeClient?.SendMessage(cmdText);
         }
 
         public void Dispose()
