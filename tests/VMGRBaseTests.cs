@@ -87,6 +87,79 @@ namespace MRPlayer2.Tests
             }
         }
 
+        // the page's browser, and the scripts the page is told while calls run under a comma-decimal culture
+        private static MRBrowser Page(string page)
+        {
+            var browser = new MRBrowser("");
+            var panel = new Panel();
+            browser.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library", page, "index.html"), panel);
+            panel.CreateControl();
+            Application.DoEvents();
+            return browser;
+        }
+
+        private static string[] ScriptsInGerman(Action calls)
+        {
+            var console = Console.Out;
+            var culture = Thread.CurrentThread.CurrentCulture;
+            var scripts = new StringWriter();
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Console.SetOut(scripts);
+                calls();
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            return scripts.ToString().Split('\n').Where(l => l.StartsWith("[ChromiumWebBrowser] ")).Select(l => l.Substring(21).Trim()).ToArray();
+        }
+
+        [Fact]
+        public void MapScriptsCarryJavaScriptBoolsAndNumbers()
+        {
+            var maps = new MapsController(Page("M_RCDATA"));
+            string[] calls;
+            try
+            {
+                calls = ScriptsInGerman(() =>
+                {
+                    maps.SetAutoZoom(true);
+                    maps.SetAutoCenter(false);
+                    maps.SetCarPosition(25.0335, 121.566, 12.5, 40, 90);
+                    maps.ShowPath(25.0335, 121.566);
+                });
+            }
+            finally
+            {
+                maps.Dispose();
+            }
+            Assert.Equal(new[] { "setAutoZoom(true)", "setAutoCenter(false)", "setCarPosition('','',25.0335,121.566,12.5,40,90)", "showPath('',25.0335,121.566)" }, calls);
+        }
+
+        [Fact]
+        public void GSensorScriptsCarryTheRecordsValuesInG()
+        {
+            var gsensor = new GSensorController(Page("G_RCDATA"));
+            gsensor.smmRT.RealTimeHeader.startTime = 1700000000;
+            string[] calls;
+            try
+            {
+                calls = ScriptsInGerman(() =>
+                {
+                    gsensor.SetGValueData(0, "{\"utc_sec\":\"1700000000\",\"g_sensor_x\":\"100\",\"g_sensor_y\":\"-250\",\"g_sensor_z\":\"980.5\"}");
+                    gsensor.SetGValueData(1, "{\"utc_sec\":\"1700000002\",\"g_sensor_x\":\"1200,1180\",\"g_sensor_y\":\"0,1\",\"g_sensor_z\":\"500.5,2\",\"g_sensor_t\":\"1\"}");
+                });
+            }
+            finally
+            {
+                gsensor.Dispose();
+            }
+            Assert.Equal(new[] { "SetGValueData(0,'1700000000',0.1,-0.25,0.9805)", "SetGValueData(2,'1700000002',1.2,0,0.5005)" }, calls);
+        }
+
         [Fact]
         public void ControllersSendNothingOnceTheHubHasGone()
         {

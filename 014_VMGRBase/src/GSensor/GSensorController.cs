@@ -6,6 +6,7 @@ using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -262,7 +263,7 @@ namespace VMGRBase.GSensor
             uint diff = itv - smmRT.RealTimeHeader.startTime;
 
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format("SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx) / 1000, double.Parse(gy) / 1000, double.Parse(gz) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / 1000, double.Parse(gy, CultureInfo.InvariantCulture) / 1000, double.Parse(gz, CultureInfo.InvariantCulture) / 1000));
         }
 
         public void SetGValueData10(int idx, dynamic dText)
@@ -281,7 +282,7 @@ namespace VMGRBase.GSensor
             // In this format each axis holds a comma-separated list, and only the first sample is
             // charted; "1200,1180,1210" on the x axis is sent as 1.2.
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format("SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0]) / 1000, double.Parse(gy.Split(',')[0]) / 1000, double.Parse(gz.Split(',')[0]) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / 1000));
         }
 
         public void SetAllGValueData(string allText)

@@ -4,6 +4,7 @@ using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -281,9 +282,7 @@ namespace VMGRBase.Maps
         {
             if (cefBrowser != null)
             {
-                // A bool formats as "True" or "False", which are not JavaScript literals, so the
-                // page must define those names for this call to work.
-                var script = string.Format("setAutoZoom({0})", isAuto);
+                var script = string.Format("setAutoZoom({0})", isAuto ? "true" : "false");
                 cefBrowser.SendToJS(script);
             }
         }
@@ -292,7 +291,7 @@ namespace VMGRBase.Maps
         {
             if (cefBrowser != null)
             {
-                var script = string.Format("setAutoCenter({0})", isAuto);
+                var script = string.Format("setAutoCenter({0})", isAuto ? "true" : "false");
                 cefBrowser.SendToJS(script);
             }
         }
@@ -310,10 +309,9 @@ namespace VMGRBase.Maps
         {
             if (cefBrowser != null)
             {
-                // string.Format uses the current culture, so under a culture with a comma decimal
-                // separator the numbers come out as "39,98" and shift the JavaScript argument
-                // list.
-                var script = string.Format("setCarPosition('{0}','{1}',{2},{3},{4},{5},{6})", RID,CARID,lat, lon, alt, speed, heading);
+                // InvariantCulture keeps '.' as decimal separator; a comma locale would otherwise
+                // split 39.98 into two arguments.
+                var script = string.Format(CultureInfo.InvariantCulture, "setCarPosition('{0}','{1}',{2},{3},{4},{5},{6})", RID,CARID,lat, lon, alt, speed, heading);
                 cefBrowser.SendToJS(script);
             }
         }
@@ -335,7 +333,7 @@ namespace VMGRBase.Maps
         {
             if (cefBrowser != null)
             {
-                var script = string.Format("showPath('{0}',{1},{2})",RID, lat, lon);
+                var script = string.Format(CultureInfo.InvariantCulture, "showPath('{0}',{1},{2})",RID, lat, lon);
                 cefBrowser.SendToJS(script);
             }
         }
