@@ -6,6 +6,7 @@ using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -94,7 +95,7 @@ namespace VMGRBase.GSensor
         /// Runs on the pipe client's callback. CONNECTED answers the hub with CMD_REGISTERED,
         /// listing the commands this plugin sends and the ones it accepts. CLIENT_MESSAGE
         /// dispatches a known "cmd" to its handler. SHUTDOWN drops the client, so any later send
-        /// through pipeClient fails until a new one is created.
+        /// through pipeClient sends nothing until a new one is created.
         /// </summary>
         void PipeClientCallBack(PipeClient.PIPE_STATUS status, string message)
         {
@@ -197,7 +198,7 @@ namespace VMGRBase.GSensor
             };
 
             string sendtext = JSON.ObjectToJsonString(objCmd);
-            pipeClient.SendMessage(sendtext);
+            pipeClient?.SendMessage(sendtext);
         }
 
         public void SendCommandSearch(uint timestamp)
@@ -208,7 +209,7 @@ namespace VMGRBase.GSensor
                 {"timestamp", timestamp }
             };
             string cmdText = JSON.ObjectToJsonString(dicArgs);
-            pipeClient.SendMessage(cmdText);
+            pipeClient?.SendMessage(cmdText);
         }
 
         /// <summary>
@@ -262,7 +263,7 @@ namespace VMGRBase.GSensor
             uint diff = itv - smmRT.RealTimeHeader.startTime;
 
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format("SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx) / 1000, double.Parse(gy) / 1000, double.Parse(gz) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / 1000, double.Parse(gy, CultureInfo.InvariantCulture) / 1000, double.Parse(gz, CultureInfo.InvariantCulture) / 1000));
         }
 
         public void SetGValueData10(int idx, dynamic dText)
@@ -281,7 +282,7 @@ namespace VMGRBase.GSensor
             // In this format each axis holds a comma-separated list, and only the first sample is
             // charted; "1200,1180,1210" on the x axis is sent as 1.2.
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format("SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0]) / 1000, double.Parse(gy.Split(',')[0]) / 1000, double.Parse(gz.Split(',')[0]) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / 1000));
         }
 
         public void SetAllGValueData(string allText)
@@ -359,7 +360,7 @@ namespace VMGRBase.GSensor
                 {"timestamp", timestamp }
             };
             string cmdText = JSON.ObjectToJsonString(dicArgs);
-            pipeClient.SendMessage(cmdText);
+            pipeClient?.SendMessage(cmdText);
         }
     }
 }
