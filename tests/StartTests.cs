@@ -52,7 +52,7 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P9: a click selects the focus channel, a double-click zooms to one screen and back, the wheel pages
+        // P9: a click selects the focus channel, a double-click zooms to one screen and back, the wheel pages (the first 8-view too)
         [Fact]
         public void VideoWallSelectsZoomsAndPages()
         {
@@ -81,6 +81,23 @@ namespace MRPlayer2.Tests
                 Assert.Equal("CH7", wall.videoClientDict[6].videoLabel.Text);
                 Assert.Equal(3, wall.getTotalPage());
                 Assert.Equal(1, wall.getCurrectPage());
+
+                // the first 8-view puts slots 8..11 on a second page: the wheel shows it, a click there keeps it, a
+                // tile zoomed and back shows its own page
+                wall.UpdateUI(VideoWall.VideoWallStyle.Style_8_Screen_1);
+                Assert.Equal(2, wall.getTotalPage());
+                raise(wall, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+                Assert.Equal(1, wall.getCurrectPage());
+                raise(wall.videoClientDict[9].videoPanel, "OnClick", EventArgs.Empty);
+                Assert.Equal(1, wall.getCurrectPage());
+                raise(wall.videoClientDict[3].videoPanel, "OnDoubleClick", EventArgs.Empty);
+                raise(wall.videoClientDict[3].videoPanel, "OnDoubleClick", EventArgs.Empty);
+                Assert.Equal(0, wall.getCurrectPage());
+
+                // a wall of four tiles in 4-view has one page: the wheel turned down stays on it
+                wall.Open(VideoWall.VideoNum.Video_4, VideoWall.VideoWallStyle.Style_4_Screen);
+                raise(wall, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+                Assert.Equal(0, wall.getCurrectPage());
                 header.Close(ShareMemoryManager.ShareMemoryName.RealTime);
             }
             finally

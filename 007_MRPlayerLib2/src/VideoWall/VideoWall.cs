@@ -465,16 +465,18 @@ namespace MRPlayerLib2.VideoWall
         public int getTotalPage()
         {
             // Counts tiles, because Open adds only VideoClients to Controls. With 12 tiles: single
-            // view gives 12 pages, 4-view gives 3, and every other style gives 12/8 = 1. A result
-            // of 0, as with 4 tiles, is raised to 1.
+            // view gives 12 pages, 4-view gives 3, the first 8-view 2, and every other style gives
+            // 12/8 = 1. A result of 0, as with 4 tiles, is raised to 1.
             switch (nowVideoWallStatus.videoWallStyle)
             {
                 case VideoWallStyle.Style_1_Screen:
                     return this.Controls.Count;
                 case VideoWallStyle.Style_4_Screen:
                     return (this.Controls.Count / 4);
-                case VideoWallStyle.Style_8_Screen_2:
                 case VideoWallStyle.Style_8_Screen_1:
+                    // Slots 8..11 sit on a second page.
+                    return (this.Controls.Count + 7) / 8;
+                case VideoWallStyle.Style_8_Screen_2:
                 case VideoWallStyle.Style_9_Screen:
                 case VideoWallStyle.Style_12_Screen:
                 default:
@@ -559,7 +561,8 @@ namespace MRPlayerLib2.VideoWall
                     break;
                 case VideoWallStyle.Style_8_Screen_1:
                     {
-                        Object obj = channelSequenceDict.FirstOrDefault(v => (Int32)v.Value == 0).Key;
+                        // Scrolling to slot 11 shows the whole second page.
+                        Object obj = channelSequenceDict.FirstOrDefault(v => (Int32)v.Value == (page == 0 ? 0 : 11)).Key;
                         this.ScrollControlIntoView(videoClientDict[obj]);
                     }
                     break;
@@ -714,8 +717,8 @@ namespace MRPlayerLib2.VideoWall
 
             selectTag = chTag;
 
-            // The page follows the selected tile's slot: in single view the page is the slot, and
-            // in 4-view a tile in slot 9 gives page 9/4 = 2.
+            // The page follows the selected tile's slot: in single view the page is the slot, in
+            // 4-view a tile in slot 9 gives page 9/4 = 2, and in the first 8-view 9/8 = 1.
             int tempSequence = (Int32)channelSequenceDict[chTag];
 
             switch (nowVideoWallStatus.videoWallStyle)
@@ -728,13 +731,13 @@ namespace MRPlayerLib2.VideoWall
                     }
                     break;
                 case VideoWallStyle.Style_4_Screen:
+                case VideoWallStyle.Style_8_Screen_1:
                     {
-                        int currectPage = tempSequence / 4;
+                        int currectPage = tempSequence / (nowVideoWallStatus.videoWallStyle == VideoWallStyle.Style_4_Screen ? 4 : 8);
                         this.SelectPage(currectPage);
                         nowVideoWallStatus.page = currectPage;
                     }
                     break;
-                case VideoWallStyle.Style_8_Screen_1:
                 case VideoWallStyle.Style_8_Screen_2:
                 case VideoWallStyle.Style_9_Screen:
                 case VideoWallStyle.Style_12_Screen:
@@ -763,10 +766,14 @@ namespace MRPlayerLib2.VideoWall
                         //restore
                         if (oldVideoWallStatus.videoWallStyle == VideoWallStyle.Style_4_Screen)
                         {
-                            // Going back to 4-view, the page is the slot's group of four; in other
-                            // grids the slot number is passed and SelectPage clamps it to the
-                            // single page.
+                            // Going back to 4-view, the page is the slot's group of four (of eight
+                            // in the first 8-view); in other grids the slot number is passed and
+                            // SelectPage clamps it to the single page.
                             chSequence = chSequence / 4;
+                        }
+                        else if (oldVideoWallStatus.videoWallStyle == VideoWallStyle.Style_8_Screen_1)
+                        {
+                            chSequence = chSequence / 8;
                         }
 
                         // Selection comes before the relayout, so UpdateUI reselects this tile
@@ -852,6 +859,8 @@ namespace MRPlayerLib2.VideoWall
                     }
                     break;
                 case VideoWallStyle.Style_4_Screen:
+                    // With only 4 tiles there is just one page, so the wheel does not page.
+                    if (this.Controls.Count == 8 || this.Controls.Count == 12)
                     {
                         // Only pages 0 and 1 are reachable by wheel in 4-view, using the same
                         // two-step scroll idea as SelectPage.
@@ -870,8 +879,11 @@ namespace MRPlayerLib2.VideoWall
                     }
                     break;
                 case VideoWallStyle.Style_8_Screen_2:
-                case VideoWallStyle.Style_8_Screen_1:
                     nowVideoWallStatus.page = 0;
+                    break;
+                case VideoWallStyle.Style_8_Screen_1:
+                    // Turned down, the wheel shows the second page where there is one.
+                    this.SelectPage(val > 0 ? 0 : 1);
                     break;
                 default:
                     break;
