@@ -45,7 +45,9 @@ namespace MRPlayer2.Tests
         {
             var player = new ShareMemoryManager();
             player.Open(ShareMemoryManager.ShareMemoryName.AllText, 1024 * 1024 * 100, 12);
+            Assert.True(player.AllText.text(5001, "{\"UTC\":1}") > 0);
             Assert.Equal(-1, player.AllText.text(5000, new string('x', 600)));
+            Assert.Equal("{\"UTC\":1}", player.AllText.text(5001));   // the next row is untouched
         }
     }
 }

@@ -42,8 +42,8 @@ namespace MRPlayerLib2.ShareMemoryManager
             // 四捨五入到Page Size（1024bytes）的整數倍
             // Page Size可以透過 SYSTEM_INFO sysInfo; GetSystemInfo(&sysInfo); 取得
 
-            public static int pControlCenter = 0;        // (MRPlayerForm)
-            public static int pColor = pControlCenter + 4; // 顏色空間 (0: YUV, 1: RGB)
+            public static int pControlCenter = 0;        // (MRPlayerForm) its GCHandle, 8 bytes for a 64-bit process
+            public static int pColor = pControlCenter + 8; // 顏色空間 (0: YUV, 1: RGB)
             public static int pDecodeStatus = pColor + 4; // ((DecoderInfoStruct*)(m_pControlPlayer->DecoderInfo))->DecoderStatus  (DecodeThread.cs)
             public static int pPlayerStatus = pDecodeStatus + 4;  // ((DecoderInfoStruct*)(m_pControlPlayer->DecoderInfo))->PlayerStatus   (TimerPlayerForm_Timer.cs)
             public static int pAudioStatus = pPlayerStatus + 4; // m_pControlPlayer->AudioStatus == 1  (TimerPlayerForm_Player.cs)
@@ -106,13 +106,13 @@ namespace MRPlayerLib2.ShareMemoryManager
             {
                 get
                 {
-                    IntPtr p = (IntPtr)realTime.ReadInt(RealTimeHeaderField.pControlCenter);
+                    IntPtr p = (IntPtr)BitConverter.ToInt64(realTime.ReadByteArray(RealTimeHeaderField.pControlCenter, 8), 0);
                     return Plugin.SDK.HS_Utility.Utility.ObjectToPointer(p);
                 }
                 set
                 {
                     IntPtr p = Plugin.SDK.HS_Utility.Utility.ObjectToPointer((dynamic)value);
-                    realTime.WriteInt(RealTimeHeaderField.pControlCenter, p.ToInt32());
+                    realTime.WriteByteArray(RealTimeHeaderField.pControlCenter, BitConverter.GetBytes(p.ToInt64()));
                 }
             }
 
@@ -583,10 +583,10 @@ namespace MRPlayerLib2.ShareMemoryManager
             }
             public int text(int index, string json)
             {
-                int size = allText.WriteStringASCII(AllTextField.pText + AllTextField.TextRowSize * index, json);
-
-                if (size >= AllTextField.TextRowSize-4)
+                if (json.Length >= AllTextField.TextRowSize-4)
                     return -1;
+
+                int size = allText.WriteStringASCII(AllTextField.pText + AllTextField.TextRowSize * index, json);
 
                 allText.WriteInt(AllTextField.pTextSize + AllTextField.TextRowSize * index, size);
 
