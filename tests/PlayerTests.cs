@@ -239,5 +239,22 @@ namespace MRPlayer2.Tests
                 Stop();
             });
         }
+
+        // the timeline keeps an event run that starts right after a video run, and a second status replaces the first
+        [Fact]
+        public void TimelineRunsFollowEachOtherAndAreReplaced()
+        {
+            using (var window = new Form())
+            {
+                var timeline = new FlyController { Width = 610 };
+                window.Controls.Add(timeline);
+                timeline.Open(1000, 1004);
+                timeline.setEventStatus(new byte[] { 1, 1, 2, 2 });
+                Assert.Equal(1003u, timeline.FinalTime());
+                timeline.setEventStatus(new byte[] { 0, 0, 0, 0 });
+                Assert.Equal(0u, timeline.FinalTime());
+                timeline.Close();
+            }
+        }
     }
 }

@@ -192,6 +192,7 @@ namespace MRPlayerLib2.FlyController
 
             statusArray = status;
             isShowTimeline = true;
+            statusRanges.Clear();
 
             for (int i = 0; i < status.Length; i++)
             {
@@ -213,7 +214,8 @@ namespace MRPlayerLib2.FlyController
                             end.status = i < status.Length ? status[i] : status[i - 1];
 
                             // end.index stays on the last second of the run. The loop leaves i on
-                            // the first second outside it.
+                            // the first second outside it; the step back lets the outer loop's i++
+                            // land there, so a run that begins there is kept.
                             for (; i < status.Length; i++)
                             {
                                 if ((byte)VideoStatus.Video != status[i])
@@ -222,6 +224,7 @@ namespace MRPlayerLib2.FlyController
                                 }
                                 end.index = i;
                             }
+                            i--;
 
                             statusRanges.Add(start);
                             statusRanges.Add(end);
@@ -251,6 +254,7 @@ namespace MRPlayerLib2.FlyController
                                 }
                                 end.index = i;
                             }
+                            i--;
 
                             statusRanges.Add(start);
                             statusRanges.Add(end);
