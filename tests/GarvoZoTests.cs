@@ -56,5 +56,28 @@ namespace MRPlayer2.Tests
             Assert.Contains("heading 180 fix 3", text);
             Assert.Contains("G-sensor cleared (1 samples)", text);
         }
+
+        [Fact]
+        public void DisposedHelpersLeaveTheFormOpenAndNoLongerDrawOnIt()
+        {
+            var form = new Form();
+            form.Show();
+            var gsensor = new DvrGSensor(form);
+            var dashboard = new DvrDashboard(form);
+            var download = new DvrVideoDownload(form, null, null, Path.GetTempPath());
+            gsensor.Start();
+            dashboard.Start();
+            gsensor.SendGData(new GSensorData(0.12, -0.05, 0.98, 1704067200));
+            dashboard.SendDshData(new DashboardData(24.93915, 121.267527, 10, 50, 180, 3));
+            gsensor.Dispose();
+            dashboard.Dispose();
+            download.Dispose();
+            download.Dispose();
+            Assert.True(form.Visible);
+            form.Width += 10;   // the resize and the repaint reach no deleted window
+            form.Refresh();
+            Thread.Sleep(1300); // the workers' first turn: the queued samples are gone
+            form.Dispose();
+        }
     }
 }

@@ -87,6 +87,8 @@ namespace MelbeFen.Example
             Thread.Sleep(1600);
             gsensor.SetGSensorRoomDegree(5);
             gsensor.Stop();
+            gsensor.Dispose();
+            Say("Dispose: form open", !form.IsDisposed && form.Visible);
 
             Console.WriteLine("== DvrDashboard");
             var dashboard = new DvrDashboard(form);
@@ -97,6 +99,8 @@ namespace MelbeFen.Example
             dashboard.SetIsMetric(false);
             dashboard.SendDshData(new DashboardData(24.94012, 121.268011, 12, 31, 90, 3));
             Thread.Sleep(400);
+            dashboard.Dispose();
+            Say("Dispose: form open", !form.IsDisposed && form.Visible);
 
             Console.WriteLine("== DvrVideoDownload");
             var download = new DvrVideoDownload(form, null, 5000, folder);

@@ -126,13 +126,15 @@ namespace MelbeFen.GarvoZo
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            System.Windows.Forms.Application.ExitThread();
         }
 
         protected virtual void Dispose(Boolean disposing)
         {
             if (thisForm != null)
             {
+                thisForm.Paint -= thisForm_Paint;
+                // Queued samples are not drawn on the deleted window
+                lock (qData) qData.Clear();
                 DeleteGPSandSpeedWindow();
                 thisForm = null;
             }

@@ -153,7 +153,6 @@ namespace MelbeFen.GarvoZo
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            System.Windows.Forms.Application.ExitThread();
         }
 
         protected virtual void Dispose(Boolean disposing)
@@ -162,6 +161,12 @@ namespace MelbeFen.GarvoZo
             // finalizer does not delete the native window again.
             if (thisForm != null)
             {
+                // The form outlives the chart: its events no longer reach the deleted window.
+                thisForm.Resize -= thisForm_Resize;
+                thisForm.Paint -= thisForm_Paint;
+                thisForm.MouseWheel -= thisForm_MouseWheel;
+                // Queued samples are not drawn on the deleted window
+                lock (qData) qData.Clear();
                 DeleteGSensorWindow();
                 thisForm = null;
             }

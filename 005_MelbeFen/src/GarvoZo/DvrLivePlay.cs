@@ -121,7 +121,7 @@ namespace MelbeFen.GarvoZo
         ~DvrLivePlay() { Dispose(false); }
 
         protected virtual void Dispose(bool disposing) {
-                if (myhnd == null) return;
+                if (myhnd == IntPtr.Zero) return;
                 LiveDestroydVideoWindow();
                 myhnd = IntPtr.Zero;
         }
@@ -273,7 +273,7 @@ namespace MelbeFen.GarvoZo
         {
             lock ("LivePlayer")
             {
-                if (myhnd == null) return;
+                if (myhnd == IntPtr.Zero) return;
                 // Streams are stopped before the window is destroyed, and the handle is cleared
                 // afterwards so later calls do not pass the destroyed handle.
                 Stop_All(ref myhnd);

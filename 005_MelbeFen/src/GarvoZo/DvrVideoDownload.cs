@@ -65,14 +65,14 @@ namespace MelbeFen.GarvoZo
                 DvrSetConnectionTimeout(Gtimeout);
                 DvrSetDownloadPath(GsavePath);
             }
-            catch { }
+            catch { throw; }
         }
 
         ~DvrVideoDownload() { Dispose(false); }
 
         protected virtual void Dispose(bool disposing)
         {
-                if (myhnd == null) return;
+                if (myhnd == IntPtr.Zero) return;
 
                 DvrDestroy();
                     myhnd = IntPtr.Zero;
