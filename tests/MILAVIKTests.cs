@@ -38,6 +38,13 @@ namespace MRPlayer2.Tests
         }
 
         [Fact]
+        public void BytesOfATextGiveTheTextBack()
+        {
+            string text = "Café 車隊";
+            Assert.Equal(text, STRING.ByteArrayToString(STRING.StringToByteArray(text)));
+        }
+
+        [Fact]
         public void XmlDocumentKeepsItsRootNameThroughTheFile()
         {
             string file = Path.Combine(Path.GetTempPath(), "milavik_test.xml");
@@ -52,6 +59,17 @@ namespace MRPlayer2.Tests
             back.LoadXMLFile();
             Assert.Equal("<Cars><Car plate=\"ABC-123\"><Speed>80</Speed></Car></Cars>", back.LoadXMLString(back.GetXMLAsString()).DocumentElement.OuterXml);
             File.Delete(file);
+        }
+
+        [Fact]
+        public void XmlSubElementsStayInPlaceAndValuesAreEscaped()
+        {
+            var xml = new XML();
+            var root = xml.CreateRoot("Cars");
+            xml.CreateElement(root, "Car", "plate=A");
+            xml.CreateSubElement(xml.CreateElement(root, "Car", "plate=B"), "Speed", "80");
+            Assert.Equal("<Cars><Car plate=\"A\" /><Car plate=\"B\"><Speed>80</Speed></Car></Cars>", xml.LoadXMLString(xml.GetXMLAsString()).DocumentElement.OuterXml);
+            Assert.Equal("R&D <1>", xml.LoadXMLString(XML.KeyPairDataToXML("Car", "team=R&D <1>", ";")).DocumentElement.InnerText);
         }
 
         [Fact]
@@ -71,6 +89,19 @@ namespace MRPlayer2.Tests
         }
 
         [Fact]
+        public void ListViewRowsUpdateOnlyTheRowOfTheirWholeKey()
+        {
+            var table = CSHARP.ConvertToDataTable(new List<Tuple<string, int>> { Tuple.Create("10", 60) });
+            var ds = new DataSet();
+            ds.Tables.Add(table);
+            var lv = new ListView { View = View.Details };
+            CSHARP.FillListView(ds, lv, 0, true);
+            table.Rows.Add("1", 10);
+            CSHARP.FillListView(ds, lv, 0, true);
+            Assert.Equal(new[] { "10 60", "1 10" }, lv.Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[1].Text));
+        }
+
+        [Fact]
         public void CheckPortTellsAListeningPortFromAClosedOne()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -79,6 +110,20 @@ namespace MRPlayer2.Tests
             Assert.True(NET.CheckPort("127.0.0.1", port));
             listener.Stop();
             Assert.False(NET.CheckPort("127.0.0.1", port, 500));
+        }
+
+        [Fact]
+        public void CheckPortsAtOnceEachAnswerForTheirOwnPort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0), gone = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            gone.Start();
+            int open = ((IPEndPoint)listener.LocalEndpoint).Port, closed = ((IPEndPoint)gone.LocalEndpoint).Port;
+            gone.Stop();
+            var answers = new bool[40];
+            System.Threading.Tasks.Parallel.For(0, answers.Length, i => answers[i] = NET.CheckPort("127.0.0.1", i % 2 == 0 ? open : closed, 2000));
+            listener.Stop();
+            Assert.Equal(Enumerable.Range(0, answers.Length).Select(i => i % 2 == 0), answers);
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace MILAVIK
                 ListViewItem lvi = new ListViewItem(items);
                 if (UpdateByKey)
                 {
-                    var rowItem = lv.FindItemWithText(KeyName);
+                    var rowItem = lv.Items.Cast<ListViewItem>().FirstOrDefault(x => x.Text == KeyName);
                     if (rowItem != null)
                     {
                         for (int col = 1; col < colLength; col++)

@@ -55,24 +55,27 @@ namespace MILAVIK
             return NET.CC.CheckPort(Host, Port, 500);
         }
 
-        static class CC
+        class CC
         {
-            private static string mHost;
-            private static int mPort;
-            private static bool bConnected = false;
+            private string mHost;
+            private int mPort;
+            private bool bConnected = false;
 
             public static bool CheckPort(string Host, int Port, int Timeout)
             {
-                mHost = Host;
-                mPort = Port;
-                bConnected = false;
+                // Each check has its own host, port and result: a check at the same time, or a
+                // timed-out probe still running, answers only for itself.
+                CC cc = new CC();
+                cc.mHost = Host;
+                cc.mPort = Port;
+                cc.bConnected = false;
 
-                System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(KnockDoor));
+                System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(cc.KnockDoor));
                 t.IsBackground = true;
                 t.Start();
                 t.Join(Timeout);
 
-                if (bConnected)
+                if (cc.bConnected)
                 {
                     return true;
                 }
@@ -83,7 +86,7 @@ namespace MILAVIK
                 }
             }
 
-            private static void KnockDoor()
+            private void KnockDoor()
             {
                 try
                 {

@@ -39,8 +39,8 @@ namespace MILAVIK
         /// <returns></returns>
         public static byte[] StringToByteArray(string str)
         {
-            // Encodes with the system ANSI code page, while ByteArrayToString decodes as ASCII, so
-            // text outside ASCII does not survive a round trip.
+            // Encodes with the system ANSI code page, and ByteArrayToString decodes with the same, so
+            // text that the code page holds survives a round trip.
             return System.Text.Encoding.Default.GetBytes(str);
         }
         /// <summary>
@@ -50,7 +50,7 @@ namespace MILAVIK
         /// <returns></returns>
         public static string ByteArrayToString(byte[] byteArray)
         {
-            return new string(System.Text.Encoding.ASCII.GetChars(byteArray));
+            return new string(System.Text.Encoding.Default.GetChars(byteArray));
         }
         /// <summary>
         /// 将byte[]转换成Hex String

@@ -84,9 +84,9 @@ namespace MILAVIK
         /// <param name="value"></param>
         public void CreateSubElement(XmlElement parentNode, String name, String value)
         {
-            // Moves parentNode to the first child of the document root before adding to it, so the
-            // root must exist first.
-            xmlDoc.DocumentElement.PrependChild(parentNode);
+            // A parentNode not yet in the document becomes the first child of the document root
+            // before adding to it, so the root must exist first. One in the document keeps its place.
+            if (parentNode.ParentNode == null) xmlDoc.DocumentElement.PrependChild(parentNode);
             XmlElement xe1 = xmlDoc.CreateElement(name);
             XmlText xt = xmlDoc.CreateTextNode(value);
             parentNode.AppendChild(xe1);
@@ -113,8 +113,8 @@ namespace MILAVIK
         /// <returns></returns>
         public static string KeyPairDataToXML(string Namespace,string srcStr,string split)
         {
-            // Keys, values and Namespace are inserted without escaping. Characters like '<' or
-            // '&', or keys that are not valid names, give malformed XML.
+            // Values are escaped. Keys and Namespace are element names and are inserted as given, so
+            // keys that are not valid names give malformed XML.
             StringBuilder sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\" ?>");
             sb.Append("<XMLTABLE xmlns=\"http://schemas.microsoft.com/vsto/samples\">");
@@ -130,7 +130,7 @@ namespace MILAVIK
                     // A field without '=' makes Substring throw here.
                     String key = item.Substring(0, item.IndexOf("="));
                     String value = item.Substring(item.IndexOf("=") + 1, item.Length - (item.IndexOf("=") + 1));
-                    sb.Append("<" + key + ">" + value + "</"+key+">");
+                    sb.Append("<" + key + ">" + System.Security.SecurityElement.Escape(value) + "</"+key+">");
                 }
                 sb.Append("</" + Namespace + ">");
             }

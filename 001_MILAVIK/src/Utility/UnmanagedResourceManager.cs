@@ -144,12 +144,11 @@ namespace MILAVIK.Utility
                     // 拷貝(複製)記憶體資訊
                     System.Runtime.InteropServices.Marshal.Copy(pResource, dest, 0, (int)resSize);
 
-                    using (MemoryStream ms = new MemoryStream(dest))
-                    {
-                        Bitmap newResBitmap = (Bitmap)Bitmap.FromStream(ms);
+                    // The image reads its stream for its whole life, so the stream stays open
+                    MemoryStream ms = new MemoryStream(dest);
+                    Bitmap newResBitmap = (Bitmap)Bitmap.FromStream(ms);
 
-                        mImageList.Add(szName, newResBitmap);
-                    }
+                    mImageList.Add(szName, newResBitmap);
 
                     FreeResource(hMem);
                 }
