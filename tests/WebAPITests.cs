@@ -80,6 +80,12 @@ namespace MRPlayer2.Tests
             var roots = tool.ConvertCompanyToUserTree(co).userlist.Single();
             Assert.Equal("C3", roots.userlist.Single().userlist.Single().ID);
 
+            // a company listed before its parent, with and without the "administrator" root
+            co.cmpylist.Reverse();
+            Assert.Equal("C3", tool.ConvertCompanyToUserTree(co).userlist.Single().userlist.Single().userlist.Single().ID);
+            co.cmpylist[2].ParentCompany = "administrator";
+            Assert.Equal("C3", tool.ConvertCompanyToUserTree(co).userlist.Single().userlist.Single().userlist.Single().ID);
+
             var cars = Cars(tool).carlist;
             Assert.Equal(new[] { "D1", "D3" }, cars[0].carlist.Select(x => x.DeviceID));
             Assert.Equal("D2", cars[1].carlist.Single().DeviceID);

@@ -169,10 +169,9 @@ namespace Aldevel.WebAPI.Cmd
 				}
 
 				//等第一層root公司節點起好後, 所有公司節點起始, 直接搜索 第一層放入,第二層以下則遞歸函式用來排列其parent的實際層級
-				foreach (var eachroot in co.cmpylist)
-				{				
-					UserTree chlid = FindAndCreateChlidTreeCompany(UserMgrtree, eachroot);
-				}
+				//parent排在後面的公司 這一輪還放不進去, 再放一輪 直到沒有公司再放入
+				var cmpyleft = co.cmpylist.ToList();
+				while (cmpyleft.RemoveAll(eachroot => FindAndCreateChlidTreeCompany(UserMgrtree, eachroot) != null) > 0) { }
 
 
 			}
@@ -213,11 +212,7 @@ namespace Aldevel.WebAPI.Cmd
 				}
 
 				//2.再找其他樹第一層以下
-				foreach (var eachany in tempup)
-				{
-					UserTree chlid = FindAndCreateChlidTreeCompany(UserMgrtree, eachany);
-
-				}
+				while (tempup.RemoveAll(eachany => FindAndCreateChlidTreeCompany(UserMgrtree, eachany) != null) > 0) { }
 		
 			}
 			return UserMgrtree;
@@ -282,7 +277,7 @@ namespace Aldevel.WebAPI.Cmd
 					var smallree = FindAndCreateChlidTreeCompany(item, cp);
 					if (smallree != null)
 					{
-						if (smallree.Parent == cp.ParentCompany)
+						if (smallree.ID == cp.ParentCompany)
 						{
 							return smallree;
 						}
