@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Plugin.SDK.HS_FFmpeg;
@@ -26,7 +29,7 @@ namespace MRPlayer2.Tests
         }
 
         // the callbacks of one request, in order
-        static List<string> Request(MRHttp http, MRHttp.METHOD method, string url, Dictionary<string, string> param)
+        static List<string> Request(MRHttp http, MRHttp.METHOD method, string url, Dictionary<string, string> param, MRHttp.Callback_SSLCertificateValidation check = null)
         {
             var calls = new List<string>();
             var finished = new ManualResetEvent(false);
@@ -40,6 +43,7 @@ namespace MRPlayer2.Tests
             setting.callbackSuccess = (code, result) => calls.Add(code + " " + result);
             setting.callbackError = (code, result) => calls.Add("error " + code);
             setting.callbackFinish = () => { calls.Add("finish"); finished.Set(); };
+            setting.CallbackSSLCertificateValidation = check;
             Assert.Equal(0, http.Connect(setting));
             Assert.True(finished.WaitOne(10000));
             return calls;
@@ -79,6 +83,80 @@ namespace MRPlayer2.Tests
             Assert.Equal(-1, http.Connect(new MRHttp.HTTP_SETTING()));
             served.Join();
             listener.Stop();
+        }
+
+        [Fact]
+        public void HttpPoolWorkerOutlivesAThrowingCallback()
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            var http = new MRHttp();
+            http.Open(1);
+
+            // a callback that throws ends its own request, not the worker
+            var setting = new MRHttp.HTTP_SETTING();
+            setting.InitValue();
+            setting.url = url;
+            setting.callbackStart = () => { throw new InvalidOperationException("callback"); };
+            Assert.Equal(0, http.Connect(setting));
+            Assert.Equal(new[] { "start", "error -1", "finish" }, Request(http, MRHttp.METHOD.GET, url, null));
+
+            var closed = new ManualResetEvent(false);
+            http.Close(() => closed.Set());
+            Assert.True(closed.WaitOne(5000));
+        }
+
+        [Fact]
+        public void HttpsCallerCertificateCheckHoldsForItsOwnRequestOnly()
+        {
+            // a self-signed certificate for 127.0.0.1
+            string dir = Path.Combine(Path.GetTempPath(), "mrp2_tls_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string args in new[] { "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout k.pem -out c.pem",
+                "pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:x" })
+                using (var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }))
+                {
+                    p.StandardError.ReadToEnd();
+                    p.WaitForExit();
+                }
+            var cert = new X509Certificate2(Path.Combine(dir, "c.pfx"), "x");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                for (;;)
+                {
+                    TcpClient client;
+                    try { client = listener.AcceptTcpClient(); }
+                    catch (Exception) { return; }
+                    try
+                    {
+                        using (client)
+                        using (var ssl = new SslStream(client.GetStream()))
+                        {
+                            ssl.AuthenticateAsServer(cert);
+                            var reader = new StreamReader(ssl);
+                            while (!string.IsNullOrEmpty(reader.ReadLine()))
+                            {
+                            }
+                            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\n\r\nok");
+                            ssl.Write(reply, 0, reply.Length);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            string url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            var http = new MRHttp();
+            http.Open(1);
+
+            Assert.Equal("200 ok", Request(http, MRHttp.METHOD.GET, url, null, (sender, certificate, chain, errors) => true)[1]);
+            Assert.Equal("error -1", Request(http, MRHttp.METHOD.GET, url, null)[1]);
+
+            http.Close(null);
+            listener.Stop();
+            Directory.Delete(dir, true);
         }
 
         [Fact]

@@ -27,11 +27,11 @@ namespace Plugin.SDK.HS_Http.Http
 
         HttpWebRequest request = null;
         /// <summary>
-        /// When true, an https call installs DefaultValidationResult as the global certificate
-        /// check. MRHttp sets it to false once a caller supplies its own check, and nothing shown
-        /// sets it back.
+        /// The caller's certificate check for the next https call, which MRHttp sets per request.
+        /// It is given to that request alone. When null, the call installs DefaultValidationResult
+        /// as the global certificate check.
         /// </summary>
-        public bool isDefaultSSLCallback = true;
+        public RemoteCertificateValidationCallback sslCallback = null;
 
         public HttpServices()
         {
@@ -72,7 +72,7 @@ namespace Plugin.SDK.HS_Http.Http
 
                 if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (isDefaultSSLCallback)
+                    if (sslCallback == null)
                     {
                         // ServerCertificateValidationCallback is static. Assigning it here
                         // replaces any callback another worker or caller installed, for all
@@ -83,6 +83,7 @@ namespace Plugin.SDK.HS_Http.Http
                     request = WebRequest.Create(url) as HttpWebRequest;
                     // Forces HTTP/1.0 on https only. Plain http keeps the default version.
                     request.ProtocolVersion = HttpVersion.Version10;    // better compatability
+                    request.ServerCertificateValidationCallback = sslCallback;
                 }
                 else
                 {
@@ -136,10 +137,11 @@ namespace Plugin.SDK.HS_Http.Http
                 // they get -1.
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    // The server's error body is not read. The result holds only the exception
-                    // text.
+                    // The server's error body is not read, and the response is closed to free
+                    // its connection. The result holds only the exception text.
                     response.code = (Int32)((HttpWebResponse)ex.Response).StatusCode;
                     response.result = ex.ToString();
+                    ex.Response.Close();
                 }
                 else
                 {
@@ -180,13 +182,14 @@ namespace Plugin.SDK.HS_Http.Http
                 // is the same.
                 if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (isDefaultSSLCallback)
+                    if (sslCallback == null)
                     {
                         ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(DefaultValidationResult);
                     }
 
                     request = WebRequest.Create(urlPath) as HttpWebRequest;
                     request.ProtocolVersion = HttpVersion.Version10;    // better compatability
+                    request.ServerCertificateValidationCallback = sslCallback;
                 }
                 else
                 {
@@ -224,6 +227,7 @@ namespace Plugin.SDK.HS_Http.Http
                 {
                     response.code = (Int32)((HttpWebResponse)ex.Response).StatusCode;
                     response.result = ex.ToString();
+                    ex.Response.Close();
                 }
                 else
                 {
@@ -260,13 +264,14 @@ namespace Plugin.SDK.HS_Http.Http
 
                 if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (isDefaultSSLCallback)
+                    if (sslCallback == null)
                     {
                         ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(DefaultValidationResult);
                     }
 
                     request = WebRequest.Create(url) as HttpWebRequest;
                     request.ProtocolVersion = HttpVersion.Version10;    // better compatability
+                    request.ServerCertificateValidationCallback = sslCallback;
                 }
                 else
                 {
@@ -315,6 +320,7 @@ namespace Plugin.SDK.HS_Http.Http
                 {
                     response.code = (Int32)((HttpWebResponse)ex.Response).StatusCode;
                     response.result = ex.ToString();
+                    ex.Response.Close();
                 }
                 else
                 {
@@ -351,13 +357,14 @@ namespace Plugin.SDK.HS_Http.Http
 
                 if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (isDefaultSSLCallback)
+                    if (sslCallback == null)
                     {
                         ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(DefaultValidationResult);
                     }
 
                     request = WebRequest.Create(url) as HttpWebRequest;
                     request.ProtocolVersion = HttpVersion.Version10;    // better compatability
+                    request.ServerCertificateValidationCallback = sslCallback;
                 }
                 else
                 {
@@ -406,6 +413,7 @@ namespace Plugin.SDK.HS_Http.Http
                 {
                     response.code = (Int32)((HttpWebResponse)ex.Response).StatusCode;
                     response.result = ex.ToString();
+                    ex.Response.Close();
                 }
                 else
                 {

@@ -209,13 +209,12 @@ namespace Plugin.SDK.HS_Http.Http
                         break;
                     }
 
-                    // This replaces the process-wide certificate check, so it also applies to
-                    // other workers' https requests. This worker also stops installing the default
-                    // check for all later requests.
+                    // The caller's certificate check is given to this request alone, so other
+                    // workers' requests and this worker's later ones keep the default check.
+                    httpServices.sslCallback = null;
                     if (httpSetting.CallbackSSLCertificateValidation != null && httpSetting.url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                     {
-                        httpServices.isDefaultSSLCallback = false;
-                        ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(httpSetting.CallbackSSLCertificateValidation);
+                        httpServices.sslCallback = new RemoteCertificateValidationCallback(httpSetting.CallbackSSLCertificateValidation);
                     }
 
                     switch (httpSetting.method)
@@ -226,7 +225,8 @@ namespace Plugin.SDK.HS_Http.Http
 
                                 // Order for every request: parameters are built, then Start runs,
                                 // then exactly one of Success or Error, then Finish. A throwing
-                                // callback ends this worker through the outer catch.
+                                // callback ends this request through the outer catch, and the
+                                // worker goes on with the next one.
                                 if (httpSetting.callbackStart != null)
                                 {
                                     httpSetting.callbackStart();
@@ -391,13 +391,16 @@ namespace Plugin.SDK.HS_Http.Http
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                // The worker is not lost: it goes on as a new pool item, still counted as running,
+                // so the queue is served and each stop entry still ends one worker.
+                ThreadPool.QueueUserWorkItem(DoWorker, _httpServices);
+                return;
             }
 
             //端連線
-            closedCount--;
             // The closed callback runs on whichever worker exits last. It is reached only if Close
             // set it before that moment.
-            if (closedCount == 0 && callbackClosed != null)
+            if (Interlocked.Decrement(ref closedCount) == 0 && callbackClosed != null)
             {
                 callbackClosed();
             }
