@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -9,9 +10,11 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Plugin.SDK.HS_FFmpeg;
 using Plugin.SDK.HS_Http.Http;
 using Plugin.SDK.HS_MediaSDK;
+using Plugin.SDK.SDL2;
 using Xunit;
 
 namespace MRPlayer2.Tests
@@ -156,6 +159,64 @@ namespace MRPlayer2.Tests
 
             http.Close(null);
             listener.Stop();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void SdlDrawsABitmapWithItsAlphaOverWhatIsBehind()
+        {
+            var form = new Form { ClientSize = new Size(60, 60), StartPosition = FormStartPosition.Manual, Location = new Point(0, 0) };
+            var panel = new Panel { Dock = DockStyle.Fill };
+            form.Controls.Add(panel);
+            form.Show();
+            Application.DoEvents();
+            var sdl = new DrawSDL();
+            Assert.Equal(0, sdl.Open(panel.Handle));
+            var half = new Bitmap(40, 40);
+            using (var g = Graphics.FromImage(half))
+                g.Clear(Color.FromArgb(128, 255, 0, 0));
+            sdl.DrawClear(0, 0, 255, 255);
+            sdl.DrawImage(ref half, 0, 0);
+            sdl.DrawUpdate();
+            Application.DoEvents();
+            using (var b = new Bitmap(1, 1))
+            {
+                using (var g = Graphics.FromImage(b))
+                    g.CopyFromScreen(panel.PointToScreen(new Point(20, 20)), Point.Empty, new Size(1, 1));
+                // half red over blue
+                Assert.InRange(b.GetPixel(0, 0).R, 100, 160);
+                Assert.InRange(b.GetPixel(0, 0).B, 100, 160);
+            }
+            sdl.DestroyWindow();
+            form.Close();
+        }
+
+        [Fact]
+        public void SdlSnapshotOf32BitPixelsKeepsTheirColours()
+        {
+            var sdl = new DrawSDL();
+            Assert.Equal(0, sdl.setDrawImageColorFormat(DrawSDL.PIXEL_FMT_COLOR.PIXEL_ARGB888));
+            IntPtr frame = Marshal.AllocHGlobal(4 * 2 * 4);
+            for (int i = 0; i < 4 * 2; i++)
+                Marshal.WriteInt32(frame, i * 4, Color.FromArgb(255, 0xC0, 0x20, 0x10).ToArgb());
+            string dir = Path.Combine(Path.GetTempPath(), "mrp2_snap_" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            sdl.SnapshotRGBToBMP(dir, "s.bmp", frame, 4, 2, 4 * 2 * 4);
+            Marshal.FreeHGlobal(frame);
+            Color c = Color.Empty;
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    using (var b = new Bitmap(new MemoryStream(File.ReadAllBytes(dir + "s.bmp"))))
+                        c = b.GetPixel(1, 0);
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }, 5000));
+            Assert.Equal(Color.FromArgb(255, 0xC0, 0x20, 0x10).ToArgb(), c.ToArgb());
             Directory.Delete(dir, true);
         }
 

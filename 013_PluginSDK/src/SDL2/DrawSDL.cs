@@ -191,12 +191,12 @@ namespace Plugin.SDK.SDL2
             }
             lock ("API")
             {
-               
-                SDL.SDL_DestroyRenderer(mRenderer);
-                mRenderer = IntPtr.Zero;
-                
+                // The frame texture goes first: destroying the renderer frees its textures.
                 SDL.SDL_DestroyTexture(mTextureImageByte);
                 mTextureImageByte = IntPtr.Zero;
+
+                SDL.SDL_DestroyRenderer(mRenderer);
+                mRenderer = IntPtr.Zero;
 
                 SDL.SDL_DestroyWindow(mWindow);
                 mWindow = IntPtr.Zero;
@@ -488,18 +488,19 @@ namespace Plugin.SDK.SDL2
             sRect.y = 0;
             sRect.w = srcBitmap.Width;
             sRect.h = srcBitmap.Height;
-            // Zero masks let SDL choose its default layout for 32 bpp. The surface borrows the
-            // locked pixels, so it is freed before UnlockBits.
+            // The masks are those of the locked 32bpp ARGB pixels, alpha included, so transparent
+            // pixels stay transparent. The surface borrows the locked pixels, so it is freed
+            // before UnlockBits.
             dstSurface = SDL.SDL_CreateRGBSurfaceFrom(
                 imgData.Scan0,
                 srcBitmap.Width,
                 srcBitmap.Height,
                 32,
                 srcBitmap.Width * 4,
-                0x00000000,
-                0x00000000,
-                0x00000000,
-                0x00000000);
+                0x00FF0000,
+                0x0000FF00,
+                0x000000FF,
+                0xFF000000);
             uint key = 0;
 
 
@@ -600,6 +601,7 @@ namespace Plugin.SDK.SDL2
             }
             IntPtr texture = DrawBitmapToSDLTextureIntPtr(ref srcBitmap);
             DrawImage(texture, x, y, srcBitmap.Width, srcBitmap.Height);
+            SDL.SDL_DestroyTexture(texture);
 
         }
 
@@ -612,6 +614,7 @@ namespace Plugin.SDK.SDL2
             IntPtr texture = DrawBitmapToSDLTextureIntPtr(ref srcBitmap);
 
             DrawImage(texture, x, y, w, h);
+            SDL.SDL_DestroyTexture(texture);
 
         }
 
@@ -641,6 +644,7 @@ namespace Plugin.SDK.SDL2
             }
             IntPtr texture = DrawBitmapToSDLTextureIntPtr(ref srcBitmap);
             DrawImageEX(texture, srcBitmap.Width, srcBitmap.Height, x, y, dstW, dstH, angle, orientation);
+            SDL.SDL_DestroyTexture(texture);
         }
         public void DrawImageEX(ref Bitmap srcBitmap, int srcW, int srcH, int x, int y, int dstW, int dstH, double angle, SDL.SDL_RendererFlip orientation)
         {
@@ -650,6 +654,7 @@ namespace Plugin.SDK.SDL2
             }
             IntPtr texture = DrawBitmapToSDLTextureIntPtr(ref srcBitmap);
             DrawImageEX(texture, srcW, srcH, x, y, dstW, dstH, angle, orientation);
+            SDL.SDL_DestroyTexture(texture);
         }
         public void DrawImageEX(ref IntPtr src, int srcW, int srcH, int x, int y, int dstW, int dstH, double angle, SDL.SDL_RendererFlip orientation)
         {
@@ -819,10 +824,18 @@ namespace Plugin.SDK.SDL2
             System.Threading.Thread thSaveImage = new System.Threading.Thread(new System.Threading.ThreadStart(() => {
                 PixelFormat pixelFormat = PixelFormat.Format16bppRgb565;
                 // The pixel layout is chosen from currectColor when the thread runs. RGB565 is
-                // saved as 16 bpp, and every other format as 24 bpp.
+                // saved as 16 bpp, RGB888 and ARGB8888 as 32 bpp, and every other format as 24 bpp.
                 if (currectColor == SDL.SDL_PIXELFORMAT_RGB565)
                 {
                     pixelFormat = PixelFormat.Format16bppRgb565;
+                }
+                else if (currectColor == SDL.SDL_PIXELFORMAT_RGB888)
+                {
+                    pixelFormat = PixelFormat.Format32bppRgb;
+                }
+                else if (currectColor == SDL.SDL_PIXELFORMAT_ARGB8888)
+                {
+                    pixelFormat = PixelFormat.Format32bppArgb;
                 }
                 else
                 {
