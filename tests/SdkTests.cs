@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using Plugin.SDK.HS_FFmpeg;
 using Plugin.SDK.HS_Http.Http;
 using Plugin.SDK.HS_MediaSDK;
+using Plugin.SDK.HS_RTSP;
 using Plugin.SDK.SDL2;
 using Xunit;
 
@@ -218,6 +219,20 @@ namespace MRPlayer2.Tests
             }, 5000));
             Assert.Equal(Color.FromArgb(255, 0xC0, 0x20, 0x10).ToArgb(), c.ToArgb());
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void RtspStatusCallbackOutlivesACollection()
+        {
+            var rtsp = new MRRTSP();
+            var status = new List<int>();
+            Assert.Equal(0, rtsp.MRRTSP_SetCallbackRTSPStatus(s => { status.Add(s); return 0; }));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.Equal(-1, rtsp.MRRTSP_OpenRTSP("rtsp://127.0.0.1:" + FreePort() + "/live", 0, 1000));
+            Assert.Equal(new[] { (int)MRRTSP.RTSP_STATUS.ERR_OPEN_RTSP }, status);
+            rtsp.Dispose();
         }
 
         [Fact]

@@ -69,6 +69,11 @@ namespace Plugin.SDK.HS_RTSP
         private IntPtr handle;
         private bool disposed = false;
 
+        // The callbacks are kept in fields so the garbage collector cannot reclaim them while the
+        // library still holds their native pointers.
+        private Callback_Frame callbackFrame;
+        private Callback_Status callbackStatus;
+
         public MRRTSP()
         {
             if (IntPtr.Zero == handle)
@@ -94,14 +99,10 @@ namespace Plugin.SDK.HS_RTSP
             {
                 return;
             }
-            if (disposing)
-            {
-                // The stream is closed first, while the handle is still valid, and only then is
-                // the handle destroyed. Native calls run only from Dispose(); the finalizer path
-                // just marks the object disposed.
-                MRRTSP_CloseRTSP();
-                MRRTSP_Destroy();
-            }
+            // The stream is closed first, while the handle is still valid, and only then is the
+            // handle destroyed. Both Dispose() and the finalizer release them, as they are native.
+            MRRTSP_CloseRTSP();
+            MRRTSP_Destroy();
             disposed = true;
         }
 
@@ -158,6 +159,7 @@ namespace Plugin.SDK.HS_RTSP
             {
                 return -1;
             }
+            callbackFrame = fn;
             return MR_RTSP_SetCallbackRTSP(ref handle, fn);
         }
 
@@ -168,6 +170,7 @@ namespace Plugin.SDK.HS_RTSP
             {
                 return -1;
             }
+            callbackStatus = fn;
             return MR_RTSP_SetCallbackRTSPStatus(ref handle, fn);
         }
 
