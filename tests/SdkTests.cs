@@ -11,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Plugin.SDK.HS_Components.Browser;
 using Plugin.SDK.HS_FFmpeg;
 using Plugin.SDK.HS_Http.Http;
 using Plugin.SDK.HS_MediaSDK;
@@ -233,6 +234,21 @@ namespace MRPlayer2.Tests
             Assert.Equal(-1, rtsp.MRRTSP_OpenRTSP("rtsp://127.0.0.1:" + FreePort() + "/live", 0, 1000));
             Assert.Equal(new[] { (int)MRRTSP.RTSP_STATUS.ERR_OPEN_RTSP }, status);
             rtsp.Dispose();
+        }
+
+        [Fact]
+        public void BrowserLoadsHtmlAloneUnderAValidAddress()
+        {
+            var browser = new MRBrowser("");
+            var panel = new Panel();
+            browser.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library", "D_RCDATA", "index.html"), panel);
+            panel.CreateControl();
+            Application.DoEvents();
+            Assert.Equal(0, browser.LoadHtml("<p>MR430</p>"));
+            Application.DoEvents();
+            Assert.Equal("<p>MR430</p>", browser.chromeBrowser.PageText);
+            Assert.True(Uri.IsWellFormedUriString(browser.chromeBrowser.Address, UriKind.Absolute));
+            browser.Close();
         }
 
         [Fact]

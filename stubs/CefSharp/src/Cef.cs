@@ -65,6 +65,7 @@ namespace CefSharp
         bool IsFile { get; }
         bool IsFragment { get; }
         bool IsLink { get; }
+        bool IsReadOnly { get; }
         string LinkMetaData { get; }
         string LinkTitle { get; }
         string LinkUrl { get; }

@@ -87,7 +87,7 @@ namespace Plugin.SDK.HS_Components.Browser
                 dragDataStruct.IsFile = dragData.IsFile;
                 dragDataStruct.IsFragment = dragData.IsFragment;
                 dragDataStruct.IsLink = dragData.IsLink;
-                dragDataStruct.IsReadOnly = dragData.IsLink;
+                dragDataStruct.IsReadOnly = dragData.IsReadOnly;
                 dragDataStruct.LinkMetaData = dragData.LinkMetaData;
                 dragDataStruct.LinkTitle = dragData.LinkTitle;
                 dragDataStruct.LinkUrl = dragData.LinkUrl;
@@ -111,10 +111,11 @@ namespace Plugin.SDK.HS_Components.Browser
         }
 
         public ChromiumWebBrowser chromeBrowser;
-        private DragDropHandler dragDropHandler;
+        private DragDropHandler dragDropHandler = new DragDropHandler();
 
         /// <summary>
-        /// There is no getter. If dragDropHandler is null, the assigned value is discarded.
+        /// There is no getter. The handler exists from construction, so a value set before Open
+        /// is kept.
         /// </summary>
         public Callback_DragEnter cbDragEnter // 拖拽进入时回调
         {
@@ -168,7 +169,8 @@ namespace Plugin.SDK.HS_Components.Browser
 
         /// <summary>
         /// Returns -1 only for a null container. A second Open replaces the chromeBrowser
-        /// reference. The address is remembered for Reload.
+        /// reference. The address is remembered for Reload. The drag handler is attached and the
+        /// drag hook subscribed until Close.
         /// </summary>
         public int Open(string address, Control container)
         {
@@ -182,6 +184,8 @@ namespace Plugin.SDK.HS_Components.Browser
             chromeBrowser = new ChromiumWebBrowser(address);
             chromeBrowser.Dock = DockStyle.Fill;
             chromeBrowser.BrowserSettings.DefaultEncoding = "UTF-8";
+            chromeBrowser.DragHandler = dragDropHandler;
+            Subscribe();
 
             container.Controls.Add(chromeBrowser);
 
@@ -207,6 +211,7 @@ namespace Plugin.SDK.HS_Components.Browser
         /// </summary>
         public int Close()
         {
+            Unsubscribe();
             container.Controls.Remove(chromeBrowser);
             chromeBrowser.Dispose();
             chromeBrowser = null;
@@ -254,7 +259,8 @@ namespace Plugin.SDK.HS_Components.Browser
             {
                 return -1;
             }
-            chromeBrowser.LoadHtml(html, html);
+            // CefSharp needs a valid URL as the address of the HTML; the page gets a fixed one.
+            chromeBrowser.LoadHtml(html, "http://rendering/");
             return 0;
         }
 
@@ -380,7 +386,7 @@ namespace Plugin.SDK.HS_Components.Browser
 
         private void Unsubscribe()
         {
-            m_GlobalHook.MouseUpExt -= GlobalHookDragFinished;
+            m_GlobalHook.MouseDragFinished -= GlobalHookDragFinished;
 
             //It is recommened to dispose it
             m_GlobalHook.Dispose();
@@ -412,8 +418,8 @@ namespace Plugin.SDK.HS_Components.Browser
 
         /// <summary>
         /// Reports the data from the most recent OnDragEnter, which may belong to an earlier drag.
-        /// Nothing is reported unless both the callback and the handler are set. FileNames copies
-        /// the list reference, not its items.
+        /// Nothing is reported unless the callback is set. FileNames copies the list reference,
+        /// not its items.
         /// </summary>
         private void OnDragDrop()
         {
@@ -428,7 +434,7 @@ namespace Plugin.SDK.HS_Components.Browser
                 dragDataStruct.IsFile = dragDropHandler.dragDataStruct.IsFile;
                 dragDataStruct.IsFragment = dragDropHandler.dragDataStruct.IsFragment;
                 dragDataStruct.IsLink = dragDropHandler.dragDataStruct.IsLink;
-                dragDataStruct.IsReadOnly = dragDropHandler.dragDataStruct.IsLink;
+                dragDataStruct.IsReadOnly = dragDropHandler.dragDataStruct.IsReadOnly;
                 dragDataStruct.LinkMetaData = dragDropHandler.dragDataStruct.LinkMetaData;
                 dragDataStruct.LinkTitle = dragDropHandler.dragDataStruct.LinkTitle;
                 dragDataStruct.LinkUrl = dragDropHandler.dragDataStruct.LinkUrl;
