@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
 using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
 using Xunit;
@@ -76,6 +79,84 @@ namespace MRPlayer2.Tests
             {
                 server.Stop();
                 clients[1]?.Stop();
+            }
+        }
+
+        private static int Id(string json)
+        {
+            return Convert.ToInt32(JSON.JsonStringToObject<Dictionary<string, object>>(json)["pipeID"]);
+        }
+
+        [Fact]
+        public void ServerOutlivesPipesClosedDuringTheirIo()
+        {
+            string name = "_PIPE_IO_TEST_" + Guid.NewGuid().ToString("N");
+            var hub = new BlockingCollection<Tuple<PipeServer.PIPE_STATUS, string>>();
+            var gone = new ConcurrentQueue<int>();
+            var server = new PipeServer();
+            server.Start(name, 1, (s, m) => { hub.Add(Tuple.Create(s, m)); if (s == PipeServer.PIPE_STATUS.PIPE_DISCONNECT) gone.Enqueue(Id(m)); });
+            try
+            {
+                // the hub drops a client whose read is pending: one disconnect, the process lives
+                var client = new PipeClient();
+                Assert.True(client.Start(".", name, 1000, (s, m) => { }));
+                int id = Id(Next(hub, PipeServer.PIPE_STATUS.PIPE_CONNECT).Item2);
+                server.Stop(id);
+                Assert.Equal(id, Id(Next(hub, PipeServer.PIPE_STATUS.PIPE_DISCONNECT).Item2));
+
+                // a client leaves before the hub's write to it completes: an error, not a crash
+                using (var raw = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                {
+                    raw.Connect(1000);
+                    server.SendMessage(Id(Next(hub, PipeServer.PIPE_STATUS.PIPE_CONNECT).Item2), new string('x', 1 << 20));
+                }
+                Assert.StartsWith("OnAsyncWriteComplete:", Next(hub, PipeServer.PIPE_STATUS.PIPE_ERROR).Item2);
+                Thread.Sleep(500);
+            }
+            finally
+            {
+                server.Stop();
+            }
+            // each pipe is reported once
+            Assert.Equal(gone.Count, new HashSet<int>(gone).Count);
+        }
+
+        [Fact]
+        public void StopEndsWhenAClientConnectsDuringIt()
+        {
+            string name = "_PIPE_STOP_TEST_" + Guid.NewGuid().ToString("N");
+            var connecting = new ManualResetEventSlim();
+            var server = new PipeServer();
+            // the hub is still busy with the connect when the stop begins
+            server.Start(name, 1, (s, m) => { if (s == PipeServer.PIPE_STATUS.PIPE_CONNECT) { connecting.Set(); Thread.Sleep(500); } });
+            var client = new PipeClient();
+            Assert.True(client.Start(".", name, 1000, (s, m) => { }));
+            Assert.True(connecting.Wait(5000));
+            Assert.True(Task.Run(() => server.Stop()).Wait(5000), "Stop did not return");
+        }
+
+        [Fact]
+        public void ClientConnectsAgainAfterTheServerLeft()
+        {
+            string name = "_PIPE_AGAIN_TEST_" + Guid.NewGuid().ToString("N");
+            var seen = new BlockingCollection<Tuple<PipeClient.PIPE_STATUS, string>>();
+            var client = new PipeClient();
+            for (int round = 0; round < 2; round++)
+            {
+                var hub = new BlockingCollection<Tuple<PipeServer.PIPE_STATUS, string>>();
+                var server = new PipeServer();
+                server.Start(name, 1, (s, m) => hub.Add(Tuple.Create(s, m)));
+                try
+                {
+                    Assert.True(client.Start(".", name, 1000, (s, m) => seen.Add(Tuple.Create(s, m))));
+                    int id = Id(Next(hub, PipeServer.PIPE_STATUS.PIPE_CONNECT).Item2);
+                    Assert.Equal(id, Id(Next(seen, PipeClient.PIPE_STATUS.PIPE_CONNECT).Item2));
+                }
+                finally
+                {
+                    server.Stop();
+                }
+                Next(seen, PipeClient.PIPE_STATUS.PIPE_DISCONNECT);
             }
         }
     }

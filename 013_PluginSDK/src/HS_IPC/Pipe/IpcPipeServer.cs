@@ -130,7 +130,17 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			private void OnAsyncMessage(IAsyncResult result)
 			{
 				IpcPipeData ipd = (IpcPipeData)result.AsyncState;
-				Int32 bytes = ipd.pipe.EndRead(result);
+				Int32 bytes;
+				try
+				{
+					bytes = ipd.pipe.EndRead(result);
+				}
+				catch (Exception)
+				{
+					// The pipe was closed while the read was pending (the server stopped, or the
+					// host stopped this client): read as the other end closing.
+					bytes = 0;
+				}
 				// Zero bytes means the other end closed. No message is queued, and the disconnect
 				// is queued below (Mono on Linux still reports such a pipe as connected).
 				if (bytes != 0)
@@ -177,6 +187,7 @@ namespace Plugin.SDK.HS_IPC.Pipe
 		readonly PipeSecurity m_ps;
 		private bool disposed;
 		private bool isStartSendDataThread = true;
+		private bool stopping;
 
 		public IpcPipeServer(string pipename, IpcCallback callback, int instances)
 		{
@@ -248,7 +259,7 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			// Every pipe object queues a disconnect. The loop then waits, checking every 5 ms,
 			// until CallbackTask has removed them all. This works only while CallbackTask is still
 			// running, so the flag is cleared afterwards.
-			lock (m_pipes) { foreach (int pipeId in m_pipes.Keys) { m_pipes[pipeId].Stop(); } }
+			lock (m_pipes) { stopping = true; foreach (int pipeId in m_pipes.Keys) { m_pipes[pipeId].Stop(); } }
 			while (true)
 			{
 				int cnt = 0;
@@ -262,6 +273,8 @@ namespace Plugin.SDK.HS_IPC.Pipe
 
 			IpcPipeDataQueue.Clear();
 			isStartSendDataThread = false;
+			// No event of a closed pipe is handled after the stop returns.
+			callbackThread.Join();
 		}
 
 		private void CallbackTask()
@@ -285,7 +298,8 @@ namespace Plugin.SDK.HS_IPC.Pipe
 						IpcPipeDataIntPtr = Utility.ObjectToPointer(IpcPipeDataQueue);
 						// The host is notified before the replacement listener exists.
 						PipeObject pipe = new PipeObject(m_pipename, m_ps, IpcPipeDataIntPtr); // Reset Next Connect
-						lock (m_pipes) { m_pipes.Add(pipe.GetHashCode(), pipe); }    // Thead Safety
+						// A replacement made while the server stops is stopped too, so m_pipes empties.
+						lock (m_pipes) { m_pipes.Add(pipe.GetHashCode(), pipe); if (stopping) pipe.Stop(); }    // Thead Safety
 						break;
 
 					case PipeServerState.PIPE_MESSAGE:
@@ -293,6 +307,13 @@ namespace Plugin.SDK.HS_IPC.Pipe
 						break;
 
 					case PipeServerState.PIPE_DISCONNECT:
+						lock (m_pipes)
+						{
+							// A pipe already removed is not reported again (its wait or read fails
+							// once the pipe is closed).
+							if (!m_pipes.ContainsKey(ipd.pipeHash))
+								break;
+						}
 						if (ipd.pipe != null)
 						{
 							// The pipe is closed before the host is notified.

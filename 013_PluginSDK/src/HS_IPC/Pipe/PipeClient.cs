@@ -104,7 +104,8 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			if (pipe == null)
 				return false;
 
-			// Data Recevie Thread
+			// Data Recevie Thread; the new link's first read is the server's handshake again.
+			PIPE_ID = 0;
 			receiveThread = new Thread(ReceiveThreadFunc);
 			receiveThread.Start();
 			return true;
@@ -120,8 +121,9 @@ namespace Plugin.SDK.HS_IPC.Pipe
 				{
 					pipe.Close();
 					Console.WriteLine("Stop 2 failed");
-					receiveThread = null;
 				}
+				// Cleared even when the pipe was already disconnected, so a later Start connects again.
+				receiveThread = null;
 				// Raised even when the pipe was already disconnected, so the host always sees the
 				// disconnect.
 				pipeClientCallBack(PIPE_STATUS.PIPE_DISCONNECT, "");

@@ -164,7 +164,7 @@ namespace Plugin.SDK.HS_IPC.Pipe
 
 		public void OnAsyncDisconnect(PipeStream pipe)
 		{
-			lock (pipe)
+			lock (pipeStreamTable)
 			{
 				// The id is removed before the host is told, so a SendMessage for it after this
 				// reports PIPE_ERROR.
@@ -199,7 +199,16 @@ namespace Plugin.SDK.HS_IPC.Pipe
 		private void OnAsyncWriteComplete(IAsyncResult result)
 		{
 			PipeStream pipe = ((PipeStream)result.AsyncState);
-			pipe.EndWrite(result);
+			try
+			{
+				pipe.EndWrite(result);
+			}
+			catch (Exception e)
+			{
+				// The client left before the write completed.
+				pipeServerCallBack(PIPE_STATUS.PIPE_ERROR, "OnAsyncWriteComplete:" + e.Message);
+				return;
+			}
 
 			var obj = new Dictionary<string, int>()
 			{
