@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Plugin.SDK.HS_IPC.Pipe;
 using Plugin.SDK.HS_JSON;
+using Plugin.SDK.HS_Queue;
 using Xunit;
 
 namespace MRPlayer2.Tests
@@ -158,6 +159,20 @@ namespace MRPlayer2.Tests
                 }
                 Next(seen, PipeClient.PIPE_STATUS.PIPE_DISCONNECT);
             }
+        }
+
+        [Fact]
+        public void QueueTellsOfAFullPutAndCancelReleasesABlockedGet()
+        {
+            // the queue under the hub's events and the players' frames
+            var queue = new BlockingQueue<int>(1);
+            Assert.True(queue.Put(1, 100));
+            Assert.False(queue.Put(2, 100));
+            Assert.Equal(1, queue.Get());
+            var blocked = Task.Run(() => queue.Get());
+            Thread.Sleep(100);
+            queue.Cancel();
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.Throws<AggregateException>(() => blocked.Wait(5000)).InnerException);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Plugin.SDK.HS_Queue
         public void Put(T data)
         {
             
-            _queue.Add(data);
+            _queue.Add(data, src.Token);
         }
         public void Put(T data, CancellationToken cancellationToken)
         {
@@ -68,9 +68,9 @@ namespace Plugin.SDK.HS_Queue
                 
             }
         }
-        public void Put(T data, int timeout)
+        public bool Put(T data, int timeout)
         {
-            _queue.TryAdd(data,timeout);
+            return _queue.TryAdd(data,timeout, src.Token);
 
         }
         public bool Put(T data, int timeout, CancellationToken cancellationToken)
@@ -92,7 +92,7 @@ namespace Plugin.SDK.HS_Queue
         {
             T result;
             // A timeout of -1 waits without limit, so this returns only once an item arrives.
-            _queue.TryTake(out result, -1);
+            _queue.TryTake(out result, -1, src.Token);
             return result;
         }
         public T Get(CancellationToken cancellationToken)
@@ -113,7 +113,7 @@ namespace Plugin.SDK.HS_Queue
             T result;
             // If the timeout in milliseconds elapses first, TryTake leaves result as default(T),
             // so a null or zero return looks the same as a stored default item.
-            _queue.TryTake(out result, timeout);
+            _queue.TryTake(out result, timeout, src.Token);
             return result;
         }
         public T Get(int timeout,CancellationToken cancellationToken)
@@ -202,7 +202,8 @@ namespace Plugin.SDK.HS_Queue
         }
 
         ///<summary>
-        ///Cancel Get/Put function
+        ///Cancel Get/Put function: a Get or Put without a token of its own, blocked now or called
+        ///later, ends with OperationCanceledException
         ///</summary>
         public void Cancel() {
             src.Cancel(false);
