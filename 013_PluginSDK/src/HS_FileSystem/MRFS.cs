@@ -389,19 +389,22 @@ namespace Plugin.SDK.HS_FileSystem
             {
                 return null;
             }
-            // The spare byte guarantees a terminator, as in MRFS_GetTextData2. Here only a result
-            // above zero counts as success.
-            byte[] buffer = new byte[2049];
-            if (MR_FS_GetNextTextData(ref fsHandle, this.playHandle[channel], buffer, 2048) <= 0)
+            lock (thisLock)
             {
-                return null;
+                // The spare byte guarantees a terminator, as in MRFS_GetTextData2. Here only a
+                // result above zero counts as success.
+                byte[] buffer = new byte[2049];
+                if (MR_FS_GetNextTextData(ref fsHandle, this.playHandle[channel], buffer, 2048) <= 0)
+                {
+                    return null;
+                }
+                int iLen = Array.IndexOf<byte>(buffer, 0);
+                if (iLen < 0)
+                {
+                    return string.Empty;
+                }
+                return Encoding.Default.GetString(buffer, 0, iLen);
             }
-            int iLen = Array.IndexOf<byte>(buffer, 0);
-            if (iLen < 0)
-            {
-                return string.Empty;
-            }
-            return Encoding.Default.GetString(buffer, 0, iLen);
         }
         /// <summary>
         /// Marshal has no UTF-8 reader on .NET Framework 4.5, so bytes are counted up to the first
@@ -453,7 +456,10 @@ namespace Plugin.SDK.HS_FileSystem
             {
                 return 0;
             }
-            return MR_FS_GetFPS(ref fsHandle, this.playHandle[channel]);
+            lock (thisLock)
+            {
+                return MR_FS_GetFPS(ref fsHandle, this.playHandle[channel]);
+            }
         }
         /// <summary>
         /// Returns 0, not -1, when the handle is zero.
@@ -483,9 +489,8 @@ namespace Plugin.SDK.HS_FileSystem
             List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             Dictionary<string, object> temp = null;
             int i;
-            // Each character stands for one second, starting at the given timestamp. The last
-            // character is never examined, because the loop stops one short of the end.
-            int len = secListChars.Length - 1;
+            // Each character stands for one second, starting at the given timestamp.
+            int len = secListChars.Length;
             // The timestamp++ in the for header also runs on each continue, so timestamp always
             // names the second at index i.
             for (i = 0; i < len; i++, timestamp++)
@@ -510,7 +515,7 @@ namespace Plugin.SDK.HS_FileSystem
                     temp.Add("start_utc", timestamp);
                 }
                 //最後一次填入，需檢查是否有填入結尾時間，若無則需新增結尾時間為最後一次紀錄；若有則不另外新增結尾時間
-                else if (len == (i + 0x01) || (len != (i + 0x01) && secListChars[i + 0x01] == '0') || (i == len - 0x01))
+                if (len == (i + 0x01) || (len != (i + 0x01) && secListChars[i + 0x01] == '0') || (i == len - 0x01))
                 {
                     temp.Add("end_utc", timestamp);
                     result.Add(temp);
