@@ -308,15 +308,15 @@ namespace Plugin.SDK.HS_FFmpeg
             }
         }
         /// <summary>
-        /// The finalizer runs Dispose(false), which only sets the flag. The decoder and native
-        /// handle are released only through an explicit Dispose() call.
+        /// The finalizer runs Dispose(false), which releases the decoder and native handle as an
+        /// explicit Dispose() call does.
         /// </summary>
         ~MRFFmpeg()
         {
             Dispose(false);
         }
         /// <summary>
-        /// Only the disposing path touches native state. The decoder is closed before the handle is
+        /// Both paths release the native state. The decoder is closed before the handle is
         /// destroyed, because closing it needs a live handle. The encoder and RTSP session are not
         /// closed here; they have their own close methods, which need the handle, so call them
         /// before Dispose.
@@ -327,14 +327,11 @@ namespace Plugin.SDK.HS_FFmpeg
             if (disposed)
                 return;
 
-            if (disposing)
+            // This runs even when no decoder was opened, and its return value is ignored.
+            MRFFmpeg_CloseDecoder();
+            if (handle != IntPtr.Zero)
             {
-                // This runs even when no decoder was opened, and its return value is ignored.
-                MRFFmpeg_CloseDecoder();
-                if (handle != IntPtr.Zero)
-                {
-                    MR_FFmpeg_Destroy(ref handle);
-                }
+                MR_FFmpeg_Destroy(ref handle);
             }
             // The flag is set on both paths, so a second Dispose, or a finalizer after Dispose,
             // does nothing.

@@ -125,6 +125,8 @@ namespace Plugin.SDK.HS_FileSystem
             {
                 return;
             }
+            // Both paths release the native handle; a handle already destroyed is zero and skipped.
+            SDFS_Destroy();
             disposed = true;
         }
 
