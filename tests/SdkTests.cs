@@ -234,6 +234,16 @@ namespace MRPlayer2.Tests
             Assert.Equal(-1, rtsp.MRRTSP_OpenRTSP("rtsp://127.0.0.1:" + FreePort() + "/live", 0, 1000));
             Assert.Equal(new[] { (int)MRRTSP.RTSP_STATUS.ERR_OPEN_RTSP }, status);
             rtsp.Dispose();
+
+            var ffmpeg = new MRFFmpeg();
+            var ffStatus = new List<int>();
+            Assert.Equal(0, ffmpeg.MRFFmpeg_SetCallbackRTSPStatus(s => ffStatus.Add(s)));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.NotEqual(0, ffmpeg.MRFFmpeg_OpenRTSP("rtsp://127.0.0.1:" + FreePort() + "/live", 1000));
+            Assert.Single(ffStatus);
+            ffmpeg.Dispose();
         }
 
         [Fact]

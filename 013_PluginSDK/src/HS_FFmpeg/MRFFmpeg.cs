@@ -154,6 +154,7 @@ namespace Plugin.SDK.HS_FFmpeg
         /// code.
         /// </summary>
         IntPtr handle = IntPtr.Zero;
+        CallbackRTSPStatus callbackRTSPStatus;
         bool disposed = false;
         /// <summary>
         /// Unicode marshalling makes string parameters, such as snapshot paths, arrive as UTF-16.
@@ -671,16 +672,16 @@ namespace Plugin.SDK.HS_FFmpeg
             return MR_FFmpeg_SendRTSPCommand(ref handle, cmd, value);
         }
         /// <summary>
-        /// The native side receives only a function pointer made from this delegate, and this
-        /// wrapper keeps no reference to it. The caller must hold the delegate in a field for as
-        /// long as the native side may call back. Otherwise the garbage collector can reclaim it
-        /// and a later status report calls into freed code.
+        /// The native side receives only a function pointer made from this delegate, so the
+        /// delegate is kept in a field for as long as the native side may call back; the garbage
+        /// collector cannot reclaim it before a later status report.
         /// </summary>
         public int MRFFmpeg_SetCallbackRTSPStatus(CallbackRTSPStatus fn)
         {
             if (handle == IntPtr.Zero)
                 return -1;
 
+            callbackRTSPStatus = fn;
             return MR_FFmpeg_SetCallbackRTSPStatus(ref handle, fn);
         }
         /// <summary>
