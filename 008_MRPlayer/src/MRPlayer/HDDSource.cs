@@ -131,9 +131,9 @@ namespace MRPlayer
         }
         public int SetDirection(int mode)
         {
-            // Any() stops at the first -1, so later channels keep their old mode while SI.mode is
-            // left unchanged.
-            if (Enumerable.Range(0, MaxChannel).Select(i => mrfs.MRFS_ChangePlayMode(i, mode)).Any(a => a == -1))
+            // Every open channel is changed, also after one rejects the mode; a closed one is
+            // not asked, it starts in SI.mode. SI.mode changes only when all of them took it.
+            if (Enumerable.Range(0, MaxChannel).Where(i => channelState[i]).Select(i => mrfs.MRFS_ChangePlayMode(i, mode)).Count(a => a == -1) > 0)
             {
                 return -1;
             }
