@@ -157,6 +157,46 @@ namespace MRPlayer2.Tests
             });
         }
 
+        // an empty video chunk (a dropped frame) is passed over: the frames after it play
+        [Theory]
+        [InlineData("avi")]
+        [InlineData("hdd")]
+        public void PlaysOnPastADroppedFrame(string type)
+        {
+            WithPlayer(() =>
+            {
+                string file = Path.Combine(folder, RecordingMaker.Name(Start, 1));
+                RecordingMaker.WriteAvi(file, Start, dropped: 15);
+                uint hour = type == "hdd" ? Start / 3600 * 3600 : 0;
+                // the empty chunk counts in the file's length: 31 frames, 4 s
+                Play(type, type == "avi" ? file : "", hour, Start, hour != 0 ? hour + 3600 : Start + 4, 0);
+                var header = Global.smm.RealTimeHeader;
+                Pump(() => header.timestamp == Start + 2, "the frames after the dropped one");
+            });
+        }
+
+        // the disk played at rate 2 keeps its clock: no channel counts as jumped ahead
+        [Fact]
+        public void DiskAtRateTwoKeepsItsClock()
+        {
+            WithPlayer(() =>
+            {
+                uint first = Start - 12, hour = Start / 3600 * 3600;
+                for (uint t = first; t < Start; t += 3)
+                    RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(t, 1)), t);
+                Play("hdd", "", hour, first, hour + 3600, 0);
+                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                object manager = typeof(PluginForm).GetField("hddManager", flags).GetValue(form);
+                var sync = manager.GetType().GetField("syncChannel");
+                manager.GetType().GetField("playRate").SetValue(manager, 2.0);
+                object before = sync.GetValue(manager), clock = null;
+                Send("CMD_SEARCH", "timestamp", first);
+                Pump(() => (clock = sync.GetValue(manager)) != null && clock != before, "the clock after the seek");
+                var header = Global.smm.RealTimeHeader;
+                Pump(() => { Assert.Same(clock, sync.GetValue(manager)); return header.timestamp >= Start - 2; }, "the last recording");
+            });
+        }
+
         // P6: Next and Play (F1) go to the play list; its CMD_START (+ CMD_START_F2) restarts the player there
         [Fact]
         public void NextAndPlayAgainRestartWhereThePlayListSays()
@@ -238,6 +278,26 @@ namespace MRPlayer2.Tests
                 }
                 Stop();
             });
+        }
+
+        // P8: a snapshot before the player has read any frame writes nothing
+        [Theory]
+        [InlineData("AVIManager")]
+        [InlineData("HDDManager")]
+        public void SnapshotBeforeAnyFrameWritesNothing(string name)
+        {
+            var type = typeof(FrameData).Assembly.GetType("MRPlayer." + name);
+            var manager = Activator.CreateInstance(type, true);
+            try
+            {
+                Assert.False((bool)type.GetMethod("Snapshot").Invoke(manager, new object[] { 0 }));
+            }
+            finally
+            {
+                // the snapshot's SDL, as the panel closes it
+                ((IDisposable)type.GetField("snapshotSDL").GetValue(null)).Dispose();
+                type.GetField("snapshotSDL").SetValue(null, null);
+            }
         }
     }
 }

@@ -55,8 +55,9 @@ namespace MRPlayer2.Tests
 
         static bool HasText(byte[] au, int k) { return IsKey(au) || k % (Fps / 2) == 0; }
 
-        // one channel's recording through 013's MRAVI writer, as the exporters write it
-        public static void WriteAvi(string path, uint startUtc)
+        // one channel's recording through 013's MRAVI writer, as the exporters write it; dropped puts
+        // an empty video chunk (a dropped frame) before that frame
+        public static void WriteAvi(string path, uint startUtc, int dropped = -1)
         {
             var avi = new MRAVI();
             avi.MRAVI_Init();
@@ -66,6 +67,8 @@ namespace MRPlayer2.Tests
             var frames = Frames();
             for (int k = 0; k < frames.Count; k++)
             {
+                if (k == dropped)
+                    avi.MRAVI_AddFrameWriter(new byte[0], 0, false);
                 avi.MRAVI_AddFrameWriter(frames[k], frames[k].Length, IsKey(frames[k]));
                 avi.MRAVI_AddAudioWriter(Enumerable.Repeat((byte)0xD5, 8000 / Fps).ToArray());
                 if (HasText(frames[k], k))

@@ -127,11 +127,14 @@ namespace MRPlayer
             mrAudioTask = Task.Run(() => ThreadEntryAudio(cts.Token));
             tasks = Enumerable.Range(0, 12).Select(i => new Task(() =>
             {
-                // When its loop ends, a task disposes its own decoder and marks the channel as
-                // software.
+                // When its loop ends, a task disposes its own decoder, under the channel lock a
+                // running timer pass or snapshot holds, and marks the channel as software.
                 this.ThreadEntry(this.cts.Token, i);
-                if (this.ffmpegs[i] != null)
-                    this.ffmpegs[i].Dispose();
+                lock (this.objLock[i])
+                {
+                    if (this.ffmpegs[i] != null)
+                        this.ffmpegs[i].Dispose();
+                }
                 this.MRDecoder[i] = 0;
             }
             , TaskCreationOptions.LongRunning
@@ -147,8 +150,9 @@ namespace MRPlayer
         }
 
         /// <summary>
-        /// The timer is stopped first so it cannot touch decoders that the ending tasks dispose.
-        /// The call blocks until every task has finished.
+        /// The timer is stopped first so it starts no pass on decoders that the ending tasks
+        /// dispose; a pass still running holds the channel lock they dispose under. The call
+        /// blocks until every task has finished.
         /// </summary>
         public bool StopThread()
         {
@@ -187,8 +191,8 @@ namespace MRPlayer
         }
 
         /// <summary>
-        /// The frame is peeked and only removed once it is consumed. A frame that has to wait
-        /// (pause, step gate, sync) stays at the head of the queue.
+        /// The frame is peeked and only removed once it is consumed or has no video. A frame that
+        /// has to wait (pause, step gate, sync) stays at the head of the queue.
         /// </summary>
         private void ThreadEntry(CancellationToken token, int channel)
         {
@@ -214,6 +218,8 @@ namespace MRPlayer
                     if (data.state < 0)
                         this.statChannel[channel] = -1;
 
+                    // Removed, so the frames queued behind it still play.
+                    blockQueues[channel].Get(1);
                     Utility.MRSleep(1);
                     continue;
                 }
@@ -431,8 +437,12 @@ namespace MRPlayer
                     tmpRtn = tmpMRFFmpeg.MRFFmpeg_OpenDecoderAndShowHW(width, height, screensList[channel], codec);
                     if (tmpRtn == 0)
                     {
-                        this.ffmpegs[channel].Dispose();
-                        this.ffmpegs[channel] = tmpMRFFmpeg;
+                        // Swapped under the channel lock the timer and Snapshot decode under.
+                        lock (this.objLock[channel])
+                        {
+                            this.ffmpegs[channel].Dispose();
+                            this.ffmpegs[channel] = tmpMRFFmpeg;
+                        }
                         this.MRDecoder[channel] = 1;
                         return;
                     }
@@ -689,6 +699,10 @@ namespace MRPlayer
         public bool Snapshot(int channel)
         {
             bool tmpRtn = false;
+
+            // Before the first peeked frame there is no picture and no time to name it by.
+            if (this.stepChannel == null)
+                return false;
 
             // In hardware mode the decoder writes the JPEG itself. In software mode the frame is
             // taken from shared memory.

@@ -253,10 +253,10 @@ namespace MRPlayer {
             }
 
             bool isEnqueue = true;
-            // Modes 4 and above queue key frames only, but the position still advances past every
-            // frame.
+            // Modes 4 and above queue key frames and the end of data only, but the position still
+            // advances past every frame.
             if (SI.mode >= 4) {
-              isEnqueue = data.isKey;
+              isEnqueue = data.isKey || data.state < 0;
             }
 
             if (isEnqueue) {

@@ -83,6 +83,8 @@ namespace MRPlayer
                 {
                     lock (objLock[i])
                     {
+                        // Null while a failed rebuild waits for the next key frame.
+                        if (ffmpegs[i] == null) continue;
 #if DEBUG
                         Trace.WriteLine("Call DecodeUpdateFrameHW..");
                         Stopwatch stopWatch = new Stopwatch();
@@ -123,8 +125,12 @@ namespace MRPlayer
                     {
                         ThreadEntry(cts.Token, i);
 
-                        if (ffmpegs[i] != null)
-                            ffmpegs[i].Dispose();
+                        // Under the channel lock: a timer pass or a snapshot may still use it.
+                        lock (objLock[i])
+                        {
+                            if (ffmpegs[i] != null)
+                                ffmpegs[i].Dispose();
+                        }
 
                         MRDecoder[i] = 0;
                         waitPlay[i] = false;
@@ -200,6 +206,7 @@ namespace MRPlayer
                         if (statChannel[channel] != -1) SaveChannel(data, channel);
                         statChannel[channel] = -1;
                     }
+                    blockQueues[channel].Get(1);
                     Utility.MRSleep(1);
                     continue;
                 }
@@ -238,8 +245,8 @@ namespace MRPlayer
                     long elaspseTime = GetStreamTime(data);
                     double waitTime = DateTime.Now.Subtract(syncSystemTime).TotalMilliseconds;
                    
-                    // Video jump, if over 3 second 
-                    waitPlay[channel] = elaspseTime > waitTime + 3000;
+                    // Video jump, if over 3 second at the play rate
+                    waitPlay[channel] = elaspseTime / playRate > waitTime + 3000;
 
                     long computeTime = (long)(elaspseTime / playRate);
 
@@ -481,12 +488,25 @@ namespace MRPlayer
                     MRFFmpeg ffmpeg = new MRFFmpeg();
                     if (0 == ffmpeg.MRFFmpeg_OpenDecoderAndShowHW(outW, outH, this.screensList[channel], input))
                     {
-                        ffmpegs[channel].Dispose();
-                        this.ffmpegs[channel] = ffmpeg;
+                        lock (objLock[channel])
+                        {
+                            ffmpegs[channel].Dispose();
+                            this.ffmpegs[channel] = ffmpeg;
+                        }
                         this.MRDecoder[channel] = 1;
+                        return;
                     }
                     else ffmpeg.Dispose();
                 }
+            }
+
+            // No new decoder: the old one (already closed on a size change) goes, and the next
+            // key frame opens one as at the start.
+            this.MRDecoder[channel] = 0;
+            lock (objLock[channel])
+            {
+                ffmpegs[channel].Dispose();
+                this.ffmpegs[channel] = null;
             }
         }
 
@@ -579,15 +599,23 @@ namespace MRPlayer
 
         private void SaveChannel(FrameData data, int channel)
         {
-            if (this.stepChannel == null)
+            // Under the lock BuildSyncTime clears stepChannel with.
+            lock (objLock)
             {
-                stepChannel = Enumerable.Repeat(0, 12).Select(_ => new SyncInfo()).ToArray();
+                if (this.stepChannel == null)
+                {
+                    stepChannel = Enumerable.Repeat(0, 12).Select(_ => new SyncInfo()).ToArray();
+                }
+                this.stepChannel[channel].Init(data);
             }
-            this.stepChannel[channel].Init(data);
         }
 
         private bool QueryCanStep(int channel)
         {
+            // Read once: a sync reset in another channel clears the field. Cleared since
+            // SaveChannel, the frame waits and is saved again.
+            var stepChannel = this.stepChannel;
+            if (stepChannel == null) return false;
             if (!stepChannel[channel].isKey) return true;
 
             foreach (var info in stepChannel.OrderBy(x => x.timestamp))
@@ -714,6 +742,9 @@ namespace MRPlayer
 
         public bool Snapshot(int channel)
         {
+            // Before the first frame, or the first after a sync reset, there is no time to name it by.
+            if (stepChannel == null) return false;
+
             if (MRDecoder[channel] == 1)
             {
                 string path = GetSnapshotPath(channel);
