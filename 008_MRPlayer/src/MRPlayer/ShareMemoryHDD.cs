@@ -87,8 +87,8 @@ namespace MRPlayer
         }
 
         /// <summary>
-        /// Must precede NextFileText and WriteText; resets the shared text count to 0 but keeps the
-        /// existing table, so new entries are merged into it.
+        /// Must precede NextFileText and WriteText; resets the shared text count to 0 and starts a
+        /// new table, as the records of an earlier pass are overwritten.
         /// </summary>
         public void BeginFileText(uint timestamp, uint count)
         {
@@ -100,7 +100,7 @@ namespace MRPlayer
 
             Global.smm.AllText.count = 0;
 
-            tableData = Global.smm.AllText.tableData;
+            tableData = new Dictionary<uint, Dictionary<int, int>>();
         }
 
         /// <summary>
