@@ -120,5 +120,59 @@ namespace MRPlayer2.Tests
             Directory.Delete(folder, true);
             Directory.Delete(output, true);
         }
+
+        // a window that starts after the recordings' only key frame: the AVI and SD card exports end
+        // with nothing to write
+        [Fact]
+        public void ExportsEndWhenNoKeyFrameFollows()
+        {
+            string folder = TempDir(), card = TempDir(), output = TempDir();
+            RecordingMaker.WriteAvi(Path.Combine(folder, RecordingMaker.Name(Start, 1)), Start, firstKeyOnly: true);
+            var list = new ShareMemoryAVI() { SearchPath = folder };
+            list.SearchFiles();
+            list.WriteList();
+            Open(Media.AVI, output, Start + 1);
+            ExportThroughDialog(new Plugin.ExportAVI.PluginForm());
+
+            RecordingMaker.WriteSdf(Path.Combine(card, "[DATE(2024-01-02)TIME(03-01-40)].sdf"), Start, 3, 0, firstKeyOnly: true);
+            var sd = new ShareMemorySDF() { SearchPath = card };
+            sd.SearchFiles();
+            sd.WriteList();
+            Open(Media.SDF, output, Start + 1);
+            ExportThroughDialog(new Plugin.ExportForm.PluginForm(), "SDF");
+            Assert.Empty(Directory.GetFiles(output, "*.avi", SearchOption.AllDirectories));
+
+            foreach (var dir in new[] { folder, card, output })
+                Directory.Delete(dir, true);
+        }
+
+        // the disk exporter exports again with fewer channels
+        [Fact]
+        public void HddExporterExportsAgainWithFewerChannels()
+        {
+            string disk = TempDir(), output = TempDir(), old = Environment.GetEnvironmentVariable("MRFS_DISK");
+            RecordingMaker.WriteAvi(Path.Combine(disk, RecordingMaker.Name(Start, 1)), Start);
+            RecordingMaker.WriteAvi(Path.Combine(disk, RecordingMaker.Name(Start, 2)), Start);
+            Environment.SetEnvironmentVariable("MRFS_DISK", disk);
+            try
+            {
+                var done = new AutoResetEvent(false);
+                var hdd = new HDDExporter() { OnProgress = p => { if (p < 0) done.Set(); } };
+                uint local = Start + (uint)TimeZoneInfo.Local.BaseUtcOffset.TotalSeconds;
+                hdd.SetPath(output);
+                hdd.SetChannel(0, 1);
+                Assert.True(hdd.Export(local, local + 3) && done.WaitOne(30000), "the first export");
+                // its task has closed the disk; it ends in starting explorer.exe, which Mono does not have
+                try { hdd.ExportStop(); } catch (AggregateException) { }
+                hdd.SetChannel(0);
+                Assert.True(hdd.Export(local, local + 3) && done.WaitOne(30000), "the second export");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MRFS_DISK", old);
+            }
+            Directory.Delete(disk, true);
+            Directory.Delete(output, true);
+        }
     }
 }

@@ -55,9 +55,10 @@ namespace MRPlayer2.Tests
 
         static bool HasText(byte[] au, int k) { return IsKey(au) || k % (Fps / 2) == 0; }
 
-        // one channel's recording through 013's MRAVI writer, as the exporters write it; dropped puts
-        // an empty video chunk (a dropped frame) before that frame
-        public static void WriteAvi(string path, uint startUtc, int dropped = -1)
+        // one channel's recording through 013's MRAVI writer, as the exporters write it; firstKeyOnly
+        // marks only frame 0 a key frame (a long GOP), dropped puts an empty video chunk (a dropped
+        // frame) before that frame
+        public static void WriteAvi(string path, uint startUtc, bool firstKeyOnly = false, int dropped = -1)
         {
             var avi = new MRAVI();
             avi.MRAVI_Init();
@@ -69,7 +70,7 @@ namespace MRPlayer2.Tests
             {
                 if (k == dropped)
                     avi.MRAVI_AddFrameWriter(new byte[0], 0, false);
-                avi.MRAVI_AddFrameWriter(frames[k], frames[k].Length, IsKey(frames[k]));
+                avi.MRAVI_AddFrameWriter(frames[k], frames[k].Length, IsKey(frames[k]) && (!firstKeyOnly || k == 0));
                 avi.MRAVI_AddAudioWriter(Enumerable.Repeat((byte)0xD5, 8000 / Fps).ToArray());
                 if (HasText(frames[k], k))
                     avi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(Text(startUtc, k)));
@@ -86,7 +87,7 @@ namespace MRPlayer2.Tests
         }
 
         // an .sdf: one RIFF AVI whose video streams 00dc, 01dc, … are the channels, one audio and one text stream
-        public static void WriteSdf(string path, uint startUtc, int channels, int eventCode)
+        public static void WriteSdf(string path, uint startUtc, int channels, int eventCode, bool firstKeyOnly = false)
         {
             var frames = Frames();
             var movi = new MemoryStream();
@@ -101,7 +102,7 @@ namespace MRPlayer2.Tests
             {
                 for (int ch = 0; ch < channels; ch++)
                 {
-                    add(ch.ToString("D2") + "dc", frames[k], IsKey(frames[k]));
+                    add(ch.ToString("D2") + "dc", frames[k], IsKey(frames[k]) && (!firstKeyOnly || k == 0));
                     if (ch == 0) add(channels.ToString("D2") + "wb", Enumerable.Repeat((byte)0xD5, 8000 / Fps).ToArray(), true);
                 }
                 if (HasText(frames[k], k))

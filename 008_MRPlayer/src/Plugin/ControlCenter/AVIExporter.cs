@@ -564,8 +564,8 @@ namespace Plugin.ControlCenter
                 if (!export.Begin)
                 {
                     // Output of each channel must begin on a key frame so it decodes from the
-                    // start.
-                    if (!key)
+                    // start; the end of the file ends the channel below.
+                    if (!key && source.MRAVI_GetCurrVideoBlockSize() > 0)
                     {
                         MoveToNextChannel();
                         MoveToNextBlock(source);

@@ -144,6 +144,8 @@ namespace Plugin.ControlCenter
         /// <returns></returns>
         private bool CheckVideo()
         {
+            // exportCount is counted from this array, so no entry of an earlier export stays.
+            Array.Clear(exportInfo, 0, exportInfo.Length);
             fs = new MRFS();
             fs.MRFS_Initial();
 

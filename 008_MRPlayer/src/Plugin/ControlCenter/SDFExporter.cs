@@ -523,8 +523,8 @@ namespace Plugin.ControlCenter
                 if (!info.Begin)
                 {
                     // Writing must start on an I-frame at or after the window start, or the AVI
-                    // would begin undecodable.
-                    if (!iframe || utc < utcStart)
+                    // would begin undecodable; the end of the file ends the channel below.
+                    if (ret != -999 && (!iframe || utc < utcStart))
                     {
                         MoveToNextChannel();
                         continue;
