@@ -162,6 +162,8 @@ namespace MRPlayer2.Tests
                 hdd.SetPath(output);
                 hdd.SetChannel(0, 1);
                 Assert.True(hdd.Export(local, local + 3) && done.WaitOne(30000), "the first export");
+                // its task has closed the disk; it ends in starting explorer.exe, which Mono does not have
+                try { hdd.ExportStop(); } catch (AggregateException) { }
                 hdd.SetChannel(0);
                 Assert.True(hdd.Export(local, local + 3) && done.WaitOne(30000), "the second export");
             }
