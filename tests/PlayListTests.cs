@@ -258,19 +258,32 @@ namespace MRPlayer2.Tests
             // 70 lines: the reader hands them out 60 at a time; GZ comes twice in a line
             string file = Path.Combine(RecordingMaker.TempDir("sdf_"), "[DATE(2024-01-03)TIME(05-33-20)].sdf");
             WriteClip(file, 1, k => Enumerable.Range(0, 70).Select(i => "UTC=" + (start + i) + "|GX=1|GZ=2|GT=3|GZ=4"));
+            // then a 10-line file: its table holds only its own seconds
+            string next = Path.Combine(Path.GetDirectoryName(file), "[DATE(2024-01-03)TIME(05-50-00)].sdf");
+            WriteClip(next, 1, k => Enumerable.Range(0, 10).Select(i => "UTC=" + (start + 1000 + i) + "|GX=1"));
             try
             {
-                var sdf = new ShareMemorySDF();
-                sdf.BeginFileText(file);
-                while (sdf.NextFileText())
-                    sdf.WriteText();
-                sdf.WriteTextTable();
-                sdf.EndFileText();
+                // the play list's reader and ControlCenter's
+                foreach (dynamic sdf in new object[] { new ShareMemorySDF(), new global::MRPlayer.ShareMemorySDF() })
+                {
+                    sdf.BeginFileText(file);
+                    while (sdf.NextFileText())
+                        sdf.WriteText();
+                    sdf.WriteTextTable();
+                    sdf.EndFileText();
 
-                List<string> text = sdf.ReadText();
-                Assert.Equal(70, text.Count);
-                Assert.Equal("{\"utc_sec\":\"" + (start + 65) + "\",\"g_sensor_x\":\"1\",\"g_sensor_z\":\"4\",\"g_sensor_t\":\"3\"}", text[65]);
-                Assert.Equal(65, PlayListGlobal.smm.AllText.tableData[start + 65][0]);
+                    List<string> text = sdf.ReadText();
+                    Assert.Equal(70, text.Count);
+                    Assert.Equal("{\"utc_sec\":\"" + (start + 65) + "\",\"g_sensor_x\":\"1\",\"g_sensor_z\":\"4\",\"g_sensor_t\":\"3\"}", text[65]);
+                    Assert.Equal(65, PlayListGlobal.smm.AllText.tableData[start + 65][0]);
+
+                    sdf.BeginFileText(next);
+                    while (sdf.NextFileText())
+                        sdf.WriteText();
+                    sdf.WriteTextTable();
+                    sdf.EndFileText();
+                    Assert.Equal(10, PlayListGlobal.smm.AllText.tableData.Count);
+                }
             }
             finally
             {

@@ -347,17 +347,17 @@ namespace MRPlayer
 
                         if (GetNextFrame(i, out data) < 0)
                         {
-                            // A failed read is still queued with state -1, unless key-only mode
-                            // filters it out, so consumers can see the end of a channel.
+                            // A failed read is still queued with state -1, also in key-only mode,
+                            // so consumers can see the end of a channel.
                             data.state = -1;
                         }
 
                         bool pass = true;
-                        // Key-jump directions queue only key frames, but the reader still advances
-                        // over every block.
+                        // Key-jump directions queue only key frames and the end of data, but the
+                        // reader still advances over every block.
                         if (SI.mode >= (int)DirectionMode.DIRECTION_KEYJUMPF)
                         {
-                            pass = data.isKey;
+                            pass = data.isKey || data.state < 0;
                         }
 
                         if (pass)

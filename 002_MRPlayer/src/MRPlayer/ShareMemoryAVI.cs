@@ -223,7 +223,7 @@ namespace MRPlayer
             avis.StartPlay();
             xSecBlock = 1;
             Global.smm.AllText.count = 0;
-            tableData = Global.smm.AllText.tableData;
+            tableData = new Dictionary<uint, Dictionary<int, int>>();
             return 0;
         }
 

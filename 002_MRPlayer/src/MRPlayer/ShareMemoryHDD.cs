@@ -69,7 +69,7 @@ namespace MRPlayer
             textInfo = new TextInfo();
             textInfo.Initial(timestamp, count);
             Global.smm.AllText.count = 0;
-            tableData = Global.smm.AllText.tableData;
+            tableData = new Dictionary<uint, Dictionary<int, int>>();
         }
 
         public void EndFileText()

@@ -291,10 +291,10 @@ namespace MRPlayer
             sdfs.SDFS_OpenPlay(file);
             sdfs.SDFS_StartPlay(0, SDFS.PLAY_MODE.FORWARD_X1);
 
-            // tableData is taken from shared memory here, so WriteText fails unless BeginFileText
-            // has run first. Text is written from slot 0 on for each file.
+            // tableData starts here, so WriteText fails unless BeginFileText has run first. Text is
+            // written from slot 0 on, in a new table, for each file.
             Global.smm.AllText.count = 0;
-            tableData = Global.smm.AllText.tableData;
+            tableData = new Dictionary<uint, Dictionary<int, int>>();
 
             return 0;
         }

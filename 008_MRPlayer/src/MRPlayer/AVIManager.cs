@@ -657,7 +657,7 @@ namespace MRPlayer
             {
                 var pair = val.Split(new char[] { '=' });
                 if (pair.Length == 2 && tmpKeysMap.ContainsKey(pair[0]))
-                    newDict.Add(tmpKeysMap[pair[0]], pair[1]);
+                    newDict[tmpKeysMap[pair[0]]] = pair[1];
             }
 
             return newDict;

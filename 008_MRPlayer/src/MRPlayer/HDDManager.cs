@@ -701,7 +701,7 @@ namespace MRPlayer
                 string[] tt = t.Split('=');
                 if (tt.Length == 2 && keysMap.ContainsKey(tt[0]))
                 {
-                    dict.Add(keysMap[tt[0]], tt[1]);
+                    dict[keysMap[tt[0]]] = tt[1];
                 }
             }
             return dict;

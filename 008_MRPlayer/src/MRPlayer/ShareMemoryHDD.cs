@@ -139,7 +139,7 @@ namespace MRPlayer
 
                     // Unknown keys and fields without exactly one '=' are dropped; a repeated
                     // known key in one line throws on Add.
-                    if (t.Length == 2 && keys.ContainsKey(t[0])) d.Add(keys[t[0]], t[1]);
+                    if (t.Length == 2 && keys.ContainsKey(t[0])) d[keys[t[0]]] = t[1];
                 }
 
                 return d;

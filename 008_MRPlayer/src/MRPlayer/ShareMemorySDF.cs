@@ -248,7 +248,7 @@ namespace MRPlayer
                 {
                     var t = kv.Split(new char[] { '=' });
 
-                    if (t.Length == 2 && keys.ContainsKey(t[0])) d.Add(keys[t[0]], t[1]);
+                    if (t.Length == 2 && keys.ContainsKey(t[0])) d[keys[t[0]]] = t[1];
                 }
 
                 return d;
