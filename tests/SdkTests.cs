@@ -249,11 +249,7 @@ namespace MRPlayer2.Tests
         [Fact]
         public void BrowserLoadsHtmlAloneUnderAValidAddress()
         {
-            var browser = new MRBrowser("");
-            var panel = new Panel();
-            browser.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library", "D_RCDATA", "index.html"), panel);
-            panel.CreateControl();
-            Application.DoEvents();
+            var browser = VMGRBaseTests.Page("D_RCDATA");
             Assert.Equal(0, browser.LoadHtml("<p>MR430</p>"));
             Application.DoEvents();
             Assert.Equal("<p>MR430</p>", browser.chromeBrowser.PageText);

@@ -23,37 +23,29 @@ namespace MRPlayer2.Tests
         [Fact]
         public void DashboardScriptsCarryTheValuesAndThePageDefinesThem()
         {
-            var browser = new MRBrowser("");
-            var panel = new Panel();
-            browser.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library", "D_RCDATA", "index.html"), panel);
-            panel.CreateControl();
-            Application.DoEvents();
+            var browser = Page("D_RCDATA");
             var dashboard = new DashboardController(browser);
-            var console = Console.Out;
-            var culture = Thread.CurrentThread.CurrentCulture;
-            var scripts = new StringWriter();
+            string[] calls;
             try
             {
                 // a comma-decimal culture must not split the numbers
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                Console.SetOut(scripts);
-                dashboard.InitialDashboard();
-                dashboard.SetUnitKPH();
-                dashboard.SetUnitMPH();
-                dashboard.SetLanguage("en");
-                dashboard.SetCarData("MR430", "1704168000", 8);
-                dashboard.SetGPSData(87.5, 25.033, 121.5654, 12, 48.3);
-                dashboard.SetTriggerData(0, true);
-                dashboard.DrawDashboard();
-                dashboard.DisposeDashboard();
+                calls = ScriptsInGerman(() =>
+                {
+                    dashboard.InitialDashboard();
+                    dashboard.SetUnitKPH();
+                    dashboard.SetUnitMPH();
+                    dashboard.SetLanguage("en");
+                    dashboard.SetCarData("MR430", "1704168000", 8);
+                    dashboard.SetGPSData(87.5, 25.033, 121.5654, 12, 48.3);
+                    dashboard.SetTriggerData(0, true);
+                    dashboard.DrawDashboard();
+                    dashboard.DisposeDashboard();
+                });
             }
             finally
             {
-                Console.SetOut(console);
-                Thread.CurrentThread.CurrentCulture = culture;
                 dashboard.Dispose();
             }
-            string[] calls = scripts.ToString().Split('\n').Where(l => l.StartsWith("[ChromiumWebBrowser] ")).Select(l => l.Substring(21).Trim()).ToArray();
             Assert.Equal(9, calls.Length);
             Assert.Contains("SetCarData('MR430',1704168000,8)", calls);
             Assert.Contains("SetGPSData(87.5,25.033,121.5654,12,48.3)", calls);
@@ -88,7 +80,7 @@ namespace MRPlayer2.Tests
         }
 
         // the page's browser, and the scripts the page is told while calls run under a comma-decimal culture
-        private static MRBrowser Page(string page)
+        internal static MRBrowser Page(string page)
         {
             var browser = new MRBrowser("");
             var panel = new Panel();
