@@ -114,8 +114,7 @@ namespace MRPlayer2.Tests
         public void HttpsCallerCertificateCheckHoldsForItsOwnRequestOnly()
         {
             // a self-signed certificate for 127.0.0.1
-            string dir = Path.Combine(Path.GetTempPath(), "mrp2_tls_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = RecordingMaker.TempDir("mrp2_tls_");
             foreach (string args in new[] { "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout k.pem -out c.pem",
                 "pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:x" })
                 using (var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }))
@@ -201,7 +200,7 @@ namespace MRPlayer2.Tests
             IntPtr frame = Marshal.AllocHGlobal(4 * 2 * 4);
             for (int i = 0; i < 4 * 2; i++)
                 Marshal.WriteInt32(frame, i * 4, Color.FromArgb(255, 0xC0, 0x20, 0x10).ToArgb());
-            string dir = Path.Combine(Path.GetTempPath(), "mrp2_snap_" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            string dir = RecordingMaker.TempDir("mrp2_snap_") + Path.DirectorySeparatorChar;
             sdl.SnapshotRGBToBMP(dir, "s.bmp", frame, 4, 2, 4 * 2 * 4);
             Marshal.FreeHGlobal(frame);
             Color c = Color.Empty;
