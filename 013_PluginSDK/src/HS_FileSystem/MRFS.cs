@@ -320,11 +320,10 @@ namespace Plugin.SDK.HS_FileSystem
                 {
                     return null;
                 }
-                var aa = MR_FS_GetSecList(ref fsHandle, timestamp);
                 // The string holds one status character per second, and
                 // MRFS_GetSecListSearchVideoTime turns it into ranges. An empty result is returned
                 // as null.
-                string buffer = Marshal.PtrToStringAnsi(aa);
+                string buffer = Marshal.PtrToStringAnsi(MR_FS_GetSecList(ref fsHandle, timestamp));
                 if (buffer.Length <= 0)
                 {
                     return null;
