@@ -421,32 +421,27 @@ namespace Plugin.SDK.HS_FileSystem
         private string MRFS_GetAllTextData(uint Timestamp, int Count)
         {
             if (this.fsHandle == IntPtr.Zero) return null;
-            var ptr = MR_FS_GetAllTextData(ref fsHandle, Timestamp, Count);
-            return PtrToStringUTF8(ptr);
+            return PtrToStringUTF8(MR_FS_GetAllTextData(ref fsHandle, Timestamp, Count));
         }
         public string MRFS_GetAllTextData2(uint Timestamp, int Count, bool FillArray)
         {
             if (this.fsHandle == IntPtr.Zero) return null;
-            var ptr = MR_FS_GetAllTextData2(ref fsHandle, Timestamp, Count, FillArray);
-            return PtrToStringUTF8(ptr);
+            return PtrToStringUTF8(MR_FS_GetAllTextData2(ref fsHandle, Timestamp, Count, FillArray));
         }
         public string MRFS_GetFirstTextData(uint Timestamp)
         {
             if (this.fsHandle == IntPtr.Zero) return null;
-            var ptr = MR_FS_GetFirstTextData(ref fsHandle, Timestamp);
-            return PtrToStringUTF8(ptr);
+            return PtrToStringUTF8(MR_FS_GetFirstTextData(ref fsHandle, Timestamp));
         }
         public string MRFS_GetAlarmTitle()
         {
             if (this.fsHandle == IntPtr.Zero) return null;
-            var ptr = MR_FS_GetAlarmTitle(ref fsHandle);
-            return PtrToStringUTF8(ptr);
+            return PtrToStringUTF8(MR_FS_GetAlarmTitle(ref fsHandle));
         }
         public string MRFS_GetChannelTitle()
         {
             if (this.fsHandle == IntPtr.Zero) return null;
-            var ptr = MR_FS_GetChannelTitle(ref fsHandle);
-            return PtrToStringUTF8(ptr);
+            return PtrToStringUTF8(MR_FS_GetChannelTitle(ref fsHandle));
         }
 
         public uint MRFS_GetFPS(int channel)
