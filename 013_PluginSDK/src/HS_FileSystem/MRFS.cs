@@ -94,7 +94,7 @@ namespace Plugin.SDK.HS_FileSystem
         /// per-channel call looks it up. A channel outside that range throws
         /// IndexOutOfRangeException.
         /// </summary>
-        int[] playHandle = new int[12];
+        int[] playHandle = new int[MRFS_Define.MAX_CHANNEL];
         /// <summary>
         /// Serializes native calls that share fsHandle across channels.
         /// </summary>
@@ -340,8 +340,8 @@ namespace Plugin.SDK.HS_FileSystem
             }
             lock (thisLock)
             {
-                byte[] buffer = new byte[2048];
-                if (MR_FS_GetTextData(ref fsHandle, Timestamp, buffer, 2048) < 0)
+                byte[] buffer = new byte[MRFS_Define.TEXT_BUFFER_SIZE];
+                if (MR_FS_GetTextData(ref fsHandle, Timestamp, buffer, MRFS_Define.TEXT_BUFFER_SIZE) < 0)
                 {
                     return null;
                 }
@@ -369,8 +369,8 @@ namespace Plugin.SDK.HS_FileSystem
             {
                 // The array is one byte larger than the size passed to the native call, so a zero
                 // byte always follows the 2048 bytes it may fill.
-                byte[] buffer = new byte[2049];
-                if (MR_FS_GetTextData2(ref fsHandle, Timestamp, msTime, buffer, 2048) < 0)
+                byte[] buffer = new byte[MRFS_Define.TEXT_BUFFER_SIZE + 1];
+                if (MR_FS_GetTextData2(ref fsHandle, Timestamp, msTime, buffer, MRFS_Define.TEXT_BUFFER_SIZE) < 0)
                 {
                     return null;
                 }
@@ -392,8 +392,8 @@ namespace Plugin.SDK.HS_FileSystem
             {
                 // The spare byte guarantees a terminator, as in MRFS_GetTextData2. Here only a
                 // result above zero counts as success.
-                byte[] buffer = new byte[2049];
-                if (MR_FS_GetNextTextData(ref fsHandle, this.playHandle[channel], buffer, 2048) <= 0)
+                byte[] buffer = new byte[MRFS_Define.TEXT_BUFFER_SIZE + 1];
+                if (MR_FS_GetNextTextData(ref fsHandle, this.playHandle[channel], buffer, MRFS_Define.TEXT_BUFFER_SIZE) <= 0)
                 {
                     return null;
                 }
