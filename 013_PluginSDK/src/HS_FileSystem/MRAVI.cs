@@ -61,10 +61,10 @@ namespace Plugin.SDK.HS_FileSystem
         /// <summary>
         ///     Gets the name of the file.
         /// </summary>
-        /// <param name="FSHandleg">The fs handleg.</param>
+        /// <param name="FSHandle">The fs handle.</param>
         /// <returns>System.IntPtr.</returns>
         [DllImport(DLL_PATH, CallingConvention = CallingConvention.StdCall)]
-        private static extern IntPtr MR_AVI_GetFileName(ref IntPtr FSHandleg);
+        private static extern IntPtr MR_AVI_GetFileName(ref IntPtr FSHandle);
 
         /// <summary>
         ///     Gets the fps.
