@@ -131,10 +131,10 @@ namespace Plugin.SDK.HS_Audio
             {
                 return -1;
             }
-            IntPtr b = Marshal.AllocHGlobal(size);
-            Marshal.Copy(data, 0, b, size);
-            int ret = MR_Audio_FillData(ref handle, b, size);
-            Marshal.FreeHGlobal(b);
+            IntPtr buffer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(data, 0, buffer, size);
+            int ret = MR_Audio_FillData(ref handle, buffer, size);
+            Marshal.FreeHGlobal(buffer);
             return ret;
         }
 
