@@ -431,14 +431,14 @@ namespace Plugin.SDK.SDL2
             }
             // An unresolved font name falls back to Calibri.TTF. If that also fails to open, an
             // exception is thrown and mFont stays zero.
-            string text = GetFontFilePath(fontName);
-            if (text == null)
+            string fontPath = GetFontFilePath(fontName);
+            if (fontPath == null)
             {
                 mFont = SDL_ttf.TTF_OpenFont(GetFontFilePath("Calibri.TTF"), size);
             }
             else
             {
-                mFont = SDL_ttf.TTF_OpenFont(text, size);
+                mFont = SDL_ttf.TTF_OpenFont(fontPath, size);
             }
             if (mFont == IntPtr.Zero)
             {
