@@ -750,9 +750,9 @@ namespace Plugin.SDK.SDL2
             Graphics g = Graphics.FromImage(resultBMP);
             g.Clear(System.Drawing.Color.FromArgb(0x00, 0xff, 0xff, 0xff));
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.Default;
-            SolidBrush color2 = new SolidBrush(System.Drawing.Color.FromArgb(color.a, color.r, color.g, color.b));
+            SolidBrush brush = new SolidBrush(System.Drawing.Color.FromArgb(color.a, color.r, color.g, color.b));
             // A 2-pixel inset on every side. A radius of 50 gives a 96x96 disc at (2,2).
-            g.FillEllipse(color2, 2, 2, boxW-4, boxH - 4);
+            g.FillEllipse(brush, 2, 2, boxW-4, boxH - 4);
             return resultBMP;
         }
         public IntPtr GetFillCircleTexture(int radius, SDL.SDL_Color color)
