@@ -696,11 +696,11 @@ namespace Plugin.SDK.SDL2
             }
             lock ("API")
             {
-                SDL.SDL_Rect scrRect;
-                scrRect.x = 0;
-                scrRect.y = 0;
-                scrRect.w = srcW;
-                scrRect.h = srcH;
+                SDL.SDL_Rect srcRect;
+                srcRect.x = 0;
+                srcRect.y = 0;
+                srcRect.w = srcW;
+                srcRect.h = srcH;
 
                 SDL.SDL_Rect dst;
                 dst.x = x;
@@ -714,7 +714,7 @@ namespace Plugin.SDK.SDL2
                 center.x = dstW >> 1;
                 center.y = dstH >> 1;
 
-                SDL.SDL_RenderCopyEx(mRenderer, texture, ref scrRect, ref dst, angle, ref center, orientation);
+                SDL.SDL_RenderCopyEx(mRenderer, texture, ref srcRect, ref dst, angle, ref center, orientation);
             }
         }
         #endregion
