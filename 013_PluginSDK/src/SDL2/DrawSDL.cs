@@ -47,7 +47,7 @@ namespace Plugin.SDK.SDL2
         static extern IntPtr MemSet(IntPtr dest, int c, int count);
         IntPtr mTextureImageByte = IntPtr.Zero;
 
-        uint currectColor = SDL.SDL_PIXELFORMAT_RGB565;
+        uint currentColor = SDL.SDL_PIXELFORMAT_RGB565;
         IntPtr audio_pos = IntPtr.Zero;
         int audio_len = 0;
         public DrawSDL()
@@ -526,24 +526,24 @@ namespace Plugin.SDK.SDL2
             switch (imageColor)
             {
                 case PIXEL_FMT_COLOR.PIXEL_YUV420P:
-                    currectColor = SDL.SDL_PIXELFORMAT_IYUV;
+                    currentColor = SDL.SDL_PIXELFORMAT_IYUV;
                     inputColor = imageColor;
                     return 0;
                 case PIXEL_FMT_COLOR.PIXEL_RGB565LE:
-                    currectColor = SDL.SDL_PIXELFORMAT_RGB565;
+                    currentColor = SDL.SDL_PIXELFORMAT_RGB565;
                     inputColor = imageColor;
                     return 0;
                 case PIXEL_FMT_COLOR.PIXEL_R8G8B8:
                 case PIXEL_FMT_COLOR.PIXEL_RGB24:
-                    currectColor = SDL.SDL_PIXELFORMAT_RGB24;
+                    currentColor = SDL.SDL_PIXELFORMAT_RGB24;
                     inputColor = imageColor;
                     return 0;
                 case PIXEL_FMT_COLOR.PIXEL_RGB888:
-                    currectColor = SDL.SDL_PIXELFORMAT_RGB888;
+                    currentColor = SDL.SDL_PIXELFORMAT_RGB888;
                     inputColor = imageColor;
                     return 0;
                 case PIXEL_FMT_COLOR.PIXEL_ARGB888:
-                    currectColor = SDL.SDL_PIXELFORMAT_ARGB8888;
+                    currentColor = SDL.SDL_PIXELFORMAT_ARGB8888;
                     inputColor = imageColor;
                     return 0;
                 default:
@@ -561,8 +561,8 @@ namespace Plugin.SDK.SDL2
                 // The frame texture is created once, at the size and format of the first frame.
                 // Later frames reuse it. Only ResetDrawSDL, Open or DestroyWindow drop it, and
                 // after that the next frame creates it again with the current size and
-                // currectColor.
-                mTextureImageByte = SDL.SDL_CreateTexture(mRenderer, currectColor, 1, srcW, srcH);
+                // currentColor.
+                mTextureImageByte = SDL.SDL_CreateTexture(mRenderer, currentColor, 1, srcW, srcH);
             }
             lock ("API")
             {
@@ -664,7 +664,7 @@ namespace Plugin.SDK.SDL2
             }
             if (mTextureImageByte == IntPtr.Zero)
             {
-                mTextureImageByte = SDL.SDL_CreateTexture(mRenderer, currectColor, 1, srcW, srcH);
+                mTextureImageByte = SDL.SDL_CreateTexture(mRenderer, currentColor, 1, srcW, srcH);
             }
             switch (inputColor)
             {
@@ -823,17 +823,17 @@ namespace Plugin.SDK.SDL2
             Marshal.Copy(src, imageData, 0, lenght);
             System.Threading.Thread thSaveImage = new System.Threading.Thread(new System.Threading.ThreadStart(() => {
                 PixelFormat pixelFormat = PixelFormat.Format16bppRgb565;
-                // The pixel layout is chosen from currectColor when the thread runs. RGB565 is
+                // The pixel layout is chosen from currentColor when the thread runs. RGB565 is
                 // saved as 16 bpp, RGB888 and ARGB8888 as 32 bpp, and every other format as 24 bpp.
-                if (currectColor == SDL.SDL_PIXELFORMAT_RGB565)
+                if (currentColor == SDL.SDL_PIXELFORMAT_RGB565)
                 {
                     pixelFormat = PixelFormat.Format16bppRgb565;
                 }
-                else if (currectColor == SDL.SDL_PIXELFORMAT_RGB888)
+                else if (currentColor == SDL.SDL_PIXELFORMAT_RGB888)
                 {
                     pixelFormat = PixelFormat.Format32bppRgb;
                 }
-                else if (currectColor == SDL.SDL_PIXELFORMAT_ARGB8888)
+                else if (currentColor == SDL.SDL_PIXELFORMAT_ARGB8888)
                 {
                     pixelFormat = PixelFormat.Format32bppArgb;
                 }
