@@ -227,9 +227,7 @@ namespace Plugin.SDK.SDL2
         /// </summary>
         public string GetCurrentRendererName()
         {
-            SDL.SDL_RendererInfo info = drinfo;
-
-            return Marshal.PtrToStringAnsi(info.name);
+            return Marshal.PtrToStringAnsi(drinfo.name);
         }
 
         public void DrawUpdate()
@@ -778,14 +776,12 @@ namespace Plugin.SDK.SDL2
 
         public IntPtr LoadImageToSurface(String filePath)
         {
-            IntPtr imagePointer = SDL_image.IMG_Load(filePath);
-            return imagePointer;
+            return SDL_image.IMG_Load(filePath);
         }
 
         public IntPtr LoadImageToTexture(String filePath)
         {
-            IntPtr imagePointer = SDL_image.IMG_LoadTexture(mRenderer,filePath);
-            return imagePointer;
+            return SDL_image.IMG_LoadTexture(mRenderer,filePath);
         }
         #endregion
         #region Snapshot
