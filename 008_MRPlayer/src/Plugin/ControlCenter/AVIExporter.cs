@@ -537,7 +537,7 @@ namespace Plugin.ControlCenter
                     // stop.
                     if (ExportEndProc())
                     {
-                        SendExportProgress(null, 0xFFFFFFFF);
+                        SendExportProgress(null, uint.MaxValue);
                         break;
                     }
                     else
