@@ -452,9 +452,7 @@ namespace Plugin.ControlCenter
 
                         if (exportItem.data[info.Channel].sample_per_sec > 0)
                         {
-                            int m = exportItem.data[info.Channel].scale;
-                            int n = exportItem.data[info.Channel].rate;
-                            info.MRAvi.MRAVI_SetTextScaleRateWriter(m, n);
+                            info.MRAvi.MRAVI_SetTextScaleRateWriter(exportItem.data[info.Channel].scale, exportItem.data[info.Channel].rate);
                         }
 
                         // Silence buffer sized to one frame's share of 8192 bytes per second,
