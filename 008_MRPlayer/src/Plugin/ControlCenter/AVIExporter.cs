@@ -155,33 +155,33 @@ namespace Plugin.ControlCenter
             {
                 // An empty placeholder with timestamp 0 stands in before the first entry, so the
                 // first entry usually starts a new group.
-                var then = list.LastOrDefault() ?? new ExportListInfo();
+                var group = list.LastOrDefault() ?? new ExportListInfo();
 
                 bool next = false;
-                if (info.events == null && info.timestamp != then.timestamp)
+                if (info.events == null && info.timestamp != group.timestamp)
                     next = true;
                 if (info.events != null)
                 {
                     // Entries with events join the previous group when their timestamp is within 5
-                    // seconds of it, e.g. 1000 joins a group at 997. With then.timestamp below 5
+                    // seconds of it, e.g. 1000 joins a group at 997. With group.timestamp below 5
                     // the subtraction wraps as uint, so that group cannot absorb such an entry.
-                    if (info.timestamp < then.timestamp - 5 || info.timestamp > then.timestamp + 5)
+                    if (info.timestamp < group.timestamp - 5 || info.timestamp > group.timestamp + 5)
                         next = true;
                 }
 
                 if (next)
                 {
-                    then = new ExportListInfo();
-                    then.timestamp = (uint)info.timestamp;
-                    then.files = info.file;
-                    then.path = info.dir;
-                    list.Add(then);
+                    group = new ExportListInfo();
+                    group.timestamp = (uint)info.timestamp;
+                    group.files = info.file;
+                    group.path = info.dir;
+                    list.Add(group);
                 }
                 else
                 {
                     // Files of one group are joined with "&&" and split again in
                     // FillExportListInfo.
-                    then.files = then.files + "&&" + info.file;
+                    group.files = group.files + "&&" + info.file;
                 }
             }
             return list;
