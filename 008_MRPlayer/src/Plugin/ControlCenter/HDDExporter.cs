@@ -412,9 +412,9 @@ namespace Plugin.ControlCenter
             }
             if (timestamp % 2 == 1 && utcStart <= timestamp && timestamp <= utcEnd)
             {
-                double denominator = timestamp - utcStart;
-                double numerator = utcEnd - utcStart;
-                double ratio = denominator / numerator * 100;
+                double elapsed = timestamp - utcStart;
+                double total = utcEnd - utcStart;
+                double ratio = elapsed / total * 100;
 
                 OnProgress((int)ratio);
             }
