@@ -291,8 +291,7 @@ namespace Plugin.ControlCenter
             }
             // Wraps to a huge value if utcEnd is before utcStart, and the int cast can then make
             // it negative.
-            var tmp = utcEnd - utcStart;    // 時間差
-            var len = (int)tmp; 
+            var len = (int)(utcEnd - utcStart);    // 時間差
             fs.MRFS_GetAllTextData2(utcStart, len, true);
         }
 
