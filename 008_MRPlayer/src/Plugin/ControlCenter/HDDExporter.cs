@@ -196,21 +196,21 @@ namespace Plugin.ControlCenter
             var mrfs = new MRFS();
             mrfs.MRFS_Initial();
             // 檢查搜尋的 UTC time 附近 3 分鐘內是否包含有效 text
-            var maybe = mrfs.MRFS_GetAllTextData2(startTime, 180, false);
-            if (!string.IsNullOrEmpty(maybe))
+            var text = mrfs.MRFS_GetAllTextData2(startTime, 180, false);
+            if (!string.IsNullOrEmpty(text))
             {
-                var match = Regex.Match(maybe, "UTC=[0-9]+", RegexOptions.IgnoreCase);
+                var match = Regex.Match(text, "UTC=[0-9]+", RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     begin = uint.Parse(match.Value.Split('=')[1]) + (uint)TimeZoneInfo.Local.BaseUtcOffset.TotalSeconds;
-                    carID = Regex.Match(maybe, "CARID=.*?(?=\\|)", RegexOptions.IgnoreCase).Value.Split('=').Last();
+                    carID = Regex.Match(text, "CARID=.*?(?=\\|)", RegexOptions.IgnoreCase).Value.Split('=').Last();
                 }
                 else
                 {
                     // Without "UTC=", the text is read as a '|'-separated record whose first field
                     // is the car ID and second the UTC time; a cap of 7 keeps later '|' inside the
                     // last field.
-                    var split = maybe.Split(new char[] { '|' }, 7);
+                    var split = text.Split(new char[] { '|' }, 7);
                     if (split.Length == 7)
                     {
                         carID = split[0];
