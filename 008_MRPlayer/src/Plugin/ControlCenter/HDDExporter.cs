@@ -489,7 +489,7 @@ namespace Plugin.ControlCenter
 
                 var vsize = mrfs.MRFS_GetVideoData(info.Channel, vbuf, vbuf.Length);
                 var asize = mrfs.MRFS_GetAudioData(info.Channel, abuf, abuf.Length);
-                var tmpstr = mrfs.MRFS_GetTextData2(utc, 0) ?? "";
+                var text = mrfs.MRFS_GetTextData2(utc, 0) ?? "";
 
                 // The same size and time repeating means the reader is stuck on the last frame;
                 // more than 30 repeats ends the channel.
@@ -520,9 +520,9 @@ namespace Plugin.ControlCenter
                     {
                         info.MRAvi.MRAVI_AddAudioWriter(abuf, asize);
                     }
-                    if (iframe && tmpstr.Any())
+                    if (iframe && text.Any())
                     {
-                        info.MRAvi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(tmpstr));
+                        info.MRAvi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(text));
                     }
 
                     // Hour number of the frame, e.g. utc 7250 gives 2, so a frame at 7200 or later
