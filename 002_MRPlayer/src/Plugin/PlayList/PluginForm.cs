@@ -259,8 +259,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelAVI)
             {
-                var sub = o as MRPlayer.PlayListModelAVI;
-                return sub.date.Replace('-', '/');
+                var root = o as MRPlayer.PlayListModelAVI;
+                return root.date.Replace('-', '/');
             }
             else if (o is MRPlayer.PlayListModelAVISub)
             {
@@ -408,8 +408,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelHDD)
             {
-                var sub = o as MRPlayer.PlayListModelHDD;
-                return sub.date;
+                var root = o as MRPlayer.PlayListModelHDD;
+                return root.date;
             }
             else if (o is MRPlayer.PlayListModelHDDSub)
             {
@@ -592,8 +592,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelSDF)
             {
-                var sub = o as MRPlayer.PlayListModelSDF;
-                return sub.date.Replace('-', '/');
+                var root = o as MRPlayer.PlayListModelSDF;
+                return root.date.Replace('-', '/');
             }
             else if (o is MRPlayer.PlayListModelSDFSub)
             {
