@@ -569,17 +569,17 @@ public class PluginForm : Form
             events.Add("BRAKE");
             events.Add("TURN");
 
-            var str2 = new List<string>();
+            var names = new List<string>();
             for (int i = 0; i < events.Count; i++)
             {
                 if ((sub.codeEvent >> i & 0x1) != 0)
                 {
-                    str2.Add(events[i]);
+                    names.Add(events[i]);
                 }
             }
             // When no bit maps to a name, the result is an empty string and the row shows only the
             // time.
-            if (str2.Any()) { str += " [" + string.Join(",", str2) + "]"; }
+            if (names.Any()) { str += " [" + string.Join(",", names) + "]"; }
         }
 
         return str;
