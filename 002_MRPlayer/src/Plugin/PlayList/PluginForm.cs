@@ -464,12 +464,12 @@ public class PluginForm : Form
             // ts 7322 with DS 3600 gives 10922, and 10922 / 3600 * 3600 = 10800.
             long ts2 = ((long)ts + DS) / 3600 * 3600;
             
-                DateTime tempdt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
             var sub = new MRPlayer.PlayListModelHDDSub();
             // Only the base UTC offset is added here, because daylight saving was already applied
             // through DS above.
-            var newDT = tempdt.AddSeconds(ts2).Add(TimeZoneInfo.Local.BaseUtcOffset);
+            var newDT = origin.AddSeconds(ts2).Add(TimeZoneInfo.Local.BaseUtcOffset);
             sub.date = newDT.ToShortDateString();
             sub.time = newDT.TimeOfDay.ToString();
             // The raw, unrounded value is kept, so playback starts at the real start while the row
