@@ -16,7 +16,7 @@ using MRP = MRPlayer.Global;
 
 namespace Plugin.PlayList
 {
-using SDK = MelbeFen.TT;
+using TT = MelbeFen.TT;
 
 public class PluginForm : Form
 {
@@ -50,14 +50,14 @@ public class PluginForm : Form
     {
         this.InitializeComponent();
         MelbeFen.BaseClass.FormSetting.ADD_TT_Recursive(this);
-        this.Text = SDK.T("Play list");
+        this.Text = TT.T("Play list");
         this.pnlBase.Dock = DockStyle.Fill;
         this.pnlSDF.Dock = DockStyle.Fill;
         this.pnlSDF.Hide();
     }
 
     /// <summary>
-    /// Runs once, before the first form is built, so SDK.T in the constructor already uses the
+    /// Runs once, before the first form is built, so TT.T in the constructor already uses the
     /// configured language. Translations are read from plugins\&lt;assembly name&gt;\Language under
     /// the base directory.
     /// </summary>
@@ -65,8 +65,8 @@ public class PluginForm : Form
     {
         string mn = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
         string p = AppDomain.CurrentDomain.BaseDirectory + "plugins\\" + mn + "\\Language";
-        SDK.SetFolderAndName(p, mn);
-        SDK.SetLanguage(MelbeFen.GlobalSetting.Language);
+        TT.SetFolderAndName(p, mn);
+        TT.SetLanguage(MelbeFen.GlobalSetting.Language);
     }
 
     /// <summary>
@@ -209,7 +209,7 @@ public class PluginForm : Form
         olv.SmallImageList = il;
 
         var cols = olv.GetColumn(0);
-        cols.Text = SDK.T("Date/Time");
+        cols.Text = TT.T("Date/Time");
         cols.FillsFreeSpace = true;
         olv.HeaderMaximumHeight = 18;
         olv.RowHeight = 24;
@@ -993,11 +993,11 @@ public class PluginForm : Form
         // A blank language code keeps the current language.
         if (String.IsNullOrWhiteSpace(lang)) { return; }
 
-        SDK.SetLanguage(lang);
-        this.Text = SDK.T("Play list");
-        this.olvBase.GetColumn(0).Text = SDK.T("Date/Time");
-        this.olvSDF.GetColumn(0).Text = SDK.T("Date/Time");
-        this.cbxProtectedOnly.Text = SDK.T("Protected file only");
+        TT.SetLanguage(lang);
+        this.Text = TT.T("Play list");
+        this.olvBase.GetColumn(0).Text = TT.T("Date/Time");
+        this.olvSDF.GetColumn(0).Text = TT.T("Date/Time");
+        this.cbxProtectedOnly.Text = TT.T("Protected file only");
     }
 
     void PluginForm_FormClosed(object sender, FormClosedEventArgs e)
