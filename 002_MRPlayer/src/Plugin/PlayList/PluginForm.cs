@@ -16,7 +16,7 @@ using MRP = MRPlayer.Global;
 
 namespace Plugin.PlayList
 {
-using SDK = MelbeFen.TT;
+using TT = MelbeFen.TT;
 
 public class PluginForm : Form
 {
@@ -50,14 +50,14 @@ public class PluginForm : Form
     {
         this.InitializeComponent();
         MelbeFen.BaseClass.FormSetting.ADD_TT_Recursive(this);
-        this.Text = SDK.T("Play list");
+        this.Text = TT.T("Play list");
         this.pnlBase.Dock = DockStyle.Fill;
         this.pnlSDF.Dock = DockStyle.Fill;
         this.pnlSDF.Hide();
     }
 
     /// <summary>
-    /// Runs once, before the first form is built, so SDK.T in the constructor already uses the
+    /// Runs once, before the first form is built, so TT.T in the constructor already uses the
     /// configured language. Translations are read from plugins\&lt;assembly name&gt;\Language under
     /// the base directory.
     /// </summary>
@@ -65,8 +65,8 @@ public class PluginForm : Form
     {
         string mn = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
         string p = AppDomain.CurrentDomain.BaseDirectory + "plugins\\" + mn + "\\Language";
-        SDK.SetFolderAndName(p, mn);
-        SDK.SetLanguage(MelbeFen.GlobalSetting.Language);
+        TT.SetFolderAndName(p, mn);
+        TT.SetLanguage(MelbeFen.GlobalSetting.Language);
     }
 
     /// <summary>
@@ -209,7 +209,7 @@ public class PluginForm : Form
         olv.SmallImageList = il;
 
         var cols = olv.GetColumn(0);
-        cols.Text = SDK.T("Date/Time");
+        cols.Text = TT.T("Date/Time");
         cols.FillsFreeSpace = true;
         olv.HeaderMaximumHeight = 18;
         olv.RowHeight = 24;
@@ -259,8 +259,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelAVI)
             {
-                var sub = o as MRPlayer.PlayListModelAVI;
-                return sub.date.Replace('-', '/');
+                var root = o as MRPlayer.PlayListModelAVI;
+                return root.date.Replace('-', '/');
             }
             else if (o is MRPlayer.PlayListModelAVISub)
             {
@@ -408,8 +408,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelHDD)
             {
-                var sub = o as MRPlayer.PlayListModelHDD;
-                return sub.date;
+                var root = o as MRPlayer.PlayListModelHDD;
+                return root.date;
             }
             else if (o is MRPlayer.PlayListModelHDDSub)
             {
@@ -464,12 +464,12 @@ public class PluginForm : Form
             // ts 7322 with DS 3600 gives 10922, and 10922 / 3600 * 3600 = 10800.
             long ts2 = ((long)ts + DS) / 3600 * 3600;
             
-                DateTime tempdt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
             var sub = new MRPlayer.PlayListModelHDDSub();
             // Only the base UTC offset is added here, because daylight saving was already applied
             // through DS above.
-            var newDT = tempdt.AddSeconds(ts2).Add(TimeZoneInfo.Local.BaseUtcOffset);
+            var newDT = origin.AddSeconds(ts2).Add(TimeZoneInfo.Local.BaseUtcOffset);
             sub.date = newDT.ToShortDateString();
             sub.time = newDT.TimeOfDay.ToString();
             // The raw, unrounded value is kept, so playback starts at the real start while the row
@@ -569,17 +569,17 @@ public class PluginForm : Form
             events.Add("BRAKE");
             events.Add("TURN");
 
-            var str2 = new List<string>();
+            var names = new List<string>();
             for (int i = 0; i < events.Count; i++)
             {
                 if ((sub.codeEvent >> i & 0x1) != 0)
                 {
-                    str2.Add(events[i]);
+                    names.Add(events[i]);
                 }
             }
             // When no bit maps to a name, the result is an empty string and the row shows only the
             // time.
-            if (str2.Any()) { str += " [" + string.Join(",", str2) + "]"; }
+            if (names.Any()) { str += " [" + string.Join(",", names) + "]"; }
         }
 
         return str;
@@ -592,8 +592,8 @@ public class PluginForm : Form
         {
             if (o is MRPlayer.PlayListModelSDF)
             {
-                var sub = o as MRPlayer.PlayListModelSDF;
-                return sub.date.Replace('-', '/');
+                var root = o as MRPlayer.PlayListModelSDF;
+                return root.date.Replace('-', '/');
             }
             else if (o is MRPlayer.PlayListModelSDFSub)
             {
@@ -993,11 +993,11 @@ public class PluginForm : Form
         // A blank language code keeps the current language.
         if (String.IsNullOrWhiteSpace(lang)) { return; }
 
-        SDK.SetLanguage(lang);
-        this.Text = SDK.T("Play list");
-        this.olvBase.GetColumn(0).Text = SDK.T("Date/Time");
-        this.olvSDF.GetColumn(0).Text = SDK.T("Date/Time");
-        this.cbxProtectedOnly.Text = SDK.T("Protected file only");
+        TT.SetLanguage(lang);
+        this.Text = TT.T("Play list");
+        this.olvBase.GetColumn(0).Text = TT.T("Date/Time");
+        this.olvSDF.GetColumn(0).Text = TT.T("Date/Time");
+        this.cbxProtectedOnly.Text = TT.T("Protected file only");
     }
 
     void PluginForm_FormClosed(object sender, FormClosedEventArgs e)

@@ -196,21 +196,21 @@ namespace Plugin.ControlCenter
             var mrfs = new MRFS();
             mrfs.MRFS_Initial();
             // 檢查搜尋的 UTC time 附近 3 分鐘內是否包含有效 text
-            var maybe = mrfs.MRFS_GetAllTextData2(startTime, 180, false);
-            if (!string.IsNullOrEmpty(maybe))
+            var text = mrfs.MRFS_GetAllTextData2(startTime, 180, false);
+            if (!string.IsNullOrEmpty(text))
             {
-                var match = Regex.Match(maybe, "UTC=[0-9]+", RegexOptions.IgnoreCase);
+                var match = Regex.Match(text, "UTC=[0-9]+", RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     begin = uint.Parse(match.Value.Split('=')[1]) + (uint)TimeZoneInfo.Local.BaseUtcOffset.TotalSeconds;
-                    carID = Regex.Match(maybe, "CARID=.*?(?=\\|)", RegexOptions.IgnoreCase).Value.Split('=').Last();
+                    carID = Regex.Match(text, "CARID=.*?(?=\\|)", RegexOptions.IgnoreCase).Value.Split('=').Last();
                 }
                 else
                 {
                     // Without "UTC=", the text is read as a '|'-separated record whose first field
                     // is the car ID and second the UTC time; a cap of 7 keeps later '|' inside the
                     // last field.
-                    var split = maybe.Split(new char[] { '|' }, 7);
+                    var split = text.Split(new char[] { '|' }, 7);
                     if (split.Length == 7)
                     {
                         carID = split[0];
@@ -291,8 +291,7 @@ namespace Plugin.ControlCenter
             }
             // Wraps to a huge value if utcEnd is before utcStart, and the int cast can then make
             // it negative.
-            var tmp = utcEnd - utcStart;    // 時間差
-            var len = (int)tmp; 
+            var len = (int)(utcEnd - utcStart);    // 時間差
             fs.MRFS_GetAllTextData2(utcStart, len, true);
         }
 
@@ -412,9 +411,9 @@ namespace Plugin.ControlCenter
             }
             if (timestamp % 2 == 1 && utcStart <= timestamp && timestamp <= utcEnd)
             {
-                double denominator = timestamp - utcStart;
-                double numerator = utcEnd - utcStart;
-                double ratio = denominator / numerator * 100;
+                double elapsed = timestamp - utcStart;
+                double total = utcEnd - utcStart;
+                double ratio = elapsed / total * 100;
 
                 OnProgress((int)ratio);
             }
@@ -490,7 +489,7 @@ namespace Plugin.ControlCenter
 
                 var vsize = mrfs.MRFS_GetVideoData(info.Channel, vbuf, vbuf.Length);
                 var asize = mrfs.MRFS_GetAudioData(info.Channel, abuf, abuf.Length);
-                var tmpstr = mrfs.MRFS_GetTextData2(utc, 0) ?? "";
+                var text = mrfs.MRFS_GetTextData2(utc, 0) ?? "";
 
                 // The same size and time repeating means the reader is stuck on the last frame;
                 // more than 30 repeats ends the channel.
@@ -521,9 +520,9 @@ namespace Plugin.ControlCenter
                     {
                         info.MRAvi.MRAVI_AddAudioWriter(abuf, asize);
                     }
-                    if (iframe && tmpstr.Any())
+                    if (iframe && text.Any())
                     {
-                        info.MRAvi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(tmpstr));
+                        info.MRAvi.MRAVI_AddTextWriter(Encoding.UTF8.GetBytes(text));
                     }
 
                     // Hour number of the frame, e.g. utc 7250 gives 2, so a frame at 7200 or later
