@@ -47,15 +47,15 @@ namespace MILAVIK
 
         public static bool CheckPort(string Host, int Port, int Timeout)
         {
-            return NET.CC.CheckPort(Host, Port, Timeout);
+            return NET.PortChecker.CheckPort(Host, Port, Timeout);
         }
 
         public static bool CheckPort(string Host, int Port)
         {
-            return NET.CC.CheckPort(Host, Port, 500);
+            return NET.PortChecker.CheckPort(Host, Port, 500);
         }
 
-        class CC
+        class PortChecker
         {
             private string mHost;
             private int mPort;
@@ -65,17 +65,17 @@ namespace MILAVIK
             {
                 // Each check has its own host, port and result: a check at the same time, or a
                 // timed-out probe still running, answers only for itself.
-                CC cc = new CC();
-                cc.mHost = Host;
-                cc.mPort = Port;
-                cc.bConnected = false;
+                PortChecker checker = new PortChecker();
+                checker.mHost = Host;
+                checker.mPort = Port;
+                checker.bConnected = false;
 
-                System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(cc.KnockDoor));
+                System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(checker.KnockDoor));
                 t.IsBackground = true;
                 t.Start();
                 t.Join(Timeout);
 
-                if (cc.bConnected)
+                if (checker.bConnected)
                 {
                     return true;
                 }
