@@ -1,4 +1,4 @@
-// MILAVIK's example: calls each public job of the library once, on input it makes itself, and prints
+// MILAVIK's example: calls each public call of the library once, on input it makes itself, and prints
 // what came back. DB logs in to the SQL Server stand-in (bin/SqlServer.exe), NET posts to an
 // HttpListener of its own, UnmanagedResourceManager reads bin/Skin.dll (stubs/native/Skin.rc).
 using System;
