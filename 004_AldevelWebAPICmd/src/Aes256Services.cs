@@ -30,16 +30,16 @@ namespace Aldevel.WebAPI.Cmd
         public static string MD5(string Value)
         {
             if (Value == "") return "";
-            var MD5 = new MD5CryptoServiceProvider();
-            var t1 = Encoding.UTF8.GetBytes(Value);
-            var t2 = MD5.ComputeHash(t1);
+            var md5 = new MD5CryptoServiceProvider();
+            var bytes = Encoding.UTF8.GetBytes(Value);
+            var hash = md5.ComputeHash(bytes);
 
-            MD5.Clear();
+            md5.Clear();
 
             var sb = new StringBuilder();
-            foreach (byte param in t2)
+            foreach (byte b in hash)
             {
-                sb.Append(param.ToString("x2").ToLower());
+                sb.Append(b.ToString("x2").ToLower());
             }
 
             return sb.ToString();
