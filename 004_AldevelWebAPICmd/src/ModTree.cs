@@ -98,7 +98,7 @@ namespace Aldevel.WebAPI.Cmd
             isGroup = false;
             carlist = new List<CarTree>();
         }
-        public CarTree(CarlistWeb carinfo, bool g)
+        public CarTree(CarlistWeb carinfo, bool isgroup)
         {
             CompanyName = carinfo.CompanyName;
             DriverName = carinfo.DriverName;
@@ -107,7 +107,7 @@ namespace Aldevel.WebAPI.Cmd
             DeviceVersion = carinfo.DeviceVersion;
             DeviceModel = carinfo.DeviceModel;
             GroupID = carinfo.DevGroupID;
-            isGroup = g;
+            isGroup = isgroup;
             carlist = new List<CarTree>();
         }
         public CarTree(CarGroup carinfo)
