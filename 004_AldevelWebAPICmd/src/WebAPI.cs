@@ -57,16 +57,14 @@ namespace Aldevel.WebAPI.Cmd
 	            
 	        }
 
-	        var res = ConvertObject<T>(respone);
-	        return res;
+	        return ConvertObject<T>(respone);
 	    }
 
 	    public int GetWebAPIsendCmdResult(HttpServices.METHOD method, WebAPICmd cmd, object obj)
 	    {
 	        string json ="data="+ JsonConvert.SerializeObject(obj, Formatting.None);
 	       
-	        var content = json;
-	        var respone = SendCommand(method, WebAPIurl.URLcmd(cmd), content);
+	        var respone = SendCommand(method, WebAPIurl.URLcmd(cmd), json);
             
 	        if (respone == RES_CODE.ERROR)
 	        {
@@ -101,8 +99,7 @@ namespace Aldevel.WebAPI.Cmd
         public string SendCommand(HttpServices.METHOD type, string URL, string data)
 	    {
 	        HttpServices ws = new HttpServices();
-	        string ret = ws.SendHttpCommand(type, URL, data);
-	        return ret;
+	        return ws.SendHttpCommand(type, URL, data);
 	    }
 
 
@@ -410,8 +407,7 @@ namespace Aldevel.WebAPI.Cmd
 
 		public CompanyObject GetCompanyList(string passcode)
 		{
-			var res =  WebAPIsendCmd<CompanyObject>(HttpServices.METHOD.GET, WebAPICmd.company, new ResPasscode(passcode));
-		    return res;
+			return WebAPIsendCmd<CompanyObject>(HttpServices.METHOD.GET, WebAPICmd.company, new ResPasscode(passcode));
 		}
 
 		public int AddCompany(string passcode, UserTree cp)
@@ -609,20 +605,17 @@ namespace Aldevel.WebAPI.Cmd
         //撈取上一次的dvr設定
         public GetDvrConfigObject GetDvrConfigure(string passcode, string dvrid)
         {
-            var res = WebAPIsendCmd<GetDvrConfigObject>(HttpServices.METHOD.GET, WebAPICmd.dvrconfigure, new DvrConfigureObj(passcode,dvrid));
-            return res;
+            return WebAPIsendCmd<GetDvrConfigObject>(HttpServices.METHOD.GET, WebAPICmd.dvrconfigure, new DvrConfigureObj(passcode,dvrid));
         }
         //打開關閉dvr
         public SetDvrConfigObject SetDvrConfigure(string passcode, string dvrid, string dvrconfig)
         {
-            var res = WebAPIsendCmd<SetDvrConfigObject>(HttpServices.METHOD.POST, WebAPICmd.dvrconfigure, new DvrConfigureObj(passcode, dvrid,dvrconfig));
-            return res;
+            return WebAPIsendCmd<SetDvrConfigObject>(HttpServices.METHOD.POST, WebAPICmd.dvrconfigure, new DvrConfigureObj(passcode, dvrid,dvrconfig));
         }
         //等待看狀況
         public StatusDvrConfigObject StatusDvrConfigure(string _passcode, string _qid)
         {
-            var res = WebAPIsendCmd<StatusDvrConfigObject>(HttpServices.METHOD.PUT, WebAPICmd.dvrconfigure, new DvrConfigureObj() { passcode = _passcode, qid = _qid });
-            return res;
+            return WebAPIsendCmd<StatusDvrConfigObject>(HttpServices.METHOD.PUT, WebAPICmd.dvrconfigure, new DvrConfigureObj() { passcode = _passcode, qid = _qid });
         }
     }
 }
