@@ -25,8 +25,7 @@ namespace Aldevel.WebAPI.Cmd
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.Timeout = requestTimeout;
-                    string postData = param;
-                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(postData);
+                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(param);
                     request.Method = "POST";
                     request.ContentType = "application/x-www-form-urlencoded";
                     request.ContentLength = postArray.Length;
@@ -57,8 +56,7 @@ namespace Aldevel.WebAPI.Cmd
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.Timeout = requestTimeout;
-                    string postData = param;
-                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(postData);
+                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(param);
                     request.Method = "PUT";
                     request.ContentType = "application/x-www-form-urlencoded";
                     request.ContentLength = postArray.Length;
@@ -76,8 +74,7 @@ namespace Aldevel.WebAPI.Cmd
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.Timeout = requestTimeout;
-                    string postData = param;
-                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(postData);
+                    byte[] postArray = System.Text.Encoding.UTF8.GetBytes(param);
                     request.Method = "DELETE";
                     request.ContentType = "application/x-www-form-urlencoded";
                     request.ContentLength = postArray.Length;
