@@ -102,7 +102,7 @@ namespace MRPlayer
             string time = @"\d{2}-\d{2}-\d{2}";
             // The filename pattern accepts names like "[DATE(2023-01-05)TIME(14-30-00)]_2.sdfs";
             // the trailing "_N" suffix and the final "s" are optional, and matching ignores case.
-            string sdfs = "\\[DATE\\(" + date + "\\)TIME\\(" + time + "\\)\\](_[0-9]+)?.sdf[s]?";
+            string sdfsRegex = "\\[DATE\\(" + date + "\\)TIME\\(" + time + "\\)\\](_[0-9]+)?.sdf[s]?";
 
             Queue<string> dirs = new Queue<string>();
             dirs.Enqueue(path);
@@ -119,7 +119,7 @@ namespace MRPlayer
                        .ForEach(di => dirs.Enqueue(di.FullName));
 
                 current.GetFiles()
-                       .Where(fi => Regex.IsMatch(fi.Name, sdfs, RegexOptions.IgnoreCase))
+                       .Where(fi => Regex.IsMatch(fi.Name, sdfsRegex, RegexOptions.IgnoreCase))
                        .ToList()
                        .ForEach(fi =>
                        {
