@@ -240,14 +240,14 @@ namespace MRPlayer
         {
             // The playlist comes back from shared memory without timestamps, so entries from
             // ReadList have timestamp 0.
-            string byKeyString = Global.smm.PlayListSD.json;
+            string json = Global.smm.PlayListSD.json;
 
-            if (!JSON.isValidJson(byKeyString))
+            if (!JSON.isValidJson(json))
             {
                 return new List<ListInfo>();
             }
 
-            JsonInfo jsonInfo = JSON.JsonStringToObject<JsonInfo>(byKeyString);
+            JsonInfo jsonInfo = JSON.JsonStringToObject<JsonInfo>(json);
 
             var video = jsonInfo.video;
             var events = jsonInfo.events;
