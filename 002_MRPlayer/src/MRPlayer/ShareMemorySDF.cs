@@ -342,10 +342,10 @@ namespace MRPlayer
                         }
                     }
                 }
-                int parseAtomOut;
+                int utc;
                 // Lines without a UTC value that parses as an integer are dropped, so the
                 // uint.Parse below only sees numeric seconds.
-                if (atom.ContainsKey(keys["UTC"]) && int.TryParse(atom[keys["UTC"]], out parseAtomOut))
+                if (atom.ContainsKey(keys["UTC"]) && int.TryParse(atom[keys["UTC"]], out utc))
                 {
                     dicData.Add(atom);
                 }
