@@ -385,15 +385,15 @@ namespace MRPlayer
                 Global.smm.AllText.text(last, atom.text);
                 Global.smm.AllText.count = last + 1;
 
-                Dictionary<int, int> subSecondArr;
-                if (!tableData.TryGetValue(atom.sec, out subSecondArr))
+                Dictionary<int, int> msTable;
+                if (!tableData.TryGetValue(atom.sec, out msTable))
                 {
-                    subSecondArr = new Dictionary<int, int>();
-                    tableData.Add(atom.sec, subSecondArr);
+                    msTable = new Dictionary<int, int>();
+                    tableData.Add(atom.sec, msTable);
                 }
                 // The table maps seconds, then milliseconds, to a text slot index; a repeated
                 // second and millisecond pair keeps only the later slot.
-                subSecondArr[atom.ms] = last;
+                msTable[atom.ms] = last;
             }
         }
 
