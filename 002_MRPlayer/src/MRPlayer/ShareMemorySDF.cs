@@ -407,14 +407,14 @@ namespace MRPlayer
 
         public List<string> ReadText()
         {
-            List<string> packet = new List<string>();
+            List<string> texts = new List<string>();
 
             int count = Global.smm.AllText.count;
             for (int i = 0; i < count; i++)
             {
-                packet.Add(Global.smm.AllText.text(i));
+                texts.Add(Global.smm.AllText.text(i));
             }
-            return packet;
+            return texts;
         }
     }
 }
