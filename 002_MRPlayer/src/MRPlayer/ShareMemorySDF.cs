@@ -182,8 +182,7 @@ namespace MRPlayer
                 used[atom.date].Add(atom.file);
             }
 
-            var json = JSON.ObjectToJsonString(jsonInfo);
-            return json;
+            return JSON.ObjectToJsonString(jsonInfo);
         }
 
         /// <summary>
