@@ -129,15 +129,15 @@ namespace MRPlayer
                            // otherwise also match.
                            string strTime = Regex.Match(fi.Name, time, RegexOptions.RightToLeft).Value;
 
-                           DateTime timestamp = DateTime.ParseExact(strDate + "@" + strTime, "yyyy-MM-dd@HH-mm-ss", null);
+                           DateTime dateTime = DateTime.ParseExact(strDate + "@" + strTime, "yyyy-MM-dd@HH-mm-ss", null);
                            // The local clock time is counted as seconds since 1970-01-01 with no
                            // time-zone conversion; for example, 1970-01-02@00-00-00 gives 86400.
-                           uint timestampUInt = (uint)timestamp.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+                           uint timestamp = (uint)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
 
                            ListInfo listInfo = new ListInfo();
 
                            listInfo.file = fi.FullName;
-                           listInfo.timestamp = timestampUInt;
+                           listInfo.timestamp = timestamp;
                            listInfo.isProtected = isProtected;
                            listInfo.date = strDate;
 
