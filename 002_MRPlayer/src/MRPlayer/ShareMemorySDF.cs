@@ -257,24 +257,24 @@ namespace MRPlayer
             {
                 foreach (string path in item.Value)
                 {
-                    ListInfo ch = new ListInfo();
-                    ch.date = item.Key;
-                    ch.isProtected = false;
-                    ch.file = path;
+                    ListInfo info = new ListInfo();
+                    info.date = item.Key;
+                    info.isProtected = false;
+                    info.file = path;
 
-                    result.Add(ch);
+                    result.Add(info);
                 }
             }
             foreach (var item in events)
             {
                 foreach (string path in item.Value)
                 {
-                    ListInfo ch = new ListInfo();
-                    ch.date = item.Key;
-                    ch.isProtected = true;
-                    ch.file = path;
+                    ListInfo info = new ListInfo();
+                    info.date = item.Key;
+                    info.isProtected = true;
+                    info.file = path;
 
-                    result.Add(ch);
+                    result.Add(info);
                 }
             }
 
