@@ -230,8 +230,8 @@ namespace MRPlayer {
           }
         }
       }
-      si.startTime = (uint)(times.Any() ? times.Min() : 0);
-      si.endTime = (uint)(endTimes.Any() ? endTimes.Max() : 0);
+      si.startTime = times.Any() ? times.Min() : 0;
+      si.endTime = endTimes.Any() ? endTimes.Max() : 0;
       source.Close();
       source.Destroy();
     }
