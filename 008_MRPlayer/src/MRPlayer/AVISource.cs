@@ -222,11 +222,11 @@ namespace MRPlayer {
 
         if (source.GetNextFrame(channel, out data) >= 0) {
 
-          uint endTime = (uint)source.avis[channel].MRAVI_GetAviLengthTime();
+          uint length = (uint)source.avis[channel].MRAVI_GetAviLengthTime();
           // Frames without a UTC timestamp are left out so they do not pull the start down to 0.
           if (data.timestamp != 0) {
             times.Add(data.timestamp);
-            endTimes.Add(data.timestamp + endTime);
+            endTimes.Add(data.timestamp + length);
           }
         }
       }
