@@ -173,8 +173,8 @@ namespace MRPlayer {
         // "msUTC=" sets millisecond and "UTC=" sets timestamp; the prefix is told apart by the
         // key's length, 3 meaning "UTC". Example: "UTC=1700000000 msUTC=250" gives timestamp
         // 1700000000, millisecond 250.
-        foreach (Match timestamp in regexTs.Matches(data.text)) {
-          string[] split = timestamp.Value.Split('=');
+        foreach (Match tsMatch in regexTs.Matches(data.text)) {
+          string[] split = tsMatch.Value.Split('=');
           uint time = uint.Parse(split.Last());
           if (split.First().Length == 3) {
             data.timestamp = time;
