@@ -48,7 +48,7 @@ namespace MRPlayer
             var YMD = @"\d{4}.\d{2}.\d{2}";
             var HMS = @"\d{2}.\d{2}.\d{2}";
             var standard = @"\[DATE\(" + YMD + @"\)TIME\(" + HMS + @"\)\]CH\d{2}.(avi|dat)$";
-            var evnolin = YMD + @"_" + HMS + @"-" + YMD + @"_" + HMS + @"-CH\d{2}.(avi|dat)$";
+            var rangePattern = YMD + @"_" + HMS + @"-" + YMD + @"_" + HMS + @"-CH\d{2}.(avi|dat)$";
 
             // Breadth-first walk that only goes into subfolders whose names contain a date.
             var dirs = new Queue<string>();
@@ -67,7 +67,7 @@ namespace MRPlayer
                 // list up avis
                 foreach (var fi in d.GetFiles()
                     .Where(fi => Regex.IsMatch(fi.Name, standard, RegexOptions.IgnoreCase) ||
-                                Regex.IsMatch(fi.Name, evnolin, RegexOptions.IgnoreCase))
+                                Regex.IsMatch(fi.Name, rangePattern, RegexOptions.IgnoreCase))
                     .ToArray())
                 {
                     // The event log sits beside the video with the extension changed to .log.
