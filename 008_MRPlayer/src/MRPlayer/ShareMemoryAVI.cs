@@ -282,14 +282,14 @@ namespace MRPlayer
 
         public bool NextFileText()
         {
-            var jsonObjs = ReadFileTextBlocks();
-            if (string.IsNullOrEmpty(jsonObjs))
+            var text = ReadFileTextBlocks();
+            if (string.IsNullOrEmpty(text))
                 return false;
 
             var keysMap = CreateKeysMap();
             // Each line is one frame's text, made of "key=value" pairs joined by '|'; unknown keys
             // and pairs without exactly one '=' are dropped.
-            var splits = jsonObjs.Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var splits = text.Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             var dicts = new List<Dictionary<string, string>>();
             foreach (var jsonString in splits)
             {
