@@ -291,12 +291,12 @@ namespace MRPlayer
             // and pairs without exactly one '=' are dropped.
             var splits = text.Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             var dicts = new List<Dictionary<string, string>>();
-            foreach (var jsonString in splits)
+            foreach (var line in splits)
             {
                 var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var jsonPair in jsonString.Split('|'))
+                foreach (var field in line.Split('|'))
                 {
-                    var pair = jsonPair.Split('=');
+                    var pair = field.Split('=');
                     if (pair.Length == 2 && keysMap.ContainsKey(pair[0]))
                     {
                         dict[keysMap[pair[0]]] = pair[1];
