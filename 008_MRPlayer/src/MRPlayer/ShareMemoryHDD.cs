@@ -24,15 +24,15 @@ namespace MRPlayer
         /// </summary>
         public void LoadPlaylist()
         {
-            MRFS mrfs = new MRFS();
+            MRFS fileSystem = new MRFS();
 
-            mrfs.MRFS_Initial();
+            fileSystem.MRFS_Initial();
 
             Playlist = new ListInfo();
-            Playlist.timeList = mrfs.MRFS_GetHourList();
-            Playlist.eventList = mrfs.MRFS_GetEventList();
+            Playlist.timeList = fileSystem.MRFS_GetHourList();
+            Playlist.eventList = fileSystem.MRFS_GetEventList();
 
-            mrfs.MRFS_Destroy();
+            fileSystem.MRFS_Destroy();
         }
 
         /// <summary>
