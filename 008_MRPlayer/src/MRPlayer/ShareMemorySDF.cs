@@ -106,9 +106,9 @@ namespace MRPlayer
                         var dt = DateTime.ParseExact(sDate + "@" + sTime, "yyyy-MM-dd@HH-mm-ss", null);
                         // Seconds since 1970-01-01 with no time zone applied, e.g. 1970-01-02
                         // 00:00:00 gives 86400.
-                        uint timespan = (uint)dt.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+                        uint timestamp = (uint)dt.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
 
-                        this.SearchResult.Add(new ListInfo { file = fi.FullName, timestamp = timespan, isProtected = isProtected, date = sDate });
+                        this.SearchResult.Add(new ListInfo { file = fi.FullName, timestamp = timestamp, isProtected = isProtected, date = sDate });
                     });
             }
         }
