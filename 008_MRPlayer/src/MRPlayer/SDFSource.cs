@@ -134,7 +134,7 @@ namespace MRPlayer
                     timeList.Add(timestamp);
             }
             // With no frames at all the start is 0 and the end equals the total seconds.
-            si.startTime = (uint)(timeList.Any() ? timeList.Min() : 0);
+            si.startTime = timeList.Any() ? timeList.Min() : 0;
             si.endTime = si.startTime + (uint)sdf.sdfs.SDFS_GetTotalSec();
 
             sdf.Close();
