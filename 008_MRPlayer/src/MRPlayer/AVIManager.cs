@@ -680,10 +680,10 @@ namespace MRPlayer
         /// </summary>
         private int GetTextChannel()
         {
-            var chFocus = Global.smm.RealTimeHeader.textChannel;
+            var textChannel = Global.smm.RealTimeHeader.textChannel;
 
-            if (statChannel[chFocus] == 1)
-                return chFocus;
+            if (statChannel[textChannel] == 1)
+                return textChannel;
 
             var index = Array.IndexOf(statChannel, 1);
             // IndexOf returns -1 when no channel is active, which fails this test.
