@@ -725,25 +725,25 @@ namespace MRPlayer
 
         private string GetSnapshotPath(int channel)
         {
-            string exportDict = Global.mrp2cfg.System.ExportPath;
+            string exportPath = Global.mrp2cfg.System.ExportPath;
 
             // An unset export path falls back to the user's Documents folder.
-            if (string.IsNullOrWhiteSpace(exportDict))
-                exportDict = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            if (string.IsNullOrWhiteSpace(exportPath))
+                exportPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             else
-                exportDict = exportDict.Replace("/", "\\");
+                exportPath = exportPath.Replace("/", "\\");
 
             DateTime utcStartTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // The time comes from the channel's last peeked frame, counted in milliseconds from
             // the Unix epoch, and appears in the file name in local time.
             var date = utcStartTime.Add(TimeSpan.FromMilliseconds(this.stepChannel[channel].TotalMilliseconds));
 
-            var snapshotDict = Path.Combine(exportDict, "Snapshot");
+            var snapshotDir = Path.Combine(exportPath, "Snapshot");
             if (!string.IsNullOrEmpty(snapshotCarID[channel]) && !string.IsNullOrWhiteSpace(snapshotCarID[channel])
                 && IsSingleFolderName(snapshotCarID[channel]))
-                snapshotDict = Path.Combine(snapshotDict, snapshotCarID[channel]);
+                snapshotDir = Path.Combine(snapshotDir, snapshotCarID[channel]);
 
-            var path = snapshotDict;
+            var path = snapshotDir;
 
             try
             {
