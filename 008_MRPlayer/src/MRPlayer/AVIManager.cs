@@ -408,13 +408,13 @@ namespace MRPlayer
             // Text data
             if (data.text != null)
             {
-                var jstr = ConvertMRText(data.text);
+                var dict = ConvertMRText(data.text);
 
-                var str = JSON.ObjectToJsonString(jstr);
+                var str = JSON.ObjectToJsonString(dict);
                 Global.smm.RealTimeData[channel].text = str;
 
                 // Keeps the car number that later names the snapshot folder.
-                SaveTextInformation(jstr, channel);
+                SaveTextInformation(dict, channel);
             }
         }
 
