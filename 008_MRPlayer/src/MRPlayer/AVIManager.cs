@@ -410,8 +410,7 @@ namespace MRPlayer
             {
                 var dict = ConvertMRText(data.text);
 
-                var str = JSON.ObjectToJsonString(dict);
-                Global.smm.RealTimeData[channel].text = str;
+                Global.smm.RealTimeData[channel].text = JSON.ObjectToJsonString(dict);
 
                 // Keeps the car number that later names the snapshot folder.
                 SaveTextInformation(dict, channel);
