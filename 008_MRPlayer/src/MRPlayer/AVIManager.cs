@@ -359,7 +359,7 @@ namespace MRPlayer
                     tmpRtn = this.ffmpegs[channel].MRFFmpeg_DecodeFrameAndShowHW(data.video, data.vsize);
                 }
                 // 視訊播放過程硬解碼器出問題，需重開
-                if (data.isKey && tmpRtn == -2005530516)
+                if (data.isKey && tmpRtn == HDDManager.D3DERR_INVALIDCALL)
                     ReCreateHWDecoder(data, channel);
             }
             else

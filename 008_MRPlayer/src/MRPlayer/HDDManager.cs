@@ -19,7 +19,7 @@ namespace MRPlayer
 {
     internal class HDDManager
     {
-        private const int D3DERR_INVALIDCALL = -2005530516;
+        internal const int D3DERR_INVALIDCALL = -2005530516;
 
         private object[] objLock;
         private Task[] tasks;
