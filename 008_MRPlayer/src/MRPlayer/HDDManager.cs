@@ -792,7 +792,7 @@ namespace MRPlayer
 #endif
             try
             {
-                DirectoryInfo directory = Directory.CreateDirectory(path);
+                Directory.CreateDirectory(path);
             }
             catch (Exception) { }
 
