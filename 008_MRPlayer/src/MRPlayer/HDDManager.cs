@@ -833,9 +833,7 @@ namespace MRPlayer
                 if (ret > 0)
                 {
                     // B,G,R bytes: the order of the Format24bppRgb bitmap SnapshotRGBToJPG fills.
-                    string d = Path.GetDirectoryName(path);
-                    string i = Path.DirectorySeparatorChar.ToString();
-                    string directory = d + i;
+                    string directory = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
                     string filename = Path.GetFileName(path);
                     snapshotSDL.SnapshotRGBToJPG(directory, filename, pOutput, frameW, frameH, ret);
                     MRFFmpeg.MRFFmpeg_FreeBuffer(ref pOutput);
