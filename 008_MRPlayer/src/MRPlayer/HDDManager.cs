@@ -776,11 +776,11 @@ namespace MRPlayer
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             DateTime timestamp = epoch.Add(TimeSpan.FromMilliseconds(stepChannel[channel].TotalMilliseconds));
 
-            exportPath = Path.Combine(exportPath, $"Snapshot");
+            exportPath = Path.Combine(exportPath, "Snapshot");
             if (!string.IsNullOrEmpty(snapshotCarID[channel]) &&
                 !string.IsNullOrWhiteSpace(snapshotCarID[channel]))
             {
-                string carPath = Path.Combine(exportPath, $"{snapshotCarID[channel]}");
+                string carPath = Path.Combine(exportPath, snapshotCarID[channel]);
                 if (IsInsideFolder(exportPath, carPath))
                     exportPath = carPath;
             }
