@@ -77,9 +77,9 @@ namespace MRPlayer
             timerUpdate.Elapsed -= TimerUpdate;
             for (int i = 0; i < ffmpegs.Length; i++)
             {
-                bool cond1 = MRDecoder[i] == 1 && pauseFlag;
-                bool cond2 = MRDecoder[i] == 1 && statChannel[i] < 0;
-                if (cond1 || cond2)
+                bool pausedHW = MRDecoder[i] == 1 && pauseFlag;
+                bool endedHW = MRDecoder[i] == 1 && statChannel[i] < 0;
+                if (pausedHW || endedHW)
                 {
                     lock (objLock[i])
                     {
@@ -406,9 +406,9 @@ namespace MRPlayer
                 }
 
                 /* On fly change video size */
-                bool cond1 = data.isKey && ret == D3DERR_INVALIDCALL;
-                bool cond2 = (outW != 0 && outW != genW[channel]) || (outH != 0 && outH != genH[channel]);
-                if (cond1 || cond2)
+                bool invalidCall = data.isKey && ret == D3DERR_INVALIDCALL;
+                bool sizeChanged = (outW != 0 && outW != genW[channel]) || (outH != 0 && outH != genH[channel]);
+                if (invalidCall || sizeChanged)
                 {
                     genW[channel] = genH[channel] = 0;
                     ReCreateHWDecoder(data, channel);
@@ -714,8 +714,8 @@ namespace MRPlayer
                 string carID = dict["car_id"];
                 if (!string.IsNullOrEmpty(carID))
                 {
-                    bool cond2 = carID.Trim().SequenceEqual("0");
-                    if (cond2 == false)
+                    bool isZero = carID.Trim().SequenceEqual("0");
+                    if (isZero == false)
                         snapshotCarID[channel] = carID;
                 }
             }
