@@ -102,7 +102,7 @@ namespace MRPlayer
             string time = @"\d{2}-\d{2}-\d{2}";
             // The filename pattern accepts names like "[DATE(2023-01-05)TIME(14-30-00)]_2.sdfs";
             // the trailing "_N" suffix and the final "s" are optional, and matching ignores case.
-            string sdfs = "\\[DATE\\(" + date + "\\)TIME\\(" + time + "\\)\\](_[0-9]+)?.sdf[s]?";
+            string sdfsRegex = "\\[DATE\\(" + date + "\\)TIME\\(" + time + "\\)\\](_[0-9]+)?.sdf[s]?";
 
             Queue<string> dirs = new Queue<string>();
             dirs.Enqueue(path);
@@ -119,7 +119,7 @@ namespace MRPlayer
                        .ForEach(di => dirs.Enqueue(di.FullName));
 
                 current.GetFiles()
-                       .Where(fi => Regex.IsMatch(fi.Name, sdfs, RegexOptions.IgnoreCase))
+                       .Where(fi => Regex.IsMatch(fi.Name, sdfsRegex, RegexOptions.IgnoreCase))
                        .ToList()
                        .ForEach(fi =>
                        {
@@ -129,15 +129,15 @@ namespace MRPlayer
                            // otherwise also match.
                            string strTime = Regex.Match(fi.Name, time, RegexOptions.RightToLeft).Value;
 
-                           DateTime timestamp = DateTime.ParseExact(strDate + "@" + strTime, "yyyy-MM-dd@HH-mm-ss", null);
+                           DateTime dateTime = DateTime.ParseExact(strDate + "@" + strTime, "yyyy-MM-dd@HH-mm-ss", null);
                            // The local clock time is counted as seconds since 1970-01-01 with no
                            // time-zone conversion; for example, 1970-01-02@00-00-00 gives 86400.
-                           uint timestampUInt = (uint)timestamp.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+                           uint timestamp = (uint)dateTime.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
 
                            ListInfo listInfo = new ListInfo();
 
                            listInfo.file = fi.FullName;
-                           listInfo.timestamp = timestampUInt;
+                           listInfo.timestamp = timestamp;
                            listInfo.isProtected = isProtected;
                            listInfo.date = strDate;
 
@@ -182,8 +182,7 @@ namespace MRPlayer
                 used[atom.date].Add(atom.file);
             }
 
-            var json = JSON.ObjectToJsonString(jsonInfo);
-            return json;
+            return JSON.ObjectToJsonString(jsonInfo);
         }
 
         /// <summary>
@@ -240,14 +239,14 @@ namespace MRPlayer
         {
             // The playlist comes back from shared memory without timestamps, so entries from
             // ReadList have timestamp 0.
-            string byKeyString = Global.smm.PlayListSD.json;
+            string json = Global.smm.PlayListSD.json;
 
-            if (!JSON.isValidJson(byKeyString))
+            if (!JSON.isValidJson(json))
             {
                 return new List<ListInfo>();
             }
 
-            JsonInfo jsonInfo = JSON.JsonStringToObject<JsonInfo>(byKeyString);
+            JsonInfo jsonInfo = JSON.JsonStringToObject<JsonInfo>(json);
 
             var video = jsonInfo.video;
             var events = jsonInfo.events;
@@ -258,24 +257,24 @@ namespace MRPlayer
             {
                 foreach (string path in item.Value)
                 {
-                    ListInfo ch = new ListInfo();
-                    ch.date = item.Key;
-                    ch.isProtected = false;
-                    ch.file = path;
+                    ListInfo info = new ListInfo();
+                    info.date = item.Key;
+                    info.isProtected = false;
+                    info.file = path;
 
-                    result.Add(ch);
+                    result.Add(info);
                 }
             }
             foreach (var item in events)
             {
                 foreach (string path in item.Value)
                 {
-                    ListInfo ch = new ListInfo();
-                    ch.date = item.Key;
-                    ch.isProtected = true;
-                    ch.file = path;
+                    ListInfo info = new ListInfo();
+                    info.date = item.Key;
+                    info.isProtected = true;
+                    info.file = path;
 
-                    result.Add(ch);
+                    result.Add(info);
                 }
             }
 
@@ -342,10 +341,10 @@ namespace MRPlayer
                         }
                     }
                 }
-                int parseAtomOut;
+                int utc;
                 // Lines without a UTC value that parses as an integer are dropped, so the
                 // uint.Parse below only sees numeric seconds.
-                if (atom.ContainsKey(keys["UTC"]) && int.TryParse(atom[keys["UTC"]], out parseAtomOut))
+                if (atom.ContainsKey(keys["UTC"]) && int.TryParse(atom[keys["UTC"]], out utc))
                 {
                     dicData.Add(atom);
                 }
@@ -385,15 +384,15 @@ namespace MRPlayer
                 Global.smm.AllText.text(last, atom.text);
                 Global.smm.AllText.count = last + 1;
 
-                Dictionary<int, int> subSecondArr;
-                if (!tableData.TryGetValue(atom.sec, out subSecondArr))
+                Dictionary<int, int> msTable;
+                if (!tableData.TryGetValue(atom.sec, out msTable))
                 {
-                    subSecondArr = new Dictionary<int, int>();
-                    tableData.Add(atom.sec, subSecondArr);
+                    msTable = new Dictionary<int, int>();
+                    tableData.Add(atom.sec, msTable);
                 }
                 // The table maps seconds, then milliseconds, to a text slot index; a repeated
                 // second and millisecond pair keeps only the later slot.
-                subSecondArr[atom.ms] = last;
+                msTable[atom.ms] = last;
             }
         }
 
@@ -407,14 +406,14 @@ namespace MRPlayer
 
         public List<string> ReadText()
         {
-            List<string> packet = new List<string>();
+            List<string> texts = new List<string>();
 
             int count = Global.smm.AllText.count;
             for (int i = 0; i < count; i++)
             {
-                packet.Add(Global.smm.AllText.text(i));
+                texts.Add(Global.smm.AllText.text(i));
             }
-            return packet;
+            return texts;
         }
     }
 }

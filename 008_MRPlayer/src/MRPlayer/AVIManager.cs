@@ -359,7 +359,7 @@ namespace MRPlayer
                     tmpRtn = this.ffmpegs[channel].MRFFmpeg_DecodeFrameAndShowHW(data.video, data.vsize);
                 }
                 // 視訊播放過程硬解碼器出問題，需重開
-                if (data.isKey && tmpRtn == -2005530516)
+                if (data.isKey && tmpRtn == HDDManager.D3DERR_INVALIDCALL)
                     ReCreateHWDecoder(data, channel);
             }
             else
@@ -408,13 +408,12 @@ namespace MRPlayer
             // Text data
             if (data.text != null)
             {
-                var jstr = ConvertMRText(data.text);
+                var dict = ConvertMRText(data.text);
 
-                var str = JSON.ObjectToJsonString(jstr);
-                Global.smm.RealTimeData[channel].text = str;
+                Global.smm.RealTimeData[channel].text = JSON.ObjectToJsonString(dict);
 
                 // Keeps the car number that later names the snapshot folder.
-                SaveTextInformation(jstr, channel);
+                SaveTextInformation(dict, channel);
             }
         }
 
@@ -680,10 +679,10 @@ namespace MRPlayer
         /// </summary>
         private int GetTextChannel()
         {
-            var chFocus = Global.smm.RealTimeHeader.textChannel;
+            var textChannel = Global.smm.RealTimeHeader.textChannel;
 
-            if (statChannel[chFocus] == 1)
-                return chFocus;
+            if (statChannel[textChannel] == 1)
+                return textChannel;
 
             var index = Array.IndexOf(statChannel, 1);
             // IndexOf returns -1 when no channel is active, which fails this test.
@@ -725,25 +724,25 @@ namespace MRPlayer
 
         private string GetSnapshotPath(int channel)
         {
-            string exportDict = Global.mrp2cfg.System.ExportPath;
+            string exportPath = Global.mrp2cfg.System.ExportPath;
 
             // An unset export path falls back to the user's Documents folder.
-            if (string.IsNullOrWhiteSpace(exportDict))
-                exportDict = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            if (string.IsNullOrWhiteSpace(exportPath))
+                exportPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             else
-                exportDict = exportDict.Replace("/", "\\");
+                exportPath = exportPath.Replace("/", "\\");
 
             DateTime utcStartTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // The time comes from the channel's last peeked frame, counted in milliseconds from
             // the Unix epoch, and appears in the file name in local time.
             var date = utcStartTime.Add(TimeSpan.FromMilliseconds(this.stepChannel[channel].TotalMilliseconds));
 
-            var snapshotDict = Path.Combine(exportDict, "Snapshot");
+            var snapshotDir = Path.Combine(exportPath, "Snapshot");
             if (!string.IsNullOrEmpty(snapshotCarID[channel]) && !string.IsNullOrWhiteSpace(snapshotCarID[channel])
                 && IsSingleFolderName(snapshotCarID[channel]))
-                snapshotDict = Path.Combine(snapshotDict, snapshotCarID[channel]);
+                snapshotDir = Path.Combine(snapshotDir, snapshotCarID[channel]);
 
-            var path = snapshotDict;
+            var path = snapshotDir;
 
             try
             {

@@ -173,8 +173,8 @@ namespace MRPlayer {
         // "msUTC=" sets millisecond and "UTC=" sets timestamp; the prefix is told apart by the
         // key's length, 3 meaning "UTC". Example: "UTC=1700000000 msUTC=250" gives timestamp
         // 1700000000, millisecond 250.
-        foreach (Match timestamp in regexTs.Matches(data.text)) {
-          string[] split = timestamp.Value.Split('=');
+        foreach (Match tsMatch in regexTs.Matches(data.text)) {
+          string[] split = tsMatch.Value.Split('=');
           uint time = uint.Parse(split.Last());
           if (split.First().Length == 3) {
             data.timestamp = time;
@@ -222,16 +222,16 @@ namespace MRPlayer {
 
         if (source.GetNextFrame(channel, out data) >= 0) {
 
-          uint endTime = (uint)source.avis[channel].MRAVI_GetAviLengthTime();
+          uint length = (uint)source.avis[channel].MRAVI_GetAviLengthTime();
           // Frames without a UTC timestamp are left out so they do not pull the start down to 0.
           if (data.timestamp != 0) {
             times.Add(data.timestamp);
-            endTimes.Add(data.timestamp + endTime);
+            endTimes.Add(data.timestamp + length);
           }
         }
       }
-      si.startTime = (uint)(times.Any() ? times.Min() : 0);
-      si.endTime = (uint)(endTimes.Any() ? endTimes.Max() : 0);
+      si.startTime = times.Any() ? times.Min() : 0;
+      si.endTime = endTimes.Any() ? endTimes.Max() : 0;
       source.Close();
       source.Destroy();
     }

@@ -19,7 +19,7 @@ namespace MRPlayer
 {
     internal class HDDManager
     {
-        private const int D3DERR_INVALIDCALL = -2005530516;
+        internal const int D3DERR_INVALIDCALL = -2005530516;
 
         private object[] objLock;
         private Task[] tasks;
@@ -77,9 +77,9 @@ namespace MRPlayer
             timerUpdate.Elapsed -= TimerUpdate;
             for (int i = 0; i < ffmpegs.Length; i++)
             {
-                bool cond1 = MRDecoder[i] == 1 && pauseFlag;
-                bool cond2 = MRDecoder[i] == 1 && statChannel[i] < 0;
-                if (cond1 || cond2)
+                bool pausedHW = MRDecoder[i] == 1 && pauseFlag;
+                bool endedHW = MRDecoder[i] == 1 && statChannel[i] < 0;
+                if (pausedHW || endedHW)
                 {
                     lock (objLock[i])
                     {
@@ -406,9 +406,9 @@ namespace MRPlayer
                 }
 
                 /* On fly change video size */
-                bool cond1 = data.isKey && ret == D3DERR_INVALIDCALL;
-                bool cond2 = (outW != 0 && outW != genW[channel]) || (outH != 0 && outH != genH[channel]);
-                if (cond1 || cond2)
+                bool invalidCall = data.isKey && ret == D3DERR_INVALIDCALL;
+                bool sizeChanged = (outW != 0 && outW != genW[channel]) || (outH != 0 && outH != genH[channel]);
+                if (invalidCall || sizeChanged)
                 {
                     genW[channel] = genH[channel] = 0;
                     ReCreateHWDecoder(data, channel);
@@ -714,8 +714,8 @@ namespace MRPlayer
                 string carID = dict["car_id"];
                 if (!string.IsNullOrEmpty(carID))
                 {
-                    bool cond2 = carID.Trim().SequenceEqual("0");
-                    if (cond2 == false)
+                    bool isZero = carID.Trim().SequenceEqual("0");
+                    if (isZero == false)
                         snapshotCarID[channel] = carID;
                 }
             }
@@ -776,11 +776,11 @@ namespace MRPlayer
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             DateTime timestamp = epoch.Add(TimeSpan.FromMilliseconds(stepChannel[channel].TotalMilliseconds));
 
-            exportPath = Path.Combine(exportPath, $"Snapshot");
+            exportPath = Path.Combine(exportPath, "Snapshot");
             if (!string.IsNullOrEmpty(snapshotCarID[channel]) &&
                 !string.IsNullOrWhiteSpace(snapshotCarID[channel]))
             {
-                string carPath = Path.Combine(exportPath, $"{snapshotCarID[channel]}");
+                string carPath = Path.Combine(exportPath, snapshotCarID[channel]);
                 if (IsInsideFolder(exportPath, carPath))
                     exportPath = carPath;
             }
@@ -792,7 +792,7 @@ namespace MRPlayer
 #endif
             try
             {
-                DirectoryInfo directory = Directory.CreateDirectory(path);
+                Directory.CreateDirectory(path);
             }
             catch (Exception) { }
 
@@ -833,9 +833,7 @@ namespace MRPlayer
                 if (ret > 0)
                 {
                     // B,G,R bytes: the order of the Format24bppRgb bitmap SnapshotRGBToJPG fills.
-                    string d = Path.GetDirectoryName(path);
-                    string i = Path.DirectorySeparatorChar.ToString();
-                    string directory = d + i;
+                    string directory = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
                     string filename = Path.GetFileName(path);
                     snapshotSDL.SnapshotRGBToJPG(directory, filename, pOutput, frameW, frameH, ret);
                     MRFFmpeg.MRFFmpeg_FreeBuffer(ref pOutput);

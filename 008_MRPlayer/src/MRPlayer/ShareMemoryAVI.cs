@@ -48,7 +48,7 @@ namespace MRPlayer
             var YMD = @"\d{4}.\d{2}.\d{2}";
             var HMS = @"\d{2}.\d{2}.\d{2}";
             var standard = @"\[DATE\(" + YMD + @"\)TIME\(" + HMS + @"\)\]CH\d{2}.(avi|dat)$";
-            var evnolin = YMD + @"_" + HMS + @"-" + YMD + @"_" + HMS + @"-CH\d{2}.(avi|dat)$";
+            var rangePattern = YMD + @"_" + HMS + @"-" + YMD + @"_" + HMS + @"-CH\d{2}.(avi|dat)$";
 
             // Breadth-first walk that only goes into subfolders whose names contain a date.
             var dirs = new Queue<string>();
@@ -67,7 +67,7 @@ namespace MRPlayer
                 // list up avis
                 foreach (var fi in d.GetFiles()
                     .Where(fi => Regex.IsMatch(fi.Name, standard, RegexOptions.IgnoreCase) ||
-                                Regex.IsMatch(fi.Name, evnolin, RegexOptions.IgnoreCase))
+                                Regex.IsMatch(fi.Name, rangePattern, RegexOptions.IgnoreCase))
                     .ToArray())
                 {
                     // The event log sits beside the video with the extension changed to .log.
@@ -282,21 +282,21 @@ namespace MRPlayer
 
         public bool NextFileText()
         {
-            var jsonObjs = ReadFileTextBlocks();
-            if (string.IsNullOrEmpty(jsonObjs))
+            var text = ReadFileTextBlocks();
+            if (string.IsNullOrEmpty(text))
                 return false;
 
             var keysMap = CreateKeysMap();
             // Each line is one frame's text, made of "key=value" pairs joined by '|'; unknown keys
             // and pairs without exactly one '=' are dropped.
-            var splits = jsonObjs.Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var splits = text.Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             var dicts = new List<Dictionary<string, string>>();
-            foreach (var jsonString in splits)
+            foreach (var line in splits)
             {
                 var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var jsonPair in jsonString.Split('|'))
+                foreach (var field in line.Split('|'))
                 {
-                    var pair = jsonPair.Split('=');
+                    var pair = field.Split('=');
                     if (pair.Length == 2 && keysMap.ContainsKey(pair[0]))
                     {
                         dict[keysMap[pair[0]]] = pair[1];
