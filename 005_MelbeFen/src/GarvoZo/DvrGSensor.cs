@@ -81,7 +81,7 @@ namespace MelbeFen.GarvoZo
         {
             lock ("GSensorAPI")
             {
-                int ret=DI_GSensorPaint(ref my_gsensor_obj);
+                DI_GSensorPaint(ref my_gsensor_obj);
                 
             }
         }
