@@ -43,11 +43,11 @@ namespace MelbeFen.GarvoZo
 
                 // Null, zero or negative counts fall back to three download threads.
                 if ((threadCount == null) || (threadCount <= 0)) GmaxThread = 3;//기본값은 3
-                else GmaxThread = int.Parse(threadCount.Value.ToString());
+                else GmaxThread = threadCount.Value;
 
                 // The boundary counts as invalid: 1000 becomes 3000, while 1001 is kept.
                 if ((timeOut == null) || (timeOut <= 1000)) Gtimeout = 3000;//기본값은 3000
-                else Gtimeout = int.Parse(timeOut.Value.ToString());
+                else Gtimeout = timeOut.Value;
 
                 // Null, empty or whitespace-only paths fall back to the drive root.
                 if (string.IsNullOrWhiteSpace(savePath))
@@ -56,7 +56,7 @@ namespace MelbeFen.GarvoZo
                 }
                 else
                 {
-                    GsavePath = savePath.ToString();
+                    GsavePath = savePath;
                 }
 
                 // The manager must be created first because the timeout and path calls use the
