@@ -84,7 +84,7 @@ namespace MelbeFen.GarvoZo
             GC.SuppressFinalize(this);
         }
 
-        public void DvrCreateVideoDownloadMgr(int matxThread)
+        public void DvrCreateVideoDownloadMgr(int maxThread)
         {
             // String literals are interned, so this lock is shared by every instance and
             // serialises all download calls.
@@ -92,7 +92,7 @@ namespace MelbeFen.GarvoZo
             {
                 // Reading Handle creates the form's window handle if it does not exist yet, so
                 // this must run on the form's UI thread.
-                CreateVideoDownloadMgr(ref myhnd, thisForm.Handle, matxThread);
+                CreateVideoDownloadMgr(ref myhnd, thisForm.Handle, maxThread);
             }
         }
 
