@@ -158,7 +158,7 @@ namespace MelbeFen.GarvoZo
             SetWindowPos(PlayerHandle, HWND.NoTopMost, rectWnd.X, rectWnd.Y, rectWnd.Width, rectWnd.Height, SWP.NOZORDER);
 
             //設定進來的影像進行換頁
-            svLib_ChangeMode2(ref myobl, 2);
+            svLib_ChangeMode2(ref myobl, (int)enumCH.ch08);
         }
 
         public PlayerManager(IntPtr hWnd, System.Drawing.Rectangle rectWnd, enumCH chNmb)
@@ -169,7 +169,7 @@ namespace MelbeFen.GarvoZo
             SetWindowPos(PlayerHandle, HWND.NoTopMost, rectWnd.X, rectWnd.Y, rectWnd.Width, rectWnd.Height, SWP.NOZORDER);
 
             //設定進來的影像進行換頁
-            svLib_ChangeMode2(ref myobl, 2);
+            svLib_ChangeMode2(ref myobl, (int)enumCH.ch08);
         }
 
         ~PlayerManager()
