@@ -244,13 +244,11 @@ namespace MelbeFen.GarvoZo
                 // Alternates between two fixed samples by the parity of r.
                 if (r % 2 == 0)
                 {
-                    GSensorData gd = new GSensorData(-0.90, -0.4, 0.3, 0);
-                    qData.Enqueue(gd);
+                    qData.Enqueue(new GSensorData(-0.90, -0.4, 0.3, 0));
                 }
                 else
                 {
-                    GSensorData gd = new GSensorData(-0.5, -0.1, 0.7, 0);
-                    qData.Enqueue(gd);
+                    qData.Enqueue(new GSensorData(-0.5, -0.1, 0.7, 0));
                 }
                 r++;
             }
@@ -261,18 +259,15 @@ namespace MelbeFen.GarvoZo
             // the second and 5 the third. The pattern repeats every six calls.
             if (s % 3 == 0)
             {
-                GSensorData gd = new GSensorData (-1, -0.4, 0.3, 0);
-                DrawGSensorValue(gd);
+                DrawGSensorValue(new GSensorData(-1, -0.4, 0.3, 0));
             }
             else if (s % 2 == 0)
             {
-                GSensorData gd = new GSensorData(0, 0.1, 0.1, 0);
-                DrawGSensorValue(gd);
+                DrawGSensorValue(new GSensorData(0, 0.1, 0.1, 0));
             }
             else 
             {
-                GSensorData gd = new GSensorData(1, -0.1, 0.7, 0);
-                DrawGSensorValue(gd);
+                DrawGSensorValue(new GSensorData(1, -0.1, 0.7, 0));
             }
             s++;
             GSensorPaint();
