@@ -209,18 +209,15 @@ namespace MelbeFen.GarvoZo
                 // 4 the second and 5 the third. The pattern repeats every six calls.
                 if (r % 3 == 0)
                 {
-                    DashboardData d = new DashboardData(121.267527, 24.93915, 10, 50, 180, 3);
-                    qData.Enqueue(d);
+                    qData.Enqueue(new DashboardData(121.267527, 24.93915, 10, 50, 180, 3));
                 }
                 else if (r % 2 == 0)
                 {
-                    DashboardData d = new DashboardData(50.93915, 121.267527, 20, 60, 0, 3);
-                    qData.Enqueue(d);
+                    qData.Enqueue(new DashboardData(50.93915, 121.267527, 20, 60, 0, 3));
                 }
                 else
                 {
-                    DashboardData d = new DashboardData(24.93915, 110.267527, 20, 55, 0, 3);
-                    qData.Enqueue(d);
+                    qData.Enqueue(new DashboardData(24.93915, 110.267527, 20, 55, 0, 3));
                 }
                 r++;
             }
