@@ -74,7 +74,7 @@ namespace VMGRBase.Common
             {
                 if (VmgrT == VMGRType.Dashboard)
                 {
-                    DashbaorRunning();
+                    DashboardRunning();
                 }
                 if (VmgrT == VMGRType.GSensor)
                 {
@@ -101,7 +101,7 @@ namespace VMGRBase.Common
             Browser.Close();
         }
         #region Callback State Function
-        private void DashbaorRunning()
+        private void DashboardRunning()
         {
             if (onCefSharpReady != null)
             {
