@@ -45,7 +45,7 @@ namespace VMGRBase.Common
             if (Browser == null)
             {
                 // The browser subprocess is expected in the Library folder beside the executable.
-                string path = $@"{Path.Combine(Application.StartupPath, @"Library\CefSharp.BrowserSubprocess.exe")}";
+                string path = Path.Combine(Application.StartupPath, @"Library\CefSharp.BrowserSubprocess.exe");
                 Browser = new MRBrowser(path);
             }
         }
