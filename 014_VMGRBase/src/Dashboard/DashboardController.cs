@@ -101,16 +101,16 @@ namespace VMGRBase.Dashboard
                 case PipeClient.PIPE_STATUS.PIPE_CONNECT:
                     if (message.isValidJson())
                     {
-                        dynamic jj = message.JsonStringToDynamicObject();
+                        dynamic recvJson = message.JsonStringToDynamicObject();
                         // The center's reply gives the pipe ID, which must be stored and echoed
                         // back in CMD_REGISTERED.
-                        this.pipeClient.PIPE_ID = jj.pipeID;
+                        this.pipeClient.PIPE_ID = recvJson.pipeID;
                         List<string> recvcmdlist = recvcmdTableDict.Keys.ToArray().ToList();
                         List<string> sendcmdlist = sendcmdList.ToList();
                         Dictionary<string, object> dict = new Dictionary<string, object>();
                         dict.Add("cmd", "CMD_REGISTERED");
-                        dict.Add("pipeID", jj.pipeID);
-                        dict.Add("name", jj.name.ToString());
+                        dict.Add("pipeID", recvJson.pipeID);
+                        dict.Add("name", recvJson.name.ToString());
                         dict.Add("sendcmd", sendcmdlist);
                         dict.Add("recvcmd", recvcmdlist);
                         string jsonStr = JSON.ObjectToJsonString(dict);
@@ -120,17 +120,17 @@ namespace VMGRBase.Dashboard
                 case PipeClient.PIPE_STATUS.PIPE_GET_MESSAGE:
                     if (message.isValidJson())
                     {
-                        dynamic jj = message.JsonStringToDynamicObject();
+                        dynamic recvJson = message.JsonStringToDynamicObject();
                         if (recvcmdTableDict != null)
                         {
                             // A message without a "cmd" field fails here on the dynamic access;
                             // unknown command names are ignored.
-                            string CMDNAME = jj.cmd.ToString();
+                            string CMDNAME = recvJson.cmd.ToString();
                             if (recvcmdTableDict.ContainsKey(CMDNAME))
                             {
                                 // Each handler takes the whole parsed message as its only argument
                                 // and returns an int that is discarded.
-                                recvcmdTableDict[CMDNAME].DynamicInvoke(jj);
+                                recvcmdTableDict[CMDNAME].DynamicInvoke(recvJson);
                             }
                         }
                     }
@@ -168,7 +168,7 @@ namespace VMGRBase.Dashboard
         {
             // This lookup result is never used, so any command name is sent, listed in sendcmdList
             // or not.
-            var jj = (from x in sendcmdList
+            var cmdname = (from x in sendcmdList
                       where x == COMMANDNAME
                       select x).FirstOrDefault();
             Dictionary<string, object> dict = new Dictionary<string, object>();
