@@ -94,8 +94,8 @@ namespace VMGRBase.Dashboard
             switch (status)
             {
                 case PipeClient.PIPE_STATUS.PIPE_DISCONNECT:
-                    // After IDLE the client is dropped, so a later SendCommandToCenter sends nothing
-                    // until InitPipeClient runs again.
+                    // After PIPE_DISCONNECT the client is dropped, so a later SendCommandToCenter
+                    // sends nothing until InitPipeClient runs again.
                     this.pipeClient = null;
                     break;
                 case PipeClient.PIPE_STATUS.PIPE_CONNECT:

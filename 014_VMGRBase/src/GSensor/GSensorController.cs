@@ -92,10 +92,10 @@ namespace VMGRBase.GSensor
         }
 
         /// <summary>
-        /// Runs on the pipe client's callback. CONNECTED answers the hub with CMD_REGISTERED,
-        /// listing the commands this plugin sends and the ones it accepts. CLIENT_MESSAGE
-        /// dispatches a known "cmd" to its handler. SHUTDOWN drops the client, so any later send
-        /// through pipeClient sends nothing until a new one is created.
+        /// Runs on the pipe client's callback. PIPE_CONNECT answers the hub with CMD_REGISTERED,
+        /// listing the commands this plugin sends and the ones it accepts. PIPE_GET_MESSAGE
+        /// dispatches a known "cmd" to its handler. PIPE_DISCONNECT drops the client, so any later
+        /// send through pipeClient sends nothing until a new one is created.
         /// </summary>
         void PipeClientCallBack(PipeClient.PIPE_STATUS status, string message)
         {
