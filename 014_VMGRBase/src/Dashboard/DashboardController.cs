@@ -67,7 +67,7 @@ namespace VMGRBase.Dashboard
             {
                 pipeClient = new PipeClient();
                 pipeClient.PIPE_NAME = "@Dashboard";
-                // Retries are passed as 10; PipeClientCallBack receives the status changes and
+                // 10 ms is the connect timeout; PipeClientCallBack receives the status changes and
                 // messages for this pipe.
                 pipeClient.Start(".", "_PIPE_CMD_CENTER_", 10, PipeClientCallBack);
             }
