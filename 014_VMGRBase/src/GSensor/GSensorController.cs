@@ -254,13 +254,13 @@ namespace VMGRBase.GSensor
             string gy = dText["g_sensor_y"];
             string gz = dText["g_sensor_z"];
 
-            uint itv;
-            if (!uint.TryParse(utcsec, out itv))
+            uint utc;
+            if (!uint.TryParse(utcsec, out utc))
                 return;
 
             // Unsigned subtraction: a reading stamped before the real-time header's start time
             // wraps to a huge value instead of going negative, e.g. 99 - 100 gives 4294967295.
-            uint diff = itv - smmRT.RealTimeHeader.startTime;
+            uint diff = utc - smmRT.RealTimeHeader.startTime;
 
             if (cefBrowser != null)
                 cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / 1000, double.Parse(gy, CultureInfo.InvariantCulture) / 1000, double.Parse(gz, CultureInfo.InvariantCulture) / 1000));
@@ -273,11 +273,11 @@ namespace VMGRBase.GSensor
             string gy = dText["g_sensor_y"];
             string gz = dText["g_sensor_z"];
 
-            uint itv;
-            if (!uint.TryParse(utcsec, out itv))
+            uint utc;
+            if (!uint.TryParse(utcsec, out utc))
                 return;
 
-            uint diff = itv - smmRT.RealTimeHeader.startTime;
+            uint diff = utc - smmRT.RealTimeHeader.startTime;
 
             // In this format each axis holds a comma-separated list, and only the first sample is
             // charted; "1200,1180,1210" on the x axis is sent as 1.2.
