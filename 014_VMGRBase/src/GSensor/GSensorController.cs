@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using VMGRBase.Common;
 
 namespace VMGRBase.GSensor
 {
@@ -263,7 +264,7 @@ namespace VMGRBase.GSensor
             uint diff = utc - smmRT.RealTimeHeader.startTime;
 
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / 1000, double.Parse(gy, CultureInfo.InvariantCulture) / 1000, double.Parse(gz, CultureInfo.InvariantCulture) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gy, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gz, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION));
         }
 
         public void SetGValueData10(int idx, dynamic dText)
@@ -282,7 +283,7 @@ namespace VMGRBase.GSensor
             // In this format each axis holds a comma-separated list, and only the first sample is
             // charted; "1200,1180,1210" on the x axis is sent as 1.2.
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION));
         }
 
         public void SetAllGValueData(string allText)
