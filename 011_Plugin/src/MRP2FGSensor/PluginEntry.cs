@@ -228,7 +228,7 @@ namespace Plugin.MRP2FGSensor
 				// later loads clear the previous chart and draw at once, because isDataReady stays
 				// true.
 				if (isFirstLoad) {
-					Thread.Sleep(1000);
+					Thread.Sleep(GConst.WAIT_CEF_TIME);
 				} else {
 					gctrl.DisposeGSensor();
 
@@ -252,7 +252,7 @@ namespace Plugin.MRP2FGSensor
 						return;
 					}
 					if (Thread.Yield()) {
-						Thread.Sleep(500);
+						Thread.Sleep(GConst.THREAD_SLEEP);
 					}
 				}
 
@@ -302,7 +302,7 @@ namespace Plugin.MRP2FGSensor
 							MessageLog.WriteConsole("Not Ready");
 						}
 						if (Thread.Yield()) {
-							Thread.Sleep(500);
+							Thread.Sleep(GConst.THREAD_SLEEP);
 						}
 					}
 					gSensorThread = new Thread(() => {
@@ -338,7 +338,7 @@ namespace Plugin.MRP2FGSensor
 								gctrl.UpdateText(double.TryParse((string)jsonObj["g_sensor_x"], out double x) ? x : -1, double.TryParse((string)jsonObj["g_sensor_y"], out double y) ? y : -1, double.TryParse((string)jsonObj["g_sensor_z"], out double z) ? z : -1);
 							}
 							MessageLog.WriteConsole(String.Format("gsnsor update: {0}", count++));
-							Thread.Sleep(500);
+							Thread.Sleep(GConst.THREAD_SLEEP);
 						}
 
 					});
