@@ -60,10 +60,10 @@ namespace VMGRBase.Common
                     // DateTime.Now uses local time in the current culture's default format, so
                     // timestamps in the files vary with the machine's locale and time zone. The
                     // trailing "\r\n\r\n" leaves a blank line between entries.
-                    string tmp = string.Format("[{0}]{1}\r\n\r\n", DateTime.Now, Msg);
+                    string entry = string.Format("[{0}]{1}\r\n\r\n", DateTime.Now, Msg);
                     // Appends to the file, creating it if it does not exist. Nothing here ever
                     // trims or rotates it, so the files grow without limit.
-                    File.AppendAllText(filename, tmp);
+                    File.AppendAllText(filename, entry);
                 }
                 catch (Exception ex)
                 {
