@@ -45,7 +45,7 @@ namespace VMGRBase.Common
             if (Browser == null)
             {
                 // The browser subprocess is expected in the Library folder beside the executable.
-                string path = $@"{Path.Combine(Application.StartupPath, @"Library\CefSharp.BrowserSubprocess.exe")}";
+                string path = Path.Combine(Application.StartupPath, @"Library\CefSharp.BrowserSubprocess.exe");
                 Browser = new MRBrowser(path);
             }
         }
@@ -74,7 +74,7 @@ namespace VMGRBase.Common
             {
                 if (VmgrT == VMGRType.Dashboard)
                 {
-                    DashbaorRunning();
+                    DashboardRunning();
                 }
                 if (VmgrT == VMGRType.GSensor)
                 {
@@ -101,7 +101,7 @@ namespace VMGRBase.Common
             Browser.Close();
         }
         #region Callback State Function
-        private void DashbaorRunning()
+        private void DashboardRunning()
         {
             if (onCefSharpReady != null)
             {

@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using VMGRBase.Common;
 
 namespace VMGRBase.GSensor
 {
@@ -92,10 +93,10 @@ namespace VMGRBase.GSensor
         }
 
         /// <summary>
-        /// Runs on the pipe client's callback. CONNECTED answers the hub with CMD_REGISTERED,
-        /// listing the commands this plugin sends and the ones it accepts. CLIENT_MESSAGE
-        /// dispatches a known "cmd" to its handler. SHUTDOWN drops the client, so any later send
-        /// through pipeClient sends nothing until a new one is created.
+        /// Runs on the pipe client's callback. PIPE_CONNECT answers the hub with CMD_REGISTERED,
+        /// listing the commands this plugin sends and the ones it accepts. PIPE_GET_MESSAGE
+        /// dispatches a known "cmd" to its handler. PIPE_DISCONNECT drops the client, so any later
+        /// send through pipeClient sends nothing until a new one is created.
         /// </summary>
         void PipeClientCallBack(PipeClient.PIPE_STATUS status, string message)
         {
@@ -254,16 +255,16 @@ namespace VMGRBase.GSensor
             string gy = dText["g_sensor_y"];
             string gz = dText["g_sensor_z"];
 
-            uint itv;
-            if (!uint.TryParse(utcsec, out itv))
+            uint utc;
+            if (!uint.TryParse(utcsec, out utc))
                 return;
 
             // Unsigned subtraction: a reading stamped before the real-time header's start time
             // wraps to a huge value instead of going negative, e.g. 99 - 100 gives 4294967295.
-            uint diff = itv - smmRT.RealTimeHeader.startTime;
+            uint diff = utc - smmRT.RealTimeHeader.startTime;
 
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / 1000, double.Parse(gy, CultureInfo.InvariantCulture) / 1000, double.Parse(gz, CultureInfo.InvariantCulture) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gy, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gz, CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION));
         }
 
         public void SetGValueData10(int idx, dynamic dText)
@@ -273,16 +274,16 @@ namespace VMGRBase.GSensor
             string gy = dText["g_sensor_y"];
             string gz = dText["g_sensor_z"];
 
-            uint itv;
-            if (!uint.TryParse(utcsec, out itv))
+            uint utc;
+            if (!uint.TryParse(utcsec, out utc))
                 return;
 
-            uint diff = itv - smmRT.RealTimeHeader.startTime;
+            uint diff = utc - smmRT.RealTimeHeader.startTime;
 
             // In this format each axis holds a comma-separated list, and only the first sample is
             // charted; "1200,1180,1210" on the x axis is sent as 1.2.
             if (cefBrowser != null)
-                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / 1000, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / 1000));
+                cefBrowser.SendToJS(string.Format(CultureInfo.InvariantCulture, "SetGValueData({0},'{1}',{2},{3},{4})", diff, utcsec, double.Parse(gx.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gy.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION, double.Parse(gz.Split(',')[0], CultureInfo.InvariantCulture) / GConst.GSENSOR_DIVISION));
         }
 
         public void SetAllGValueData(string allText)
