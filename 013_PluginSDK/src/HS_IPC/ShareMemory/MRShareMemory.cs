@@ -172,8 +172,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 				tuple = _CreateView(offset, 4);
 				// The value is read in the machine's byte order, e.g. bytes 01 00 00 00 give 1 on
 				// x86.
-				var intptr = Marshal.ReadInt32(tuple.Item1);
-				return (uint)intptr;
+				return (uint)Marshal.ReadInt32(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -198,8 +197,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 4);
-				var intptr = Marshal.ReadInt32(tuple.Item1);
-				return intptr;
+				return Marshal.ReadInt32(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -224,9 +222,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 1);
-				var intptr = Marshal.ReadByte(tuple.Item1);
 				// The byte widens to 0..255, so -1 can only mean failure.
-				return intptr;
+				return Marshal.ReadByte(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -250,8 +247,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 1);
-				var intptr = Marshal.ReadByte(tuple.Item1);
-				return intptr;
+				return Marshal.ReadByte(tuple.Item1);
 			}
 			catch (Exception)
 			{
