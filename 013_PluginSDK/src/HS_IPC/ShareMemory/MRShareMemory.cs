@@ -433,8 +433,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 				tuple = _CreateView(offset, 4);
 				// The value is written as 4 bytes in the machine's byte order, matching
 				// ReadUInt32.
-				byte[] intptr = BitConverter.GetBytes(source);
-				Marshal.Copy(intptr, 0, tuple.Item1, intptr.Length);
+				byte[] bytes = BitConverter.GetBytes(source);
+				Marshal.Copy(bytes, 0, tuple.Item1, bytes.Length);
 				return 0;
 			}
 			catch (Exception)
@@ -460,8 +460,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 4);
-				byte[] intptr = BitConverter.GetBytes(source);
-				Marshal.Copy(intptr, 0, tuple.Item1, intptr.Length);
+				byte[] bytes = BitConverter.GetBytes(source);
+				Marshal.Copy(bytes, 0, tuple.Item1, bytes.Length);
 				return 0;
 			}
 			catch (Exception)
