@@ -149,10 +149,9 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			// mapping leaks.
 			ReadIntPtrStruct ret;
 			ret.mmva = null;
-			var ptr = _CreateView(offset, mappingSize);
-			var pointer = ptr.Item1;
-			ret.pointer = pointer;
-			ret.mmva = ptr.Item2;
+			var tuple = _CreateView(offset, mappingSize);
+			ret.pointer = tuple.Item1;
+			ret.mmva = tuple.Item2;
 			return ret;
 		}
 
