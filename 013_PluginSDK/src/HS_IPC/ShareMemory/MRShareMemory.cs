@@ -94,7 +94,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 		{
 			// The real capacity is not tracked, so callers cannot bounds-check offsets through
 			// this method.
-			return (long)0;
+			return 0;
 		}
 
 		/// <summary>
