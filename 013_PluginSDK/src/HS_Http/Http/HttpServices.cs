@@ -92,10 +92,9 @@ namespace Plugin.SDK.HS_Http.Http
 
                 request.Timeout = requestTimeout;
 
-                String data = param;
                 // An empty param gives a zero-length body and ContentLength 0. A null param throws
                 // here and is reported through the generic catch as code -1.
-                byte[] dataStream = Encoding.UTF8.GetBytes(data);
+                byte[] dataStream = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
@@ -280,8 +279,7 @@ namespace Plugin.SDK.HS_Http.Http
 
                 request.Timeout = requestTimeout;
 
-                String data = param;
-                byte[] dataStream = Encoding.UTF8.GetBytes(data);
+                byte[] dataStream = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "PUT";
                 request.ContentType = "application/x-www-form-urlencoded";
@@ -373,8 +371,7 @@ namespace Plugin.SDK.HS_Http.Http
 
                 request.Timeout = requestTimeout;
 
-                String data = param;
-                byte[] dataStream = Encoding.UTF8.GetBytes(data);
+                byte[] dataStream = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "DELETE";
                 request.ContentType = "application/x-www-form-urlencoded";
