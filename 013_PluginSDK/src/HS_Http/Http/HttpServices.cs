@@ -94,18 +94,18 @@ namespace Plugin.SDK.HS_Http.Http
 
                 // An empty param gives a zero-length body and ContentLength 0. A null param throws
                 // here and is reported through the generic catch as code -1.
-                byte[] dataStream = Encoding.UTF8.GetBytes(param);
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = dataStream.Length;
+                request.ContentLength = bodyBytes.Length;
                 request.KeepAlive = false; //關閉保持連線
 
                 // The body must be fully written and the stream closed before GetResponse,
                 // otherwise the request is not sent with the declared ContentLength.
                 using (var reqStream = request.GetRequestStream())
                 {
-                    reqStream.Write(dataStream, 0, dataStream.Length);
+                    reqStream.Write(bodyBytes, 0, bodyBytes.Length);
                 }
 
                 RESPONSE response;
@@ -279,16 +279,16 @@ namespace Plugin.SDK.HS_Http.Http
 
                 request.Timeout = requestTimeout;
 
-                byte[] dataStream = Encoding.UTF8.GetBytes(param);
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "PUT";
                 request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = dataStream.Length;
+                request.ContentLength = bodyBytes.Length;
                 request.KeepAlive = false; //關閉保持連線
 
                 using (var reqStream = request.GetRequestStream())
                 {
-                    reqStream.Write(dataStream, 0, dataStream.Length);
+                    reqStream.Write(bodyBytes, 0, bodyBytes.Length);
                 }
 
                 RESPONSE response;
@@ -371,16 +371,16 @@ namespace Plugin.SDK.HS_Http.Http
 
                 request.Timeout = requestTimeout;
 
-                byte[] dataStream = Encoding.UTF8.GetBytes(param);
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(param);
 
                 request.Method = "DELETE";
                 request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = dataStream.Length;
+                request.ContentLength = bodyBytes.Length;
                 request.KeepAlive = false; //關閉保持連線
 
                 using (var reqStream = request.GetRequestStream())
                 {
-                    reqStream.Write(dataStream, 0, dataStream.Length);
+                    reqStream.Write(bodyBytes, 0, bodyBytes.Length);
                 }
 
                 RESPONSE response;
