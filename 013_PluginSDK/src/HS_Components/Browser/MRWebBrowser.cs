@@ -16,7 +16,7 @@ namespace Plugin.SDK.HS_Components.Browser
             return Open(parent, address, true);
         }
 
-        public int Open(object parent, string address, bool jsError)
+        public int Open(object parent, string address, bool scriptErrorsSuppressed)
         {
             // Navigation happens only when the hosted engine reports major version 11; any other
             // version leaves the control untouched and returns -1.
@@ -24,7 +24,7 @@ namespace Plugin.SDK.HS_Components.Browser
             {
                 ObjectForScripting = parent;
                 // True hides script error dialogs; the two-argument overload always passes true.
-                ScriptErrorsSuppressed = jsError;
+                ScriptErrorsSuppressed = scriptErrorsSuppressed;
                 // An address that is not an absolute URI throws here, after the scripting object
                 // and error setting have already been changed.
                 Url = new Uri(address);
