@@ -29,7 +29,7 @@ namespace Plugin.SDK.HS_IPC.Pipe
 			/// </summary>
 			private int pipeHash;
 
-			public PipeObject(string m_pipename, PipeSecurity m_ps, IntPtr queue)
+			public PipeObject(string pipename, PipeSecurity pipeSecurity, IntPtr queue)
 			{
 				// Create Unique Key
 				pipeHash = GetHashCode();
@@ -38,14 +38,14 @@ namespace Plugin.SDK.HS_IPC.Pipe
 				// buffers are 5120 bytes each.
 				try
 				{
-					pipe = new NamedPipeServerStream(m_pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+					pipe = new NamedPipeServerStream(pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
 							PipeTransmissionMode.Message, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
-							SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE, m_ps);
+							SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE, pipeSecurity);
 				}
 				catch (PlatformNotSupportedException)
 				{
 					// Mono on Linux has neither message mode nor pipe ACLs: byte mode, no ACL.
-					pipe = new NamedPipeServerStream(m_pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+					pipe = new NamedPipeServerStream(pipename, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
 							PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
 							SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE);
 				}
