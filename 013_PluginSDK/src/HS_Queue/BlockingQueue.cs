@@ -92,7 +92,7 @@ namespace Plugin.SDK.HS_Queue
         {
             T result;
             // A timeout of -1 waits without limit, so this returns only once an item arrives.
-            _queue.TryTake(out result, -1, src.Token);
+            _queue.TryTake(out result, Timeout.Infinite, src.Token);
             return result;
         }
         public T Get(CancellationToken cancellationToken)
@@ -100,7 +100,7 @@ namespace Plugin.SDK.HS_Queue
             T result;
             try
             {
-                _queue.TryTake(out result, -1, cancellationToken);
+                _queue.TryTake(out result, Timeout.Infinite, cancellationToken);
             }
             catch (System.OperationCanceledException ex)
             {
