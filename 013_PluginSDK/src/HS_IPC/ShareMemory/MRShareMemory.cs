@@ -94,7 +94,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 		{
 			// The real capacity is not tracked, so callers cannot bounds-check offsets through
 			// this method.
-			return (long)0;
+			return 0;
 		}
 
 		/// <summary>
@@ -149,10 +149,9 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			// mapping leaks.
 			ReadIntPtrStruct ret;
 			ret.mmva = null;
-			var ptr = _CreateView(offset, mappingSize);
-			var pointer = ptr.Item1;
-			ret.pointer = pointer;
-			ret.mmva = ptr.Item2;
+			var tuple = _CreateView(offset, mappingSize);
+			ret.pointer = tuple.Item1;
+			ret.mmva = tuple.Item2;
 			return ret;
 		}
 
@@ -172,8 +171,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 				tuple = _CreateView(offset, 4);
 				// The value is read in the machine's byte order, e.g. bytes 01 00 00 00 give 1 on
 				// x86.
-				var intptr = Marshal.ReadInt32(tuple.Item1);
-				return (uint)intptr;
+				return (uint)Marshal.ReadInt32(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -198,8 +196,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 4);
-				var intptr = Marshal.ReadInt32(tuple.Item1);
-				return intptr;
+				return Marshal.ReadInt32(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -224,9 +221,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 1);
-				var intptr = Marshal.ReadByte(tuple.Item1);
 				// The byte widens to 0..255, so -1 can only mean failure.
-				return intptr;
+				return Marshal.ReadByte(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -250,8 +246,7 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 1);
-				var intptr = Marshal.ReadByte(tuple.Item1);
-				return intptr;
+				return Marshal.ReadByte(tuple.Item1);
 			}
 			catch (Exception)
 			{
@@ -437,8 +432,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 				tuple = _CreateView(offset, 4);
 				// The value is written as 4 bytes in the machine's byte order, matching
 				// ReadUInt32.
-				byte[] intptr = BitConverter.GetBytes(source);
-				Marshal.Copy(intptr, 0, tuple.Item1, intptr.Length);
+				byte[] bytes = BitConverter.GetBytes(source);
+				Marshal.Copy(bytes, 0, tuple.Item1, bytes.Length);
 				return 0;
 			}
 			catch (Exception)
@@ -464,8 +459,8 @@ namespace Plugin.SDK.HS_IPC.ShareMemory
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
 				tuple = _CreateView(offset, 4);
-				byte[] intptr = BitConverter.GetBytes(source);
-				Marshal.Copy(intptr, 0, tuple.Item1, intptr.Length);
+				byte[] bytes = BitConverter.GetBytes(source);
+				Marshal.Copy(bytes, 0, tuple.Item1, bytes.Length);
 				return 0;
 			}
 			catch (Exception)
