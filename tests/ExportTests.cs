@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // P12/P13: the export dialogs take the open recording from the player's shared state, run
+    // The export dialogs take the open recording from the player's shared state, run
     // ControlCenter's exporters from their Export button, and write AVIs that open again as sources
     public class ExportTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L3: 005's G-sensor chart and dashboard hand what they are sent to DrivingInfo.dll from their
+    // 005's G-sensor chart and dashboard hand what they are sent to DrivingInfo.dll from their
     // worker threads; its stand-in prints each call, read here from this process's standard output
     public class GarvoZoTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L1 / L2: MILAVIK's helpers as 004 runs them
+    // MILAVIK's helpers as 004 runs them
     public class LibraryTests
     {
         [Fact]

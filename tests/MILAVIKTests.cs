@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L1: MILAVIK's jobs as its example runs them
+    // MILAVIK's jobs as its example runs them
     public class MILAVIKTests
     {
         [Fact]

@@ -18,7 +18,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // P5, P6, P8: the ControlCenter panel plays what a play list registered on its hub sends, as 002 sends it
+    // The ControlCenter panel plays what a play list registered on its hub sends, as 002 sends it
     [Collection("_PIPE_CMD_CENTER_")]
     public class PlayerTests
     {
@@ -197,7 +197,7 @@ namespace MRPlayer2.Tests
             });
         }
 
-        // P6: Next and Play (F1) go to the play list; its CMD_START (+ CMD_START_F2) restarts the player there
+        // Next and Play (F1) go to the play list; its CMD_START (+ CMD_START_F2) restarts the player there
         [Fact]
         public void NextAndPlayAgainRestartWhereThePlayListSays()
         {
@@ -220,7 +220,7 @@ namespace MRPlayer2.Tests
             });
         }
 
-        // P3, P7: the timeline of a disk hour marks video and the disk's events; after a second start a drag
+        // The timeline of a disk hour marks video and the disk's events; after a second start a drag
         // (the control's mouse events) seeks back to the second it is released at
         [Fact]
         public void TimelineMarksTheDisksEventsAndADragSeeks()
@@ -257,7 +257,7 @@ namespace MRPlayer2.Tests
             });
         }
 
-        // P8: the focus channel's frame as <ExportPath>\Snapshot\<CARID>\CH2_<local time>.jpg, in its colours
+        // The focus channel's frame as <ExportPath>\Snapshot\<CARID>\CH2_<local time>.jpg, in its colours
         [Fact]
         public void SnapshotWritesTheFocusChannelAsJpg()
         {
@@ -297,7 +297,7 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P8: a snapshot before the player has read any frame writes nothing
+        // A snapshot before the player has read any frame writes nothing
         [Theory]
         [InlineData("AVIManager")]
         [InlineData("HDDManager")]

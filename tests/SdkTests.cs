@@ -21,7 +21,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L5: 013's calls that MRPlayer2 does not make: the HTTP pool, the encoder and the media SDK
+    // 013's calls that MRPlayer2 does not make: the HTTP pool, the encoder and the media SDK
     public class SdkTests
     {
         static int FreePort()

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // P10 and P7: the G-Sensor and map windows driven as the host drives them, a bare PipeServer as the hub;
+    // The G-Sensor and map windows driven as the host drives them, a bare PipeServer as the hub;
     // a page click is the page's cbcsharp call on the stand-in browser
     [Collection("_PIPE_CMD_CENTER_")]
     public class SeekTests

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // P1: the main window starts the hub and the plugins, every pipe client registers, closing unloads them
+    // The main window starts the hub and the plugins, every pipe client registers, closing unloads them
     [Collection("_PIPE_CMD_CENTER_")]
     public class StartTests
     {
@@ -52,7 +52,7 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P9: a click selects the focus channel, a double-click zooms to one screen and back, the wheel pages (the first 8-view too)
+        // A click selects the focus channel, a double-click zooms to one screen and back, the wheel pages (the first 8-view too)
         [Fact]
         public void VideoWallSelectsZoomsAndPages()
         {
@@ -106,7 +106,7 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P5: a clip started through the hub from its start shows in its channel's tile, in the source's colours; the next recording's
+        // A clip started through the hub from its start shows in its channel's tile, in the source's colours; the next recording's
         // channels replace it
         [Fact]
         public void WallDrawsThePlayingFrames()
@@ -163,7 +163,7 @@ namespace MRPlayer2.Tests
             }
         }
 
-        // P15: the plugins start in the settings' LanguageCode, in English for a code without a language file
+        // The plugins start in the settings' LanguageCode, in English for a code without a language file
         [Fact]
         public void PluginsStartInTheSettingsLanguage()
         {

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L6: 014's dashboard and configuration controllers, as a dashboard window holds them, on the hub;
+    // 014's dashboard and configuration controllers, as a dashboard window holds them, on the hub;
     // the map and G-Sensor controllers beside them
     [Collection("_PIPE_CMD_CENTER_")]
     public class VMGRBaseTests

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // L2 / L3: the fleet web API client against the fleet server stand-in, its user and car trees, 005's TreeTool
+    // The fleet web API client against the fleet server stand-in, its user and car trees, 005's TreeTool
     public class WebAPITests
     {
         // server data: HQ (under administrator) > North > Night; u1 in Night, u2 in HQ; cars in groups 1 and 2
