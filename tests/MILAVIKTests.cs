@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MRPlayer2.Tests
 {
-    // MILAVIK's jobs as its example runs them
+    // MILAVIK's calls as its example makes them
     public class MILAVIKTests
     {
         [Fact]
