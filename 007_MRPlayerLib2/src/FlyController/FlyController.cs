@@ -50,9 +50,9 @@ namespace MRPlayerLib2.FlyController
         }
         private struct Position
         {
-            public int top;
-            public int bottom;
             public int left;
+            public int bottom;
+            public int top;
             public int right;
         }
         private struct StatusStruct
@@ -401,10 +401,8 @@ namespace MRPlayerLib2.FlyController
                 backgroupObj.rect.w = Width - backgroupObj.rect.x * 2;
                 backgroupObj.rect.h = 8;
 
-                // position.top/right hold the horizontal bounds and left/bottom the vertical ones.
-                // HitTest compares x with top/right and y with left/bottom, so keep that mapping.
-                backgroupObj.position.top = backgroupObj.rect.x;
-                backgroupObj.position.left = backgroupObj.rect.y;
+                backgroupObj.position.left = backgroupObj.rect.x;
+                backgroupObj.position.top = backgroupObj.rect.y;
                 backgroupObj.position.right = backgroupObj.rect.x + backgroupObj.rect.w;
                 backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
             }
@@ -429,8 +427,8 @@ namespace MRPlayerLib2.FlyController
                 circleObj.rect.h = backgroupObj.rect.h * 2;
                 circleObj.rect.x = backgroupObj.rect.x - (circleObj.rect.w >> 1);
 
-                circleObj.position.top = circleObj.rect.x;
-                circleObj.position.left = circleObj.rect.y;
+                circleObj.position.left = circleObj.rect.x;
+                circleObj.position.top = circleObj.rect.y;
                 circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                 circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
             }
@@ -698,8 +696,8 @@ namespace MRPlayerLib2.FlyController
                 return ObjectTag.None;
             }
 
-            if (((x >= circleObj.position.top) &&
-                (y >= circleObj.position.left) &&
+            if (((x >= circleObj.position.left) &&
+                (y >= circleObj.position.top) &&
                 (x <= circleObj.position.right) &&
                 (y <= circleObj.position.bottom)))
             {
@@ -708,8 +706,8 @@ namespace MRPlayerLib2.FlyController
 
             // The bar's hit area reaches 10 px below it, so clicks on the timeline strip also
             // seek.
-            if (((x >= backgroupObj.position.top) &&
-                (y >= backgroupObj.position.left) &&
+            if (((x >= backgroupObj.position.left) &&
+                (y >= backgroupObj.position.top) &&
                 (x <= backgroupObj.position.right) &&
                 (y <= (backgroupObj.position.bottom + 10))))
             {
@@ -822,7 +820,7 @@ namespace MRPlayerLib2.FlyController
                         backgroupObj.rect.y -= 2;
                         backgroupObj.rect.h += 4;
 
-                        backgroupObj.position.left = backgroupObj.rect.y;
+                        backgroupObj.position.top = backgroupObj.rect.y;
                         backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
                         int tmp = backgroupObj.rect.h / 2;
@@ -835,8 +833,8 @@ namespace MRPlayerLib2.FlyController
                         circleObj.rect.w = backgroupObj.rect.h * 2;
                         circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                        circleObj.position.top = circleObj.rect.x;
-                        circleObj.position.left = circleObj.rect.y;
+                        circleObj.position.left = circleObj.rect.x;
+                        circleObj.position.top = circleObj.rect.y;
                         circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                         circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
 
@@ -850,7 +848,7 @@ namespace MRPlayerLib2.FlyController
                     backgroupObj.rect.y += 2;
                     backgroupObj.rect.h -= 4;
 
-                    backgroupObj.position.left = backgroupObj.rect.y;
+                    backgroupObj.position.top = backgroupObj.rect.y;
                     backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
                     int tmp = backgroupObj.rect.h / 2;
@@ -859,8 +857,8 @@ namespace MRPlayerLib2.FlyController
                     circleObj.rect.w = backgroupObj.rect.h * 2;
                     circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                    circleObj.position.top = circleObj.rect.x;
-                    circleObj.position.left = circleObj.rect.y;
+                    circleObj.position.left = circleObj.rect.x;
+                    circleObj.position.top = circleObj.rect.y;
                     circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                     circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
                     isBigIndicator = false;
@@ -882,7 +880,7 @@ namespace MRPlayerLib2.FlyController
                 backgroupObj.rect.y += 2;
                 backgroupObj.rect.h -= 4;
 
-                backgroupObj.position.left = backgroupObj.rect.y;
+                backgroupObj.position.top = backgroupObj.rect.y;
                 backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
                 int tmp = backgroupObj.rect.h / 2;
@@ -891,8 +889,8 @@ namespace MRPlayerLib2.FlyController
                 circleObj.rect.w = backgroupObj.rect.h * 2;
                 circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                circleObj.position.top = circleObj.rect.x;
-                circleObj.position.left = circleObj.rect.y;
+                circleObj.position.left = circleObj.rect.x;
+                circleObj.position.top = circleObj.rect.y;
                 circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                 circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
                 isBigIndicator = false;
