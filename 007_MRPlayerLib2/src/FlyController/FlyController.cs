@@ -555,35 +555,35 @@ namespace MRPlayerLib2.FlyController
             int yloc = timelineObj.rect.y + timelineObj.rect.h;
             for (int i = 0; i <= 60; i++)
             {
-                int tmp = (int)(i * alginment) + backgroupObj.rect.x;
+                int markX = (int)(i * alginment) + backgroupObj.rect.x;
 
                 if ((i % 10) == 0)
                 {
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 10, red);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 10, red);
 
                     switch (i)
                     {
                         // The 0min label is left aligned and the 60min label right aligned, so
                         // both stay within the bar. The others are centred on their mark.
                         case 0:
-                            drawSDL.DrawString(i.ToString() + "min", tmp, yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX, yloc + 13, timelineObj.color);
                             break;
                         case 60:
                             SDL.SDL_Rect rect1;
                             drawSDL.GetDrawStringRect(i.ToString() + "min", out rect1);
-                            drawSDL.DrawString(i.ToString() + "min", tmp - rect1.w, yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX - rect1.w, yloc + 13, timelineObj.color);
                             break;
                         default:
                             SDL.SDL_Rect rect2;
                             drawSDL.GetDrawStringRect(i.ToString() + "min", out rect2);
-                            drawSDL.DrawString(i.ToString() + "min", tmp - (rect2.w / 2), yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX - (rect2.w / 2), yloc + 13, timelineObj.color);
                             break;
                     }
                 }
                 else if ((i % 5) == 0)  
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 10, timelineObj.color);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 10, timelineObj.color);
                 else
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 5, timelineObj.color);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 5, timelineObj.color);
             }
         }
 
