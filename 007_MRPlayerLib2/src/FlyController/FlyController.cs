@@ -420,9 +420,7 @@ namespace MRPlayerLib2.FlyController
 
                 // The knob is twice the bar height and centred on it vertically: with h = 8 the
                 // knob is 16 x 16 at y = 21.
-                int t = backgroupObj.rect.h / 2;
-
-                circleObj.rect.y = backgroupObj.rect.y - t;
+                circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                 circleObj.rect.w = backgroupObj.rect.h * 2;
                 circleObj.rect.h = backgroupObj.rect.h * 2;
                 circleObj.rect.x = backgroupObj.rect.x - (circleObj.rect.w >> 1);
@@ -851,9 +849,7 @@ namespace MRPlayerLib2.FlyController
                     backgroupObj.position.top = backgroupObj.rect.y;
                     backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                    int tmp = backgroupObj.rect.h / 2;
-
-                    circleObj.rect.y = backgroupObj.rect.y - tmp;
+                    circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                     circleObj.rect.w = backgroupObj.rect.h * 2;
                     circleObj.rect.h = backgroupObj.rect.h * 2;
 
@@ -883,9 +879,7 @@ namespace MRPlayerLib2.FlyController
                 backgroupObj.position.top = backgroupObj.rect.y;
                 backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                int tmp = backgroupObj.rect.h / 2;
-
-                circleObj.rect.y = backgroupObj.rect.y - tmp;
+                circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                 circleObj.rect.w = backgroupObj.rect.h * 2;
                 circleObj.rect.h = backgroupObj.rect.h * 2;
 
