@@ -821,13 +821,13 @@ namespace MRPlayerLib2.FlyController
                         backgroupObj.position.top = backgroupObj.rect.y;
                         backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                        int tmp = backgroupObj.rect.h / 2;
+                        int halfHeight = backgroupObj.rect.h / 2;
 
                         // The 3 px shift here is undone exactly by the h/4 (12/4) in the shrink
                         // branches. The enlarge and shrink steps must stay paired so the knob's x
                         // doesn't drift.
-                        circleObj.rect.x = circleObj.rect.x - (tmp / 2);
-                        circleObj.rect.y = backgroupObj.rect.y - tmp;
+                        circleObj.rect.x = circleObj.rect.x - (halfHeight / 2);
+                        circleObj.rect.y = backgroupObj.rect.y - halfHeight;
                         circleObj.rect.w = backgroupObj.rect.h * 2;
                         circleObj.rect.h = backgroupObj.rect.h * 2;
 
