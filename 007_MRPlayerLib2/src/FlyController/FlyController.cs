@@ -204,7 +204,7 @@ namespace MRPlayerLib2.FlyController
                             StatusStruct end = new StatusStruct();
 
                             start.index = i;
-                            start.status = (byte)status[i];
+                            start.status = status[i];
 
                             // Skip past the run's first second. If that was the last element,
                             // end.status falls back to the previous value so the index stays in
@@ -240,7 +240,7 @@ namespace MRPlayerLib2.FlyController
                             StatusStruct end = new StatusStruct();
 
                             start.index = i;
-                            start.status = (byte)status[i];
+                            start.status = status[i];
 
                             i++;
                             end.index = i;
