@@ -625,10 +625,10 @@ namespace MRPlayerLib2.FlyController
                 speedWidth = rect2.w;
             }
 
-            int radius = (rect1.w / 2);
+            int halfTextWidth = (rect1.w / 2);
             // The date text is centred on the knob's left edge and clamped so that the text plus
             // the speed text stays within the bar.
-            int x = circleObj.rect.x - radius;
+            int x = circleObj.rect.x - halfTextWidth;
 
             if (x < backgroupObj.rect.x)
             {
