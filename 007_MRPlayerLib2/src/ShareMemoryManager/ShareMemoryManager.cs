@@ -903,8 +903,7 @@ namespace MRPlayerLib2.ShareMemoryManager
                 }
                 set
                 {
-                    int size = playListSD.WriteStringUTF8(PlayListSDField.pData, value);
-                    this.size = size;
+                    this.size = playListSD.WriteStringUTF8(PlayListSDField.pData, value);
                 }
             }
         }
