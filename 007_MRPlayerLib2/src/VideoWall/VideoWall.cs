@@ -529,7 +529,7 @@ namespace MRPlayerLib2.VideoWall
                     break;
                 case VideoWallStyle.Style_4_Screen:
                     // With only 4 tiles there is just one page, so no scrolling is needed.
-                    if (this.Controls.Count == 8 || this.Controls.Count == 12)
+                    if (this.Controls.Count == (int)VideoNum.Video_8 || this.Controls.Count == (int)VideoNum.Video_12)
                     {
                         switch (page)
                         {
@@ -860,7 +860,7 @@ namespace MRPlayerLib2.VideoWall
                     break;
                 case VideoWallStyle.Style_4_Screen:
                     // With only 4 tiles there is just one page, so the wheel does not page.
-                    if (this.Controls.Count == 8 || this.Controls.Count == 12)
+                    if (this.Controls.Count == (int)VideoNum.Video_8 || this.Controls.Count == (int)VideoNum.Video_12)
                     {
                         // Only pages 0 and 1 are reachable by wheel in 4-view, using the same
                         // two-step scroll idea as SelectPage.
