@@ -50,9 +50,9 @@ namespace MRPlayerLib2.FlyController
         }
         private struct Position
         {
-            public int top;
-            public int bottom;
             public int left;
+            public int bottom;
+            public int top;
             public int right;
         }
         private struct StatusStruct
@@ -204,7 +204,7 @@ namespace MRPlayerLib2.FlyController
                             StatusStruct end = new StatusStruct();
 
                             start.index = i;
-                            start.status = (byte)status[i];
+                            start.status = status[i];
 
                             // Skip past the run's first second. If that was the last element,
                             // end.status falls back to the previous value so the index stays in
@@ -240,7 +240,7 @@ namespace MRPlayerLib2.FlyController
                             StatusStruct end = new StatusStruct();
 
                             start.index = i;
-                            start.status = (byte)status[i];
+                            start.status = status[i];
 
                             i++;
                             end.index = i;
@@ -401,10 +401,8 @@ namespace MRPlayerLib2.FlyController
                 backgroupObj.rect.w = Width - backgroupObj.rect.x * 2;
                 backgroupObj.rect.h = 8;
 
-                // position.top/right hold the horizontal bounds and left/bottom the vertical ones.
-                // HitTest compares x with top/right and y with left/bottom, so keep that mapping.
-                backgroupObj.position.top = backgroupObj.rect.x;
-                backgroupObj.position.left = backgroupObj.rect.y;
+                backgroupObj.position.left = backgroupObj.rect.x;
+                backgroupObj.position.top = backgroupObj.rect.y;
                 backgroupObj.position.right = backgroupObj.rect.x + backgroupObj.rect.w;
                 backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
             }
@@ -422,15 +420,13 @@ namespace MRPlayerLib2.FlyController
 
                 // The knob is twice the bar height and centred on it vertically: with h = 8 the
                 // knob is 16 x 16 at y = 21.
-                int t = backgroupObj.rect.h / 2;
-
-                circleObj.rect.y = backgroupObj.rect.y - t;
+                circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                 circleObj.rect.w = backgroupObj.rect.h * 2;
                 circleObj.rect.h = backgroupObj.rect.h * 2;
                 circleObj.rect.x = backgroupObj.rect.x - (circleObj.rect.w >> 1);
 
-                circleObj.position.top = circleObj.rect.x;
-                circleObj.position.left = circleObj.rect.y;
+                circleObj.position.left = circleObj.rect.x;
+                circleObj.position.top = circleObj.rect.y;
                 circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                 circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
             }
@@ -557,35 +553,35 @@ namespace MRPlayerLib2.FlyController
             int yloc = timelineObj.rect.y + timelineObj.rect.h;
             for (int i = 0; i <= 60; i++)
             {
-                int tmp = (int)(i * alginment) + backgroupObj.rect.x;
+                int markX = (int)(i * alginment) + backgroupObj.rect.x;
 
                 if ((i % 10) == 0)
                 {
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 10, red);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 10, red);
 
                     switch (i)
                     {
                         // The 0min label is left aligned and the 60min label right aligned, so
                         // both stay within the bar. The others are centred on their mark.
                         case 0:
-                            drawSDL.DrawString(i.ToString() + "min", tmp, yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX, yloc + 13, timelineObj.color);
                             break;
                         case 60:
                             SDL.SDL_Rect rect1;
                             drawSDL.GetDrawStringRect(i.ToString() + "min", out rect1);
-                            drawSDL.DrawString(i.ToString() + "min", tmp - rect1.w, yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX - rect1.w, yloc + 13, timelineObj.color);
                             break;
                         default:
                             SDL.SDL_Rect rect2;
                             drawSDL.GetDrawStringRect(i.ToString() + "min", out rect2);
-                            drawSDL.DrawString(i.ToString() + "min", tmp - (rect2.w / 2), yloc + 13, timelineObj.color);
+                            drawSDL.DrawString(i.ToString() + "min", markX - (rect2.w / 2), yloc + 13, timelineObj.color);
                             break;
                     }
                 }
                 else if ((i % 5) == 0)  
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 10, timelineObj.color);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 10, timelineObj.color);
                 else
-                    drawSDL.DrawLine(tmp, yloc, tmp, yloc + 5, timelineObj.color);
+                    drawSDL.DrawLine(markX, yloc, markX, yloc + 5, timelineObj.color);
             }
         }
 
@@ -629,10 +625,10 @@ namespace MRPlayerLib2.FlyController
                 speedWidth = rect2.w;
             }
 
-            int radius = (rect1.w / 2);
+            int halfTextWidth = (rect1.w / 2);
             // The date text is centred on the knob's left edge and clamped so that the text plus
             // the speed text stays within the bar.
-            int x = circleObj.rect.x - radius;
+            int x = circleObj.rect.x - halfTextWidth;
 
             if (x < backgroupObj.rect.x)
             {
@@ -698,8 +694,8 @@ namespace MRPlayerLib2.FlyController
                 return ObjectTag.None;
             }
 
-            if (((x >= circleObj.position.top) &&
-                (y >= circleObj.position.left) &&
+            if (((x >= circleObj.position.left) &&
+                (y >= circleObj.position.top) &&
                 (x <= circleObj.position.right) &&
                 (y <= circleObj.position.bottom)))
             {
@@ -708,8 +704,8 @@ namespace MRPlayerLib2.FlyController
 
             // The bar's hit area reaches 10 px below it, so clicks on the timeline strip also
             // seek.
-            if (((x >= backgroupObj.position.top) &&
-                (y >= backgroupObj.position.left) &&
+            if (((x >= backgroupObj.position.left) &&
+                (y >= backgroupObj.position.top) &&
                 (x <= backgroupObj.position.right) &&
                 (y <= (backgroupObj.position.bottom + 10))))
             {
@@ -822,21 +818,21 @@ namespace MRPlayerLib2.FlyController
                         backgroupObj.rect.y -= 2;
                         backgroupObj.rect.h += 4;
 
-                        backgroupObj.position.left = backgroupObj.rect.y;
+                        backgroupObj.position.top = backgroupObj.rect.y;
                         backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                        int tmp = backgroupObj.rect.h / 2;
+                        int halfHeight = backgroupObj.rect.h / 2;
 
                         // The 3 px shift here is undone exactly by the h/4 (12/4) in the shrink
                         // branches. The enlarge and shrink steps must stay paired so the knob's x
                         // doesn't drift.
-                        circleObj.rect.x = circleObj.rect.x - (tmp / 2);
-                        circleObj.rect.y = backgroupObj.rect.y - tmp;
+                        circleObj.rect.x = circleObj.rect.x - (halfHeight / 2);
+                        circleObj.rect.y = backgroupObj.rect.y - halfHeight;
                         circleObj.rect.w = backgroupObj.rect.h * 2;
                         circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                        circleObj.position.top = circleObj.rect.x;
-                        circleObj.position.left = circleObj.rect.y;
+                        circleObj.position.left = circleObj.rect.x;
+                        circleObj.position.top = circleObj.rect.y;
                         circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                         circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
 
@@ -850,17 +846,15 @@ namespace MRPlayerLib2.FlyController
                     backgroupObj.rect.y += 2;
                     backgroupObj.rect.h -= 4;
 
-                    backgroupObj.position.left = backgroupObj.rect.y;
+                    backgroupObj.position.top = backgroupObj.rect.y;
                     backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                    int tmp = backgroupObj.rect.h / 2;
-
-                    circleObj.rect.y = backgroupObj.rect.y - tmp;
+                    circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                     circleObj.rect.w = backgroupObj.rect.h * 2;
                     circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                    circleObj.position.top = circleObj.rect.x;
-                    circleObj.position.left = circleObj.rect.y;
+                    circleObj.position.left = circleObj.rect.x;
+                    circleObj.position.top = circleObj.rect.y;
                     circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                     circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
                     isBigIndicator = false;
@@ -882,17 +876,15 @@ namespace MRPlayerLib2.FlyController
                 backgroupObj.rect.y += 2;
                 backgroupObj.rect.h -= 4;
 
-                backgroupObj.position.left = backgroupObj.rect.y;
+                backgroupObj.position.top = backgroupObj.rect.y;
                 backgroupObj.position.bottom = backgroupObj.rect.y + backgroupObj.rect.h;
 
-                int tmp = backgroupObj.rect.h / 2;
-
-                circleObj.rect.y = backgroupObj.rect.y - tmp;
+                circleObj.rect.y = backgroupObj.rect.y - backgroupObj.rect.h / 2;
                 circleObj.rect.w = backgroupObj.rect.h * 2;
                 circleObj.rect.h = backgroupObj.rect.h * 2;
 
-                circleObj.position.top = circleObj.rect.x;
-                circleObj.position.left = circleObj.rect.y;
+                circleObj.position.left = circleObj.rect.x;
+                circleObj.position.top = circleObj.rect.y;
                 circleObj.position.right = circleObj.rect.x + circleObj.rect.w;
                 circleObj.position.bottom = circleObj.rect.y + circleObj.rect.h;
                 isBigIndicator = false;
