@@ -1,4 +1,4 @@
-/* Stand-in for the maker's MRAVI.dll (its AVI reader/writer), wrapped by 013_PluginSDK
+/* Stand-in for the maker's MRAVI.dll (its AVI reader/writer), wrapped by Plugin.SDK
  * HS_FileSystem/MRAVI.cs. It reads and writes RIFF AVI files: one video stream (00dc, fourcc H264 or
  * HEVC), audio (01wb, 8 kHz mono 8-bit A-law), text (02tx, the "UTC=…|msUTC=…|GX=…" lines) and an
  * idx1 index. The reader walks the video blocks; audio and text blocks are found "by video": the audio

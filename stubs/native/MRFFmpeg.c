@@ -7,7 +7,7 @@
  * (libx264) and gives Annex B frames back. The RTSP client opens the URL it is given with
  * libavformat (rtspsource.h) and decodes its video frames; SendRTSPCommand sends the command to the
  * server as an RTSP SET_PARAMETER request ("command: <n>", "value: <n>"). Only the entry points
- * that some caller or the SDK's example (013_PluginSDK/example) reaches are exported.
+ * that some caller or the SDK's example (Plugin.SDK/example) reaches are exported.
  */
 #include <stdlib.h>
 #include <string.h>

@@ -1,5 +1,5 @@
 /* Stand-in for the maker's MRFS.dll (the DVR's own disk file system: a device), wrapped by
- * 013_PluginSDK HS_FileSystem/MRFS.cs. The "disk" is the folder named by the environment variable
+ * Plugin.SDK HS_FileSystem/MRFS.cs. The "disk" is the folder named by the environment variable
  * MRFS_DISK (searched with its sub-folders), holding per-channel recordings in MRAVI's format named
  * "[DATE(y-m-d)TIME(h-m-s)]CHnn.avi" (UTC, nn from 01). A recording starts at the UTC/msUTC of its
  * first text line (else at the time in its name) and its frames follow at its frame rate. The hour list,

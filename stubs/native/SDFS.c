@@ -1,5 +1,5 @@
 /* Stand-in for the maker's SDFS.dll (the SD-card recorder's .sdf/.sdfs files), wrapped by
- * 013_PluginSDK HS_FileSystem/SDFS.cs. A recording file is read as a RIFF AVI whose video streams
+ * Plugin.SDK HS_FileSystem/SDFS.cs. A recording file is read as a RIFF AVI whose video streams
  * 00dc, 01dc, … are the channels 0, 1, …, with one audio stream and one text stream (the
  * "UTC=…|msUTC=…|…|EVENT=…" lines). A channel starts at the UTC/msUTC of the first text line and its
  * frames follow at its frame rate; a frame's audio is the audio blocks written after it up to the
