@@ -50,9 +50,9 @@ namespace MRPlayerLib2.FlyController
         }
         private struct Position
         {
-            public int left;
-            public int bottom;
             public int top;
+            public int bottom;
+            public int left;
             public int right;
         }
         private struct StatusStruct
