@@ -74,8 +74,8 @@ namespace MRPlayer2.Tests
             }
         }
 
-        [Fact]
-        public void GSensorWindowDrawsTheSamplesFollowsPlaySeeksOnAClickAndStopsOnClose()
+        // The player's shared state of a 60 s recording with two G-sensor samples, its text channel 0 and zh-TW settings
+        private static void GSensorRecording()
         {
             var player = new ShareMemoryManager();
             player.Open(ShareMemoryManager.ShareMemoryName.AllText, 100 << 20, 12);
@@ -90,7 +90,12 @@ namespace MRPlayer2.Tests
             player.RealTimeHeader.textChannel = 0;
             player.RealTimeData[0].text = "{\"utc_sec\":\"1700000002\",\"g_sensor_x\":\"12\",\"g_sensor_y\":\"-3\",\"g_sensor_z\":\"998\"}";
             player.Config.json = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MRPlayer2.json")).Replace("\"en\"", "\"zh-TW\"");
+        }
 
+        [Fact]
+        public void GSensorWindowDrawsTheSamplesFollowsPlaySeeksOnAClickAndStopsOnClose()
+        {
+            GSensorRecording();
             RunWindow(new Plugin.MRP2FGSensor.PluginEntry(), "G_RCDATA", "@GSensor", (form, browser, hub, id, received, log) =>
             {
                 hub.SendMessage(id, "{\"cmd\":\"CMD_READ_TEXT\"}");
@@ -125,6 +130,22 @@ namespace MRPlayer2.Tests
                 int closed = updates();
                 System.Threading.Thread.Sleep(1500);
                 Assert.Equal(closed, updates());
+            });
+        }
+
+        [Fact]
+        public void GSensorWindowClosedWhilePlayWaitsForTheChartLeavesNoWorker()
+        {
+            GSensorRecording();
+            RunWindow(new Plugin.MRP2FGSensor.PluginEntry(), "G_RCDATA", "@GSensor", (form, browser, hub, id, received, log) =>
+            {
+                hub.SendMessage(id, "{\"cmd\":\"CMD_READ_TEXT\"}");
+                hub.SendMessage(id, "{\"cmd\":\"CMD_START\"}");
+                Pump(() => log.ToString().Contains("Not Ready"), "play waiting for the chart");
+                form.Close();
+                Pump(() => log.ToString().Contains("DrawGSensor()"), "chart");
+                System.Threading.Thread.Sleep(1500);
+                Assert.DoesNotContain("gsnsor update", log.ToString());
             });
         }
 

@@ -378,11 +378,11 @@ namespace Plugin.MRP2FGSensor
 		/// <returns></returns>
 		private object MediaClose()
 		{
-
+			// Shutdown is set also when no worker runs yet, so one that MediaPlay starts after the
+			// close exits at once; it is set before pause is released, so the woken worker exits
+			// instead of updating, and Join waits for that.
+			_shutdownEvent.Set();
 			if (gSensorThread != null && gSensorThread.IsAlive) {
-				// Shutdown is set before pause is released, so the woken worker exits instead of
-				// updating, and Join waits for that.
-				_shutdownEvent.Set();
 				_pauseEvent.Set();
 				gSensorThread.Join();
 				MessageLog.WriteConsole("Thread stop");
