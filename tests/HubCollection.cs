@@ -22,4 +22,13 @@ namespace MRPlayer2.Tests
                 ((AppDomainSetup)noCopy.GetValue(AppDomain.CurrentDomain)).ApplicationBase = b + Path.DirectorySeparatorChar;
         }
     }
+
+    // The console log that a test reads while the plugins' threads write to it
+    public class ConsoleLog : StringWriter
+    {
+        public override void Write(char value) { lock (this) base.Write(value); }
+        public override void Write(char[] buffer, int index, int count) { lock (this) base.Write(buffer, index, count); }
+        public override void Write(string value) { lock (this) base.Write(value); }
+        public override string ToString() { lock (this) return base.ToString(); }
+    }
 }

@@ -85,7 +85,7 @@ namespace MRPlayer2.Tests
                     mapsID = (int)JSON.JsonStringToDynamicObject(message).pipeID;
             });
             TextWriter console = Console.Out;
-            var log = new StringWriter();
+            var log = new ConsoleLog();
             Console.SetOut(log);
             Plugin.MRP2Maps.PluginEntry entry = null;
             try

@@ -49,7 +49,7 @@ namespace MRPlayer2.Tests
                     received.Add(message);
             });
             TextWriter console = Console.Out;
-            var log = new StringWriter();
+            var log = new ConsoleLog();
             Console.SetOut(TextWriter.Synchronized(log));
             try
             {

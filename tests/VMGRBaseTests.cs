@@ -163,7 +163,7 @@ namespace MRPlayer2.Tests
                     Interlocked.Increment(ref registered);
             });
             var console = Console.Out;
-            var log = new StringWriter();
+            var log = new ConsoleLog();
             Console.SetOut(TextWriter.Synchronized(log));
             var maps = new MapsController(null);
             var gsensor = new GSensorController(null);
