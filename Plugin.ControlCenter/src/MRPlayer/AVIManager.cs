@@ -644,7 +644,7 @@ namespace MRPlayer
 
         /// <summary>
         /// Example: "CARID=AB12|SPEED=60|X=1" gives {car_id: AB12, speed: 60}. Unknown keys and
-        /// pieces without exactly one '=' are dropped, and a key given twice makes Add throw.
+        /// pieces without exactly one '=' are dropped, and a key given twice keeps its later value.
         /// </summary>
         private Dictionary<string, string> ConvertMRText(string vText)
         {

@@ -138,7 +138,7 @@ namespace MRPlayer
                     var t = kv.Split(new char[] { '=' });
 
                     // Unknown keys and fields without exactly one '=' are dropped; a repeated
-                    // known key in one line throws on Add.
+                    // known key in one line keeps its later value.
                     if (t.Length == 2 && keys.ContainsKey(t[0])) d[keys[t[0]]] = t[1];
                 }
 
